@@ -1,0 +1,29 @@
+namespace Airlock.Streaming.Aac
+{
+    /// <summary>
+    /// AAC encoder codec profiles
+    /// </summary>
+    public enum CodecProfile
+    {
+        /// <summary>
+        /// Not defined
+        /// </summary>
+        undefined = -1,
+        /// <summary>
+        /// AAC-LC
+        /// </summary>
+        AAClc = 0,
+        /// <summary>
+        /// HE-AAC
+        /// </summary>
+        HE_AAC = 1,
+        /// <summary>
+        /// HE-AACv2
+        /// </summary>
+        HEv2_AAC = 2,
+        /// <summary>
+        /// xHE-AAC (USAC)
+        /// </summary>
+        XheAac = 3,
+    }
+}
