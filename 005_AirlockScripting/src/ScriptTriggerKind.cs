@@ -39,4 +39,11 @@ public enum ScriptTriggerKind
     AudioEncoderEvent,
     AudioDecoderEvent,
     VideoDecoderEvent,
+    // Trigger kinds a script can attach to.
+    Tick,
+    OnStart,
+    OnStop,
+    OnAlarm,
+    OnError,
+    Admin,
 }

@@ -15,14 +15,6 @@ public enum ScriptHoldAction
     Stop,
 }
 
-/// <summary>Severity of a diagnostic reported by <c>Validate</c>.</summary>
-public enum ScriptDiagnosticSeverity
-{
-    Error,
-    Warning,
-    Info,
-}
-
 /// <summary>
 /// One diagnostic from <c>Validate</c>.
 /// </summary>
@@ -30,7 +22,7 @@ public readonly record struct ScriptDiagnostic(
     int Line,
     int Column,
     string Message,
-    ScriptDiagnosticSeverity Severity)
+    ScriptDiagnosticSeverity Severity = ScriptDiagnosticSeverity.Error)
 {
     /// <summary>
     /// Only Error counts here; Warning and Info never make IsError true.
@@ -82,15 +74,4 @@ public sealed record ScriptRunResult(bool Ok, string? Error, long ElapsedMs)
 {
     public static ScriptRunResult Succeeded(long ms) => new(true, null, ms);
     public static ScriptRunResult Failed(string error, long ms) => new(false, error, ms);
-}
-
-/// <summary>Trigger kinds a script can attach to.</summary>
-public enum ScriptTriggerKind
-{
-    Tick,
-    OnStart,
-    OnStop,
-    OnAlarm,
-    OnError,
-    Admin,
 }
