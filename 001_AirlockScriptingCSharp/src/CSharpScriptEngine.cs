@@ -48,6 +48,46 @@ public sealed class CSharpScriptEngine : IScriptEngine
         return new CSharpScriptInstance(script.CreateDelegate(), new CSharpGlobals(host));
     }
 
+    /// <summary>
+    /// Compiled tick scripts by source text, so a script compiles once rather than every tick.
+    /// </summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ScriptRunner<object>> _ticks = new();
+
+    /// <summary>
+    /// Runs the whole script against <see cref="CSharpTickGlobals"/>, as <see cref="CSharpScriptInstance"/>
+    /// runs it on every invocation; the budget is a cancellation token, as there.
+    /// </summary>
+    public ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
+        ScriptContext ctx, ScriptDecisions dec, TimeSpan budget,
+        Func<string, string?>? kv = null, Func<bool>? takeSetQuota = null)
+    {
+        ScriptRunner<object> run;
+        try
+        {
+            run = _ticks.GetOrAdd(source, src => CSharpScript.Create(src, Options, typeof(CSharpTickGlobals)).CreateDelegate());
+        }
+        catch (CompilationErrorException ex)
+        {
+            return ScriptRunResult.Failed("C# compile failed: " + string.Join("; ", ex.Diagnostics.Select(d => d.GetMessage())), 0);
+        }
+        var g = new CSharpTickGlobals(ch, au, ctx, dec, kv, takeSetQuota);
+        using var cts = new CancellationTokenSource(budget);
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            run(g, cts.Token).GetAwaiter().GetResult();
+            return ScriptRunResult.Succeeded(sw.ElapsedMilliseconds);
+        }
+        catch (OperationCanceledException)
+        {
+            return ScriptRunResult.Failed("timeout: script exceeded its time budget", sw.ElapsedMilliseconds);
+        }
+        catch (Exception ex)
+        {
+            return ScriptRunResult.Failed((ex.InnerException ?? ex).Message, sw.ElapsedMilliseconds);
+        }
+    }
+
     private static ScriptDiagnostic ToDiagnostic(Microsoft.CodeAnalysis.Diagnostic d)
     {
         var lp = d.Location.GetLineSpan().StartLinePosition;

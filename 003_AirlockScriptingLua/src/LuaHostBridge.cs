@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Airlock.Common;
 using Airlock.Scripting;
 
 namespace Airlock.Scripting.Lua;

@@ -21,7 +21,7 @@ public sealed class LuaScriptEngine : IScriptEngine
     public ScriptValidationResult Validate(string source)
     {
         // No globals and no host bridge needed just to be sure it PARSES — no execution.
-        using var lua = new NLua.Lua(loadDefaultLibs: true);
+        using var lua = new NLua.Lua(openLibs: true);
         try
         {
             using var _ = lua.LoadString(source, "validate");
@@ -38,7 +38,7 @@ public sealed class LuaScriptEngine : IScriptEngine
 
     public IScriptInstance Load(string source, IScriptHost host)
     {
-        var lua = new NLua.Lua(loadDefaultLibs: true);
+        var lua = new NLua.Lua(openLibs: true);
         try
         {
             // Bridge first (the script's top-level code may already want air.* at load time).
@@ -57,6 +57,51 @@ public sealed class LuaScriptEngine : IScriptEngine
         {
             lua.Dispose();
             throw;
+        }
+    }
+    /// <summary>
+    /// Each tick gets a fresh sandboxed VM: the chunk runs, then its <c>tick(ch, au, ctx)</c>
+    /// function, with the decision globals of <see cref="LuaTickBridge"/> and no host bridge.
+    /// The budget is enforced by the same instruction-count hook as <see cref="LuaScriptInstance"/>.
+    /// </summary>
+    public ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
+        ScriptContext ctx, ScriptDecisions dec, TimeSpan budget,
+        Func<string, string?>? kv = null, Func<bool>? takeSetQuota = null)
+    {
+        using var lua = new NLua.Lua(openLibs: true);
+        using var cts = new CancellationTokenSource(budget);
+        var bridge = new LuaTickBridge(dec, kv, takeSetQuota);
+        lua.RegisterFunction("set_mode", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.SetMode)));
+        lua.RegisterFunction("hold", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Hold)));
+        lua.NewTable("kv");
+        lua.RegisterFunction("kv.get", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Get)));
+        lua.RegisterFunction("kv.set", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Set)));
+
+        var handle = lua.State;
+        KeraLua.LuaHookFunction hook = (_, _) =>
+        {
+            if (cts.IsCancellationRequested) handle.Error("script exceeded its time budget");
+        };
+        handle.SetHook(hook, KeraLua.LuaHookMask.Count, 5000);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            lua.DoString(Sandbox);
+            lua.DoString(source, string.IsNullOrEmpty(meta.Name) ? "script" : meta.Name);
+            if (lua["tick"] is not NLua.LuaFunction fn)
+                return ScriptRunResult.Failed("no such entry function 'tick'", watch.ElapsedMilliseconds);
+            fn.Call(ch, au, ctx);
+            return ScriptRunResult.Succeeded(watch.ElapsedMilliseconds);
+        }
+        catch (NLua.Exceptions.LuaException ex)
+        {
+            return ScriptRunResult.Failed(cts.IsCancellationRequested ? "timeout: " + ex.Message : ex.Message,
+                watch.ElapsedMilliseconds);
+        }
+        finally
+        {
+            handle.SetHook(null, default, 0);
+            GC.KeepAlive(hook);
         }
     }
 }

@@ -32,8 +32,9 @@ public interface IScriptEngine
     /// <summary>
     /// Run a tick-trigger script against a read-only snapshot of the channel. <paramref name="kv"/>
     /// provides the <c>kv.get(key)</c> lookup; <paramref name="takeSetQuota"/> limits writes per tick.
+    /// <paramref name="source"/> is the tick script's text.
     /// </summary>
-    ScriptRunResult RunTick(ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
+    ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
         ScriptContext ctx, ScriptDecisions dec, TimeSpan budget,
         Func<string, string?>? kv = null, Func<bool>? takeSetQuota = null);
 }

@@ -1,3 +1,5 @@
+using Jint;
+
 namespace Airlock.Scripting.Js;
 
 /// <summary>
@@ -31,4 +33,41 @@ public sealed class JintScriptEngine : IScriptEngine
     }
 
     public IScriptInstance Load(string source, IScriptHost host) => new JintScriptInstance(source, host);
+
+    /// <summary>
+    /// Each tick gets a fresh engine: the script runs, then its <c>tick(ch, au, ctx)</c> function,
+    /// with the decision globals of <see cref="JsTickBridge"/> and no host bridge. Member names
+    /// of the snapshot and of <c>kv</c> match without regard to case (<c>ch.state</c>, <c>kv.get</c>).
+    /// </summary>
+    public ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
+        ScriptContext ctx, ScriptDecisions dec, TimeSpan budget,
+        Func<string, string?>? kv = null, Func<bool>? takeSetQuota = null)
+    {
+        using var engine = new Jint.Engine(o =>
+        {
+            o.LimitRecursion(100);
+            o.TimeoutInterval(budget);
+            o.Interop.TypeResolver = new Jint.Runtime.Interop.TypeResolver { MemberNameComparer = StringComparer.OrdinalIgnoreCase };
+        });
+        var bridge = new JsTickBridge(dec, kv, takeSetQuota);
+        engine.SetValue("set_mode", new Action<string>(bridge.SetMode));
+        engine.SetValue("hold", new Action<string>(bridge.Hold));
+        engine.SetValue("kv", bridge);
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            engine.Execute(source);
+            if (!engine.GetValue("tick").IsCallable()) return ScriptRunResult.Failed("no such entry function 'tick'", sw.ElapsedMilliseconds);
+            engine.Invoke("tick", ch, au, ctx);
+            return ScriptRunResult.Succeeded(sw.ElapsedMilliseconds);
+        }
+        catch (TimeoutException)
+        {
+            return ScriptRunResult.Failed("timeout: script exceeded its time budget", sw.ElapsedMilliseconds);
+        }
+        catch (Exception ex)
+        {
+            return ScriptRunResult.Failed(ex.Message, sw.ElapsedMilliseconds);
+        }
+    }
 }

@@ -105,7 +105,7 @@ public sealed class JsHostBridge
     private static ScriptLogLevel ParseLevel(string? level) => level?.ToLowerInvariant() switch
     {
         "debug" => ScriptLogLevel.Debug,
-        "warn" or "warning" => ScriptLogLevel.Warning,
+        "warn" or "warning" => ScriptLogLevel.Warn,
         "error" => ScriptLogLevel.Error,
         _ => ScriptLogLevel.Info,
     };
