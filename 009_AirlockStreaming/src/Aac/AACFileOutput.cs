@@ -1,3 +1,5 @@
+using Airlock.Streaming.Hls;
+
 namespace Airlock.Streaming.Aac
 {
     /// <summary>
@@ -84,9 +86,9 @@ namespace Airlock.Streaming.Aac
         {
             try
             {
-                // The sender must be an AacEncoder; any other sender makes the cast throw, which
+                // The sender must be an HLSEncoder; any other sender makes the cast throw, which
                 // the outer catch logs.
-                AacEncoder? encoder = (AacEncoder?)sender;
+                HLSEncoder? encoder = (HLSEncoder?)sender;
                 // Nine-digit zero-padded index, so index 42 gives Name + "000000042.aac".
                 string fileName = encoder!.Name + args.Segment!.SegmentIndex.ToString("000000000") + ".aac";
                 string fileSpec = Path.Combine(OutputDirectory ?? "", fileName);

@@ -4,7 +4,7 @@ using Airlock.Streaming.Xhe;
 
 namespace Airlock.Streaming.Aac
 {
-    public static class AacProfiles
+    public static partial class AacProfiles
     {
         public static AACModes ProfileToFDKMode(CodecProfile profile)
         {

@@ -3,14 +3,14 @@ namespace Airlock.Streaming.Aac
     /// <summary>
     /// Defines common AAC profiles supported by the fdkaac encoder.
     /// </summary>
-    public static class AacProfiles
+    public static partial class AacProfiles
     {
         /// <summary>
         /// Converts <paramref name="profile"/> into the equivalent FDK AAC object type constant.
         /// </summary>
         /// <param name="profile"></param>
         /// <returns></returns>
-        public static AACObjectTypeEnum ProfileToFDKMode(CodecProfile profile)
+        public static AACObjectTypeEnum ProfileToFDKObjectType(CodecProfile profile)
         {
             // Profiles with no FDK object type here, including xHE-AAC and undefined, fall through
             // to the null object.

@@ -25,5 +25,9 @@ namespace Airlock.Streaming.Aac
         /// xHE-AAC (USAC)
         /// </summary>
         XheAac = 3,
+        // Other names callers use for the same profiles.
+        AACLC = AAClc, AAC = AAClc,
+        AACHEv1 = HE_AAC, AAC_PLUS = HE_AAC,
+        AACHEv2 = HEv2_AAC,
     }
 }

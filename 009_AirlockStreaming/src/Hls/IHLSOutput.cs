@@ -13,7 +13,7 @@ public interface IHLSOutput : IDisposable
     void SegmentChangedEventHandler(object source, SegmentChangedEventArgs args);
     void WritePlaylist(string name, string body);
     void RemovePlaylist(string name);
-    Queue<(string, DateTime)> Queue { get; }
+    Queue<(string LogData, DateTime TimeStamp)> Queue { get; }
     void ClearQueue();
     /// <summary>
     /// Has a default empty body, so outputs without init-segment support can ignore it.

@@ -13,7 +13,7 @@ namespace Airlock.Streaming.Opus
     // Init).
     // Drives the managed Concentus encoder at 48 kHz and emits one 20-ms packet per Ogg page, each stream being a
     // single logical bitstream with its own serial number.
-    public class OpusOggEncoder : IAudioEncoder, IStreamHeaderSource
+    public partial class OpusOggEncoder : IAudioEncoder, IStreamHeaderSource
     {
         /// <summary>
         /// Opus granule positions count at 48 kHz whatever the input rate, so Init accepts only 48

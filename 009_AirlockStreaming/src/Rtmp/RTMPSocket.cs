@@ -13,7 +13,7 @@ using Airlock.Streaming;
 
 namespace Airlock.Streaming.Rtmp
 {
-    public class RTMPSocket : IHasMonitoringStatus
+    public partial class RTMPSocket : IHasMonitoringStatus
     {
         public int Id { get; set; } = -1;
         public string Name { get; set; } = "";

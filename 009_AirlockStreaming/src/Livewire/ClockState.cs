@@ -1,0 +1,10 @@
+namespace Airlock.Streaming.Livewire;
+
+/// <summary>A clock follower's lock state.</summary>
+public enum ClockState
+{
+    Unlocked,
+    Acquiring,
+    Locked,
+    Holdover,
+}

@@ -1,0 +1,10 @@
+namespace Airlock.Streaming.Rtp;
+
+/// <summary>Outcome of <see cref="JitterBuffer.Insert"/>.</summary>
+public enum JitterInsert
+{
+    Inserted,
+    Duplicate,
+    TooOld,
+    Reset,
+}
