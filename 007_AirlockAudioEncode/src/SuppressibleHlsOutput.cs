@@ -66,7 +66,7 @@ public sealed class SuppressibleHlsOutput : IHLSOutput, IDisposable, IHasMonitor
     /// <summary>
     /// The queue passes through unchanged, so monitoring still sees it while writes are gated.
     /// </summary>
-    public Queue<(string Segment, DateTime QueueTime)> Queue => _inner.Queue;
+    public Queue<(string LogData, DateTime TimeStamp)> Queue => _inner.Queue;
 
     public void ClearQueue() => _inner.ClearQueue();
 

@@ -74,7 +74,7 @@ public static class CueGate
     }
 
     /// <summary>Only file and delay sources may re-emit cues. Live ⇒ false.</summary>
-    public static bool MayReEmit(SourceKind kind) => kind is SourceKind.File or SourceKind.Delay;
+    public static bool MayReEmit(SourceKind kind) => kind is SourceKind.Fill or SourceKind.Delay;
 
     /// <summary>
     /// Checks run in this order: rail, validity, staleness, block rules. A stale break-end

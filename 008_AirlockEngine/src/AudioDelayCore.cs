@@ -896,7 +896,7 @@ public sealed class AudioDelayCore
             case AudioCommandKind.Dump:
                 if (State is AudioDelayState.Building or AudioDelayState.InDelay)
                 {
-                    if (_cfg.DumpStrategy == AudioDumpStrategy.Censor)
+                    if (_cfg.DumpStrategy == AudioDumpStrategy.CensorOut)
                     {
                         DoCensorDump(_dumpFrames, cmd.Kind, before);
                         return;

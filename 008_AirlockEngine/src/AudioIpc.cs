@@ -257,7 +257,7 @@ public sealed class AudioDelaySettings
         BuildMode = BuildMode.Equals("insert", StringComparison.OrdinalIgnoreCase)
             ? AudioBuildMode.Insert : AudioBuildMode.Expand,
         FillStrategy = FillStrategy.Equals("silent", StringComparison.OrdinalIgnoreCase)
-            ? AudioFillStrategy.Silent : AudioFillStrategy.Squeeze,
+            ? AudioFillStrategy.Silent : AudioFillStrategy.Insert,
         CensorStrategy = CensorStrategy.ToLowerInvariant() switch
         {
             "silence" => AudioCensorStrategy.Silence,

@@ -90,7 +90,7 @@ public sealed class AuxFillLoop
 }
 
 /// <summary>Where a delivered trigger's audio comes from.</summary>
-public enum SourceKind { Fill, Trigger }
+public enum SourceKind { Fill, Trigger, Live, Delay, HoldLast }
 
 /// <summary>The aux bed a delivered trigger plays, and whether its start is a discontinuity.</summary>
 public readonly record struct SourceDecision(SourceKind Kind, int SlotIndex, bool Discontinuity = false);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Airlock.Engine;
 
 /// <summary>What the controller asks a channel to do.</summary>
-public enum CommandKind { Cut, Cancel }
+public enum CommandKind { Cut, Cancel, Build, Rollout, Dump, Trigger }
 
 /// <summary>A trigger's identity plus the overrides that make it concrete.</summary>
 public sealed record TriggerRequest(string TemplateId, IReadOnlyDictionary<string, string>? Overrides = null,

@@ -81,12 +81,12 @@ public sealed class ChannelCore
 
     public FillAssignResult TrySetFill(FillPlayer fill)
     {
-        if (State != ChannelState.Live) return FillAssignResult.NotLive;
+        if (State != ChannelState.Live) return FillAssignResult.RejectedNotLive;
         // A target deeper than the FIFO can hold is refused, and the current fill stays assigned.
         if (fill.TargetFrames > _fifo.MaxDepthFrames) return FillAssignResult.ExceedsMaxDepth;
         _fill = fill;
         _freeze = false;   // a real authored fill supersedes the dev frozen-build mode
-        return FillAssignResult.Ok;
+        return FillAssignResult.Accepted;
     }
 
     // Dev-only hold-at-target mode for M1-era materials that have no authored fill media yet:
@@ -94,14 +94,14 @@ public sealed class ChannelCore
     // (--fill / --fill-dir, via TrySetFill) take the material path and are unaffected.
     public FillAssignResult SetFreeze(int targetFrames)
     {
-        if (State != ChannelState.Live) return FillAssignResult.NotLive;
+        if (State != ChannelState.Live) return FillAssignResult.RejectedNotLive;
         if (targetFrames > _fifo.MaxDepthFrames) return FillAssignResult.ExceedsMaxDepth;
         // A zero or negative target becomes 1, so a frozen build always holds at least one frame.
         if (targetFrames < 1) targetFrames = 1;
         _fill = null;
         _freeze = true;
         _freezeTargetFrames = targetFrames;
-        return FillAssignResult.Ok;
+        return FillAssignResult.Accepted;
     }
 
     public bool IsFreeze => _freeze;
@@ -113,12 +113,12 @@ public sealed class ChannelCore
     /// </summary>
     public FillAssignResult TryConfigureFill(int targetFrames, bool loop)
     {
-        // This also returns NotLive when no fill is assigned, because there is nothing to
+        // This also returns RejectedNotLive when no fill is assigned, because there is nothing to
         // reconfigure.
-        if (State != ChannelState.Live || _fill is null) return FillAssignResult.NotLive;
+        if (State != ChannelState.Live || _fill is null) return FillAssignResult.RejectedNotLive;
         if (targetFrames > _fifo.MaxDepthFrames) return FillAssignResult.ExceedsMaxDepth;
         _fill.Configure(targetFrames, loop);
-        return FillAssignResult.Ok;
+        return FillAssignResult.Accepted;
     }
 
     private readonly ConcurrentQueue<ChannelCommand> _commands = new();

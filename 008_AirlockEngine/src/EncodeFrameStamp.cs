@@ -12,5 +12,5 @@ public readonly record struct EncodeFrameStamp(
     int Height,
     int FpsNum,
     int FpsDen,
-    byte SourceKind,
-    bool Discontinuity);
+    byte SourceKind = 0,
+    bool Discontinuity = false);

@@ -13,7 +13,7 @@ namespace Airlock.Engine;
 /// [1] FrameSlots × (64 B slot header + aligned video AU + aligned PCM).
 /// [2] 64 control slots × 256 B.
 /// </summary>
-public sealed class EncodeRing : IDisposable
+public sealed partial class EncodeRing : IDisposable
 {
     public const long MagicValue = 0x0031_434E_4552_4941L; // "AIRENC1\0"
     public const int HeaderBytes = 4096;

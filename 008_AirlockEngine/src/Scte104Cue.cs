@@ -22,9 +22,9 @@ public readonly record struct Scte104Cue(
 
     /// <summary>True when the spliced op is an OUT-starting insert (normal/immediate start).</summary>
     public bool IsBreakStart => HasSplice &&
-        (Splice.InsertType is SpliceInsertType.SpliceStart or SpliceInsertType.SpliceStartImmediate);
+        (Splice.InsertType is SpliceInsertType.SpliceStartNormal or SpliceInsertType.SpliceStartImmediate);
 
     /// <summary>True when the spliced op is an IN-ending insert (normal/immediate end).</summary>
     public bool IsBreakEnd => HasSplice &&
-        (Splice.InsertType is SpliceInsertType.SpliceEnd or SpliceInsertType.SpliceEndImmediate);
+        (Splice.InsertType is SpliceInsertType.SpliceEndNormal or SpliceInsertType.SpliceEndImmediate);
 }

@@ -48,13 +48,13 @@ public static class Scte104To35
     /// </summary>
     public static EncodeTriggerRecord RecordFor(in Scte104Cue cue, long outputFrameIndex)
         => new(
-            OutputFrameIndex: outputFrameIndex,
-            CueId: cue.Splice.SpliceEventId,
-            IsStart: cue.IsBreakStart,
-            IsCancel: cue.Splice.InsertType == SpliceInsertType.SpliceCancel,
+            TriggerOutputFrameIndex: outputFrameIndex,
+            SpliceEventId: cue.Splice.SpliceEventId,
+            OutOfNetwork: cue.IsBreakStart,
+            Cancel: cue.Splice.InsertType == SpliceInsertType.SpliceCancel,
             AutoReturn: cue.Splice.AutoReturn,
-            PreRollMs: PreRollMsFor(cue),
-            DurationMs: (uint)cue.Splice.BreakDurationTenths * 100,
+            PreRoll35Ms: PreRollMsFor(cue),
+            BreakDurationMs: (uint)cue.Splice.BreakDurationTenths * 100,
             UniqueProgramId: cue.Splice.UniqueProgramId,
             AvailNum: cue.Splice.AvailNum,
             AvailsExpected: cue.Splice.AvailsExpected);

@@ -23,6 +23,9 @@ public static class Scte35To104
 
     public static bool PreRollBelowFloor(uint preRollMs) => preRollMs < 4000;
 
+    /// <summary>Only a valid section carrying a splice_insert maps onto an SCTE-104 splice request.</summary>
+    public static bool IsConvertible(in Scte35Section s) => s.IsValid && s.SpliceInsert is not null;
+
     public static SpliceRequest RequestFor(in Scte35Section s, uint preRollMs)
     {
         var x = s.SpliceInsert!.Value;

@@ -33,7 +33,7 @@ public sealed class TimecodeStamper
     {
         // Content and Delay carry the recorded timecode. Any other kind extrapolates from the last
         // returned value, which starts at 0.
-        bool contentNow = kind is SourceKind.Content or SourceKind.Delay;
+        bool contentNow = kind is SourceKind.Fill or SourceKind.Delay;
         return _last = contentNow ? contentTimecode : _last + _period;
     }
 }

@@ -198,15 +198,14 @@ public class AudioDecoderConfig
         if (Codec == "mp3" && !Streaming.Mp3.Mp3Encoder.AllowedSampleRates.Contains(SampleRate))
             return $"sample rate {SampleRate} not supported for MP3 "
                 + "(32000/44100/48000)";
-        // This needs a definite value because TryParse takes it by ref. The value is read only on
-        // the aac path.
+        // The value is read only on the aac path.
         Streaming.Aac.CodecProfile aacProfile = default;
         if (Codec == "aac")
         {
-            if (!Streaming.Aac.AacProfiles.TryParse(Profile, ref aacProfile))
+            if (!Streaming.Aac.AacProfiles.TryParse(Profile, out aacProfile))
                 return "profile must be aacLc|heV1|heV2 (must match the sender)";
             // The channel rule is checked before the profile's sample-rate table.
-            if (aacProfile == Streaming.Aac.CodecProfile.HeV2 && Channels != 2)
+            if (aacProfile == Streaming.Aac.CodecProfile.HEv2_AAC && Channels != 2)
                 return "heV2 (parametric stereo) requires channels=2";
             if (!Streaming.Aac.AacProfiles.GetSupportedSampleRates(aacProfile).Contains(SampleRate))
                 return $"sample rate {SampleRate} not supported for {Profile}";
