@@ -202,7 +202,7 @@ internal static partial class Gst
         IntPtr obj, string name, string value);
 
     [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct GValue
+    public unsafe struct GValue
     {
         public nuint GType;
         public long Data0, Data1; // big enough for a 64-bit uint
@@ -212,7 +212,7 @@ internal static partial class Gst
     private static partial IntPtr g_value_init(ref GValue value, nuint gtype);
 
     [LibraryImport(GObject)]
-    private static partial void g_value_unset(ref GValue value);
+    public static partial void g_value_unset(ref GValue value);
 
     [LibraryImport(GObject, StringMarshalling = StringMarshalling.Utf8)]
     private static partial void g_object_get_property(IntPtr obj, string name, ref GValue value);
@@ -222,6 +222,73 @@ internal static partial class Gst
 
     [LibraryImport(GObject, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial nuint g_type_from_name(string name);
+
+    [LibraryImport(GObject)]
+    private static partial IntPtr g_value_get_boxed(IntPtr value);
+
+    [LibraryImport(GObject)]
+    private static partial IntPtr g_type_name(nuint type);
+
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_double(IntPtr structure, string field, out double value);
+
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_int64(IntPtr structure, string field, out long value);
+
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_int(IntPtr structure, string field, out int value);
+
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial IntPtr gst_structure_get_value(IntPtr structure, string field);
+
+    [LibraryImport(Core)]
+    public static partial nuint gst_value_array_get_type();
+
+    [LibraryImport(Core)]
+    public static partial uint gst_value_array_get_size(IntPtr value);
+
+    [LibraryImport(Core)]
+    public static partial IntPtr gst_value_array_get_value(IntPtr value, uint index);
+
+    [LibraryImport(Core)]
+    public static partial nuint gst_value_list_get_type();
+
+    [LibraryImport(Core)]
+    public static partial uint gst_value_list_get_size(IntPtr value);
+
+    [LibraryImport(Core)]
+    public static partial IntPtr gst_value_list_get_value(IntPtr value, uint index);
+
+    /// <summary>
+    /// Reads a structure-valued property into <paramref name="holder"/>; the caller unsets the
+    /// holder once done with the returned structure, which lives inside it.
+    /// </summary>
+    public static IntPtr GetStructureProperty(IntPtr obj, string name, out GValue holder)
+    {
+        holder = default;
+        g_value_init(ref holder, g_type_from_name("GstStructure"));
+        g_object_get_property(obj, name, ref holder);
+        return g_value_get_boxed(ref holder);
+    }
+
+    [LibraryImport(GObject)]
+    private static partial IntPtr g_value_get_boxed(ref GValue value);
+
+    /// <summary>The GType held by a GValue: its first field.</summary>
+    public static unsafe nuint ValueGType(IntPtr gvalue) => *(nuint*)gvalue;
+
+    public static string ValueTypeName(IntPtr gvalue) => Marshal.PtrToStringUTF8(g_type_name(ValueGType(gvalue))) ?? "";
+
+    public static IntPtr GValueGetBoxed(IntPtr gvalue) => g_value_get_boxed(gvalue);
+
+    // GValueArray layout (64-bit): guint n_values, then GValue* values; a GValue is 24 bytes.
+    public static unsafe uint GValueArrayLength(IntPtr array) => *(uint*)array;
+
+    public static unsafe IntPtr GValueArrayElement(IntPtr array, uint index) =>
+        *(IntPtr*)((byte*)array + 8) + (nint)(index * 24);
 
     /// <summary>True when a GstElementFactory is registered by that name — cheap probe for optional plugins.</summary>
     public static bool ElementExists(string factoryName)

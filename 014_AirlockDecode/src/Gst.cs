@@ -107,6 +107,31 @@ internal static partial class Gst
     [LibraryImport(GObject)]
     private static partial int g_value_get_int(ref GValue value);
 
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint gst_parse_launch(string description, out nint error);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint gst_bin_get_by_name(nint bin, string name);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint gst_element_factory_find(string name);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_int(nint structure, string field, out int value);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_int64(nint structure, string field, out long value);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_double(nint structure, string field, out double value);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static partial bool gst_structure_get_fraction(nint structure, string field, out int numerator, out int denominator);
+    [LibraryImport(Core, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint gst_structure_get_value(nint structure, string field);
+    [LibraryImport(GObject, StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nuint g_type_from_name(string name);
+    [LibraryImport(GObject, StringMarshalling = StringMarshalling.Utf8)]
+    private static partial void g_object_get_property(nint obj, string name, ref GValue value);
+
     [LibraryImport(GLib)]
     public static partial void g_error_free(nint error);
 

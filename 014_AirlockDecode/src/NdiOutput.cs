@@ -48,11 +48,11 @@ public sealed class NdiOutput : IDisposable
             {
                 xres = f.Width,
                 yres = f.Height,
-                FourCC = FourCC_video_type_e.BGRA,
+                FourCC = FourCC_video_type_e.FourCC_video_type_BGRA,
                 frame_rate_N = f.FpsNum,
                 frame_rate_D = f.FpsDen,
                 picture_aspect_ratio = f.Height > 0 ? (float)f.Width / f.Height : 0,
-                frame_format_type = frame_format_type_e.Progressive,
+                frame_format_type = frame_format_type_e.frame_format_type_progressive,
                 timecode = TimecodeOf(f.PtsNs),
                 p_data = f.Data,
                 line_stride_in_bytes = f.Width * 4,

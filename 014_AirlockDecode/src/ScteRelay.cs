@@ -111,7 +111,7 @@ public sealed class ScteRelay
 
         // The request is a copy taken from the queue entry; pre-roll above 65535 ms is capped to
         // fit the ushort field.
-        var request = pending.Request; request.PreRollMs = (ushort)Math.Min(ushort.MaxValue, preRollMs);
+        var request = pending.Request with { PreRollMs = (ushort)Math.Min(ushort.MaxValue, preRollMs) };
         // The message number is a byte and wraps from 255 back to 0 after each 256 requests
         // emitted.
         int length = Scte104Encoder.EncodeSpliceRequest(ref request, _encodeScratch, _messageNumber++);
