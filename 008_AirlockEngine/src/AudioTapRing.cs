@@ -161,6 +161,39 @@ public sealed class AudioTapRing : IDisposable
         if (isIn) InSeq = seq + frames; else OutSeq = seq + frames;
     }
 
+    /// <summary>
+    /// Reader: copies up to <paramref name="maxFrames"/> frames of the "in" or "out" lane written
+    /// since this reader's last call (interleaved) and returns the count. The first read starts at
+    /// the live position; a reader more than a ring behind skips to the oldest frames still held.
+    /// </summary>
+    public unsafe int Read(string lane, float[] dst, int maxFrames)
+    {
+        bool isIn = lane == "in";
+        long seq = isIn ? InSeq : OutSeq;
+        ref long cursor = ref isIn ? ref _inRead : ref _outRead;
+        if (cursor == 0 || cursor > seq) cursor = seq;
+        if (seq - cursor > CapacityFrames) cursor = seq - CapacityFrames;
+        int frames = (int)Math.Min(seq - cursor, Math.Min(maxFrames, dst.Length / Channels));
+        float* src = isIn ? _inLane : _outLane;
+        for (int f = 0; f < frames; f++)
+        {
+            int slot = (int)((cursor + f) % CapacityFrames) * Channels;
+            for (int c = 0; c < Channels; c++)
+                dst[f * Channels + c] = src[slot + c];
+        }
+        cursor += frames;
+        return frames;
+    }
+
+    /// <summary>The creation id of the tap file at <paramref name="path"/>, read without mapping it.</summary>
+    public static long PeekCreationId(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        Span<byte> header = stackalloc byte[48];
+        stream.ReadExactly(header);
+        return System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(header[40..]);
+    }
+
     public unsafe void Dispose()
     {
         // The null check makes sure ReleasePointer runs only once.
