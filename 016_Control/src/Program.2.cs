@@ -105,7 +105,7 @@ internal partial class Program {
 
     // Copies the editable fields of a receiver request onto its document (trims text, null-safes the
     // optional strings).
-    internal static void ApplyReceiverRequest(Airlock.Control.DataReceiverDoc doc, Airlock.Control.DataReceiverRequest req) {
+    internal static void ApplyDataReceiverRequest(Airlock.Control.DataReceiverDoc doc, Airlock.Control.DataReceiverRequest req) {
         // Name and Host are trimmed without a null check, so the request must supply both.
         doc.Name = req.Name.Trim();
         doc.Kind = req.Kind;
@@ -125,7 +125,7 @@ internal partial class Program {
     }
 
     // Copies the editable fields of a route request onto its document (sends get fresh ids).
-    internal static void ApplyRouteRequest(Airlock.Control.DataRouteDoc doc, Airlock.Control.DataRouteRequest req) {
+    internal static void ApplyDataRouteRequest(Airlock.Control.DataRouteDoc doc, Airlock.Control.DataRouteRequest req) {
         doc.ReceiverId = req.ReceiverId;
         doc.ChannelId = req.ChannelId;
         doc.PostOffsetMs = req.PostOffsetMs;

@@ -152,7 +152,7 @@ internal partial class Program
             {
                 var rt = ch.Get(id);
                 // Freeze succeeds only when the channel exists and the fill assignment reports Ok.
-                return rt is not null && rt.TrySetFreeze() == FillAssignResult.Ok;
+                return rt is not null && rt.TrySetFreeze() == FillAssignResult.Accepted;
             },
             (id, kind, principal) => audioDelay.SendCommand(id, kind, "script", principal),
             id =>

@@ -78,7 +78,7 @@ builder.Services.AddSingleton<AuthService>();
 builder.Services.AddSingleton<ApiClientService>();  // #199 machine credentials
 builder.Services.AddSingleton<OidcService>();       // C16 OIDC Add-on
 builder.Services.AddSingleton<TriggerService>();    // C13a ad-hoc triggers
-builder.Services.AddSingleton(static sp => new AudioIoRegistry(sp.GetRequiredService<Db>()));
+builder.Services.AddSingleton(static sp => new AudioIoRegistry(sp.GetRequiredService<Serilog.ILogger>()));
 builder.Services.AddSingleton<LivewireClockService>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<LivewireClockService>());
 builder.Services.AddSingleton<Aes67DiscoveryService>();
@@ -262,24 +262,8 @@ builder.Services.AddSingleton<IScriptEngine, LuaScriptEngine>();
 builder.Services.AddSingleton<IScriptEngine, JintScriptEngine>();      // #17 JS beta
 builder.Services.AddSingleton<IScriptEngine, CSharpScriptEngine>();    // #9 Tier 2a C#
 builder.Services.AddSingleton<ScriptLogHub>();
-builder.Services.AddSingleton(static sp => new ScriptHostServices(
-    sp.GetRequiredService<ChannelManager>(),
-    sp.GetRequiredService<AudioDelayService>(),
-    sp.GetRequiredService<EncodeService>(),
-    sp.GetRequiredService<AudioEncodeService>(),
-    sp.GetRequiredService<Db>(),
-    sp.GetRequiredService<GpioService>(),
-    sp.GetRequiredService<LwrpGpoDriver>(),
-    sp.GetRequiredService<LwrpSnakeEngine>(),
-    sp.GetRequiredService<DataReceiverManager>(),
-    sp.GetRequiredService<DataRouteManager>(),
-    sp.GetRequiredService<Serilog.ILogger>()));
-builder.Services.AddSingleton(static sp => new ScriptEngineService(
-    sp.GetRequiredService<IScriptEngine>(),
-    sp.GetRequiredService<IEnumerable<IScriptEngine>>(),
-    sp.GetRequiredService<Db>(),
-    sp.GetRequiredService<ScriptHostServices>(),
-    sp.GetRequiredService<Serilog.ILogger>()));
+builder.Services.AddSingleton(static sp => CreateScriptHostServices(sp));
+builder.Services.AddSingleton(static sp => CreateScriptEngineService(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<ScriptEngineService>());
 builder.Services.AddSingleton<ScriptValidationService>();
 builder.Services.AddSingleton<ScriptService>();
@@ -1516,10 +1500,10 @@ app.Map("/ws/audio/{n:int}/{tap}", static (HttpContext http, int n, string tap, 
     http.Request.MapPreviewWebSocket(n, tap, hub)).RequireAuthorization("viewer");
 
 app.Map("/ws/audio-encoders/{id:int}", static (HttpContext http, int id, AudioStreamHub hub) =>
-    http.Request.MapPreviewWebSocket(id, hub)).RequireAuthorization("viewer");
+    http.Request.MapPreviewWebSocket(AudioEncodeService.MonitorKeyBase + id, hub)).RequireAuthorization("viewer");
 
 app.Map("/ws/audio-decoders/{id:int}", static (HttpContext http, int id, AudioStreamHub hub) =>
-    http.Request.MapPreviewWebSocket(id, hub)).RequireAuthorization("viewer");
+    http.Request.MapPreviewWebSocket(AudioDecodeService.MonitorKeyBase + id, hub)).RequireAuthorization("viewer");
 
 app.Map("/ws/telemetry", ServeTelemetrySocket).RequireAuthorization("viewer");
 
@@ -1639,27 +1623,15 @@ app.MapDelete("/api/users/{id}/role-override", async (string id, AuthService au,
 // ---- #247 (ADR-021 D11): Embedded Controller Script Engine ----
 // C13a infra, first concrete consumer: operator-authored Lua automation behind
 // a mandatory execution controller. Nothing loads/runs until authored to disk + DB.
-app.MapGet("/api/scripts", (ScriptService s) => s.GetAllScripts()).RequireAuthorization("admin");
-app.MapGet("/api/scripts/{id:int}", (int id, ScriptService s) =>
-    s.GetScript(id, includeSource: true) is { } d ? Results.Ok(d) : Results.NotFound()).RequireAuthorization("admin");
-app.MapGet("/api/scripts/{id:int}/versions", (int id, ScriptService s) =>
-    s.GetVersions(id) is { } v ? Results.Ok(v) : Results.NotFound()).RequireAuthorization("admin");
-app.MapPost("/api/scripts", (Airlock.Control.ScriptDoc doc, ScriptService svc, ClaimsPrincipal me) =>
-{
-    long uid = long.Parse(me.FindFirst("sub")!.Value);
-    return svc.SaveDraft(null, doc, uid).PreserveCreatedResultAsOk(int.TryParse(doc.ExecutionNodeId, out var node) ? node : int.MinValue);
-}).RequireAuthorization("admin");
-app.MapPut("/api/scripts/{id:int}", (int id, Airlock.Control.ScriptDoc doc, ScriptService svc, ClaimsPrincipal me) =>
-{
-    long uid = long.Parse(me.FindFirst("sub")!.Value);
-    return svc.SaveDraft(id, doc, uid).PreserveCreatedResultAsOk(int.TryParse(doc.ExecutionNodeId, out var node) ? node : int.MinValue);
-}).RequireAuthorization("admin");
+app.MapGet("/api/scripts", ListScripts).RequireAuthorization("admin");
+app.MapGet("/api/scripts/{id:int}", GetScript).RequireAuthorization("admin");
+app.MapGet("/api/scripts/{id:int}/versions", GetScriptHistory).RequireAuthorization("admin");
+app.MapPost("/api/scripts", CreateScript).RequireAuthorization("admin");
+app.MapPut("/api/scripts/{id:int}", UpdateScript).RequireAuthorization("admin");
 app.MapPost("/api/scripts/{id:int}/activate/{version:int}", (int id, int version, ScriptService s, ClaimsPrincipal me) =>
-    s.ActivateVersion(id, version, long.Parse(me.FindFirst("sub")!.Value)) is { } h
-        ? Results.Ok(new { activeHash = h, applyPending = true }) : Results.NotFound()).RequireAuthorization("admin");
+    ScriptSaveResponse(s.Activate(id, version, ActorName(me)))).RequireAuthorization("admin");
 app.MapPost("/api/scripts/{id:int}/enabled", (int id, EnabledRequest req, ScriptService s, ClaimsPrincipal me) =>
-    s.SetEnabled(id, req.Enabled, long.Parse(me.FindFirst("sub")!.Value)) ? Results.Ok()
-    : Results.Json(new { error = "an enabled script must have an executable active version" }, statusCode: 422))
+    s.SetEnabled(id, req.Enabled, ActorName(me)) ? Results.Ok() : Results.NotFound())
     .RequireAuthorization("admin");
 app.MapPost("/api/scripts/{id:int}/run", (int id, ScriptEngineService eng, LicenseService lic, ClaimsPrincipal me) =>
     lic.ScriptingAuthorized(ScriptingLicense.ManualRun) is var auth && !auth.Allowed
@@ -1667,12 +1639,10 @@ app.MapPost("/api/scripts/{id:int}/run", (int id, ScriptEngineService eng, Licen
         : eng.RunManual(id, long.Parse(me.FindFirst("sub")!.Value)) is var r && r.ok
             ? Results.Ok(new { handle = r.handle, message = r.message })
             : Results.Problem(statusCode: 404, detail: r.message)).RequireAuthorization("admin");
-app.MapPost("/api/scripts/validate", (ScriptValidateRequest req, ScriptService s) =>
-    s.ValidateConfigurationBinding(req.Doc, req.Hash) is { } configProblem
-        ? Results.Ok(new ScriptValidateResult(false, new[] { configProblem }))
-        : Results.Ok(s.Validate(req.Content))).RequireAuthorization("admin");
+app.MapPost("/api/scripts/validate", (Airlock.Control.ScriptDoc doc, ScriptService s) =>
+    Results.Ok(s.Validate(doc.Language, doc.Source))).RequireAuthorization("admin");
 app.MapDelete("/api/scripts/{id:int}", (int id, ScriptService s, ClaimsPrincipal me) =>
-    s.DeleteScript(id) ? Results.Ok() : Results.NotFound()).RequireAuthorization("admin");
+    s.Delete(id, ActorName(me)) ? Results.Ok() : Results.NotFound()).RequireAuthorization("admin");
 
 // ---- #223: runtime script variables (roadmap #158 first slice) ----
 // UI-minimal this slice: the list endpoint + the editor's picker; set/delete

@@ -90,7 +90,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         public readonly AudioMeter Meter = new();
         public required CancellationTokenSource Stop;
         public required Task Monitor;
-        public AudioDecodeHeartbeat? Heartbeat;
+        public AudioDelayHeartbeat? Heartbeat;
         public AudioTapRing? Tap;
         public OpusTapStreamer? TapStreamer;     // OPUS sink for 'out' (MONITOR subscribers)
         public UdpClient? EventsSock;            // loopback UDP receiver for the chain's data-event packets
@@ -215,7 +215,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
     private static bool TryParseEvent(byte[] buf, out byte kind, out byte slot, out uint audioTs, out byte[] payload)
     {
         Airlock.Streaming.Rtp.RtpDataEventView ev = default;
-        if (Airlock.Streaming.Rtp.RtpDataChannel.TryReadEvent(buf, ref ev) == 0)
+        if (Airlock.Streaming.Rtp.RtpDataChannel.TryReadEvent(buf, out ev) == 0)
         {
             kind = 0;
             slot = 0;
@@ -397,7 +397,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
                 Stop = stop,
                 Monitor = Task.CompletedTask,
                 Watermarked = watermarked,
-                Heartbeat = AudioDecodeHeartbeat.CreateOrOpen(HeartbeatPath(id)),
+                Heartbeat = AudioDelayHeartbeat.CreateOrOpen(HeartbeatPath(id)),
                 Tap = AudioTapRing.Create(TapPath(id), config.DeviceSampleRate, config.Channels,
                     config.DeviceSampleRate), // 1 s of the chain's out PCM for monitoring
                 TapStreamer = new OpusTapStreamer(AudioHub, MonitorKeyBase + id, "out"),

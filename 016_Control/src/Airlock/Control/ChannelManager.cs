@@ -55,6 +55,7 @@ public sealed class ChannelManager : IHostedService, IDisposable
     }
 
     public NdiService Ndi => _ndi;
+    public TriggerService Triggers => _triggers;
     public Func<int, string, IReadOnlyList<(string Severity, DateTime Raised)>, IReadOnlyList<string>>? AlarmDisplayFilter { get; set; }
     /// <summary>Supplies the machine's NDI name suffix; it is asked at the single runtime-creation
     /// point, <see cref="StartRuntime"/>.</summary>
@@ -156,6 +157,12 @@ public sealed class ChannelManager : IHostedService, IDisposable
     public event Action<int, Airlock.Engine.ChannelNotification>? RuntimeNotification;
     public event Action<int, Airlock.Engine.FrameCensorCommand>? CensorEnqueued;
     public event Action<int, bool>? SlateChanged;
+
+    /// <summary>Queue a censor command on a running channel (the lock's mirror path); no-op otherwise.</summary>
+    public void EnqueueCensor(int id, Airlock.Engine.FrameCensorCommand cmd) => Get(id)?.EnqueueCensor(cmd);
+
+    /// <summary>Show or hide a running channel's slate on its leader's behalf; no-op otherwise.</summary>
+    public void SetSlateLocked(int id, bool on) => Get(id)?.SetSlateActive(on);
 
     /// <summary>
     /// Fill-id → (first file in the fill folder, duration in 50 fps frames). Null path/0 frames when

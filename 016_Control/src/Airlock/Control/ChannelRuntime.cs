@@ -456,12 +456,12 @@ public sealed class ChannelRuntime : IDisposable
             Preview, MeterIn, MeterOut,
             _doc.DelayMode, _doc.TargetDelaySeconds, _doc.LoopFill,
             _audioTapIn, _audioTapOut,
-            feedInputAudioPeak: FeedInputAudioPeak,
-            fillNdiSourceName: EffectiveFillId == null ? _doc.FillNdiSourceName : null,
-            auxWorkers: _auxWorkers.Length > 0 ? _auxWorkers : null,
-            ndiPassthroughMask: NdiAudioTrackPolicy.ProtectedMask(_doc.AudioTrackPolicies),
-            replaceWorkers: _replaceWorkers.Length > 0 ? _replaceWorkers : null,
-            audioTapPairsIn: _audioTapInPairs, audioTapPairsOut: _audioTapOutPairs)
+            inputAudioPeak: FeedInputAudioPeak,
+            fillNdiSource: EffectiveFillId == null ? _doc.FillNdiSourceName : null,
+            auxTracks: _auxWorkers.Length > 0 ? _auxWorkers : null,
+            protectedSourceMask: NdiAudioTrackPolicy.ProtectedMask(_doc.AudioTrackPolicies),
+            replacements: _replaceWorkers.Length > 0 ? _replaceWorkers : null,
+            audioTapInPairs: _audioTapInPairs, audioTapOutPairs: _audioTapOutPairs)
         {
             Notification = OnEngineNotification,
             ClipFactory = (pool, fmt) => new ClipWriter(pool, Id, _clipDirectory, _audit, _db, fmt, FfmpegPath),
@@ -602,9 +602,9 @@ public sealed class ChannelRuntime : IDisposable
             // two rings.
             DetachLocked(encoderId);
             var pool = _engine?.Pool;
-            var ring = EncodeRing.Create(ringPath, ownerChannel: Id,
-                videoSlotBytes: pool?.VideoSlotBytes ?? SimVideoSlotBytes,
-                audioSlotBytes: pool?.AudioSlotBytes ?? SimAudioSlotBytes, slots: 8);
+            var ring = EncodeRing.Create(ringPath, channelId: Id,
+                videoCapacity: pool?.VideoSlotBytes ?? SimVideoSlotBytes,
+                audioCapacity: pool?.AudioSlotBytes ?? SimAudioSlotBytes, frameSlots: 8);
             var tap = new EncodeTap(ring);
             _encodeTaps[encoderId] = tap;
             PublishTaps();
@@ -654,7 +654,7 @@ public sealed class ChannelRuntime : IDisposable
     {
         // The paced-output half of the machine mirrors the engine timing model
         // (period 20 ms, wait share 25%, alert at 50%).
-        var pacer = new OutputPacer(periodMs: 20, waitFraction: 0.25, alertFraction: 0.50);
+        var pacer = new OutputPacer(20, 0.25, 0.50);
         // All three clocks start together, so the first frame is due at once and the 500 ms
         // source-loss window counts from loop start.
         long start = Environment.TickCount64, nextFrameMs = start, outputBaseMs = start;
@@ -688,7 +688,7 @@ public sealed class ChannelRuntime : IDisposable
                         heldSlot = -1;
                     }
                     var action = pacer.OnInputFrame(now);
-                    if (action == PacerAction.EmitNow)
+                    if (action == PacerAction.Emit)
                     {
                         EmitFrame(liveSlot);
                     }
@@ -702,7 +702,7 @@ public sealed class ChannelRuntime : IDisposable
 
             // If no frame is held, heldSlot is -1, and EmitFrame runs as a cadence repeat. Output
             // keeps its 20 ms rhythm even when input has stopped or is being rephased.
-            if (now >= pacer.NextWakeTicks && pacer.OnDeadline(now) == PacerAction.EmitNow)
+            if (now >= pacer.NextWakeTicks && pacer.OnDeadline(now) == PacerAction.Emit)
             {
                 Core.Counters.DeadlineEmission();
                 int emitSlot = heldSlot;
@@ -740,7 +740,7 @@ public sealed class ChannelRuntime : IDisposable
         // now). A half-accepted frame owns the rest via its pool completion.
         bool liveShown = liveSlot >= 0 && Core.OfferInputSlot(liveSlot);
         _simCensor.OnFrame(_inputFrameIndex,
-            decision.Kind is SourceKind.Canonical or SourceKind.FilledOrHeld
+            decision.Kind is SourceKind.Live or SourceKind.Delay
                 ? _pool.Header(decision.SlotIndex).InputFrameIndex : -1);
         Core.Counters.FrameOut();
         // The heartbeat advances only when a frame is actually emitted. A stalled loop therefore
@@ -753,18 +753,18 @@ public sealed class ChannelRuntime : IDisposable
 
         foreach (var tap in _tapSnapshot)
         {
-            tap.OnAiredFrame(_pool, in decision, Core.OutputFrameIndex, bfAudioSamples: 0, audioChannels: 0,
+            tap.OnAiredFrame(_pool, in decision, Core.OutputFrameIndex, width: 0, height: 0,
                 fpsNum: 50, fpsDen: 1);
         }
         TriggerRequest trig = default;
         // Triggers queued by the core during this tick are drained after the frame is decided, so
         // each one is recorded with the decision it aired with.
-        while (Core.TryDequeueTrigger(ref trig))
+        while (Core.TryDequeueTrigger(out trig))
         {
             _triggers.Insert(this, trig, decision);
         }
 
-        if (decision.Kind is SourceKind.Canonical or SourceKind.FilledOrHeld)
+        if (decision.Kind is SourceKind.Live or SourceKind.Delay)
         {
             // Metadata is released by the input index of the aired frame, so it leaves in step
             // with delayed video and not with capture.
@@ -783,9 +783,9 @@ public sealed class ChannelRuntime : IDisposable
             }
         }
 
-        // A FilledOrHeld decision's slot belongs to this call and is freed here. Canonical slots
-        // are not freed here because the core keeps them.
-        if (decision.Kind == SourceKind.FilledOrHeld)
+        // A Delay decision's slot left the FIFO with this call and is freed here. Fill slots stay
+        // with the fill.
+        if (decision.Kind == SourceKind.Delay)
         {
             _pool.Release(decision.SlotIndex);
         }

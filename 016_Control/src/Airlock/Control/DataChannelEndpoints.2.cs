@@ -43,15 +43,15 @@ public sealed class DataChannelEndpointService : IHostedService
 {
     private readonly Db                   _db;
     private readonly Serilog.ILogger    _log;
-    private readonly Airlock.AudioEncode.AudioEncodeService  _audioEncode;
-    private readonly Airlock.AudioDecode.AudioDecodeService  _audioDecode;
-    private readonly Airlock.Encode.EncodeService           _videoEncode;
-    private readonly Airlock.Decode.VideoDecodeService      _videoDecode;
+    private readonly AudioEncodeService  _audioEncode;
+    private readonly AudioDecodeService  _audioDecode;
+    private readonly EncodeService           _videoEncode;
+    private readonly VideoDecodeService      _videoDecode;
     private readonly DataReceiverManager  _receivers;
     private readonly object               _sync = new();
 
-    public DataChannelEndpointService(Db db, Airlock.AudioEncode.AudioEncodeService audioEncode, Airlock.AudioDecode.AudioDecodeService audioDecode,
-        Airlock.Encode.EncodeService videoEncode, Airlock.Decode.VideoDecodeService videoDecode, DataReceiverManager receivers, Serilog.ILogger log)
+    public DataChannelEndpointService(Db db, AudioEncodeService audioEncode, AudioDecodeService audioDecode,
+        EncodeService videoEncode, VideoDecodeService videoDecode, DataReceiverManager receivers, Serilog.ILogger log)
     {
         _db = db; _audioEncode = audioEncode; _audioDecode = audioDecode; _videoEncode = videoEncode; _videoDecode = videoDecode; _receivers = receivers; _log = log;
         SuppressOutputs = () => false;

@@ -86,8 +86,8 @@ public sealed class EncodeNdiFeeder : IDisposable
             {
                 source_to_connect_to = new source_t { p_ndi_name = name },
                 // UYVY video (BGRA when alpha is present); bandwidth HIGHEST = full quality.
-                color_format = recv_color_format_e.NDIlib_recv_color_format_UYVY_BGRA,
-                bandwidth = recv_bandwidth_e.NDIlib_recv_bandwidth_highest,
+                color_format = recv_color_format_e.recv_color_format_UYVY_BGRA,
+                bandwidth = recv_bandwidth_e.recv_bandwidth_highest,
                 allow_video_fields = false,
             };
             recv = Ndi.recv_create_v3(ref create);
@@ -106,14 +106,14 @@ public sealed class EncodeNdiFeeder : IDisposable
                 var t = Ndi.recv_capture_v3(recv, ref video, ref audio, ref meta, 100);
                 switch (t)
                 {
-                    case frame_type_e.NDIlib_frame_type_audio:
+                    case frame_type_e.frame_type_audio:
                         AccumulateAudio(ref audio, audioAccum, ref accumSamples, ref channels, ref rate);
                         Ndi.recv_free_audio_v3(recv, ref audio);
                         break;
-                    case frame_type_e.NDIlib_frame_type_metadata:
+                    case frame_type_e.frame_type_metadata:
                         Ndi.recv_free_metadata(recv, ref meta);   // source metadata not carried
                         break;
-                    case frame_type_e.NDIlib_frame_type_video:
+                    case frame_type_e.frame_type_video:
                         Interlocked.Exchange(ref _lastFrameMs, Environment.TickCount64);
                         // Binding happens before the FourCC and raster checks, so a skipped frame
                         // can still lock the format.
@@ -129,7 +129,7 @@ public sealed class EncodeNdiFeeder : IDisposable
                                 _ring.ChannelId, _sourceName, Bound.Width, Bound.Height,
                                 Bound.FpsNum, Bound.FpsDen);
                         }
-                        if (video.FourCC != FourCC_video_type_e.NDIlib_FourCC_video_type_UYVY)
+                        if (video.FourCC != FourCC_video_type_e.FourCC_video_type_UYVY)
                         {
                             // One flag covers both warnings, so only the first format or raster
                             // mismatch is logged per run.

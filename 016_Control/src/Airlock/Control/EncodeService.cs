@@ -280,17 +280,17 @@ public sealed class EncodeService : IHostedService, IDisposable
             FramesTapped: CounterReset.Sub(child.Feeder?.FramesWritten ?? tap?.FramesTapped ?? 0, baseline, "FramesTapped"),
             FramesConsumed: CounterReset.Sub(child.Ring.ConsumerSeq, baseline, "FramesConsumed"),
             RingDrops: CounterReset.Sub(child.Ring.ConsumerDrops, baseline, "RingDrops"),
-            HeartbeatAgeSeconds: ticks == 0 ? null : Math.Max(0, (DateTime.UtcNow - new DateTime(ticks, DateTimeKind.Utc)).TotalSeconds),
+            ConsumerHeartbeatAgeSeconds: ticks == 0 ? null : Math.Max(0, (DateTime.UtcNow - new DateTime(ticks, DateTimeKind.Utc)).TotalSeconds),
             LastExit: child.LastExit,
             LastError: child.LastError,
             Scte35Emitted: CounterReset.Sub(child.Ring.Scte35Emitted, baseline, "Scte35Emitted"),
             LastSpliceEventId: child.Ring.LastSpliceEventId,
             LastSplicePts90k: child.Ring.LastSplicePts90k,
             AudioIntegratedLufs: child.Ring.AudioIntegratedMlufs <= -70000 ? null : child.Ring.AudioIntegratedMlufs / 1000.0,
-            AudioGrDb: child.Ring.AudioGrMdb / 1000.0,
+            AudioGainReductionDb: child.Ring.AudioGrMdb / 1000.0,
             AvOffsetMs: child.Ring.AvOffsetMicros / 1000.0,
             Watermarked: child.Watermark.Length > 0,
-            AudioProcGrDb: child.Ring.AudioProcGrMdb / 1000.0,
+            AudioProcGainReductionDb: child.Ring.AudioProcGrMdb / 1000.0,
             Suppressed: child.Suppressed);
     }
 

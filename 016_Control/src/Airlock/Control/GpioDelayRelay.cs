@@ -79,7 +79,7 @@ public sealed class GpioDelayRelay(Db db, AuditService audit,
             if (state is null) return;
             switch (state)
             {
-                case ChannelState.Idle:
+                case ChannelState.Live:
                     Fire(channelId, isPulse, index, active);
                     return;
                 case ChannelState.Dumping:

@@ -7,7 +7,7 @@ namespace Airlock.Control;
 
 // The protocol-agnostic half of GPIO: hardware-button presses become the same queued
 // commands the panel sends. Inputs from LwrpDeviceManager are interpreted through
-// LwrpGpiResolver. Cough commands skip the debounce; every other command is filtered
+// LwrpGpiResolver. Dump commands skip the debounce; every other command is filtered
 // by a per-channel edge debounce.
 public sealed class GpioService(ChannelManager channels, AuditService audit, Db db,
     LwrpDeviceManager lwrp, AudioDelayService audioDelay, GpioDelayRelay relay, ChannelLockService locks) : IHostedService
@@ -30,7 +30,7 @@ public sealed class GpioService(ChannelManager channels, AuditService audit, Db 
             audit,
             channelExists: ch => channels.Get(ch) != null,
             // Audio-delay mappings only apply while the channel's audio delay is enabled.
-            audioBlockActive: ch => audioDelay.Status(ch).Enabled);
+            isAudioChannel: ch => audioDelay.Status(ch).Enabled);
         // Maps a resolved audio verb onto AudioCommandKind. The inner default covers only
         // "censoroff", because the outer pattern has already narrowed the verb set. Any verb
         // outside that set is sent as AudioCommandKind.None rather than dropped.
@@ -93,17 +93,17 @@ public sealed class GpioService(ChannelManager channels, AuditService audit, Db 
                 return;
             }
             // Any verb not listed, including "forcecensoroff", falls through to
-            // ForceOffUntilToggle.
+            // ForceCensorOff.
             var c = verb switch
             {
-                "censor" => Airlock.Engine.FrameCensorCommand.Toggle,
-                "censoron" => Airlock.Engine.FrameCensorCommand.On,
-                "censoroff" => Airlock.Engine.FrameCensorCommand.Off,
-                "censorposton" => Airlock.Engine.FrameCensorCommand.PostOn,
-                "censorpostoff" => Airlock.Engine.FrameCensorCommand.PostOff,
-                "censorbothon" => Airlock.Engine.FrameCensorCommand.BothOn,
-                "censorbothoff" => Airlock.Engine.FrameCensorCommand.BothOff,
-                _ => Airlock.Engine.FrameCensorCommand.ForceOffUntilToggle,
+                "censor" => Airlock.Engine.FrameCensorCommand.Censor,
+                "censoron" => Airlock.Engine.FrameCensorCommand.CensorOn,
+                "censoroff" => Airlock.Engine.FrameCensorCommand.CensorOff,
+                "censorposton" => Airlock.Engine.FrameCensorCommand.CensorPostOn,
+                "censorpostoff" => Airlock.Engine.FrameCensorCommand.CensorPostOff,
+                "censorbothon" => Airlock.Engine.FrameCensorCommand.CensorBothOn,
+                "censorbothoff" => Airlock.Engine.FrameCensorCommand.CensorBothOff,
+                _ => Airlock.Engine.FrameCensorCommand.ForceCensorOff,
             };
             // The verb is mapped before the lock check, but a locked channel still gets only the
             // refusal line and nothing is queued.
@@ -139,7 +139,7 @@ public sealed class GpioService(ChannelManager channels, AuditService audit, Db 
     // Only edges are reported; a pin that did not change raises nothing.
     private void OnLwrpIndication(string deviceId, GpioLine ind)
     {
-        var kind = ind.Kind == GpioKind.Input ? "gpi" : "gpo";
+        var kind = ind.Kind == GpioKind.Gpi ? "gpi" : "gpo";
         // Five pins per indication are inspected. A pin that is neither rising nor falling raises
         // nothing.
         for (var pin = 0; pin < 5; pin++)
@@ -165,26 +165,26 @@ public sealed class GpioService(ChannelManager channels, AuditService audit, Db 
         if (rt == null) return;
 
         // The input's position within its group of four picks the command. For example, gpi 6
-        // gives channel 2 and position 2, which is CoughToggle.
+        // gives channel 2 and position 2, which is Dump.
         var kind = (gpi % 4) switch
         {
-            0 => CommandKind.TransitionOut,
-            1 => CommandKind.SpliceOut,
-            2 => CommandKind.CoughToggle,
-            _ => CommandKind.CensorToggle,
+            0 => CommandKind.Build,
+            1 => CommandKind.Rollout,
+            2 => CommandKind.Dump,
+            _ => CommandKind.Trigger,
         };
 
-        // cough commands bypass the debounce; everything else must be 50 ms apart
+        // dump commands bypass the debounce; everything else must be 50 ms apart
         if (!_filter.Accept(channel, kind, Environment.TickCount64)) return;
 
         // This audit line is written before the lock check, so a press on a locked channel leaves
         // both this line and the refusal line.
         audit.Write(channel, kind.ToString().ToUpperInvariant(), "gpio", $"gpi{gpi}", "{}");
-        // Only the censor button carries a trigger request, for "adbreak". The detail "gpiN"
+        // Only the trigger button carries a trigger request, for "adbreak". The detail "gpiN"
         // records which input fired.
-        var cmd = kind == CommandKind.CensorToggle
+        var cmd = kind == CommandKind.Trigger
             ? new ChannelCommand(kind, new TriggerRequest("adbreak"), "gpio", $"gpi{gpi}")
-            : new ChannelCommand(kind, Principal: "gpio", Detail: $"gpi{gpi}");
+            : new ChannelCommand(kind, Source: "gpio", Principal: $"gpi{gpi}");
         // Lock enforcement, central: the hardware button keeps firing regardless, so a
         // locked member's command drops here with its own audit line.
         if (locks.LeaderOf(channel) is { } leader)

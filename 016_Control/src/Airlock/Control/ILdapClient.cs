@@ -10,6 +10,6 @@ public interface ILdapClient
     /// <summary>
     /// Groups and error text come back together in one tuple.
     /// </summary>
-    Task<(IReadOnlyList<string> groups, string errorText)> AuthenticateAsync(
+    Task<(IReadOnlyList<string> Groups, string? Error)> AuthenticateAsync(
         LdapSettings settings, string username, string password);
 }

@@ -140,7 +140,7 @@ public static class LegacyTcpProtocol
             },
             "COUGH" => typed is null ? null : (typed.Value ? AudioCommandKind.CoughOn : AudioCommandKind.CoughOff),
             "CENSOR" => typed is null ? null : (typed.Value ? AudioCommandKind.CensorOn : AudioCommandKind.CensorOff),
-            "POSTCOUGH" => typed is null ? null : (typed.Value ? AudioCommandKind.PostCoughOn : AudioCommandKind.PostCoughOff),
+            "POSTCOUGH" => typed is null ? null : (typed.Value ? AudioCommandKind.CoughPostOn : AudioCommandKind.CoughPostOff),
             "CENSORPOST" => typed is null ? null : (typed.Value ? AudioCommandKind.CensorPostOn : AudioCommandKind.CensorPostOff),
             _ => null,
         };

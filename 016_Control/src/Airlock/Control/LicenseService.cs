@@ -695,26 +695,26 @@ public sealed class LicenseService : Microsoft.Extensions.Hosting.BackgroundServ
         Valid: _valid,
         Reason: _reason,
         Source: _source,
-        Serial: Mask(_license?.SerialNumber),
+        SerialMasked: Mask(_license?.SerialNumber),
         Owner: _license?.OwnerName,
         IsDemo: _license is not null && EffectiveTrial(_license),
-        ExpirationDateUtc: _license is { ExpirationDateEnabled: true } ? _license.ExpirationDate : null,
+        ExpiresUtc: _license is { ExpirationDateEnabled: true } ? _license.ExpirationDate : null,
         DaysRemaining: _license is { ExpirationDateEnabled: true }
             ? Math.Max(0, (int)Math.Ceiling((_license.ExpirationDate.Date - _now().Date).TotalDays))
             : null,
-        LicensedChannels: _valid ? _grant.VideoChannels : 0,
-        LicensedEncoders: _valid ? _grant.VideoEncoders : 0,
-        LicensedAudioChannels: _valid ? _grant.AudioChannels : 0,
-        LicensedAudioEncoders: _valid ? _grant.AudioEncoders : 0,
+        Channels: _valid ? _grant.VideoChannels : 0,
+        Encoders: _valid ? _grant.VideoEncoders : 0,
+        AudioChannels: _valid ? _grant.AudioChannels : 0,
+        AudioEncoders: _valid ? _grant.AudioEncoders : 0,
         Features: _valid ? _grant.Flags.Order().ToArray() : Array.Empty<string>(),
-        RoleLabel: _license is not null ? _grant.RoleLabel : "",
+        LicenseRole: _license is not null ? _grant.RoleLabel : "",
         OfflineFailures: state.OfflineFailures,
-        LastCheckUtc: _lastCheckUtc,
-        LastCheckResult: _lastResult,
+        LastOnlineCheckUtc: _lastCheckUtc,
+        LastOnlineResult: _lastResult,
         HardwareId: _tll.HardwareId,
-        HlsDelayAllowed: _valid && _grant.Has("HLSDELAY"),
-        XheAacAllowed: _valid && _grant.Has("XHEAAC"),
-        ScriptingAllowed: _valid && _grant.Has("SCRIPTING"));
+        HlsDelay: _valid && _grant.Has("HLSDELAY"),
+        XheAac: _valid && _grant.Has("XHEAAC"),
+        Scripting: _valid && _grant.Has("SCRIPTING"));
 
     // ---- persistence ----
 

@@ -60,7 +60,7 @@ public sealed class LwrpGpiResolver
 
     public void OnIndication(string deviceId, GpioLine ind)
     {
-        if (ind.Kind != GpioKind.Input) return;
+        if (ind.Kind != GpioKind.Gpi) return;
         PortState? prev;
         // The previous state is read and replaced in one lock, so the level-based "high" and "low"
         // edges compare against the state from the indication just before this one.
@@ -131,9 +131,9 @@ public sealed class LwrpGpiResolver
         var isAudio = _isAudioChannel?.Invoke(m.ChannelId) == true;
         var kind = m.Command switch
         {
-            "build" => CommandKind.BuildAll,
-            "rollout" => CommandKind.RolloutAll,
-            "dump" => CommandKind.DumpLatest,
+            "build" => CommandKind.Build,
+            "rollout" => CommandKind.Rollout,
+            "dump" => CommandKind.Dump,
             "trigger" => CommandKind.Trigger,
             _ => (CommandKind?)null,
         };

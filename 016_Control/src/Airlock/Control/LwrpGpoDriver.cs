@@ -177,8 +177,8 @@ public sealed class LwrpGpoDriver : IHostedService
     {
         var source = n.Event switch
         {
-            ChannelEvent.Dumped => "dumped", ChannelEvent.Built => "built",
-            ChannelEvent.WentLive => "wentLive", _ => null
+            ChannelEvent.Dumped => "dumped", ChannelEvent.BuildComplete => "built",
+            ChannelEvent.ReturnedToLive => "wentLive", _ => null
         };
         if (source != null) FireEventPulses(source, channelId);
         Converge();
@@ -192,8 +192,8 @@ public sealed class LwrpGpoDriver : IHostedService
         lock (_sync) { had = _lastAudioState.TryGetValue(channelId, out prev); _lastAudioState[channelId] = state; }
         if (had && state != prev)
         {
-            if (state == AudioDelayState.Built) FireEventPulses("built", channelId);
-            if (state == AudioDelayState.Live) FireEventPulses("wentLive", channelId);
+            if (state == AudioDelayState.InDelay) FireEventPulses("built", channelId);
+            if (state == AudioDelayState.Idle) FireEventPulses("wentLive", channelId);
         }
         Converge();
     }
@@ -204,7 +204,7 @@ public sealed class LwrpGpoDriver : IHostedService
         var s = _audioState(channelId);
         // A dump pulse fires only while there is delayed audio to discard; a dump in Live state
         // pulses nothing.
-        if (s is not (AudioDelayState.Building or AudioDelayState.Built or AudioDelayState.RollingOut)) return;
+        if (s is not (AudioDelayState.Building or AudioDelayState.InDelay or AudioDelayState.Exiting)) return;
         FireEventPulses(kind == AudioCommandKind.DumpAll ? "dumpedAll" : "dumped", channelId);
     }
 
@@ -308,9 +308,9 @@ public sealed class LwrpGpoDriver : IHostedService
         if (cs is { } ch)
             return m.Source switch
             {
-                "inDelay" => ch is ChannelState.Building or ChannelState.Built or ChannelState.RollingOut,
+                "inDelay" => ch is ChannelState.Building or ChannelState.Delayed or ChannelState.RollingOut,
                 "stateBuilding" => ch == ChannelState.Building,
-                "stateDelayed" => ch == ChannelState.Built,
+                "stateDelayed" => ch == ChannelState.Delayed,
                 "stateRollingOut" => ch == ChannelState.RollingOut,
                 "stateLive" => ch == ChannelState.Live,
                 _ => false
@@ -319,11 +319,11 @@ public sealed class LwrpGpoDriver : IHostedService
         if (st is { } s)
             return m.Source switch
             {
-                "inDelay" => s is AudioDelayState.Building or AudioDelayState.Built or AudioDelayState.RollingOut,
+                "inDelay" => s is AudioDelayState.Building or AudioDelayState.InDelay or AudioDelayState.Exiting,
                 "stateBuilding" => s == AudioDelayState.Building,
-                "stateDelayed" => s == AudioDelayState.Built,
-                "stateRollingOut" => s == AudioDelayState.RollingOut,
-                "stateLive" => s == AudioDelayState.Live,
+                "stateDelayed" => s == AudioDelayState.InDelay,
+                "stateRollingOut" => s == AudioDelayState.Exiting,
+                "stateLive" => s == AudioDelayState.Idle,
                 _ => false
             };
         return false;

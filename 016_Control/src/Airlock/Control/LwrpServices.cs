@@ -47,7 +47,7 @@ public sealed class LwrpDeviceManager : Microsoft.Extensions.Hosting.IHostedServ
             // Sorted by kind, then port, so callers get a stable order; the list is a copy built
             // under the pin lock, so later indications cannot change it.
             lock (rt.Pins) return rt.Pins.OrderBy(kv => kv.Key.Kind).ThenBy(kv => kv.Key.Port)
-                .Select(kv => new LwrpPinState(kv.Key.Kind == GpioKind.GpiInfo ? "gpi" : "gpo", kv.Key.Port, kv.Value.ToString())).ToList();
+                .Select(kv => new LwrpPinState(kv.Key.Kind == GpioKind.Gpi ? "gpi" : "gpo", kv.Key.Port, kv.Value.ToString())).ToList();
         }
     }
 
@@ -61,7 +61,7 @@ public sealed class LwrpDeviceManager : Microsoft.Extensions.Hosting.IHostedServ
             if (!_running.TryGetValue(deviceId, out var rt)) return null;
             // Only GPO ports are looked up; a port with no indication seen yet returns null, not
             // false.
-            lock (rt.Pins) return rt.Pins.TryGetValue((GpioKind.GpoInfo, port), out var state) ? state.IsHigh(pinIndex) : null;
+            lock (rt.Pins) return rt.Pins.TryGetValue((GpioKind.Gpo, port), out var state) ? state.IsHigh(pinIndex) : null;
         }
     }
 
@@ -211,8 +211,8 @@ public sealed class LwrpDeviceManager : Microsoft.Extensions.Hosting.IHostedServ
     /// <summary>One dump block: counts the GPI/GPO ports, cross-checks them, and sends the write probe once both dumps are in.</summary>
     private void OnBlock(DeviceRuntime rt, IReadOnlyList<LwrpLine> block)
     {
-        var gpiPorts = block.Count(l => l is GpioLine { Kind: GpioKind.GpiInfo });
-        var gpoPorts = block.Count(l => l is GpioLine { Kind: GpioKind.GpoInfo });
+        var gpiPorts = block.Count(l => l is GpioLine { Kind: GpioKind.Gpi });
+        var gpoPorts = block.Count(l => l is GpioLine { Kind: GpioKind.Gpo });
         // A block holding only one kind leaves the other count untouched, so the GPI and GPO dumps
         // can arrive in separate blocks.
         if (gpiPorts > 0) rt.GpiPortsSeen = gpiPorts;

@@ -275,8 +275,8 @@ public sealed partial class NdiDelayEngine : IDisposable
             var create = new recv_create_v3_t
             {
                 source_to_connect_to = new source_t { p_ndi_name = sourceName },
-                color_format = recv_color_format_e.UYVY_BGRA,
-                bandwidth = recv_bandwidth_e.highest,
+                color_format = recv_color_format_e.recv_color_format_UYVY_BGRA,
+                bandwidth = recv_bandwidth_e.recv_bandwidth_highest,
                 allow_video_fields = false,
             };
             recv = Ndi.recv_create_v3(ref create);
@@ -302,7 +302,7 @@ public sealed partial class NdiDelayEngine : IDisposable
                 var t = Ndi.recv_capture_v3(recv, ref v, ref a, ref m, 200);
                 switch (t)
                 {
-                    case frame_type_e.video:
+                    case frame_type_e.frame_type_video:
                         // The first video frame's geometry, stride and FourCC are fixed for the
                         // life of the channel; every later store copies that many bytes.
                         fmt = LockFormat(ref v);
@@ -325,8 +325,8 @@ public sealed partial class NdiDelayEngine : IDisposable
                         Ndi.recv_free_video_v2(recv, ref v);
                         break;
 
-                    case frame_type_e.audio: Ndi.recv_free_audio_v3(recv, ref a); break;
-                    case frame_type_e.metadata: Ndi.recv_free_metadata(recv, ref m); break;
+                    case frame_type_e.frame_type_audio: Ndi.recv_free_audio_v3(recv, ref a); break;
+                    case frame_type_e.frame_type_metadata: Ndi.recv_free_metadata(recv, ref m); break;
                 }
             }
             // Stop can land during discovery; then there is no pool and nothing else to set up.
@@ -383,12 +383,12 @@ public sealed partial class NdiDelayEngine : IDisposable
                     depthMaintNext = nowStamp + 1000;
                     // A target of 0 means maintenance is off and this alarm never fires.
                     int target = _core.MaintTargetFrames;
-                    bool starvedNow = target > 0 && _core.State == ChannelState.Running &&
+                    bool starvedNow = target > 0 && _core.State == ChannelState.Delayed &&
                                       _core.Depth < target * (100 - _depthErosionAlarmPercent) / 100;
                     if (starvedNow && !engineStarved) { _raiseAlarm("ALARM_DEPTH_EROSION"); engineStarved = true; }
                     else if (!starvedNow && engineStarved) { _clearAlarm("ALARM_DEPTH_EROSION"); engineStarved = false; }
                 }
-                if (t == frame_type_e.audio)
+                if (t == frame_type_e.frame_type_audio)
                 {
                     // Audio waits in the accumulator until the next video frame stores it with
                     // that frame.
@@ -403,12 +403,12 @@ public sealed partial class NdiDelayEngine : IDisposable
                     PushPairTaps(_audioTapInPairs, a.p_data, a.channel_stride_in_bytes, a.no_channels, a.no_samples, inRate);
                     Ndi.recv_free_audio_v3(recv, ref a);
                 }
-                else if (t == frame_type_e.metadata)
+                else if (t == frame_type_e.frame_type_metadata)
                 {
                     CaptureStandaloneMetadata(ref m);
                     Ndi.recv_free_metadata(recv, ref m);
                 }
-                else if (t == frame_type_e.video)
+                else if (t == frame_type_e.frame_type_video)
                 {
                     // Only video refreshes the source-quiet clock; audio alone does not keep the
                     // source alive.
@@ -508,7 +508,7 @@ public sealed partial class NdiDelayEngine : IDisposable
     {
         _fps = (double)fmt.FrameRateN / fmt.FrameRateD;
         Bound = new BoundVideoFormat(fmt.Xres, fmt.Yres, fmt.FrameRateN, fmt.FrameRateD,
-            FourCCName(fmt.FourCC), fmt.Par, fmt.FrameFormat == frame_format_type_e.progressive);
+            FourCCName(fmt.FourCC), fmt.Par, fmt.FrameFormat == frame_format_type_e.frame_format_type_progressive);
         int maxDepthSeconds = _maxDepthSeconds;
         // Delay ceiling in frames, rounded up: 30 s at 59.94 fps gives 1799.
         int maxFrames = (int)Math.Ceiling(maxDepthSeconds * _fps);
@@ -571,7 +571,7 @@ public sealed partial class NdiDelayEngine : IDisposable
         _fader.Configure(_fadeCfg, _fps);
 
         // Latch the operator dump becoming active; forward all notifications to the host's handler.
-        _core.Notification += n => { if (n.Event == ChannelEvent.DumpActive) _sawDump = true; };
+        _core.Notification += n => { if (n.Event == ChannelEvent.Dumped) _sawDump = true; };
         // The host handler is read once; setting Notification after binding has no effect.
         var userNotification = Notification;
         if (userNotification != null) _core.Notification += n => userNotification(n);
@@ -583,8 +583,8 @@ public sealed partial class NdiDelayEngine : IDisposable
             // conforms; anything else is taken as UYVY.
             var (format, bpp) = fmt.FourCC switch
             {
-                FourCC_video_type_e.BGRA or FourCC_video_type_e.BGRX => ("bgra", 4),
-                FourCC_video_type_e.RGBA or FourCC_video_type_e.RGBX => ("rgba", 4),
+                FourCC_video_type_e.FourCC_video_type_BGRA or FourCC_video_type_e.FourCC_video_type_BGRX => ("bgra", 4),
+                FourCC_video_type_e.FourCC_video_type_RGBA or FourCC_video_type_e.FourCC_video_type_RGBX => ("rgba", 4),
                 _ => ("uyvy422", 2),
             };
             Clips = ClipFactory(_pool, new ClipFormat(fmt.Xres, fmt.Yres, _fps, format, fmt.Xres * bpp, fmt.StrideBytes,
@@ -622,8 +622,8 @@ public sealed partial class NdiDelayEngine : IDisposable
         if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(_ffmpegPath) || !System.IO.File.Exists(path)) return null;
         var (pixFmt, bpp) = fmt.FourCC switch
         {
-            FourCC_video_type_e.BGRA or FourCC_video_type_e.BGRX => ("bgra", 4),
-            FourCC_video_type_e.RGBA or FourCC_video_type_e.RGBX => ("rgba", 4),
+            FourCC_video_type_e.FourCC_video_type_BGRA or FourCC_video_type_e.FourCC_video_type_BGRX => ("bgra", 4),
+            FourCC_video_type_e.FourCC_video_type_RGBA or FourCC_video_type_e.FourCC_video_type_RGBX => ("rgba", 4),
             _ => ("uyvy422", 2),
         };
         // ffmpeg writes tightly packed rows; the pool stride can be wider.
@@ -670,8 +670,8 @@ public sealed partial class NdiDelayEngine : IDisposable
         if (string.IsNullOrEmpty(_fillPath) || string.IsNullOrEmpty(_ffmpegPath) || !System.IO.File.Exists(_fillPath)) return false;
         var (fillPixFmt, fillBpp) = fmt.FourCC switch
         {
-            FourCC_video_type_e.BGRA or FourCC_video_type_e.BGRX => ("bgra", 4),
-            FourCC_video_type_e.RGBA or FourCC_video_type_e.RGBX => ("rgba", 4),
+            FourCC_video_type_e.FourCC_video_type_BGRA or FourCC_video_type_e.FourCC_video_type_BGRX => ("bgra", 4),
+            FourCC_video_type_e.FourCC_video_type_RGBA or FourCC_video_type_e.FourCC_video_type_RGBX => ("rgba", 4),
             _ => ("uyvy422", 2),
         };
         int tightStride = fmt.Xres * fillBpp, tightFrame = tightStride * fmt.Yres;
@@ -880,8 +880,8 @@ public sealed partial class NdiDelayEngine : IDisposable
             var create = new recv_create_v3_t
             {
                 source_to_connect_to = new source_t { p_ndi_name = sourceName },
-                color_format = recv_color_format_e.UYVY_BGRA,
-                bandwidth = recv_bandwidth_e.highest,
+                color_format = recv_color_format_e.recv_color_format_UYVY_BGRA,
+                bandwidth = recv_bandwidth_e.recv_bandwidth_highest,
                 allow_video_fields = false,
             };
             recv = Ndi.recv_create_v3(ref create);
@@ -897,7 +897,7 @@ public sealed partial class NdiDelayEngine : IDisposable
                 long now = Environment.TickCount64;
                 switch (t)
                 {
-                    case frame_type_e.audio:
+                    case frame_type_e.frame_type_audio:
                         // 48 kHz only.
                         if (a.sample_rate == FillAudioRate)
                             AccumulateAudio(ref a, staging, ref stagedSamples, ref stagedChannels, ref rate);
@@ -910,12 +910,12 @@ public sealed partial class NdiDelayEngine : IDisposable
                         Ndi.recv_free_audio_v3(recv, ref a);
                         break;
 
-                    case frame_type_e.metadata:
+                    case frame_type_e.frame_type_metadata:
                         // Fill metadata is not forwarded.
                         Ndi.recv_free_metadata(recv, ref m);
                         break;
 
-                    case frame_type_e.video:
+                    case frame_type_e.frame_type_video:
                         lastFrameTicks = now;
                         if (lost) { _clearAlarm("ALARM_FILL_SOURCE_LOST"); lost = false; }
                         // Resolution and FourCC must match the locked format exactly, because
@@ -1199,14 +1199,14 @@ public sealed partial class NdiDelayEngine : IDisposable
         // open.
         switch (CueGate.Judge(c, _cuePolicy, _inputFrameIndex, airedIdx, _breakOpen))
         {
-            case CueGate.CueVerdict.Alarm:
+            case CueGate.CueVerdict.StaleAbsolute:
                 _core.Counters.ScteAbsoluteAlarm();
                 _raiseAlarm("ALARM_SCTE_ABSOLUTE");
                 return false;
             // Stripped cues are counted; skipped cues are not.
-            case CueGate.CueVerdict.Strip: _blockedCues++; return false;
-            case CueGate.CueVerdict.Skip: return false;
-            case CueGate.CueVerdict.OrphanIn:
+            case CueGate.CueVerdict.Blocked: _blockedCues++; return false;
+            case CueGate.CueVerdict.RailOff: return false;
+            case CueGate.CueVerdict.ForcedReturn:
                 _raiseAlarm("ALARM_SCTE_BREAK_ORPHAN");
                 // An orphan break start still airs and updates the break state after the alarm.
                 _breakOpen = CueGate.TrackBreakState(c, _breakOpen);
@@ -1236,7 +1236,7 @@ public sealed partial class NdiDelayEngine : IDisposable
     /// aired slot. False when nothing is available.</summary>
     private bool PrimeFadeFrom(VideoFormat fmt, FadeKind kind, int liveSlot)
     {
-        if (kind == FadeKind.LiveRefClose)
+        if (kind == FadeKind.BuildStart)
         {
             // A live close prefers the given live slot and falls back to the last aired slot.
             int src = liveSlot >= 0 ? liveSlot : _prevAiredSlot;
@@ -1245,7 +1245,7 @@ public sealed partial class NdiDelayEngine : IDisposable
             return true;
         }
         // An output open reuses the image a preceding close primed, so it does not copy again.
-        if (kind == FadeKind.ReferenceOutputOpen) return _fadeFromValid;
+        if (kind == FadeKind.BuildEnd) return _fadeFromValid;
         if (_prevAiredSlot < 0) return false;
         CopyToFadeFrom(fmt, _prevAiredSlot);
         return true;

@@ -5,7 +5,7 @@ using System.Security.Claims;
 using LiteDB;
 using Microsoft.AspNetCore.Http;
 
-namespace Airlock.Control;
+using Airlock.Control; // These members belong to the one Program that src/Program.cs starts.
 
 internal partial class Program
 {

@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 
-namespace Airlock.Control;
+using Airlock.Control; // These members belong to the one Program that src/Program.cs starts.
 
 internal partial class Program
 {

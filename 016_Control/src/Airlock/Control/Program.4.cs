@@ -61,4 +61,4 @@ public record AudioDecoderStatusInfo(
 	DateTime? PathSinceUtc,
 	string LastExit,
 	string LastError,
-	DecoderStatus Stats);
+	Airlock.AudioDecode.DecoderStatus Stats);

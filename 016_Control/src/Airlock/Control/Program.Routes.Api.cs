@@ -11,7 +11,7 @@ using Airlock.Control.Redundancy;
 using LiteDB;
 using Microsoft.AspNetCore.Http.Features;
 
-namespace Airlock.Control;
+using Airlock.Control; // These members belong to the one Program that src/Program.cs starts.
 
 /// <summary>
 /// Video decoder admin, audio delay status, audio IO registry, AES67 network status

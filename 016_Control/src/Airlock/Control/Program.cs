@@ -31,7 +31,7 @@ using Airlock.Control.Redundancy;
 using Airlock.Engine;
 using Airlock.Scripting;
 
-namespace Airlock.Control;
+using Airlock.Control; // These members belong to the one Program that src/Program.cs starts.
 
 internal partial class Program
 {
@@ -473,7 +473,7 @@ internal partial class Program
         // The id is forced to 0 so create always takes the new-script path, even if the body
         // carries an id.
         doc.Id = 0;
-        return ScriptSaveResult(scripts.Save(doc, PrincipalName(user)));
+        return ScriptSaveResponse(scripts.Save(doc, PrincipalName(user)));
     }
 
     private static IResult UpdateScript(int id, ScriptDoc doc, ScriptService scripts, ClaimsPrincipal user)
@@ -483,7 +483,7 @@ internal partial class Program
         doc.Id = id;
         if (scripts.Get(id) != null)
         {
-            return ScriptSaveResult(scripts.Save(doc, PrincipalName(user)));
+            return ScriptSaveResponse(scripts.Save(doc, PrincipalName(user)));
         }
         return Results.NotFound();
     }

@@ -189,7 +189,7 @@ public sealed class ScriptEngineService : IHostedService
     {
         var doc = _db.Scripts.FindById(scriptId);
         if (doc is not { Enabled: true, IsActive: true }) return false;
-        return Enqueue(new Job(scriptId, new ScriptContext(ScriptTriggerKind.Hotkey)));
+        return Enqueue(new Job(scriptId, new ScriptContext(ScriptTriggerKind.Manual)));
     }
 
     /// <summary>A logic output mapping (its Binding = a Script id) fired with the GPO
@@ -207,7 +207,7 @@ public sealed class ScriptEngineService : IHostedService
             ["pin"] = (pinIndex + 1).ToString(), ["edge"] = rising ? "rising" : "falling",
             ["binding"] = "mapping",
         };
-        return Enqueue(new Job(scriptId, new ScriptContext(ScriptTriggerKind.Gpi, EventName: target, Variables: vars)));
+        return Enqueue(new Job(scriptId, new ScriptContext(ScriptTriggerKind.Gpi, EventName: target, Args: vars)));
     }
 
     private List<ScriptDoc> ActiveScripts() =>
@@ -354,7 +354,7 @@ public sealed class ScriptEngineService : IHostedService
                 ["binding"] = "trigger",
             };
             Enqueue(new Job(s.Id, new ScriptContext(ScriptTriggerKind.Gpi,
-                EventName: $"{deviceId}/{port}.{pin + 1}", Variables: vars)));
+                EventName: $"{deviceId}/{port}.{pin + 1}", Args: vars)));
         }
     }
 
@@ -410,7 +410,7 @@ public sealed class ScriptEngineService : IHostedService
             if (s.Trigger.Kind != "dataReceived") continue;
             if (string.IsNullOrEmpty(s.Trigger.EventName) || s.Trigger.EventName == receiver)
                 Enqueue(new Job(s.Id, new ScriptContext(ScriptTriggerKind.DataReceived, EventName: receiver,
-                    Variables: new Dictionary<string, string>
+                    Args: new Dictionary<string, string>
                     {
                         ["receiver"] = receiver,
                         ["source"] = source,
@@ -457,7 +457,7 @@ public sealed class ScriptEngineService : IHostedService
             if (s.Trigger.Kind != kind) continue;
             if (!string.IsNullOrEmpty(s.Trigger.EventName) && s.Trigger.EventName != cue.CueType) continue;
             if (s.Trigger.Channel is int chMatch && chMatch != cue.Channel) continue;
-            Enqueue(new Job(s.Id, new ScriptContext(cue.Aired ? ScriptTriggerKind.ScteCueAired : ScriptTriggerKind.ScteCue, cue.Channel, cue.CueType,
+            Enqueue(new Job(s.Id, new ScriptContext(cue.Aired ? ScriptTriggerKind.ScteAired : ScriptTriggerKind.ScteReceived, cue.Channel, cue.CueType,
                 new Dictionary<string, string>
                 {
                     ["channel"] = cue.Channel.ToString(),
@@ -482,7 +482,7 @@ public sealed class ScriptEngineService : IHostedService
             if (s.Trigger.Kind != "dataClientEvent") continue;
             if (string.IsNullOrEmpty(s.Trigger.EventName) || s.Trigger.EventName == receiver)
                 Enqueue(new Job(s.Id, new ScriptContext(ScriptTriggerKind.DataClientEvent, EventName: receiver,
-                    Variables: new Dictionary<string, string>
+                    Args: new Dictionary<string, string>
                     {
                         ["receiver"] = receiver,
                         ["source"] = endpoint,    // the connection that opened/dropped
@@ -543,7 +543,7 @@ public sealed class ScriptEngineService : IHostedService
                 s.Trigger.Kind == "scriptDelayed"
                 && (string.IsNullOrEmpty(s.Trigger.EventName) || s.Trigger.EventName == identifier)))
                 Enqueue(new Job(s.Id, new ScriptContext(ScriptTriggerKind.ScriptDelayed, EventName: identifier,
-                    Variables: new Dictionary<string, string> { ["identifier"] = identifier })));
+                    Args: new Dictionary<string, string> { ["identifier"] = identifier })));
     }
 
     private void ScheduleTimersLocked()
@@ -664,7 +664,7 @@ public sealed class ScriptEngineService : IHostedService
             if (s.Id == completed.Id || chain.Contains(s.Id))
             {
                 _log.Warning("Completion-trigger loop suppressed: {From} would retrigger {To}", completed.Name, s.Name);
-                _hostServices.Publish(s.Name, ScriptLogLevel.Warning,
+                _hostServices.Publish(s.Name, ScriptLogLevel.Warn,
                     $"completion trigger suppressed: {completed.Name} finishing would loop back into this script");
                 continue;
             }
@@ -674,7 +674,7 @@ public sealed class ScriptEngineService : IHostedService
             if (chain.Length + 1 >= MaxCompletionChainDepth)
             {
                 _log.Warning("Completion-trigger chain depth cap ({Cap}) hit at {From} → {To}", MaxCompletionChainDepth, completed.Name, s.Name);
-                _hostServices.Publish(s.Name, ScriptLogLevel.Warning,
+                _hostServices.Publish(s.Name, ScriptLogLevel.Warn,
                     $"completion trigger suppressed: chain depth cap ({MaxCompletionChainDepth}) reached");
                 continue;
             }
@@ -683,7 +683,7 @@ public sealed class ScriptEngineService : IHostedService
             nextChain ??= [.. chain, completed.Id];
 
             Enqueue(new Job(s.Id, new ScriptContext(ScriptTriggerKind.ScriptCompleted, EventName: completed.Name,
-                Variables: new Dictionary<string, string> { ["script"] = completed.Name, ["scriptId"] = completed.Id.ToString(), ["outcome"] = outcome }), nextChain));
+                Args: new Dictionary<string, string> { ["script"] = completed.Name, ["scriptId"] = completed.Id.ToString(), ["outcome"] = outcome }), nextChain));
         }
     }
 

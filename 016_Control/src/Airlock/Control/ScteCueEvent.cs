@@ -31,13 +31,13 @@ public readonly record struct ScteCueEvent(
     {
         var kind = cue.Splice.InsertType switch
         {
-            SpliceInsertType.StartImmediate or SpliceInsertType.StartSchedule => "spliceStart",
-            SpliceInsertType.EndImmediate or SpliceInsertType.EndSchedule => "spliceEnd",
-            SpliceInsertType.CancelEvent => "spliceCancel",
+            SpliceInsertType.SpliceStartImmediate or SpliceInsertType.SpliceStartNormal => "spliceStart",
+            SpliceInsertType.SpliceEndImmediate or SpliceInsertType.SpliceEndNormal => "spliceEnd",
+            SpliceInsertType.SpliceCancel => "spliceCancel",
             _ => "unknown",
         };
         // Only the two Immediate insert types set this; cancel and scheduled types are false.
-        var immediate = cue.Splice.InsertType is SpliceInsertType.StartImmediate or SpliceInsertType.EndImmediate;
+        var immediate = cue.Splice.InsertType is SpliceInsertType.SpliceStartImmediate or SpliceInsertType.SpliceEndImmediate;
         return new ScteCueEvent(channel, aired, kind, immediate,
             cue.Splice.SpliceEventId, cue.Splice.UniqueProgramId,
             cue.Splice.PreRollMs, cue.Splice.BreakDurationTenths / 10.0,

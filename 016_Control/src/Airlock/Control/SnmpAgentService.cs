@@ -299,7 +299,7 @@ public sealed class SnmpAgentService : BackgroundService
                 var kind = command switch { 1 => CommandKind.Take, 2 => CommandKind.Release, _ => CommandKind.Silence };
                 var outcome = _gate.Enqueue(channelId, kind,
                     "snmp", "snmp", out _, out _);
-                if (outcome == ChannelCommandGate.Outcome.Ok) return true;
+                if (outcome == ChannelCommandGate.Outcome.Accepted) return true;
                 error = outcome == ChannelCommandGate.Outcome.NotFound ? ErrorCode.InconsistentName
                       : outcome == ChannelCommandGate.Outcome.InvalidState ? ErrorCode.InconsistentValue
                       : ErrorCode.GenError;
@@ -380,7 +380,7 @@ public sealed class SnmpAgentService : BackgroundService
                 // Depth in frames divided by fps; e.g. 150 frames at 25 fps is 6000 ms. Fps is
                 // raised to at least 1 to avoid division by zero.
                 int depthMs = (runtime == null || core == null) ? 0 : (int)(core.Depth / Math.Max(1, runtime.EffectiveFps) * 1000);
-                Cell(3, ch, new Integer32((int)(core?.State ?? Airlock.Engine.ChannelState.Idle)));
+                Cell(3, ch, new Integer32((int)(core?.State ?? Airlock.Engine.ChannelState.Live)));
                 Cell(4, ch, new Integer32(depthMs));
                 Cell(8, ch, new Integer32(runtime?.ActiveCensor.CensorActive ?? false ? 1 : 0));
                 Cell(9, ch, new Integer32(0));

@@ -81,7 +81,7 @@ public sealed class VideoDecodeService : IHostedService, IDisposable
                 Id = id, Name = doc.Name, Stop = stop,
                 Monitor = Task.CompletedTask,
                 Watermarked = watermarked,
-                Heartbeat = AudioDecodeHeartbeat.CreateOrOpen(HeartbeatPath(id)),
+                Heartbeat = AudioDelayHeartbeat.CreateOrOpen(HeartbeatPath(id)),
             };
             if (config.DataChannel)
             {
@@ -520,7 +520,7 @@ public sealed class VideoDecodeService : IHostedService, IDisposable
         public required string Name;
         public required CancellationTokenSource Stop;
         public required Task Monitor;
-        public AudioDecodeHeartbeat? Heartbeat;
+        public AudioDelayHeartbeat? Heartbeat;
         /// <summary>
         /// Loopback UDP port the decode child forwards inbound data datagrams to, received by
         /// <see cref="EventsLoopAsync"/>, reassembled with <see cref="TsDataChannel"/>, and raised as

@@ -48,14 +48,14 @@ public static class PanelProtocol
     /// </summary>
     static readonly Dictionary<string, FrameCensorCommand> VideoCensor = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["censor"] = FrameCensorCommand.Toggle,
-        ["censorOn"] = FrameCensorCommand.On,
-        ["censorOff"] = FrameCensorCommand.Off,
-        ["censorPostOn"] = FrameCensorCommand.PostOn,
-        ["censorPostOff"] = FrameCensorCommand.PostOff,
-        ["forceCensorOff"] = FrameCensorCommand.ForceOff,
-        ["censorBothOn"] = FrameCensorCommand.BothOn,
-        ["censorBothOff"] = FrameCensorCommand.BothOff,
+        ["censor"] = FrameCensorCommand.Censor,
+        ["censorOn"] = FrameCensorCommand.CensorOn,
+        ["censorOff"] = FrameCensorCommand.CensorOff,
+        ["censorPostOn"] = FrameCensorCommand.CensorPostOn,
+        ["censorPostOff"] = FrameCensorCommand.CensorPostOff,
+        ["forceCensorOff"] = FrameCensorCommand.ForceCensorOff,
+        ["censorBothOn"] = FrameCensorCommand.CensorBothOn,
+        ["censorBothOff"] = FrameCensorCommand.CensorBothOff,
     };
 
     /// <summary>

@@ -1,0 +1,15 @@
+namespace Airlock.Control;
+
+/// <summary>
+/// VIS-4: one alarm live right now, as <see cref="AlarmSnapshotProvider"/> reports it. Category is the
+/// wire key (<see cref="AlarmCatalog.CategoryKey"/>); SinceUtc marks the raise, so an ack or dismissal
+/// is tied to it.
+/// </summary>
+public sealed record ActiveAlarm(
+    int Channel,
+    string ChannelName,
+    string Code,
+    string FriendlyName,
+    string Category,
+    string Severity,
+    DateTime SinceUtc);

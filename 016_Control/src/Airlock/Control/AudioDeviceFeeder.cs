@@ -1,0 +1,116 @@
+using Airlock.Engine;
+
+namespace Airlock.Control;
+
+/// <summary>
+/// Feeds an <see cref="EncodeRing"/> from a capture device: an audio encoder's direct input
+/// (an audio-IO object opened through the registry) or a decoder's AES67 output (its playout tap).
+/// Each captured block goes into the ring as interleaved float32 records and, when given, to the
+/// push callback (block, frames, channels, rate). A device that cannot be opened yet (the tap not
+/// created, the IO object busy) or that stops is opened again every second. The ring belongs to
+/// the caller.
+/// </summary>
+public sealed class AudioDeviceFeeder : IDisposable
+{
+    private readonly Func<ICaptureDevice> _open;
+    private readonly EncodeRing _ring;
+    private readonly int _sampleRate;
+    private readonly int _channels;
+    private readonly ILogger _log;
+    private readonly Action<float[], int, int, int>? _push;
+    private readonly object _lock = new();
+    private Thread? _thread;
+    private volatile bool _running;
+    private ICaptureDevice? _device;
+    private float[] _block = [];
+    private long _lastBlockMs;
+    private long _index;
+
+    public AudioDeviceFeeder(Func<ICaptureDevice> open, EncodeRing ring, int sampleRate, int channels,
+        ILogger log, Action<float[], int, int, int>? push = null)
+    {
+        _open = open;
+        _ring = ring;
+        _sampleRate = sampleRate;
+        _channels = channels;
+        _log = log;
+        _push = push;
+    }
+
+    /// <summary>True while captured blocks keep arriving (last one within 1.5 s).</summary>
+    public bool Receiving
+    {
+        get
+        {
+            var t = Interlocked.Read(ref _lastBlockMs);
+            return t != 0 && Environment.TickCount64 - t < 1500;
+        }
+    }
+
+    public void Start()
+    {
+        _running = true;
+        _thread = new Thread(Keep) { IsBackground = true, Name = $"device-feed-{_ring.ChannelId}" };
+        _thread.Start();
+    }
+
+    /// <summary>Opens the device and keeps it open while the feeder runs.</summary>
+    private void Keep()
+    {
+        string? lastError = null;
+        while (_running)
+        {
+            if (_device is not { Running: true })
+            {
+                lock (_lock)
+                {
+                    _device?.Dispose();
+                    _device = null;
+                    try
+                    {
+                        var device = _open();
+                        int channels = device.Channels > 0 ? device.Channels : _channels;
+                        int rate = device.SampleRate > 0 ? device.SampleRate : _sampleRate;
+                        device.Start((input, frames) => OnCapture(input, frames, channels, rate));
+                        _device = device;
+                        lastError = null;
+                        _log.Information("Device feeder {Id}: capturing {Rate} Hz/{Ch} ch", _ring.ChannelId, rate, channels);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Logged once per distinct reason, not on every retry.
+                        if (ex.Message != lastError)
+                        {
+                            lastError = ex.Message;
+                            _log.Warning("Device feeder {Id}: capture not open — {Error} (retrying)", _ring.ChannelId, ex.Message);
+                        }
+                    }
+                }
+            }
+            for (int i = 0; i < 10 && _running; i++) Thread.Sleep(100);
+        }
+    }
+
+    private void OnCapture(ReadOnlySpan<float> input, int frames, int channels, int rate)
+    {
+        if (frames <= 0 || !_running) return;
+        int samples = Math.Min(input.Length, frames * channels);
+        frames = samples / channels;
+        if (_block.Length < samples) _block = new float[samples];
+        input[..samples].CopyTo(_block);
+        Interlocked.Exchange(ref _lastBlockMs, Environment.TickCount64);
+        AudioEncodeFeeder.WriteBlock(_ring, _block, frames, channels, ref _index);
+        _push?.Invoke(_block, frames, channels, rate);
+    }
+
+    public void Dispose()
+    {
+        _running = false;
+        _thread?.Join(2000);
+        lock (_lock)
+        {
+            try { _device?.Dispose(); } catch { /* already gone */ }
+            _device = null;
+        }
+    }
+}

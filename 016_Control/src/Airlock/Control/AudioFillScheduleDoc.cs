@@ -1,0 +1,7 @@
+namespace Airlock.Control;
+
+/// <summary>An audio-fill schedule row (collection "audioFillSchedules").</summary>
+public class AudioFillScheduleDoc : ScheduleDoc
+{
+    public string FillId { get; set; } = "";
+}

@@ -1,0 +1,3 @@
+namespace Airlock.Control;
+
+public record LicenseTrialRequest(string Email);

@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Airlock.Tests.Control;
+
+/// <summary>
+/// Data receivers and routes through the program's HTTP API, with the receivers' and senders'
+/// sockets on 127.0.0.1.
+/// </summary>
+public sealed class DataRouteTests : IClassFixture<DataRouteTests.App>
+{
+    public sealed class App : WebApplicationFactory<Program>
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-data-").FullName;
+
+        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
+            builder.UseSetting("DataDir", _dir);
+
+        public async Task<HttpClient> AdminAsync()
+        {
+            var http = CreateClient();
+            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
+            login.EnsureSuccessStatusCode();
+            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return http;
+        }
+    }
+
+    private readonly App _app;
+
+    public DataRouteTests(App app) => _app = app;
+
+    private static int FreePort(SocketType type)
+    {
+        using var s = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.LocalEndPoint!).Port;
+    }
+
+    private static async Task<string> AddAsync(HttpClient http, string url, object body)
+    {
+        var r = await http.PostAsJsonAsync(url, body);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+    }
+
+    /// <summary>A route with no channel and a UDP send to a socket of the test's own.</summary>
+    private static Task<string> AddRouteAsync(HttpClient http, string receiverId, int offsetMs, int udpPort) =>
+        AddAsync(http, "/api/data-routes", new
+        {
+            receiverId, channelId = (int?)null, postOffsetMs = offsetMs, enabled = true,
+            sends = new[] { new { kind = "udpOut", host = "127.0.0.1", port = udpPort, appendNewline = true, enabled = true } },
+        });
+
+    private static async Task<(string Text, long ElapsedMs)> ReceiveAsync(UdpClient sink, Stopwatch sw)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var r = await sink.ReceiveAsync(cts.Token);
+        return (Encoding.UTF8.GetString(r.Buffer), sw.ElapsedMilliseconds);
+    }
+
+    [Fact]
+    public async Task TcpServerReceiverLine_RoutedToUdpSender_AfterOffset()
+    {
+        var http = await _app.AdminAsync();
+        using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = FreePort(SocketType.Stream);
+        var rx = await AddAsync(http, "/api/receivers", new
+        {
+            name = "tcp in", kind = "tcpServer", port, bindAddress = "127.0.0.1", framing = "lines",
+            enabled = true, keepAliveIntervalSec = 30, host = "",
+        });
+        await AddRouteAsync(http, rx, 300, ((IPEndPoint)sink.Client.LocalEndPoint!).Port);
+
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, port);
+        var sw = Stopwatch.StartNew();
+        await tcp.GetStream().WriteAsync(Encoding.UTF8.GetBytes("SCTE cue 1\r\n"));
+
+        var (text, elapsed) = await ReceiveAsync(sink, sw);
+        Assert.Equal("SCTE cue 1\n", text);
+        Assert.InRange(elapsed, 280, 3000);
+    }
+
+    [Fact]
+    public async Task UdpReceiverMessage_NoChannel_ReleasedAfterOffsetAlone()
+    {
+        var http = await _app.AdminAsync();
+        using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = FreePort(SocketType.Dgram);
+        var rx = await AddAsync(http, "/api/receivers", new
+        {
+            name = "udp in", kind = "udpServer", port, bindAddress = "127.0.0.1", framing = "raw",
+            enabled = true, keepAliveIntervalSec = 30, host = "",
+        });
+        await AddRouteAsync(http, rx, 600, ((IPEndPoint)sink.Client.LocalEndPoint!).Port);
+
+        using var src = new UdpClient();
+        var sw = Stopwatch.StartNew();
+        await src.SendAsync(Encoding.UTF8.GetBytes("text line"), new IPEndPoint(IPAddress.Loopback, port));
+
+        var (text, elapsed) = await ReceiveAsync(sink, sw);
+        Assert.Equal("text line\n", text);
+        Assert.InRange(elapsed, 580, 3000);
+    }
+
+    [Fact]
+    public async Task BadReceiverRequest_Refused()
+    {
+        var http = await _app.AdminAsync();
+        async Task<string> ErrorOf(object body)
+        {
+            var r = await http.PostAsJsonAsync("/api/receivers", body);
+            Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
+            return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString()!;
+        }
+
+        Assert.Equal("name required", await ErrorOf(new { name = " ", kind = "tcpServer", port = 5000, host = "" }));
+        Assert.StartsWith("kind must be", await ErrorOf(new { name = "x", kind = "serial", port = 5000, host = "" }));
+        Assert.Equal("invalid port", await ErrorOf(new { name = "x", kind = "udpServer", port = 0, host = "" }));
+    }
+}
