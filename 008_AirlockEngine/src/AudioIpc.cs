@@ -163,6 +163,8 @@ public sealed class AudioDelaySettings
     public string DeviceName { get; set; } = "";
     public string? AudioIoInId { get; set; }
     public string? AudioIoOutId { get; set; }
+    /// <summary>Reported with the channel's audio settings; stored as the client sets it.</summary>
+    public bool PreferLowestChannelCount { get; set; }
     public int InputChannelOffset { get; set; } = 0;
     public int OutputChannelOffset { get; set; } = 0;
     /// <summary>

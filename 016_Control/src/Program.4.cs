@@ -58,14 +58,14 @@ partial class Program
                 try { File.Delete(path); } catch { }
             }
             // The audit entry is written last, only after every step above has completed.
-            audit.Write(n, "CHANNEL_DELETE", "rest", AuditUser(user), "{}", 0, 0);
+            audit.Write(n, "CHANNEL_DELETE", "rest", ActorName(user), "{}", 0, 0);
             return Results.NoContent();
         }
 
         internal IResult SetEnabled(int n, EnabledRequest req, ClaimsPrincipal user)
         {
             if (!channels.SetEnabled(n, req.Enabled)) return Results.NotFound();
-            audit.Write(n, req.Enabled ? "CHANNEL_ENABLE" : "CHANNEL_DISABLE", "rest", AuditUser(user), "{}", 0, 0);
+            audit.Write(n, req.Enabled ? "CHANNEL_ENABLE" : "CHANNEL_DISABLE", "rest", ActorName(user), "{}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -82,7 +82,7 @@ partial class Program
             if (!channels.SetName(n, name)) return Results.NotFound();
             // Name is concatenated into the audit JSON without escaping; the character rule above
             // keeps out quotes and backslashes.
-            audit.Write(n, "SET_NAME", "rest", AuditUser(user), "{\"name\":\"" + name + "\"}", 0, 0);
+            audit.Write(n, "SET_NAME", "rest", ActorName(user), "{\"name\":\"" + name + "\"}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -94,7 +94,7 @@ partial class Program
             // The return value reports whether changing the source cleared the channel's policies;
             // it is only recorded in the audit.
             bool policiesCleared = rt.SetSource(req.NdiName);
-            audit.Write(n, "SET_SOURCE", "rest", AuditUser(user), $"{{\"ndiName\":\"{req.NdiName}\",\"policiesCleared\":{policiesCleared.ToString().ToLowerInvariant()}}}", 0, 0);
+            audit.Write(n, "SET_SOURCE", "rest", ActorName(user), $"{{\"ndiName\":\"{req.NdiName}\",\"policiesCleared\":{policiesCleared.ToString().ToLowerInvariant()}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -114,9 +114,9 @@ partial class Program
             // stored document unchanged.
             switch (rt.TryApplyDelayMode(req.Mode, target, loopFill))
             {
-                case FillAssignResult.NotLive:
+                case FillAssignResult.RejectedNotLive:
                     return Results.Conflict(new { error = "delay mode can only be changed while Live" });
-                case FillAssignResult.ExceedsCap:
+                case FillAssignResult.RejectedDepthLicence:
                     // The message reports the effective cap from the runtime so the caller sees
                     // the limit actually applied.
                     return Results.BadRequest(new { error = $"targetSeconds exceeds the delay cap ({rt.EffectiveMaxDepthSeconds}s = min(channel maxDepth, global MaxDelayCapSeconds))" });
@@ -128,7 +128,7 @@ partial class Program
             doc.TargetDelaySeconds = target;
             doc.LoopFill = loopFill;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_DELAY_MODE", "rest", AuditUser(user), $"{{\"mode\":\"{req.Mode}\",\"targetSeconds\":{target},\"loopFill\":{loopFill.ToString().ToLowerInvariant()}}}", 0, 0);
+            audit.Write(n, "SET_DELAY_MODE", "rest", ActorName(user), $"{{\"mode\":\"{req.Mode}\",\"targetSeconds\":{target},\"loopFill\":{loopFill.ToString().ToLowerInvariant()}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -147,7 +147,7 @@ partial class Program
             doc.DepthMaintSpacingSeconds = req.SpacingSeconds;
             doc.DepthErosionAlarmPercent = req.AlarmPercent;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_DEPTH_MAINTENANCE", "rest", AuditUser(user), $"{{\"enabled\":{req.Enabled.ToString().ToLowerInvariant()},\"spacingSeconds\":{req.SpacingSeconds},\"alarmPercent\":{req.AlarmPercent}}}", 0, 0);
+            audit.Write(n, "SET_DEPTH_MAINTENANCE", "rest", ActorName(user), $"{{\"enabled\":{req.Enabled.ToString().ToLowerInvariant()},\"spacingSeconds\":{req.SpacingSeconds},\"alarmPercent\":{req.AlarmPercent}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -179,7 +179,7 @@ partial class Program
             db.Channels.Update(doc);
             // Runtime state is updated after the database, and only if the channel is loaded.
             channels.Get(n)?.SetLockedTo(req.ChannelId);
-            audit.Write(n, req.ChannelId is null ? "CHANNEL_UNLOCK" : "CHANNEL_LOCK_TO", "rest", AuditUser(user), "{\"leader\":" + (req.ChannelId?.ToString() ?? "null") + "}", 0, 0);
+            audit.Write(n, req.ChannelId is null ? "CHANNEL_UNLOCK" : "CHANNEL_LOCK_TO", "rest", ActorName(user), "{\"leader\":" + (req.ChannelId?.ToString() ?? "null") + "}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -197,7 +197,7 @@ partial class Program
             // Runs after the save so the check sees the new settings together with the current
             // encoder list.
             rt.EvaluateDoubleProcessing(doc, db.VideoEncoders.FindAll());
-            audit.Write(n, "SET_AUDIO_PROCESSING", "rest", AuditUser(user), $"{{\"enabled\":{req.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{req.GainDb},\"eq\":{req.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{req.Compressor.Enabled.ToString().ToLowerInvariant()}}}", 0, 0);
+            audit.Write(n, "SET_AUDIO_PROCESSING", "rest", ActorName(user), $"{{\"enabled\":{req.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{req.GainDb},\"eq\":{req.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{req.Compressor.Enabled.ToString().ToLowerInvariant()}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -218,7 +218,7 @@ partial class Program
             var doc = db.Channels.FindById(n);
             doc.Censor = req;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_CENSOR_CONFIG", "rest", AuditUser(user), $"{{\"strategy\":\"{req.Strategy}\",\"sizeMs\":{req.SizeMs},\"preMs\":{req.PreMs},\"postMs\":{req.PostMs},\"heldTimeoutMs\":{req.HeldTimeoutMs}}}", 0, 0);
+            audit.Write(n, "SET_CENSOR_CONFIG", "rest", ActorName(user), $"{{\"strategy\":\"{req.Strategy}\",\"sizeMs\":{req.SizeMs},\"preMs\":{req.PreMs},\"postMs\":{req.PostMs},\"heldTimeoutMs\":{req.HeldTimeoutMs}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -241,7 +241,7 @@ partial class Program
             db.Channels.Update(doc);
             // The whole settings object is serialized for the audit, so new fields show up without
             // changing this line.
-            audit.Write(n, "SET_TRANSITION_FADES", "rest", AuditUser(user), JsonSerializer.Serialize(req), 0, 0);
+            audit.Write(n, "SET_TRANSITION_FADES", "rest", ActorName(user), JsonSerializer.Serialize(req), 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -262,7 +262,7 @@ partial class Program
             var doc = db.Channels.FindById(n);
             doc.Scte = req;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_SCTE_POLICY", "rest", AuditUser(user), JsonSerializer.Serialize(req), 0, 0);
+            audit.Write(n, "SET_SCTE_POLICY", "rest", ActorName(user), JsonSerializer.Serialize(req), 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -274,7 +274,7 @@ partial class Program
             if (state is not ("on" or "off")) return Results.BadRequest(new { error = "state must be on or off" });
             // No database write or bus publish here; the block state lives only in the runtime.
             // Who changed it and from where is passed through to the runtime.
-            rt.SetScteBlock(state == "on", AuditUser(user), "rest");
+            rt.SetScteBlock(state == "on", ActorName(user), "rest");
             return Results.Accepted();
         }
 
@@ -294,7 +294,7 @@ partial class Program
             var doc = db.Channels.FindById(n);
             doc.SilenceDetect = req;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_SILENCE_DETECT", "rest", AuditUser(user), $"{{\"enabled\":{(req.Enabled ? "true" : "false")},\"thresholdDbFs\":{req.ThresholdDbFs},\"holdSeconds\":{req.HoldSeconds}}}", 0, 0);
+            audit.Write(n, "SET_SILENCE_DETECT", "rest", ActorName(user), $"{{\"enabled\":{(req.Enabled ? "true" : "false")},\"thresholdDbFs\":{req.ThresholdDbFs},\"holdSeconds\":{req.HoldSeconds}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -321,12 +321,12 @@ partial class Program
             // A follower channel takes its commands from its leader only.
             if (locks.LeaderOf(n) is int leader)
             {
-                audit.Write(n, "CMD_REFUSED_LOCKED", "rest", AuditUser(user), $"{{\"command\":\"{cmd}\",\"leader\":{leader}}}", 0, 0);
+                audit.Write(n, "CMD_REFUSED_LOCKED", "rest", ActorName(user), $"{{\"command\":\"{cmd}\",\"leader\":{leader}}}", 0, 0);
                 return Results.Json(new { code = "ERR_LOCKED", error = $"channel locked to channel {leader}" }, statusCode: 403);
             }
             // The audit event name uses the caller's command text upper-cased, e.g. "censorOn"
             // becomes CENSOR_CENSORON.
-            audit.Write(n, "CENSOR_" + cmd.ToUpperInvariant(), "rest", AuditUser(user), "{}", 0, 0);
+            audit.Write(n, "CENSOR_" + cmd.ToUpperInvariant(), "rest", ActorName(user), "{}", 0, 0);
             // Queued, not run inline; 202 only means the command was accepted into the queue.
             rt.EnqueueCensor(command.Value);
             return Results.Accepted();
@@ -347,7 +347,7 @@ partial class Program
             db.Channels.Update(doc);
             // Builds a JSON null or a quoted string so the audit payload stays valid either way.
             string fillId = string.IsNullOrEmpty(req.FillId) ? "null" : "\"" + req.FillId + "\"";
-            audit.Write(n, "SET_SLATE_CONFIG", "rest", AuditUser(user), $"{{\"fillId\":{fillId},\"muteAudio\":{req.MuteAudio.ToString().ToLowerInvariant()}}}", 0, 0);
+            audit.Write(n, "SET_SLATE_CONFIG", "rest", ActorName(user), $"{{\"fillId\":{fillId},\"muteAudio\":{req.MuteAudio.ToString().ToLowerInvariant()}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }

@@ -81,7 +81,7 @@ internal partial class Program
             // The doc is saved before audit, publish and reconcile, so the running receivers are
             // rebuilt from stored state.
             db.DataReceivers.Insert(doc);
-            audit.Write(0, "RECEIVER_ADD", "rest", ActorOf(user), $"{{\"id\":\"{doc.Id}\",\"name\":\"{doc.Name}\",\"kind\":\"{doc.Kind}\",\"port\":{doc.Port}}}");
+            audit.Write(0, "RECEIVER_ADD", "rest", Actor(user), $"{{\"id\":\"{doc.Id}\",\"name\":\"{doc.Name}\",\"kind\":\"{doc.Kind}\",\"port\":{doc.Port}}}");
             bus.Publish("dataReceivers");
             receivers.Reconcile();
             return Results.Ok(new { id = doc.Id });
@@ -97,7 +97,7 @@ internal partial class Program
             if (bad != null) return bad;
             ApplyDataReceiverRequest(doc, req);
             db.DataReceivers.Update(doc);
-            audit.Write(0, "RECEIVER_UPDATE", "rest", ActorOf(user), $"{{\"id\":\"{id}\",\"enabled\":{(doc.Enabled ? "true" : "false")}}}");
+            audit.Write(0, "RECEIVER_UPDATE", "rest", Actor(user), $"{{\"id\":\"{id}\",\"enabled\":{(doc.Enabled ? "true" : "false")}}}");
             bus.Publish("dataReceivers");
             receivers.Reconcile();
             return Results.Ok(new { id = doc.Id });
@@ -118,7 +118,7 @@ internal partial class Program
                 route.Sends.RemoveAll(s => s.Kind == "receiver" && s.ReceiverId == id);
                 db.DataRoutes.Update(route);
             }
-            audit.Write(0, "RECEIVER_DELETE", "rest", ActorOf(user), $"{{\"id\":\"{id}\"}}");
+            audit.Write(0, "RECEIVER_DELETE", "rest", Actor(user), $"{{\"id\":\"{id}\"}}");
             bus.Publish("dataReceivers");
             // Both topics are announced and both reconcilers are run, because deleting one
             // receiver can change routes as well.
@@ -181,7 +181,7 @@ internal partial class Program
             ApplyDataRouteRequest(doc, req);
             db.DataRoutes.Insert(doc);
             // A route without a channel is audited under channel 0.
-            audit.Write(req.ChannelId ?? 0, "ROUTE_ADD", "rest", ActorOf(user), $"{{\"id\":\"{doc.Id}\",\"receiver\":\"{doc.ReceiverId}\",\"channel\":{(doc.ChannelId is { } c ? c.ToString() : "null")},\"sends\":{doc.Sends.Count}}}");
+            audit.Write(req.ChannelId ?? 0, "ROUTE_ADD", "rest", Actor(user), $"{{\"id\":\"{doc.Id}\",\"receiver\":\"{doc.ReceiverId}\",\"channel\":{(doc.ChannelId is { } c ? c.ToString() : "null")},\"sends\":{doc.Sends.Count}}}");
             bus.Publish("dataRoutes");
             routes.Reconcile();
             return Results.Ok(new { id = doc.Id });
@@ -195,7 +195,7 @@ internal partial class Program
             if (bad != null) return bad;
             ApplyDataRouteRequest(doc, req);
             db.DataRoutes.Update(doc);
-            audit.Write(req.ChannelId ?? 0, "ROUTE_UPDATE", "rest", ActorOf(user), $"{{\"id\":\"{id}\",\"enabled\":{(doc.Enabled ? "true" : "false")}}}");
+            audit.Write(req.ChannelId ?? 0, "ROUTE_UPDATE", "rest", Actor(user), $"{{\"id\":\"{id}\",\"enabled\":{(doc.Enabled ? "true" : "false")}}}");
             bus.Publish("dataRoutes");
             routes.Reconcile();
             return Results.Ok(new { id = doc.Id });
@@ -204,7 +204,7 @@ internal partial class Program
         internal IResult DeleteDataRoute(string id, ClaimsPrincipal user)
         {
             if (!db.DataRoutes.Delete(id)) return Results.NotFound();
-            audit.Write(0, "ROUTE_DELETE", "rest", ActorOf(user), $"{{\"id\":\"{id}\"}}");
+            audit.Write(0, "ROUTE_DELETE", "rest", Actor(user), $"{{\"id\":\"{id}\"}}");
             bus.Publish("dataRoutes");
             routes.Reconcile();
             return Results.NoContent();
@@ -227,7 +227,7 @@ internal partial class Program
             doc.AlertGroupIds = ids;
             db.Channels.Update(doc);
             ch.SetAlertGroups(ids);
-            audit.Write(n, "SET_ALERT_GROUPS", "rest", ActorOf(user), $"{{\"groups\":{ids.Count}}}");
+            audit.Write(n, "SET_ALERT_GROUPS", "rest", Actor(user), $"{{\"groups\":{ids.Count}}}");
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -245,7 +245,7 @@ internal partial class Program
             // The runtime is updated only if the channel is running. The stored doc is always
             // updated.
             channels.Get(n)?.SetAlarmAlertGroups(ids);
-            audit.Write(n, "SET_ALARM_ALERT_GROUPS", "rest", ActorOf(user), $"{{\"groups\":{ids.Count}}}");
+            audit.Write(n, "SET_ALARM_ALERT_GROUPS", "rest", Actor(user), $"{{\"groups\":{ids.Count}}}");
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -295,7 +295,7 @@ internal partial class Program
             // even if files are left on disk.
             try { if (Directory.Exists(c.Dir)) Directory.Delete(c.Dir, true); } catch (IOException) { }
             db.Clips.Delete(id);
-            audit.Write(c.Channel, "CLIP_DELETE", "rest", ActorOf(user), $"{{\"clip\":\"{id}\"}}");
+            audit.Write(c.Channel, "CLIP_DELETE", "rest", Actor(user), $"{{\"clip\":\"{id}\"}}");
             return Results.NoContent();
         }
 
@@ -308,9 +308,9 @@ internal partial class Program
             // FR-23: fill assignment may only change in the Live state.
             switch (rt.TryAssignFill(fill))
             {
-                case FillAssignResult.NotLive:
+                case FillAssignResult.RejectedNotLive:
                     return Results.Conflict(new { error = "fill change only permitted in Live state (FR-23)" });
-                case FillAssignResult.OverMaxDepth:
+                case FillAssignResult.ExceedsMaxDepth:
                     // After BUILD the delay depth equals the fill length, so a fill longer than
                     // the channel's max depth is rejected.
                     return Results.BadRequest(new { error = "fill length exceeds channel maxDepthSeconds (AIR-3): the delay depth after BUILD equals the fill length" });
@@ -322,7 +322,7 @@ internal partial class Program
             doc.FreezeFill = false;
             doc.FillNdiSourceName = null; // an internal fill clears any NDI-fill choice
             db.Channels.Update(doc);
-            audit.Write(n, "SET_FILL", "rest", ActorOf(user), $"{{\"fillId\":\"{req.FillId}\"}}");
+            audit.Write(n, "SET_FILL", "rest", Actor(user), $"{{\"fillId\":\"{req.FillId}\"}}");
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -332,7 +332,7 @@ internal partial class Program
             var rt = channels.Get(n);
             if (rt is null) return Results.NotFound();
             // FR-23: fill assignment (incl. freeze) may only change in the Live state.
-            if (rt.TrySetFreeze() == FillAssignResult.NotLive)
+            if (rt.TrySetFreeze() == FillAssignResult.RejectedNotLive)
                 return Results.Conflict(new { error = "fill/freeze change only permitted in Live state (FR-23)" });
             var doc = db.Channels.FindById(n);
             doc.FreezeFill = true;
@@ -342,7 +342,7 @@ internal partial class Program
             // DelayMode as it is.
             doc.DelayMode = "toTime";
             db.Channels.Update(doc);
-            audit.Write(n, "SET_FREEZE", "rest", ActorOf(user), "{}");
+            audit.Write(n, "SET_FREEZE", "rest", Actor(user), "{}");
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -356,7 +356,7 @@ internal partial class Program
             // The name is trimmed, then must be between 1 and 200 characters. It has to match the
             // NDI source name exactly.
             if (name.Length is 0 or > 200) return Results.BadRequest(new { error = "sourceName is required (the exact NDI name, like the channel source)" });
-            if (rt.TryAssignNdiFill(name) == FillAssignResult.NotLive)
+            if (rt.TryAssignNdiFill(name) == FillAssignResult.RejectedNotLive)
                 return Results.Conflict(new { error = "fill change only permitted in Live state (FR-23)" });
             var doc = db.Channels.FindById(n);
             doc.FillNdiSourceName = name;
@@ -364,7 +364,7 @@ internal partial class Program
             doc.FreezeFill = false;
             doc.DelayMode = "toTime";
             db.Channels.Update(doc);
-            audit.Write(n, "SET_FILL_NDI", "rest", ActorOf(user), $"{{\"sourceName\":\"{name}\"}}");
+            audit.Write(n, "SET_FILL_NDI", "rest", Actor(user), $"{{\"sourceName\":\"{name}\"}}");
             bus.Publish("channels");
             return Results.Accepted();
         }
@@ -373,7 +373,7 @@ internal partial class Program
         {
             // The gate decides whether the command is accepted. Any outcome not listed below is
             // answered 202, so the command is queued and not yet done.
-            var outcome = commandGate.Enqueue(n, kind, "rest", ActorOf(user), out var state, out var error);
+            var outcome = commandGate.Enqueue(n, kind, "rest", Actor(user), out var state, out var error);
             return outcome switch
             {
                 ChannelCommandGate.Outcome.NotFound => Results.NotFound(),
@@ -385,10 +385,10 @@ internal partial class Program
         }
 
         internal IResult StartChannel(int n, ClaimsPrincipal user)
-            => SendChannelCommand(n, CommandKind.Start, user);
+            => SendChannelCommand(n, CommandKind.Build, user);
 
         internal IResult StopChannel(int n, ClaimsPrincipal user)
-            => SendChannelCommand(n, CommandKind.Stop, user);
+            => SendChannelCommand(n, CommandKind.Rollout, user);
 
         /// <summary>
         /// A dump is only sent when the body has confirm set to true. This guards against an
@@ -415,7 +415,7 @@ internal partial class Program
             // Seat usage and the seat limit are returned next to the encoder list.
             var (used, limit) = encode.SeatUsage();
             return Results.Ok(new { encoderLimit = limit, encodersUsed = used,
-                encoders = db.VideoEncoders.FindAll().OrderBy(e => e.Id).Select(e => EncoderRow(e, encode)).ToList() });
+                encoders = db.VideoEncoders.FindAll().OrderBy(e => e.Id).Select(e => VideoEncoderRowFor(e, encode)).ToList() });
         }
 
         internal IResult CreateVideoEncoder(CreateVideoEncoderRequest req, EncodeService encode, ClaimsPrincipal user)
@@ -426,9 +426,9 @@ internal partial class Program
             var doc = new VideoEncoderDoc { Name = name, Config = new EncodeConfig() };
             db.VideoEncoders.Insert(doc);
             // doc.Id is read after Insert, which LiteDB sets when it inserts the record.
-            audit.Write(0, "ENCODE_CREATED", "rest", ActorOf(user), $$"""{"encoder":{{doc.Id}},"name":"{{name}}"}""");
+            audit.Write(0, "ENCODE_CREATED", "rest", Actor(user), $$"""{"encoder":{{doc.Id}},"name":"{{name}}"}""");
             bus.Publish("videoEncoders");
-            return Results.Ok(EncoderRow(doc, encode));
+            return Results.Ok(VideoEncoderRowFor(doc, encode));
         }
 
         internal IResult GetVideoEncoder(int id, EncodeService encode)

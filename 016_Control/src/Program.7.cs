@@ -472,8 +472,8 @@ partial class Program
             // Deletion is refused while any live channel uses the fill, and the conflict lists
             // those channel names in sorted order.
             var assigned = channels.Channels.Values
-                .Where(rt => rt.Channel.Video?.FillId == id)
-                .Select(rt => rt.Channel.Name)
+                .Where(rt => rt.FillId == id)
+                .Select(rt => rt.Name)
                 .Order()
                 .ToList();
             if (assigned.Count > 0)

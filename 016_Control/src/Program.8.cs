@@ -7,46 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 internal partial class Program {
   private static void MapAdminEndpoints(WebApplication app, LicenseService license, ChannelManager channels,
       AuditService audit, Db db, ConfigChangeBus bus) {
-    // An empty AuthMode is reported as "internal".
-    app.MapGet("/api/users", () => Results.Ok(db.Users.FindAll().Select(u => new {
-      u.Id, u.Username, u.Role, u.CreatedAt, u.LastLogin, authMode = string.IsNullOrEmpty(u.AuthMode) ? "internal" : u.AuthMode,
-      roleOverride = u.RoleOverride
-    }))).RequireAuthorization("Admin");
-
-    app.MapPost("/api/users", (CreateUserRequest r, [FromServices] AuthService a, ClaimsPrincipal user) => {
-      // The username check and the insert are separate steps, so the conflict response covers
-      // sequential requests only.
-      if (db.Users.Exists(x => x.Username == r.Username))
-        return Results.Conflict(new { error = "username taken" });
-
-      if (r.Role is not ("admin" or "operator" or "viewer"))
-        return Results.BadRequest(new { error = "invalid role" });
-
-      var b =
-          new UserDoc {
-            Id = Guid.NewGuid().ToString("n"), Username = r.Username, Role = r.Role,
-            CreatedAt = DateTime.UtcNow
-          };
-
-      // The hash is computed after the document is built because HashPassword takes the user
-      // document as an argument.
-      b.PasswordHash = a.HashPassword(b, r.Password);
-      db.Users.Insert(b);
-      // Username and role are placed into the JSON audit text as they are, without escaping.
-      audit.Write(0, "USER_CREATE", "rest", ActorName(user), $"{{\"username\":\"{r.Username}\",\"role\":\"{r.Role}\"}}");
-      bus.Publish("users");
-      return Results.Ok(new { b.Id, b.Username, b.Role });
-    }).RequireAuthorization("Admin");
-
-    app.MapDelete("/api/users/{id}", (string id, ClaimsPrincipal user) => {
-      // The audit entry and the change notice are issued before the delete, so both happen even
-      // when the id is unknown and the response is 404.
-      audit.Write(0, "USER_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\"}}");
-      bus.Publish("users");
-      var b = db.Users.Delete(id);
-      return b ? Results.NoContent() : Results.NotFound();
-    }).RequireAuthorization("Admin");
-
     app.MapPut("/api/users/{id}/role", (string id, UserRoleRequest r, ClaimsPrincipal user) => {
       if (r.Role is not ("admin" or "operator" or "viewer"))
         return Results.BadRequest(new { error = "invalid role" });
@@ -98,7 +58,7 @@ internal partial class Program {
     }).RequireAuthorization("Admin");
 
     app.MapGet("/api/paneltokens", ([FromServices] PanelTokenService panelTokens) => panelTokens.List().Select(t => new {
-      t.Id, t.Label, t.Enabled, t.CreatedAt, t.LastSeenAt, t.LastChannel, t.LastIp
+      t.Id, t.Label, t.Enabled, t.CreatedAt, LastSeenAt = t.LastUsed, t.LastChannel, t.LastIp
     })).RequireAuthorization("Admin");
 
     app.MapPost("/api/paneltokens", (CreatePanelTokenRequest r, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) => {

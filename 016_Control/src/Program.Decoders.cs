@@ -25,7 +25,7 @@ internal partial class Program
                 await aenc.DisableAsync(id);
             }
             db.AudioEncoders.Delete(id);
-            audit.Write(0, "AENCODE_DELETED", "rest", ActorOf(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "AENCODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("audioEncoders");
             // Endpoints are reconciled after the delete so they follow the remaining encoders.
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
@@ -42,10 +42,10 @@ internal partial class Program
             db.AudioEncoders.Update(doc);
             if (req.Enabled) aenc.Enable(id);
             else await aenc.DisableAsync(id);
-            audit.Write(0, req.Enabled ? "AENCODE_ENABLE" : "AENCODE_DISABLE", "rest", ActorOf(user), $"{{\"id\":{id}}}");
+            audit.Write(0, req.Enabled ? "AENCODE_ENABLE" : "AENCODE_DISABLE", "rest", ActorName(user), $"{{\"id\":{id}}}");
             bus.Publish("audioEncoders");
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
-            return Results.Ok(AudioEncRow(doc, aenc));
+            return Results.Ok(AudioEncoderRowFor(doc, aenc));
         }
         internal async Task<IResult> SetAudioEncoderLicense(int id, EncodeLicenseRequest req, AudioEncodeService aenc, System.Security.Claims.ClaimsPrincipal user)
         {
@@ -65,7 +65,7 @@ internal partial class Program
             }
             doc.LicenseAssigned = req.Assigned;
             db.AudioEncoders.Update(doc);
-            audit.Write(0, "AENCODE_LICENSE", "rest", ActorOf(user),
+            audit.Write(0, "AENCODE_LICENSE", "rest", ActorName(user),
                 $"{{\"id\":{id},\"assigned\":{req.Assigned.ToString().ToLowerInvariant()}}}");
             bus.Publish("audioEncoders");
             // A disabled encoder keeps only the stored flag and is not re-evaluated here.
@@ -92,7 +92,7 @@ internal partial class Program
         internal IResult SetAudioEncoderProcessing(int id, AudioProcessingSettings req, AudioEncodeService aenc, System.Security.Claims.ClaimsPrincipal user)
         {
             if (db.AudioEncoders.FindById(id) == null) return Results.NotFound();
-            var (ok, err, live) = aenc.SetAudioProcessing(id, req, "rest", ActorOf(user));
+            var (ok, err, live) = aenc.SetAudioProcessing(id, req, "rest", ActorName(user));
             if (!ok) return Results.BadRequest(new { error = err });
             bus.Publish("audioEncoders");
             // "live" means the running encoder took the settings; otherwise they were only stored.
@@ -113,7 +113,7 @@ internal partial class Program
             if (dur < 0 || dur > 3600) return Results.BadRequest(new { error = "durationSec must be 0..3600 (0 = open-ended)" });
             // Input is validated first, so a malformed cue gets 400 even on a disabled encoder.
             if (!doc.Enabled) return Results.Conflict(new { error = "encoder is disabled" });
-            var (ok, err) = aenc.SendCue(id, action, dur, "rest", ActorOf(user));
+            var (ok, err) = aenc.SendCue(id, action, dur, "rest", ActorName(user));
             if (!ok) return Results.Conflict(new { error = err });
             return Results.Ok(new { action, durationSec = dur });
         }
@@ -126,7 +126,7 @@ internal partial class Program
             {
                 activations = au,
                 cap = ac,
-                decoders = db.AudioDecoders.FindAll().OrderBy(d => d.Id).Select(d => AudioDecRow(d, adec)).ToList(),
+                decoders = db.AudioDecoders.FindAll().OrderBy(d => d.Id).Select(d => AudioDecoderRowFor(d, adec)).ToList(),
             });
         }
         internal IResult CreateAudioDecoder(CreateAudioDecoderRequest req, AudioDecodeService adec, System.Security.Claims.ClaimsPrincipal user)
@@ -138,9 +138,9 @@ internal partial class Program
             // LiteDB fills in the int Id on insert, so the audit entry and the returned row use
             // the new id.
             db.AudioDecoders.Insert(doc);
-            audit.Write(0, "ADECODE_CREATED", "rest", ActorOf(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            audit.Write(0, "ADECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
             bus.Publish("audioDecoders");
-            return Results.Ok(AudioDecRow(doc, adec));
+            return Results.Ok(AudioDecoderRowFor(doc, adec));
         }
         internal IResult GetAudioDecoder(int id, AudioDecodeService adec)
         {
@@ -215,7 +215,7 @@ internal partial class Program
                 doc.DataOutputs = req.DataOutputs;
             }
             db.AudioDecoders.Update(doc);
-            audit.Write(0, "ADECODE_CONFIG", "rest", ActorOf(user),
+            audit.Write(0, "ADECODE_CONFIG", "rest", ActorName(user),
                 $"{{\"id\":{id},\"name\":\"{doc.Name}\",\"codec\":\"{cfg.Codec}\",\"listenPort\":{cfg.ListenPort}}}");
             bus.Publish("audioDecoders");
             // A disabled decoder takes the new config when it is next enabled.
@@ -223,7 +223,7 @@ internal partial class Program
             // Data channel endpoints are reconciled even when the decoder is disabled, since
             // outputs may have changed.
             dataChannels.Reconcile();
-            return Results.Ok(AudioDecRow(doc, adec));
+            return Results.Ok(AudioDecoderRowFor(doc, adec));
         }
         internal async Task<IResult> DeleteAudioDecoder(int id, AudioDecodeService adec, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user)
         {
@@ -233,7 +233,7 @@ internal partial class Program
             // flag says.
             await adec.DisableAsync(id);
             db.AudioDecoders.Delete(id);
-            audit.Write(0, "ADECODE_DELETED", "rest", ActorOf(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "ADECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("audioDecoders");
             dataChannels.Reconcile();
             return Results.Ok();
@@ -253,13 +253,13 @@ internal partial class Program
             // The flag is saved before the service starts or stops the decoder.
             doc.Enabled = req.Enabled;
             db.AudioDecoders.Update(doc);
-            audit.Write(0, req.Enabled ? "ADECODE_ENABLE" : "ADECODE_DISABLE", "rest", ActorOf(user),
+            audit.Write(0, req.Enabled ? "ADECODE_ENABLE" : "ADECODE_DISABLE", "rest", ActorName(user),
                 $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("audioDecoders");
             if (req.Enabled) adec.Enable(id);
             else await adec.DisableAsync(id);
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
-            return Results.Ok(AudioDecRow(doc, adec));
+            return Results.Ok(AudioDecoderRowFor(doc, adec));
         }
         internal async Task<IResult> SetAudioDecoderLicense(int id, EncodeLicenseRequest req, AudioDecodeService adec, System.Security.Claims.ClaimsPrincipal user)
         {
@@ -274,12 +274,12 @@ internal partial class Program
             doc.LicenseAssigned = req.Assigned;
             db.AudioDecoders.Update(doc);
             audit.Write(0, req.Assigned ? "ADECODE_LICENSE_ASSIGN" : "ADECODE_LICENSE_UNASSIGN", "rest",
-                ActorOf(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+                ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("audioDecoders");
             // A seat change on a running decoder is re-evaluated at once; a stopped one waits
             // until it is enabled.
             if (doc.Enabled) await adec.ReconfigureAsync(id);
-            return Results.Ok(AudioDecRow(doc, adec));
+            return Results.Ok(AudioDecoderRowFor(doc, adec));
         }
         internal IResult GetAudioDecoderStatus(int id, AudioDecodeService adec)
         {
@@ -307,7 +307,7 @@ internal partial class Program
         {
             // There is no lookup here; a missing decoder is recognised only by this exact error
             // text from the service. Changing that message turns 404 into 400.
-            var (ok, err, live) = adec.SetAudioProcessing(id, req, "rest", ActorOf(user));
+            var (ok, err, live) = adec.SetAudioProcessing(id, req, "rest", ActorName(user));
             if (!ok) return err == "unknown audio decoder" ? Results.NotFound() : Results.BadRequest(new { error = err });
             bus.Publish("audioDecoders");
             return Results.Ok(new { live });
@@ -319,7 +319,7 @@ internal partial class Program
             {
                 activations = au,
                 cap = ac,
-                decoders = db.VideoDecoders.FindAll().OrderBy(d => d.Id).Select(d => VideoDecRow(d, vdec)).ToList(),
+                decoders = db.VideoDecoders.FindAll().OrderBy(d => d.Id).Select(d => VideoDecoderRowFor(d, vdec)).ToList(),
             });
         }
         internal IResult CreateVideoDecoder(CreateVideoDecoderRequest req, VideoDecodeService vdec, System.Security.Claims.ClaimsPrincipal user)
@@ -329,9 +329,9 @@ internal partial class Program
             // The NDI name starts as the decoder name.
             var doc = new VideoDecoderDoc { Name = name, Config = new DecodeConfig { NdiName = name } };
             db.VideoDecoders.Insert(doc);
-            audit.Write(0, "VDECODE_CREATED", "rest", ActorOf(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            audit.Write(0, "VDECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
             bus.Publish("videoDecoders");
-            return Results.Ok(VideoDecRow(doc, vdec));
+            return Results.Ok(VideoDecoderRowFor(doc, vdec));
         }
         internal IResult GetVideoDecoder(int id, VideoDecodeService vdec)
         {

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Airlock.AudioEncode;
 using Airlock.Control;
+using Airlock.Control.Redundancy;
 using Airlock.Encode;
 using Airlock.Engine;
 using Airlock.Streaming.Aac;
@@ -15,7 +16,8 @@ using Microsoft.AspNetCore.Http;
 /// </summary>
 internal partial class Program
 {
-    public static void MapEncoderRoutes(WebApplication app, DataChannelEndpointService dataChannels)
+    public static void MapEncoderRoutes(WebApplication app, DataChannelEndpointService dataChannels, Db db, AuditService audit,
+        ConfigChangeBus bus, LicenseService license, Action<int> RecalcVideoLicenceFlags)
     {
         app.MapGet("/control/api/encoders/{id:int}/config", (int id) =>
         {
@@ -63,7 +65,7 @@ internal partial class Program
             var cfgErr = cfg.Validate();
             if (cfgErr != null) return Results.BadRequest(new { error = cfgErr });
             // a channel source must be a video-delay channel
-            if (cfg.SourceKind == "channel" && (db.Channels.FindById(cfg.SourceChannel) is not { Kind: ChannelKind.VideoDelay }))
+            if (cfg.SourceKind == "channel" && (db.Channels.FindById(cfg.SourceChannel) is not { Kind: ChannelKind.Video }))
                 return Results.BadRequest(new { error = $"sourceChannel {cfg.SourceChannel} is not a video delay channel" });
             if (req.Name is { } encoderName)
             {
@@ -90,7 +92,7 @@ internal partial class Program
             // recounted, and on line 82 the old one too when the source moved.
             RecalcVideoLicenceFlags(cfg.SourceChannel);
             if (prevSourceChannel > 0 && prevSourceChannel != cfg.SourceChannel) RecalcVideoLicenceFlags(prevSourceChannel);
-            audit.Write(0, "ENCODE_CONFIG", "rest", Actor(user),
+            audit.Write(0, "ENCODE_CONFIG", "rest", ActorName(user),
                 $"{{\"encoder\":{id},\"element\":\"{cfg.EncoderFactoryName()}\",\"out\":\"{(cfg.Transport == "udp" ? $"udp:{cfg.UdpHost}:{cfg.UdpPort}" : $"srt:{cfg.SrtMode}:{cfg.SrtPort}")}\"}}");
             bus.Publish("videoEncoders");
             // Runs after the store, the audit and the bus publish, so the pipeline reads the saved
@@ -112,7 +114,7 @@ internal partial class Program
             var sourceCh = doc.Config?.SourceKind == "channel" ? doc.Config.SourceChannel : 0;
             db.VideoEncoders.Delete(id);
             if (sourceCh > 0) RecalcVideoLicenceFlags(sourceCh);
-            audit.Write(0, "ENCODE_DELETED", "rest", Actor(user), $"{{\"encoder\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "ENCODE_DELETED", "rest", ActorName(user), $"{{\"encoder\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("videoEncoders");
             // The data-channel service is not injected into this handler, so it is resolved from
             // the app's services.
@@ -135,7 +137,7 @@ internal partial class Program
             // Enabling or disabling changes what feeds the source channel, so its licence flags
             // are recounted afterwards.
             if (doc.Config?.SourceKind == "channel") RecalcVideoLicenceFlags(doc.Config.SourceChannel);
-            audit.Write(0, req.Enabled ? "ENCODE_ENABLE" : "ENCODE_DISABLE", "rest", Actor(user), $"{{\"encoder\":{id}}}");
+            audit.Write(0, req.Enabled ? "ENCODE_ENABLE" : "ENCODE_DISABLE", "rest", ActorName(user), $"{{\"encoder\":{id}}}");
             bus.Publish("videoEncoders");
             return Results.Ok(encode.Status(id));
         });
@@ -157,7 +159,7 @@ internal partial class Program
             // When no pipeline is running the settings are only stored and picked up on the next
             // start; the reply's mode tells which happened.
             var pushed = encode.PushAudioProcessing(id, req);   // true when applied to a running pipeline
-            audit.Write(0, "ENCODE_AUDIO_PROCESSING", "rest", Actor(user),
+            audit.Write(0, "ENCODE_AUDIO_PROCESSING", "rest", ActorName(user),
                 $"{{\"encoder\":{id},\"enabled\":{req.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{req.GainDb}," +
                 $"\"eq\":{req.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{req.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{pushed.ToString().ToLowerInvariant()}}}");
             bus.Publish("videoEncoders");
@@ -180,7 +182,7 @@ internal partial class Program
             }
             doc.LicenseAssigned = req.Assigned;
             db.VideoEncoders.Update(doc);
-            audit.Write(0, req.Assigned ? "ENCODE_SEAT_ASSIGNED" : "ENCODE_SEAT_RELEASED", "rest", Actor(user), $"{{\"encoder\":{id}}}");
+            audit.Write(0, req.Assigned ? "ENCODE_SEAT_ASSIGNED" : "ENCODE_SEAT_RELEASED", "rest", ActorName(user), $"{{\"encoder\":{id}}}");
             bus.Publish("videoEncoders");
             // Reconfigured so a running encoder picks up the seat change.
             await encode.ReconfigureAsync(id);
@@ -196,7 +198,7 @@ internal partial class Program
             // returned as effective.
             ch.DelayLicenseAssigned = req.Assigned;
             db.Channels.Update(ch);
-            audit.Write(n, req.Assigned ? "DELAY_SEAT_ASSIGNED" : "DELAY_SEAT_RELEASED", "rest", Actor(user), "{}");
+            audit.Write(n, req.Assigned ? "DELAY_SEAT_ASSIGNED" : "DELAY_SEAT_RELEASED", "rest", ActorName(user), "{}");
             bus.Publish("channels");
             var kind = ch.Kind;
             return Results.Ok(new
@@ -209,16 +211,16 @@ internal partial class Program
     }
 
     /// <summary>Every audio encoder with its row state + the audio-encode seat usage.</summary>
-    public static void MapAudioEncoderRoutes(WebApplication app) =>
+    public static void MapAudioEncoderRoutes(WebApplication app, Db db) =>
     app.MapGet("/control/api/audio-encoders", (AudioEncodeService aenc) =>
     {
         var (used, seated) = aenc.SeatUsage();
-        var rows = db.AudioEncoders.FindAll().OrderBy(e => e.Id).Select(e => AudioEncoderRow(e, aenc)).ToList();
+        var rows = db.AudioEncoders.FindAll().OrderBy(e => e.Id).Select(e => AudioEncoderRowFor(e, aenc)).ToList();
         return Results.Ok(new { enabled = seated, used, rows });
     });
 
     /// <summary>Create a new (disabled, default-config) audio encoder with a trimmed 1–40 char name.</summary>
-    public static void CreateAudioEncoder(WebApplication app) =>
+    public static void CreateAudioEncoder(WebApplication app, Db db, AuditService audit, ConfigChangeBus bus) =>
     app.MapPost("/control/api/audio-encoders", (CreateAudioEncoderRequest req, AudioEncodeService aenc,
         System.Security.Claims.ClaimsPrincipal user) =>
     {
@@ -230,23 +232,23 @@ internal partial class Program
         var doc = new AudioEncoderDoc { Name = name, Config = new() };
         db.AudioEncoders.Insert(doc);
         // The id is read after Insert, which assigns it.
-        audit.Write(0, "AENCODE_CREATED", "rest", Actor(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+        audit.Write(0, "AENCODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
         bus.Publish("audioEncoders");
-        return Results.Ok(AudioEncoderRow(doc, aenc));
+        return Results.Ok(AudioEncoderRowFor(doc, aenc));
     });
 
     /// <summary>Which rendition profiles the console offers, with their supported sample rates, the per-rate
     /// bitrate ladder, and whether the active licence carries the <c>XHEAAC</c> feature. Publish still refuses
     /// xHE-AAC without the licence.</summary>
-    public static void MapAudioEncodeCodecCapabilityRoutes(WebApplication app) =>
+    public static void MapAudioEncodeCodecCapabilityRoutes(WebApplication app, LicenseService license) =>
         app.MapGet("/control/api/audio-encoders/codecs", () =>
         {
             var xheLicensed = license.HasFeature("XHEAAC");
             var rows = new[]
             {
-                ("aacLc", CodecProfile.AacLc),
-                ("heV1", CodecProfile.HeAacV1),
-                ("heV2", CodecProfile.HeAacV2),
+                ("aacLc", CodecProfile.AAClc),
+                ("heV1", CodecProfile.HE_AAC),
+                ("heV2", CodecProfile.HEv2_AAC),
                 ("xheAac", CodecProfile.XheAac),
             }.Select(p => new
             {
@@ -265,7 +267,7 @@ internal partial class Program
 
     /// <summary>One encoder's named config: source, renditions, silence detection, the egress outputs and the
     /// auto-cue. Secrets (stream keys, passwords, s3 secret key) are set-only and surface as a bare flag.</summary>
-    public static void MapAudioEncoderConfigReadRoute(WebApplication app) =>
+    public static void MapAudioEncoderConfigReadRoute(WebApplication app, Db db) =>
     app.MapGet("/control/api/audio-encoders/{id:int}/config", (int id) =>
     {
         var doc = db.AudioEncoders.FindById(id);
@@ -315,7 +317,7 @@ internal partial class Program
 
     /// <summary>Update one encoder's named config. Invalid → 400 with the reason; the LicenseAssigned seat bit
     /// is not touched by this editor. A running encoder is reconfigured in place.</summary>
-    public static void MapAudioEncoderConfigWriteRoute(WebApplication app) =>
+    public static void MapAudioEncoderConfigWriteRoute(WebApplication app, Db db, AuditService audit, ConfigChangeBus bus, LicenseService license) =>
     app.MapPut("/control/api/audio-encoders/{id:int}/config", async (int id, UpdateAudioEncoderRequest req,
         AudioEncodeService aenc, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user) =>
     {
@@ -382,7 +384,7 @@ internal partial class Program
             doc.DataInputs = dataInputs;
         }
         db.AudioEncoders.Update(doc);
-        audit.Write(0, "AENCODE_CONFIG", "rest", Actor(user),
+        audit.Write(0, "AENCODE_CONFIG", "rest", ActorName(user),
             $"{{\"id\":{id},\"sourceKind\":\"{cfg.SourceKind}\",\"renditions\":{cfg.Renditions.Count}}}");
         bus.Publish("audioEncoders");
         // a running encoder re-publishes the new config before the response is returned
@@ -390,11 +392,11 @@ internal partial class Program
         // Reconciled after the store so data inputs and GPIO changes take effect whether or not
         // the encoder runs.
         dataChannels.Reconcile();
-        return Results.Ok(AudioEncoderRow(doc, aenc));
+        return Results.Ok(AudioEncoderRowFor(doc, aenc));
     });
 
     /// <summary>The in-band metadata input status for one audio encoder.</summary>
-    public static void MapAudioEncoderDataInputStatusRoute(WebApplication app) =>
+    public static void MapAudioEncoderDataInputStatusRoute(WebApplication app, Db db) =>
     app.MapGet("/control/api/audio-encoders/{id:int}/data-inputs/status", (int id, DataChannelEndpointService dataChannels) =>
     {
         var doc = db.AudioEncoders.FindById(id);

@@ -1,3 +1,4 @@
+extern alias oidc;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using Airlock.Control;
@@ -184,7 +185,7 @@ public sealed class AuthTests : IDisposable
     [Fact]
     public async Task Oidc_CodeFlowAgainstStandInProvider_SignsInMappedUser()
     {
-        await using var idp = new OidcStandIn.OidcStandInProvider { Username = "erin", Groups = new[] { "airlock-admins" } };
+        await using var idp = new oidc::OidcStandIn.OidcStandInProvider { Username = "erin", Groups = new[] { "airlock-admins" } };
         await idp.StartAsync();
         var auth = NewAuth();
         var oidc = new OidcService(_db, auth);

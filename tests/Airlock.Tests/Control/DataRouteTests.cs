@@ -13,9 +13,13 @@ namespace Airlock.Tests.Control;
 /// Data receivers and routes through the program's HTTP API, with the receivers' and senders'
 /// sockets on 127.0.0.1.
 /// </summary>
-public sealed class DataRouteTests : IClassFixture<DataRouteTests.App>
+public sealed class DataRouteTests
 {
-    public sealed class App : WebApplicationFactory<Program>
+    // Program is internal, so the factory is a private nested class shared through a static field
+    // rather than a class fixture; the program runs until the test process ends.
+    private static readonly Lazy<App> Shared = new(() => new App());
+
+    private sealed class App : WebApplicationFactory<Program>
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("airlock-data-").FullName;
 
@@ -33,9 +37,7 @@ public sealed class DataRouteTests : IClassFixture<DataRouteTests.App>
         }
     }
 
-    private readonly App _app;
-
-    public DataRouteTests(App app) => _app = app;
+    private readonly App _app = Shared.Value;
 
     private static int FreePort(SocketType type)
     {

@@ -83,9 +83,9 @@ public sealed class ChannelLockService
         if (!_followersOf.TryGetValue(leaderId, out var fs)) return;
         var mapped = ev switch
         {
-            ChannelEvent.TakeAccepted => (video: CommandKind.Take, audio: AudioCommandKind.Take),
-            ChannelEvent.BreakStarted => (video: CommandKind.Break, audio: AudioCommandKind.Break),
-            ChannelEvent.FreezeStarted => (video: CommandKind.Freeze, audio: AudioCommandKind.Freeze),
+            ChannelEvent.TakeAccepted => (video: CommandKind.Build, audio: AudioCommandKind.Take),
+            ChannelEvent.BreakStarted => (video: CommandKind.Dump, audio: AudioCommandKind.Break),
+            ChannelEvent.FreezeStarted => (video: CommandKind.Build, audio: AudioCommandKind.Freeze),
             _ => ((CommandKind video, AudioCommandKind audio)?)null,
         };
         // Events other than take, break and freeze end here with no dispatch.
@@ -174,18 +174,18 @@ public sealed class ChannelLockService
             else switch (kind)
             { // video follower: ride the audio switch's video equivalent
                 case AudioCommandKind.Take:
-                    EnqueueVideo?.Invoke(followerId, CommandKind.Take, Source, Principal(leaderId));
+                    EnqueueVideo?.Invoke(followerId, CommandKind.Build, Source, Principal(leaderId));
                     break;
                 case AudioCommandKind.Hold:
-                // Hold and Freeze both become a video Freeze.
+                // Hold and Freeze both become a video Build (a frozen or filled build).
                 case AudioCommandKind.Freeze:
-                    EnqueueVideo?.Invoke(followerId, CommandKind.Freeze, Source, Principal(leaderId));
+                    EnqueueVideo?.Invoke(followerId, CommandKind.Build, Source, Principal(leaderId));
                     break;
                 case AudioCommandKind.Silence:
-                // Silence, Dump and Break all become a video Break.
+                // Silence, Dump and Break all become a video Dump.
                 case AudioCommandKind.Dump:
                 case AudioCommandKind.Break:
-                    EnqueueVideo?.Invoke(followerId, CommandKind.Break, Source, Principal(leaderId));
+                    EnqueueVideo?.Invoke(followerId, CommandKind.Dump, Source, Principal(leaderId));
                     break;
                 case AudioCommandKind.SetLiveCensor:
                 case AudioCommandKind.SetClipCensor:

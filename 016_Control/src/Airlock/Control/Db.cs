@@ -48,7 +48,7 @@ public sealed class Db : IDisposable
     {
         _path = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        Database = new LiteDatabase(new ConnectionString { Filename = _path, Connection = ConnectionType.Shared });
+        Database = new LiteDatabase(new ConnectionString { Filename = _path, Connection = ConnectionType.Direct });
 
         Channels = Database.GetCollection<ChannelDoc>("channels");
         Users = Database.GetCollection<UserDoc>("users");

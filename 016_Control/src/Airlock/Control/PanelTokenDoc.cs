@@ -12,4 +12,8 @@ public class PanelTokenDoc
     public bool Enabled { get; set; } = true;
     public DateTime CreatedAt { get; set; }
     public DateTime? LastUsed { get; set; }
+    /// <summary>The channel of the token's last panel command; null until one is sent.</summary>
+    public int? LastChannel { get; set; }
+    /// <summary>The peer address of the token's last successful auth.</summary>
+    public string? LastIp { get; set; }
 }

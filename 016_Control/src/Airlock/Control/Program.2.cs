@@ -15,7 +15,7 @@ internal partial class Program
         {
             var doc = db.Channels.FindById(n);
             if (doc is null) return Results.NotFound();
-            if (doc.Kind != ChannelKind.VideoDelay) return Results.BadRequest(new { error = "aux tracks apply to video delay channels" });
+            if (doc.Kind != ChannelKind.Video) return Results.BadRequest(new { error = "aux tracks apply to video delay channels" });
             var bad = AuxAudioTrack.ValidateList(req);
             if (bad is not null) return Results.BadRequest(new { error = bad });
             // Only tracks sourced from "io" name an audio IO object. Other sources skip these
@@ -46,7 +46,7 @@ internal partial class Program
             // subscribers see the new list.
             doc.AuxAudioTracks = req;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_AUX_TRACKS", "rest", Subj(user),
+            audit.Write(n, "SET_AUX_TRACKS", "rest", ActorName(user),
                 "{\"tracks\":[" + string.Join(',', req.Select(t => $"\"{t.Name}\"")) + "]}");
             bus.Publish("channels");
             // Returns 202 because the change takes effect when the runtime has restarted.
@@ -67,7 +67,7 @@ internal partial class Program
         {
             var doc = db.Channels.FindById(n);
             if (doc is null) return Results.NotFound();
-            if (doc.Kind != ChannelKind.VideoDelay) return Results.BadRequest(new { error = "audio track policies apply to video delay channels" });
+            if (doc.Kind != ChannelKind.Video) return Results.BadRequest(new { error = "audio track policies apply to video delay channels" });
             // After the shape check, each "replaced" group must name an aux track that is already
             // defined. So the aux tracks must be set before policies that refer to them.
             var bad = NdiAudioTrackPolicy.ValidateList(req);
@@ -84,7 +84,7 @@ internal partial class Program
             }
             doc.AudioTrackPolicies = req;
             db.Channels.Update(doc);
-            audit.Write(n, "SET_AUDIO_TRACK_POLICIES", "rest", Subj(user),
+            audit.Write(n, "SET_AUDIO_TRACK_POLICIES", "rest", ActorName(user),
                 "{\"groups\":[" + string.Join(',', req.Select(g => $"\"{g.BaseChannel + 1}+{g.Channels}:{g.Policy}\"")) + "]}");
             bus.Publish("channels");
             channels.RestartRuntime(n);
@@ -106,11 +106,11 @@ internal partial class Program
             // audited, with the attempted command and the leader.
             if (leader is not null)
             {
-                audit.Write(n, $"CMD_REFUSED_LOCKED", "rest", Subj(user), $"{{\"command\":\"slate{cmd}\",\"leader\":{leader}}}");
+                audit.Write(n, $"CMD_REFUSED_LOCKED", "rest", ActorName(user), $"{{\"command\":\"slate{cmd}\",\"leader\":{leader}}}");
                 return Results.Json(new { error = "ERR_LOCKED", detail = $"channel locked to channel {leader}" }, statusCode: 403);
             }
             // The command is audited before it is applied.
-            audit.Write(n, cmd == "on" ? "SLATE_ON" : "SLATE_OFF", "rest", Subj(user), "{}");
+            audit.Write(n, cmd == "on" ? "SLATE_ON" : "SLATE_OFF", "rest", ActorName(user), "{}");
             rt.SetSlateActive(cmd == "on");
             return Results.Accepted();
         }
@@ -135,10 +135,10 @@ internal partial class Program
                     recvGroups = s.Ndi?.RecvGroups ?? "",
                     discovery = s.Ndi?.Discovery ?? "",
                     extraIps = s.Ndi?.ExtraIps ?? "",
-                    rudpSend = Flip(s.Ndi?.RudpSend), rudpRecv = Flip(s.Ndi?.RudpRecv),
-                    tcpSend = Flip(s.Ndi?.TcpSend), tcpRecv = Flip(s.Ndi?.TcpRecv),
-                    unicastSend = Flip(s.Ndi?.UnicastSend), unicastRecv = Flip(s.Ndi?.UnicastRecv),
-                    multicastSend = Flip(s.Ndi?.MulticastSend), multicastRecv = Flip(s.Ndi?.MulticastRecv),
+                    rudpSend = TriStateText(s.Ndi?.RudpSend), rudpRecv = TriStateText(s.Ndi?.RudpRecv),
+                    tcpSend = TriStateText(s.Ndi?.TcpSend), tcpRecv = TriStateText(s.Ndi?.TcpRecv),
+                    unicastSend = TriStateText(s.Ndi?.UnicastSend), unicastRecv = TriStateText(s.Ndi?.UnicastRecv),
+                    multicastSend = TriStateText(s.Ndi?.MulticastSend), multicastRecv = TriStateText(s.Ndi?.MulticastRecv),
                     multicastTtl = s.Ndi?.MulticastSendTtl,
                     multicastSendNetmask = s.Ndi?.MulticastSendNetmask ?? "",
                     multicastSendNetprefix = s.Ndi?.MulticastSendNetprefix ?? "",

@@ -22,7 +22,7 @@ internal partial class Program
             // The webhook is sent for real and its outcome is audited either way. A failure comes
             // back as a 400 carrying the mailer's error text.
             var error = await mailer.SendWebhookTestAsync(group);
-            audit.Write(0, error == null ? "WEBHOOK_TEST_OK" : "WEBHOOK_TEST_FAILED", "rest", UserName(user),
+            audit.Write(0, error == null ? "WEBHOOK_TEST_OK" : "WEBHOOK_TEST_FAILED", "rest", ActorName(user),
                 JsonSerializer.Serialize(new { name = group.Name, url = group.WebhookUrl, error }));
             return error == null ? Results.Ok(new { ok = true }) : Results.BadRequest(new { error = error });
         }
@@ -40,7 +40,7 @@ internal partial class Program
                 channels.Get(doc.Id)?.SetAlertGroups(doc.AlertGroupIds);
                 channels.Get(doc.Id)?.SetAlarmAlertGroups(doc.AlarmAlertGroupIds);
             }
-            audit.Write(0, "ALERT_GROUP_DELETE", "rest", UserName(user), "{\"id\":\"" + id + "\"}");
+            audit.Write(0, "ALERT_GROUP_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
             bus.Publish("alertGroups");
             bus.Publish("channels");
             if (!db.AlertGroups.Delete(id)) return Results.NotFound();
@@ -77,7 +77,7 @@ internal partial class Program
                 db.LwrpGpiMappings.InsertBulk(LwrpGpiResolver.DefaultTemplate(device.Id,
                     db.Channels.FindAll().Select(c => c.Id).OrderBy(c => c)));
 
-            audit.Write(0, "LWRP_DEVICE_ADD", "rest", UserName(user),
+            audit.Write(0, "LWRP_DEVICE_ADD", "rest", ActorName(user),
                 $"{{\"id\":\"{device.Id}\",\"name\":\"{device.Name}\",\"endpoint\":\"{device.IpAddress}:{device.Port}\"}}");
             bus.Publish("lwrpDevices");
             bus.Publish("lwrpGpiMappings");
@@ -152,7 +152,7 @@ internal partial class Program
             db.LwrpGpiMappings.Insert(mapping);
 
             var scriptPart = mapping.ScriptId is int sid ? $",\"scriptId\":{sid}" : "";
-            audit.Write(req.ChannelId, "LWRP_GPI_MAP_ADD", "rest", UserName(user),
+            audit.Write(req.ChannelId, "LWRP_GPI_MAP_ADD", "rest", ActorName(user),
                 $"{{\"id\":\"{mapping.Id}\",\"pin\":\"{mapping.Port}.{mapping.PinIndex + 1}\",\"command\":\"{mapping.Command}\"{scriptPart}}}");
             bus.Publish("lwrpGpiMappings");
             return Results.Ok(new { id = mapping.Id });
@@ -161,7 +161,7 @@ internal partial class Program
         internal IResult DeleteGpiMapping(string id, ClaimsPrincipal user)
         {
             if (!db.LwrpGpiMappings.Delete(id)) return Results.NotFound();
-            audit.Write(0, "LWRP_GPI_MAP_DELETE", "rest", UserName(user), "{\"id\":\"" + id + "\"}");
+            audit.Write(0, "LWRP_GPI_MAP_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
             bus.Publish("lwrpGpiMappings");
             return Results.NoContent();
         }
@@ -247,7 +247,7 @@ internal partial class Program
             if (!lwrpStore.TryUpsertGpoMapping(mapping, out var conflict))
                 return Results.Conflict(new { error = conflict });
 
-            audit.Write(req.ChannelId ?? 0, "LWRP_GPO_MAP_ADD", "rest", UserName(user),
+            audit.Write(req.ChannelId ?? 0, "LWRP_GPO_MAP_ADD", "rest", ActorName(user),
                 $"{{\"id\":\"{mapping.Id}\",\"pin\":\"{mapping.Port}.{mapping.PinIndex + 1}\",\"source\":\"{mapping.Source}\",\"mode\":\"{mapping.Mode}\"}}");
             bus.Publish("lwrpGpoMappings");
             // Converge runs after the mapping is stored, so the driver can start driving the new
@@ -259,7 +259,7 @@ internal partial class Program
         internal IResult DeleteGpoMapping(string id, ClaimsPrincipal user)
         {
             if (!db.LwrpGpoMappings.Delete(id)) return Results.NotFound();
-            audit.Write(0, "LWRP_GPO_MAP_DELETE", "rest", UserName(user), "{\"id\":\"" + id + "\"}");
+            audit.Write(0, "LWRP_GPO_MAP_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
             bus.Publish("lwrpGpoMappings");
             return Results.NoContent();
         }
@@ -268,7 +268,7 @@ internal partial class Program
         {
             if (req.PinIndex is < 0 or > 4 || req.Port < 1)
                 return Results.BadRequest(new { error = "invalid pin/port" });
-            var (ok, error) = gpoDriver.SetManual(req.DeviceId, req.Port, req.PinIndex, req.High, req.Override, UserName(user));
+            var (ok, error) = gpoDriver.SetManual(req.DeviceId, req.Port, req.PinIndex, req.High, req.Override, ActorName(user));
             if (!ok)
                 return error.Contains("owned")
                     ? Results.Conflict(new { error = error })
@@ -277,7 +277,7 @@ internal partial class Program
         }
 
         internal IResult ReleaseGpoOverride(LwrpGpoSetRequest req, ClaimsPrincipal user) =>
-            gpoDriver.ReleaseOverride(req.DeviceId, req.Port, req.PinIndex, UserName(user))
+            gpoDriver.ReleaseOverride(req.DeviceId, req.Port, req.PinIndex, ActorName(user))
                 ? Results.Ok(new { ok = true })
                 : Results.NotFound(new { error = "no override held" });
 
@@ -296,7 +296,7 @@ internal partial class Program
             // Nothing is audited when the device is not connected and the send fails.
             if (!lwrp.TrySend(req.DeviceId, $"GPO {req.Port} {pattern}"))
                 return Results.BadRequest(new { error = "device not connected" });
-            audit.Write(0, "LWRP_GPI_SIMULATE", "rest", UserName(user),
+            audit.Write(0, "LWRP_GPI_SIMULATE", "rest", ActorName(user),
                 $"{{\"device\":\"{req.DeviceId}\",\"pin\":\"{req.Port}.{req.PinIndex + 1}\",\"level\":\"{(req.High ? "high" : "low")}\"}}");
             return Results.Ok(new { ok = true });
         }
@@ -324,7 +324,7 @@ internal partial class Program
             if (error != null) return Results.BadRequest(new { error = error });
 
             db.LwrpRoutingRules.Insert(rule);
-            audit.Write(0, "LWRP_ROUTE_ADD", "rest", UserName(user),
+            audit.Write(0, "LWRP_ROUTE_ADD", "rest", ActorName(user),
                 $"{{\"id\":\"{rule.Id}\",\"src\":\"{rule.SourceDeviceId}\",\"dst\":\"{rule.DestDeviceId}\",\"count\":{rule.Count},\"offset\":{rule.Offset},\"mode\":\"{rule.AddressMode}\"}}");
             bus.Publish("lwrpRoutingRules");
             // The rule is applied at once, not after its first reassert interval. The warning
@@ -358,7 +358,7 @@ internal partial class Program
             if (error != null) return Results.BadRequest(new { error = error });
 
             db.LwrpRoutingRules.Update(rule);
-            audit.Write(0, "LWRP_ROUTE_UPDATE", "rest", UserName(user),
+            audit.Write(0, "LWRP_ROUTE_UPDATE", "rest", ActorName(user),
                 $"{{\"id\":\"{id}\",\"enabled\":{(rule.Enabled ? "true" : "false")}}}");
             bus.Publish("lwrpRoutingRules");
             // Only an enabled rule is re-applied on update.
@@ -369,7 +369,7 @@ internal partial class Program
         internal IResult DeleteRoutingRule(string id, ClaimsPrincipal user)
         {
             if (!db.LwrpRoutingRules.Delete(id)) return Results.NotFound();
-            audit.Write(0, "LWRP_ROUTE_DELETE", "rest", UserName(user), "{\"id\":\"" + id + "\"}");
+            audit.Write(0, "LWRP_ROUTE_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
             bus.Publish("lwrpRoutingRules");
             return Results.NoContent();
         }
@@ -395,7 +395,7 @@ internal partial class Program
             device.Enabled = req.Enabled;
             db.LwrpDevices.Update(device);
 
-            audit.Write(0, "LWRP_DEVICE_UPDATE", "rest", UserName(user),
+            audit.Write(0, "LWRP_DEVICE_UPDATE", "rest", ActorName(user),
                 $"{{\"id\":\"{id}\",\"enabled\":{(device.Enabled ? "true" : "false")}}}");
             bus.Publish("lwrpDevices");
             // Reconcile runs after the update, so a changed endpoint, password or enabled flag
@@ -410,7 +410,7 @@ internal partial class Program
             // The cascade also removes data tied to the device. That is why all four topics are
             // published afterwards.
             lwrpStore.DeleteDeviceCascade(id);
-            audit.Write(0, "LWRP_DEVICE_DELETE", "rest", UserName(user), "{\"id\":\"" + id + "\"}");
+            audit.Write(0, "LWRP_DEVICE_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
             bus.Publish("lwrpDevices");
             bus.Publish("lwrpGpiMappings");
             bus.Publish("lwrpGpoMappings");

@@ -61,7 +61,7 @@ internal partial class Program
             }
             doc.Config = cfg;
             db.VideoDecoders.Update(doc);
-            audit.Write(0, "VDECODE_CONFIG", "rest", Username(user),
+            audit.Write(0, "VDECODE_CONFIG", "rest", ActorName(user),
                 $"{{\"id\":{id},\"name\":\"{doc.Name}\",\"srt\":\"{cfg.SrtMode}:{cfg.SrtHost}:{cfg.SrtPort}\",\"ndi\":\"{cfg.NdiName}\"}}");
             bus.Publish("videoDecoders");
             // Only enabled decoders are reconfigured live. A disabled decoder picks up the new
@@ -70,7 +70,7 @@ internal partial class Program
             // Reconcile runs even when nothing about the data outputs changed, so endpoint state
             // always follows the stored decoders.
             dataChannels.Reconcile();
-            return Results.Ok(ToRow(doc, vdec));
+            return Results.Ok(VideoDecoderRowFor(doc, vdec));
         });
 
         app.MapDelete("/api/v1/video-decoders/{id:int}", async (int id, VideoDecodeService vdec, ClaimsPrincipal user) =>
@@ -81,7 +81,7 @@ internal partial class Program
             // down while its config still exists.
             await vdec.DisableAsync(id);
             db.VideoDecoders.Delete(id);
-            audit.Write(0, "VDECODE_DELETED", "rest", Username(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "VDECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("videoDecoders");
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
             return Results.Ok();
@@ -99,12 +99,12 @@ internal partial class Program
                 if (verr != null) return Results.BadRequest(new { error = $"cannot enable: {verr}" });
             }
             doc.Enabled = req.Enabled; db.VideoDecoders.Update(doc);
-            audit.Write(0, req.Enabled ? "VDECODE_ENABLE" : "VDECODE_DISABLE", "rest", Username(user),
+            audit.Write(0, req.Enabled ? "VDECODE_ENABLE" : "VDECODE_DISABLE", "rest", ActorName(user),
                 $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("videoDecoders");
             if (req.Enabled) vdec.Enable(id); else await vdec.DisableAsync(id);
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
-            return Results.Ok(ToRow(doc, vdec));
+            return Results.Ok(VideoDecoderRowFor(doc, vdec));
         });
 
         app.MapPost("/api/v1/video-decoders/{id:int}/license", async (int id, EncodeLicenseRequest req, VideoDecodeService vdec, ClaimsPrincipal user) =>
@@ -121,12 +121,12 @@ internal partial class Program
                 if (used >= cap) return Results.Conflict(new { error = $"all {cap} VDECODE seat(s) are assigned" });
             }
             doc.LicenseAssigned = req.Assigned; db.VideoDecoders.Update(doc);
-            audit.Write(0, req.Assigned ? "VDECODE_LICENSE_ASSIGN" : "VDECODE_LICENSE_UNASSIGN", "rest", Username(user),
+            audit.Write(0, req.Assigned ? "VDECODE_LICENSE_ASSIGN" : "VDECODE_LICENSE_UNASSIGN", "rest", ActorName(user),
                 $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("videoDecoders");
             // A running decoder is reconfigured so the licence change takes effect immediately.
             if (doc.Enabled) await vdec.ReconfigureAsync(id);
-            return Results.Ok(ToRow(doc, vdec));
+            return Results.Ok(VideoDecoderRowFor(doc, vdec));
         });
 
         // --- per-decoder status ---
@@ -153,11 +153,11 @@ internal partial class Program
 
         app.MapGet("/api/v1/monitoring/audio-delay", (AudioDelayService audioDelay) => Results.Ok(
             db.Channels.FindAll().Where(c => c.Kind == ChannelKind.Audio).OrderBy(c => c.Id)
-              .Select(c => new { channelId = c.Id, name = c.Name, enabled = c.Audio.Enabled,
-                                  config = c.Audio.Delay, status = audioDelay.Status(c.Id),
-                                  showAlarm = c.Audio.Enabled && AlarmThresholds.For(c.Audio.Delay.PipelineSerializerJitterThresholdUs).backlog && alarmOverlay.IsVisible(c.Id, c.Name, "ALARM_AO_STALL", audioDelay.Status(c.Id).PipelineSerializerJitterBreachSinceUtc ?? DateTime.UtcNow),
-                                  audioIoInId = c.Audio.AudioIoInId, audioIoOutId = c.Audio.AudioIoOutId,
-                                  preferLowestChannelCount = c.Audio.PreferLowestChannelCount })));
+              .Select(c => new { channelId = c.Id, name = c.Name, enabled = c.Enabled,
+                                  config = c.Audio, status = audioDelay.Status(c.Id),
+                                  showAlarm = c.Enabled && audioDelay.Status(c.Id).Alarm && alarmOverlay.IsVisible(c.Id, c.Name, AudioDelayService.Alarm, audioDelay.Status(c.Id).AlarmSinceUtc ?? DateTime.UtcNow),
+                                  audioIoInId = c.Audio?.AudioIoInId, audioIoOutId = c.Audio?.AudioIoOutId,
+                                  preferLowestChannelCount = c.Audio?.PreferLowestChannelCount ?? false })));
 
         // --- Audio IO (sound card) registry ---
         app.MapGet("/api/v1/audio-io", (AudioIoRegistry registry) =>
@@ -188,7 +188,7 @@ internal partial class Program
             {
                 // Priority follows loop order: delay input first, then video channel monitors,
                 // then encoders. The first live meter found wins.
-                foreach (var ch in db.Channels.FindAll().Where(c => c.Kind == ChannelKind.Audio && string.Equals(c.Audio.DeviceBackend, "io", StringComparison.OrdinalIgnoreCase) && c.Audio.AudioIoInId == id))
+                foreach (var ch in db.Channels.FindAll().Where(c => c.Kind == ChannelKind.Audio && string.Equals(c.Audio?.DeviceBackend, "io", StringComparison.OrdinalIgnoreCase) && c.Audio?.AudioIoInId == id))
                 {
                     var dm = audioDelay.MeterFor(ch.Id, "in");
                     if (dm != null) return Results.Ok(new { available = true, source = "delay", name = (string?)null, ownerId = ch.Id, input = "in", snapshot = dm.Snapshot() });
@@ -224,31 +224,9 @@ internal partial class Program
             try
             {
                 var statusOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                // Each status file a child writes adds one endpoint row.
                 void ReadEndpoints(string path, string docId, Func<string> nameOf, string role, bool seated)
-                {
-                    try
-                    {
-                        // A missing, unreadable or empty status file adds no endpoint. Only the
-                        // first media endpoint in each file is reported.
-                        if (JsonSerializer.Deserialize<Aes67EngineStatus>(File.ReadAllText(path), statusOptions)?.Aemedia is not { Count: > 0 } eps) return;
-                        endpoints.Add(new
-                        {
-                            docId,
-                            name = nameOf(),
-                            role,
-                            seated,
-                            boundIp = eps[0].BoundIp,
-                            configuredIp = eps[0].ConfiguredIp,
-                            requestedIp = eps[0].RequestedIp,
-                            auto = eps[0].AutoSelectInterface,
-                            granted = eps[0].Lease,
-                            steeringEol = eps[0].SteeringEol,
-                            switchReason = eps[0].SwitchReason,
-                            switchedAtMs = eps[0].SwitchedAtMs,
-                        });
-                    }
-                    catch { }
-                }
+                    => AddAes67Endpoint(path, docId, nameOf, role, seated, endpoints, statusOptions);
                 // A missing "audio" directory yields no receive endpoints rather than an
                 // exception.
                 foreach (var file in Directory.Exists("audio") ? Directory.GetFiles("audio", "aes67-*.status.json") : Array.Empty<string>())
@@ -326,7 +304,7 @@ internal partial class Program
             if (db.AudioIo.FindAll().Any(d => d.Name.Equals(req.Name, StringComparison.OrdinalIgnoreCase)))
                 return Results.BadRequest(new { error = "an audio IO object with that name already exists" });
             db.AudioIo.Insert(req);
-            audit.Write(0, "AUDIO_IO_CREATE", "rest", Username(user), $"{{\"id\":\"{req.Id}\",\"name\":\"{req.Name}\",\"direction\":\"{req.Direction}\"}}");
+            audit.Write(0, "AUDIO_IO_CREATE", "rest", ActorName(user), $"{{\"id\":\"{req.Id}\",\"name\":\"{req.Name}\",\"direction\":\"{req.Direction}\"}}");
             bus.Publish("audioIo");
             return Results.Ok(req);
         });
@@ -345,7 +323,7 @@ internal partial class Program
             if (db.AudioIo.FindAll().Any(d => d.Id != id && d.Name.Equals(req.Name, StringComparison.OrdinalIgnoreCase)))
                 return Results.BadRequest(new { error = "an audio IO object with that name already exists" });
             db.AudioIo.Update(req);
-            audit.Write(0, "AUDIO_IO_UPDATE", "rest", Username(user), $"{{\"id\":\"{id}\",\"name\":\"{req.Name}\",\"claimed\":{(registry.IsClaimed(id) ? "true" : "false")}}}");
+            audit.Write(0, "AUDIO_IO_UPDATE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":\"{req.Name}\",\"claimed\":{(registry.IsClaimed(id) ? "true" : "false")}}}");
             bus.Publish("audioIo");
             // An update is allowed even while the object is claimed. The claimed state is recorded
             // in the audit entry so the effect on running consumers can be traced.
@@ -359,7 +337,7 @@ internal partial class Program
             // A claimed object cannot be deleted, so no running pipeline loses its device.
             if (registry.IsClaimed(id)) return Results.BadRequest(new { error = "audio IO object is in use — release its consumers first" });
             db.AudioIo.Delete(id);
-            audit.Write(0, "AUDIO_IO_DELETE", "rest", Username(user), $"{{\"id\":\"{id}\",\"name\":\"{existing.Name}\"}}");
+            audit.Write(0, "AUDIO_IO_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":\"{existing.Name}\"}}");
             bus.Publish("audioIo");
             return Results.Accepted();
         });
@@ -388,7 +366,7 @@ internal partial class Program
                     return Results.BadRequest(new { error = "the input and output IO objects must be on the same sound card" });
             }
             await audioDelay.SetConfigAsync(n, req);
-            audit.Write(n, "AUDIO_CONFIG", "rest", Username(user), "{}");
+            audit.Write(n, "AUDIO_CONFIG", "rest", ActorName(user), "{}");
             bus.Publish("channels");
             return Results.Ok(audioDelay.Status(n));
         });
@@ -401,29 +379,38 @@ internal partial class Program
             // delay engine.
             if (doc.Kind != ChannelKind.Audio) return Results.BadRequest(new { error = "not an audio channel" });
             await audioDelay.SetEnabledAsync(n, req.Enabled);
-            audit.Write(n, req.Enabled ? "AUDIO_ENABLE" : "AUDIO_DISABLE", "rest", Username(user), "{}");
+            audit.Write(n, req.Enabled ? "AUDIO_ENABLE" : "AUDIO_DISABLE", "rest", ActorName(user), "{}");
             bus.Publish("channels");
             return Results.Ok(audioDelay.Status(n));
         });
 
         app.MapPost("/api/v1/channels/{n:int}/audio-cmd/{action}", (int n, string action, AudioDelayService audioDelay, LicenseService license, ClaimsPrincipal user) =>
         {
-            if (!TryParseAudioCmd(action, out var kind))
+            if (!TryParseAudioCommand(action, out var kind))
                 return Results.BadRequest(new { error = "unknown command", valid = "build|dump|dumpall|exit|exitcompress|exitrollout|cough|coughon|coughoff|censor|censoron|censoroff|forcecensoroff|coughposton|coughpostoff|censorposton|censorpostoff" });
             // A channel locked to a leader refuses direct commands with 403 and records the
             // refusal. The lock check comes after command parsing, so unknown commands still get
             // 400.
             if (locks.LeaderOf(n) is { } leaderCmd)
             {
-                audit.Write(n, "AUDIO_CMD_REFUSED_LOCKED", "rest", Username(user), $"{{\"kind\":\"{kind}\",\"leader\":{leaderCmd}}}");
+                audit.Write(n, "AUDIO_CMD_REFUSED_LOCKED", "rest", ActorName(user), $"{{\"kind\":\"{kind}\",\"leader\":{leaderCmd}}}");
                 return Results.Json(new { error = "ERR_LOCKED", message = $"channel locked to channel {leaderCmd}" }, statusCode: 403);
             }
             // SendCommand returns false when the delay engine is not running for the channel. That
             // is reported as 409, not as a bad request.
-            if (!audioDelay.SendCommand(n, kind, "rest", Username(user)))
+            if (!audioDelay.SendCommand(n, kind, "rest", ActorName(user)))
                 return Results.Conflict(new { error = "ERR_NOT_RUNNING", message = "audio delay not enabled for this channel" });
             return Results.Accepted();
         });
 
+    }
+
+    /// <summary>An audio delay status with the channel's id and name added to its fields.</summary>
+    private static object WithChannel(int channelId, string name, AudioDelayStatus status)
+    {
+        var node = JsonSerializer.SerializeToNode(status, JsonSerializerOptions.Web)!.AsObject();
+        node["channelId"] = channelId;
+        node["name"] = name;
+        return node;
     }
 }

@@ -326,18 +326,18 @@ internal partial class Program
 
     private static IResult GetTestPattern(TestPatternService tp, ChannelManager mgr)
     {
-        return Results.Ok(new { enabled = tp.Enabled, source = DescribeTestPatternSource(tp, mgr) });
+        return Results.Ok(new { enabled = tp.Enabled, source = TestPatternSourceName(tp, mgr) });
     }
 
     private static IResult SetTestPattern(EnabledRequest req, TestPatternService tp, ChannelManager mgr, ClaimsPrincipal user)
     {
         // On refusal, the service's error text is returned to the caller as a 400.
-        var (ok, error) = tp.SetEnabled(req.Enabled, PrincipalName(user));
+        var (ok, error) = tp.SetEnabled(req.Enabled, ActorName(user));
         if (!ok)
         {
             return Results.BadRequest(new { error });
         }
-        return Results.Ok(new { enabled = tp.Enabled, source = DescribeTestPatternSource(tp, mgr) });
+        return Results.Ok(new { enabled = tp.Enabled, source = TestPatternSourceName(tp, mgr) });
     }
 
     private static IResult GetEncoderPreview(int id)
@@ -473,7 +473,7 @@ internal partial class Program
         // The id is forced to 0 so create always takes the new-script path, even if the body
         // carries an id.
         doc.Id = 0;
-        return ScriptSaveResponse(scripts.Save(doc, PrincipalName(user)));
+        return ScriptSaveResponse(scripts.Save(doc, ActorName(user)));
     }
 
     private static IResult UpdateScript(int id, ScriptDoc doc, ScriptService scripts, ClaimsPrincipal user)
@@ -483,7 +483,7 @@ internal partial class Program
         doc.Id = id;
         if (scripts.Get(id) != null)
         {
-            return ScriptSaveResponse(scripts.Save(doc, PrincipalName(user)));
+            return ScriptSaveResponse(scripts.Save(doc, ActorName(user)));
         }
         return Results.NotFound();
     }

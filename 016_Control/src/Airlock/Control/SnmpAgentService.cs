@@ -296,7 +296,7 @@ public sealed class SnmpAgentService : BackgroundService
             case 2: // release
             case 4: // silence
             {
-                var kind = command switch { 1 => CommandKind.Take, 2 => CommandKind.Release, _ => CommandKind.Silence };
+                var kind = command switch { 1 => CommandKind.Build, 2 => CommandKind.Rollout, _ => CommandKind.Dump };
                 var outcome = _gate.Enqueue(channelId, kind,
                     "snmp", "snmp", out _, out _);
                 if (outcome == ChannelCommandGate.Outcome.Accepted) return true;

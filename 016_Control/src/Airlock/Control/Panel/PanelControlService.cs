@@ -400,7 +400,7 @@ public sealed class PanelControlService : BackgroundService
 
             case "auth":
             {
-                var record = _tokens.Verify(msg.Token);
+                var record = _tokens.Verify(msg.Token, session.Peer);
                 if (record == null)
                 {
                     _audit.Write(0, "PANEL_AUTH_FAILED", "panel", session.Peer);
@@ -464,6 +464,8 @@ public sealed class PanelControlService : BackgroundService
 
         var doc = _db.Channels.FindById(chId);
         if (doc == null) return CommandResult(msg.Id, false, "ERR_NO_CHANNEL", $"unknown channel {chId}");
+        // The token's last channel is what the token list shows.
+        if (_db.PanelTokens.FindById(session.TokenId) is { } token) { token.LastChannel = chId; _db.PanelTokens.Update(token); }
         var isAudio = doc.Kind == ChannelKind.Audio;
 
         // ---- redundancy lock ----

@@ -77,7 +77,7 @@ public sealed class PanelTokenService
     }
 
     /// <summary>Returns the enabled entry matching the plaintext token, or null.</summary>
-    public PanelTokenDoc? Verify(string token)
+    public PanelTokenDoc? Verify(string token, string? ip = null)
     {
         if (string.IsNullOrEmpty(token)) return null;
         EnsureMigrated();
@@ -90,6 +90,7 @@ public sealed class PanelTokenService
             {
                 // A successful check writes LastUsed to the database every time.
                 doc.LastUsed = DateTime.UtcNow;
+                doc.LastIp = ip ?? doc.LastIp;
                 _db.PanelTokens.Update(doc);
                 return doc;
             }
