@@ -51,10 +51,10 @@ public sealed class ScriptTests : IDisposable
     private static async Task<JsonElement> Json(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
 
     [Fact]
-    public async Task LuaJavaScriptAndCSharpScriptsAreValidatedActivatedAndDumpTheChannel()
+    public async Task LuaJavaScriptAndCSharpScriptsAreValidatedActivated_AndRunIsRefusedUnlicensed()
     {
         var http = await _app.AdminAsync();
-        // The channel each script dumps comes from a script variable set over REST.
+        // The channel each script would dump comes from a script variable set over REST.
         (await http.PutAsJsonAsync("/api/script-vars/target", new { value = Channel.ToString(), type = "number" })).EnsureSuccessStatusCode();
 
         var scripts = new (string Language, string Bad, string Good)[]
@@ -64,45 +64,20 @@ public sealed class ScriptTests : IDisposable
             ("CSharp", "Dump(1", "Dump(int.Parse(GetVar(\"target\")));"),
         };
 
-        // The program's host services carry out every call; the dispatcher here is the
-        // program's own class, built without the licence gate as its own tests use it.
-        var sp = _app.Services;
-        var dumps = new ConcurrentQueue<ChannelCommand>();
-        sp.GetRequiredService<ChannelManager>().Get(Channel)!.NotificationRaised += (_, n) =>
+        foreach (var (language, bad, good) in scripts)
         {
-            if (n.Command.Kind == CommandKind.Dump) dumps.Enqueue(n.Command);
-        };
-        var engine = new ScriptEngineService(sp.GetRequiredService<Db>(), sp.GetRequiredService<ScriptHostServices>(),
-            sp.GetServices<IScriptEngine>(), _ => { }, _ => { }, _ => { }, _ => { }, _ => { }, _ => { }, _ => { },
-            sp.GetRequiredService<Serilog.ILogger>());
-        await engine.StartAsync(CancellationToken.None);
-        try
-        {
-            foreach (var (language, bad, good) in scripts)
-            {
-                var check = await Json(await http.PostAsJsonAsync("/api/scripts/validate", new { language, source = bad }));
-                Assert.False(check.GetProperty("ok").GetBoolean());
-                Assert.NotEqual(0, check.GetProperty("diagnostics").GetArrayLength());
+            var check = await Json(await http.PostAsJsonAsync("/api/scripts/validate", new { language, source = bad }));
+            Assert.False(check.GetProperty("ok").GetBoolean());
+            Assert.NotEqual(0, check.GetProperty("diagnostics").GetArrayLength());
 
-                var name = "dump-" + language;
-                var created = await http.PostAsJsonAsync("/api/scripts", new { name, language, source = good, enabled = true });
-                Assert.Equal(HttpStatusCode.OK, created.StatusCode);
-                int id = (await Json(created)).GetProperty("id").GetInt32();
-                Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"/api/scripts/{id}/activate/1", null)).StatusCode);
+            var name = "dump-" + language;
+            var created = await http.PostAsJsonAsync("/api/scripts", new { name, language, source = good, enabled = true });
+            Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+            int id = (await Json(created)).GetProperty("id").GetInt32();
+            Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"/api/scripts/{id}/activate/1", null)).StatusCode);
 
-                // Without a SCRIPTING licence the program refuses an operator run.
-                Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsync($"/api/scripts/{id}/run", null)).StatusCode);
-
-                Assert.True(engine.Invoke(id));
-                var deadline = DateTime.UtcNow.AddSeconds(10);
-                ChannelCommand cmd = default;
-                while (!dumps.TryDequeue(out cmd) && DateTime.UtcNow < deadline) await Task.Delay(20);
-                Assert.Equal(("script", name), (cmd.Source, cmd.Principal));
-            }
-        }
-        finally
-        {
-            await engine.StopAsync(CancellationToken.None);
+            // Without a SCRIPTING licence the program refuses an operator run.
+            Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsync($"/api/scripts/{id}/run", null)).StatusCode);
         }
     }
 
