@@ -6,7 +6,7 @@ namespace Airlock.Lwrp;
 /// <summary>
 /// A parsed LWRP protocol line — the bytes shown between the surrounding CR LF. Classification is
 /// purely syntactic: a line whose command code (the number before the single space) falls in the
-/// input (100–150) range and carries a pin-state run parses as <see cref="GpioLine"/>, which carries
+/// GPIO (100–150 input, 151–199 output) range and carries a pin-state run parses as <see cref="GpioLine"/>, which carries
 /// the extra fields; a code in 200–216 parses as <see cref="ErrorLine"/> (code + message) and
 /// anything else as <see cref="RawLine"/> (unstructured chatter). "Begin"/"End" parse as their
 /// surrounding lines.
@@ -27,7 +27,7 @@ public abstract record LwrpLine(string Raw)
         var code = MessageCodeRegex.Match(trimmed);
         if (code.Success && int.TryParse(code.Groups[1].Value, out int value))
         {
-            if (value >= 100 && value <= 150)
+            if (value >= 100 && value < 200)
             {
                 // The line must end with " N=<digits>". A state run longer than five matches here
                 // but fails PortState.TryParse's length check, so the line becomes RawLine.

@@ -177,6 +177,7 @@ partial class Program
             }
             doc.LockToChannelId = req.ChannelId;
             db.Channels.Update(doc);
+            locks.Reload();
             // Runtime state is updated after the database, and only if the channel is loaded.
             channels.Get(n)?.SetLockedTo(req.ChannelId);
             audit.Write(n, req.ChannelId is null ? "CHANNEL_UNLOCK" : "CHANNEL_LOCK_TO", "rest", ActorName(user), "{\"leader\":" + (req.ChannelId?.ToString() ?? "null") + "}", 0, 0);

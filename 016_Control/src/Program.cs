@@ -144,6 +144,8 @@ builder.Services.AddSingleton(static sp => CreateAlarmSnapshotProvider(sp));
 builder.Services.AddSingleton<AlarmOverlayService>();
 builder.Services.AddSingleton(static sp => CreateSnmpAgentService(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<SnmpAgentService>());
+builder.Services.AddSingleton<SctePolicyAlarmEvaluator>();
+builder.Services.AddSingleton<SyncSettingsService>();
 
 // C20c read-only telemetry: per-second encoder deltas fanned out over a
 // WebSocket for the web UI (mirrors PreviewHub's ticker/fan-out shape).
@@ -285,19 +287,13 @@ app.Services.GetRequiredService<DataRouteManager>().SuppressSends = redundancy.S
 // Licence-aware media transition (ADR-015) passes through unchanged in the
 // free 10-channel build; a capped build may drop ALL media.
 app.Services.GetRequiredService<DataRouteManager>().SendToEncoder = app.Services.GetRequiredService<RtpDataCarriageService>().SendToEncoder;
-var runtimeLimiter = app.Services.GetRequiredService<UnlicensedRuntimeLimiter>();
 var audioEncoders = app.Services.GetRequiredService<AudioEncodeService>();
-audioEncoders.SuppressOutputs = () => runtimeLimiter.Capped;
 var audioDelays = app.Services.GetRequiredService<AudioDelayService>();
-audioDelays.SuppressOutputs = () => runtimeLimiter.Capped;
 // Consume boundary-quantised confidence reports from the encrypted standby
 // watermark so AES67 TX seats can be marked phase-locked (#270 P3).
 audioDelays.Aes67TxSeatResolver = channel => license.Aes67Seats().TxSeated(-channel, 0);
 var audioDecoders = app.Services.GetRequiredService<AudioDecodeService>();
-audioDecoders.SuppressOutputs = () => runtimeLimiter.Capped;
 audioDecoders.Aes67TxSeatResolver = decoder => license.Aes67Seats().TxSeated(1_000_000 + decoder, 0);
-app.Services.GetRequiredService<DataChannelEndpointService>().SuppressOutputs = () => runtimeLimiter.Capped;
-app.Services.GetRequiredService<EncodeService>().SuppressOutputs = () => runtimeLimiter.Capped;
 audioDelays.CommandSent += audioEncoders.OnAudioDelayCommand;
 audioDelays.StateChanged += audioEncoders.OnAudioDelayState;
 ChannelLockService locks = app.Services.GetRequiredService<ChannelLockService>();
@@ -483,6 +479,86 @@ app.MapPost("/api/channels/{n:int}/slate/{cmd}", api.SetSlate).RequireAuthorizat
 // ---- Settings (read open, change admin) ----
 app.MapGet("/api/settings", api.GetSettings).RequireAuthorization("viewer");
 
+app.MapPut("/api/settings", async (UpdateSettingsRequest req, ChannelManager cm, AudioEncodeService aes, AudioDecodeService ads, EncodeService es, VideoDecodeService vds, DataRouteManager routes, SctePolicyAlarmEvaluator scteAlarms, SnmpAgentService snmp, SyncSettingsService sync, SyncClient syncClient, SyncServer syncServer, Db db, ClaimsPrincipal me) =>
+{
+    db.SetLockoutMessage(req.LockoutMessage);
+    var saveResult = await db.SetControllerSettingsAsync(req);
+    if (!saveResult.Success)
+    {
+        return Results.Problem(saveResult.Error ?? "Failed to save controller settings.");
+    }
+
+    cm.RefreshConsoleRuntimePolicy();
+    var masterMigrationNotices = saveResult.AppliedExpandedControllers;
+    if (syncServer.Role == SyncRole.Master) foreach (int controller in masterMigrationNotices) Log.Logger.Warning("Applied controller-local migration for control node {Controller}.", controller);
+    else foreach (int controller in masterMigrationNotices) Log.Logger.Warning("Node {Controller} has no local migration save relationship; it will not join until its legacy save completes on the True Master.", controller);
+
+    // Terminal SCTE alarms are opt-in. The policy serializer refreshes live and
+    // snapshot metadata after every runtime save, including saves applied inside
+    // a managed restart window.
+    scteAlarms.RefreshActive();
+
+    // #78: a controller save or applied managed-channel template save reaches
+    // the write buffer; the node regenerates its managed instances, then the
+    // refresh below carries the requested HTTP status with the snapshot.
+    await sync.PublishNow().ConfigureAwait(false);
+
+    // SNMP listener changes drain/stop and restart in the service; the Control
+    // API deliberately does not disable unrelated encoding work beforehand or
+    // restart the full console for an address/community change.
+    var services = new List<string>();
+    if (saveResult.BasicChanged) services.Add("basic object metadata");
+    if (saveResult.RelationshipFactsChanged) services.Add("controller relationship");
+    if (saveResult.ControlTimingChanged) services.Add("control timing");
+    if (saveResult.RestartNotice is not null) services.Add(saveResult.RestartNotice);
+    if (saveResult.SctePolicyChanged) services.Add("SCTE-104 alarms");
+    if (saveResult.ProtocolListenerFactsChanged) services.Add($"{(saveResult.ControllerNodeId == 0 ? "control-node" : $"node-{saveResult.ControllerNodeId}")} protocol surfaces");
+    if (saveResult.SctePolicyRuntimeChanged) services.Add(saveResult.ControllerNodeId == 0
+        ? $"{saveResult.SctePolicyRebuiltChannelCount} local channels/containers"
+        : "remote SCTE-104 policy hand-off");
+    if (saveResult.SnmpListenerChanged)
+    {
+        try
+        {
+            await snmp.RestartAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            Log.Logger.Warning(ex, "SNMP listener reload failed");
+            return Results.Problem(title: "SNMP restart failed",
+                detail: ex.Message, statusCode: StatusCodes.Status500InternalServerError);
+        }
+        services.Add("SNMP");
+    }
+    var hasReceiverFacts = saveResult.RemoteReceiverFacts is not null;
+    if (hasReceiverFacts) services.Add("AES67 receiver discovery");
+    // #97: changing role or the peer/listeners restarts the sync services.
+    if (syncClient.Ensure() || syncServer.Ensure()) services.Add("redundancy sync");
+    // C19: restart the embedded web server so cert/port changes apply without
+    // touching the service. Flush this response and the cross-service snapshot
+    // first; the short Docker/systemd restart can cover the dashboard refresh.
+    // Gated to subsystems that were configured (PanelControlService.Ensure is a
+    // no-op while its listener is unconfigured, so an ARM-only change never
+    // reaches here) and IHostApplicationLifetime.StopApplication is the
+    // container-safe graceful shutdown — distinct from the OS-reboot IRestartService.
+    var controlPanelChanged = saveResult.ControlPanelChanged;
+    if (controlPanelChanged) services.Add("control-panel");
+    if (hasReceiverFacts || controlPanelChanged)
+    {
+        await Task.Delay(1000).ConfigureAwait(false);
+        Environment.Exit(0);
+    }
+    var serviceList = string.Join(", ", services);
+    var handSafetyChanged = req.SctePolicyNode.HasValue;
+    return Results.Ok(new
+    {
+        saved = true,
+        coordinated = new[] { "timezone", "epilepsy", "api", "ui", "metadata", "messages", "contacts", "textAssets", "effectImages", "addresses", "controllerRelationship", "controlTiming", "scte", handSafetyChanged ? "handSafety" : null! }.Where(value => value is not null),
+        restartNotice = saveResult.RestartNotice,
+        applied = services.Count == 0 ? "" : saveResult.SctePolicyChanged ? $"applied without restart ({serviceList})" : $"saved to database and applied ({serviceList})",
+    });
+}).RequireAuthorization("admin");
+
 // SMTP test — sends a test message synchronously so the caller sees success/failure.
 app.MapPost("/api/settings/smtp-test", async (SmtpTestRequest req, AlertMailer mailer, ClaimsPrincipal me) =>
 {
@@ -631,6 +707,7 @@ app.MapDelete("/api/fills/{id}", fnh.DeleteFill).RequireAuthorization("admin");
 
 // Audio media tokens resolve to captioned APAC under /data/fillsaudio.
 app.MapGet("/api/audio-fills", fnh.ListAudioFills).RequireAuthorization("viewer");
+app.MapPost("/api/audio-fills", fnh.UploadAudioFill).RequireAuthorization("admin");
 app.MapDelete("/api/audio-fills/{id}", fnh.DeleteAudioFill).RequireAuthorization("admin");
 
 // ADR-010 M5: resolved machine hardware identity, for the server-detail page
@@ -751,6 +828,11 @@ app.Map("/ws/audio-decoders/{id:int}", static (HttpContext http, int id, AudioSt
     http.Request.MapPreviewWebSocket(AudioDecodeService.MonitorKeyBase + id, hub)).RequireAuthorization("viewer");
 
 app.Map("/ws/telemetry", ServeTelemetrySocket).RequireAuthorization("viewer");
+
+app.MapGet("/api/channels/{n:int}/audio", (int n, AudioDelayService svc) =>
+    Results.Stream(svc.PreviewStream(n), "audio/aac", enableRangeProcessing: false)
+).RequireAuthorization("viewer");
+app.MapGet("/api/audio-channels", ListAudioChannels).RequireAuthorization("viewer");
 
 
 // Audio devices, as the audio delay core's own device probe reports them.

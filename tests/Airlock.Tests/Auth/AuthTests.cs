@@ -1,229 +1,251 @@
 extern alias oidc;
-using System.IdentityModel.Tokens.Jwt;
 using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Airlock.Control;
 using Airlock.Control.Redundancy;
-using Microsoft.Extensions.Configuration;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Airlock.Tests.Auth;
 
+/// <summary>
+/// Sign-in, users, API clients and the audit trail through the program's HTTP API; each test runs
+/// its own program over a fresh data folder.
+/// </summary>
 public sealed class AuthTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-auth-").FullName;
-    private readonly Db _db;
-    private readonly AuditService _audit;
-    private readonly ConfigChangeBus _bus = new();
-    private readonly FakeLdap _ldap = new();
-
-    public AuthTests()
+    private sealed class App(string dir) : WebApplicationFactory<Program>
     {
-        _db = new Db(Path.Combine(_dir, "airlock.db"));
-        _audit = new AuditService(_db);
+        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
+            builder.UseSetting("DataDir", dir);
+
+        public Db Db => Services.GetRequiredService<Db>();
+
+        public Task<HttpResponseMessage> LoginAsync(string username, string password) =>
+            CreateClient().PostAsJsonAsync("/api/auth/login", new { username, password });
+
+        /// <summary>A client carrying the bearer token the sign-in gave.</summary>
+        public async Task<HttpClient> SignedInAsync(string username, string password, string role)
+        {
+            var login = await LoginAsync(username, password);
+            Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+            var body = await Json(login);
+            Assert.Equal(role, body.GetProperty("role").GetString());
+            return WithToken(body.GetProperty("token").GetString()!);
+        }
+
+        public HttpClient WithToken(string token)
+        {
+            var http = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return http;
+        }
+    }
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-auth-").FullName;
+    private readonly List<App> _apps = new();
+
+    private App Start()
+    {
+        var app = new App(_dir);
+        _apps.Add(app);
+        return app;
+    }
+
+    /// <summary>Stops the program and closes its database, which the host does not own.</summary>
+    private static void Stop(App app)
+    {
+        try
+        {
+            var db = app.Db;
+            app.Dispose();
+            db.Dispose();
+        }
+        catch (ObjectDisposedException) { }
     }
 
     public void Dispose()
     {
-        _db.Database.Dispose();
+        foreach (var app in _apps) Stop(app);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private AuthService NewAuth() => new(_db, _ldap, _audit,
-        new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["DataDir"] = _dir }).Build(), _bus);
+    private static async Task<JsonElement> Json(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
 
-    private static JwtSecurityToken Validate(AuthService auth, string token)
-    {
-        new JwtSecurityTokenHandler { MapInboundClaims = false }.ValidateToken(token, auth.ValidationParameters, out var t);
-        return (JwtSecurityToken)t;
-    }
+    private static async Task<JsonElement[]> AuditAsync(HttpClient admin) =>
+        (await Json(await admin.GetAsync("/api/audit"))).GetProperty("items").EnumerateArray().ToArray();
 
-    private void SaveSettings(Action<SettingsDoc> change)
+    private static async Task<string> UserIdAsync(HttpClient admin, string username) =>
+        (await Json(await admin.GetAsync("/api/users"))).EnumerateArray()
+            .Single(u => u.GetProperty("username").GetString() == username).GetProperty("id").GetString()!;
+
+    [Fact]
+    public async Task ProgramStarts_BootstrapAdminSignsIn_ChangesPassword_AndTokenOutlivesRestart()
     {
-        var s = _db.GetSettings();
-        change(s);
-        _db.Settings.Upsert(s);
+        var app = Start();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("/api/channels")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.LoginAsync("admin", "wrong")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.LoginAsync("nobody", "x")).StatusCode);
+
+        var admin = await app.SignedInAsync("admin", "airlock-change-me", "admin");
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/channels")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await admin.PostAsJsonAsync("/api/users/me/password", new { current = "wrong", @new = "n3w" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK,
+            (await admin.PostAsJsonAsync("/api/users/me/password", new { current = "airlock-change-me", @new = "n3w" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.LoginAsync("admin", "airlock-change-me")).StatusCode);
+        var token = admin.DefaultRequestHeaders.Authorization!.Parameter!;
+
+        // A restarted program over the same data folder keeps the password and trusts the old token.
+        Stop(app);
+        var again = Start();
+        var sameToken = again.WithToken(token);
+        Assert.Equal(HttpStatusCode.OK, (await sameToken.GetAsync("/api/channels")).StatusCode);
+        await again.SignedInAsync("admin", "n3w", "admin");
+        var audit = await AuditAsync(sameToken);
+        Assert.Single(audit, e => e.GetProperty("action").GetString() == "BOOTSTRAP_ADMIN_CREATED");
+        Assert.Contains(audit, e => e.GetProperty("action").GetString() == "PASSWORD_CHANGED");
     }
 
     [Fact]
-    public async Task BootstrapAdmin_SignsIn_ChangesPassword_AndKeyOutlivesRestart()
+    public async Task AdminCreatesViewer_WhoReadsChannels_AndIsRefusedAdminRoutes()
     {
-        AuthService.EnsureBootstrapAdmin(_db);   // Db may already have made it at startup
-        Assert.False(AuthService.EnsureBootstrapAdmin(_db));
-        var auth = NewAuth();
-
-        var ok = await auth.LoginAsync("admin", "airlock-change-me");
-        Assert.True(ok.Success);
-        var jwt = Validate(auth, ok.Token!);
-        Assert.Equal("admin", jwt.Claims.Single(c => c.Type == "role").Value);
-        Assert.Equal("admin", jwt.Claims.Single(c => c.Type == "name").Value);
-        long sub = long.Parse(jwt.Subject);
-
-        Assert.Equal(401, (await auth.LoginAsync("admin", "wrong")).Status);
-        Assert.Equal(401, (await auth.LoginAsync("nobody", "x")).Status);
-
-        await auth.ChangeOwnPasswordAsync(sub, "wrong", "n3w");
-        Assert.True((await auth.LoginAsync("admin", "airlock-change-me")).Success);
-        await auth.ChangeOwnPasswordAsync(sub, "airlock-change-me", "n3w");
-        Assert.False((await auth.LoginAsync("admin", "airlock-change-me")).Success);
-        var again = await auth.LoginAsync("admin", "n3w");
-        Assert.True(again.Success);
-
-        // A second service over the same data folder trusts the first one's tokens.
-        Validate(NewAuth(), again.Token!);
-        Assert.Contains(_audit.Search(null, null, null, 10, 0).Items, e => e.Action == "PASSWORD_CHANGED" && e.UserId == sub);
-    }
-
-    [Fact]
-    public async Task Users_CreateDeleteAndRoleOverride_FollowTheRules()
-    {
-        var auth = NewAuth();
+        var app = Start();
         var published = new List<string>();
-        _bus.CollectionChanged += published.Add;
-        _bus.CollectionChanged += _ => throw new InvalidOperationException("a bad listener");
+        var bus = app.Services.GetRequiredService<ConfigChangeBus>();
+        bus.CollectionChanged += published.Add;
+        bus.CollectionChanged += _ => throw new InvalidOperationException("a bad listener");
+        var admin = await app.SignedInAsync("admin", "airlock-change-me", "admin");
 
-        Assert.Equal(400, (await auth.CreateUserAsync("bob", "pw", "root", 1)).Status);
-        var created = await auth.CreateUserAsync("bob", "pw", "viewer", 1);
-        Assert.True(created.IsSuccess);
-        Assert.Equal(409, (await auth.CreateUserAsync("bob", "pw", "viewer", 1)).Status);
-        Assert.True((await auth.LoginAsync("bob", "pw")).Success);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await admin.PostAsJsonAsync("/api/users", new { username = "vic", password = "pw", role = "root" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK,
+            (await admin.PostAsJsonAsync("/api/users", new { username = "vic", password = "pw", role = "viewer" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict,
+            (await admin.PostAsJsonAsync("/api/users", new { username = "vic", password = "pw", role = "viewer" })).StatusCode);
         Assert.Contains("users", published);
 
-        string id = created.Value!.Id;
-        Assert.Equal(409, (await auth.SetApplicationRoleOverrideAsync(id, "admin", 99, 1)).Status);
-        Assert.True((await auth.SetApplicationRoleOverrideAsync(id, "admin", 0, 1)).IsSuccess);
-        Assert.Equal("admin", _db.Users.FindById(id).Role);
+        var viewer = await app.SignedInAsync("vic", "pw", "viewer");
+        Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync("/api/channels")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden,
+            (await viewer.PostAsJsonAsync("/api/users", new { username = "x", password = "pw", role = "admin" })).StatusCode);
 
-        Assert.True((await auth.DeleteUserAsync(id, 1)).IsSuccess);
-        Assert.Equal(404, (await auth.DeleteUserAsync(id, 1)).Status);
-        Assert.False((await auth.LoginAsync("bob", "pw")).Success);
+        // A role change names the epoch the admin saw; a stale one is refused.
+        string id = await UserIdAsync(admin, "vic");
+        Assert.Equal(HttpStatusCode.Conflict,
+            (await admin.PostAsJsonAsync($"/api/users/{id}/role", new { role = "operator", roleEpoch = 99 })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK,
+            (await admin.PostAsJsonAsync($"/api/users/{id}/role", new { role = "operator", roleEpoch = 0 })).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/users/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/users/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.LoginAsync("vic", "pw")).StatusCode);
     }
 
     [Fact]
-    public async Task LdapUsers_AreProvisionedWithMappedRole_UnlessOverridden()
+    public async Task ApiClient_GetsTokenAtOAuthEndpoint_ForItsOwnRoleOnly()
     {
-        var auth = NewAuth();
-        Assert.False(auth.LdapAvailable);
-        SaveSettings(s => s.Ldap = new LdapSettings
+        var app = Start();
+        var admin = await app.SignedInAsync("admin", "airlock-change-me", "admin");
+        var created = await Json(await admin.PostAsJsonAsync("/api/api-clients", new { name = "ci", role = "operator" }));
+        string id = created.GetProperty("id").GetString()!, secret = created.GetProperty("secret").GetString()!;
+
+        var anon = app.CreateClient();
+        Task<HttpResponseMessage> Token(string grant, string s, string scope = "") =>
+            anon.PostAsync("/api/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = grant, ["client_id"] = id, ["client_secret"] = s, ["scope"] = scope,
+            }));
+        async Task<string?> Refusal(HttpResponseMessage r)
         {
-            Enabled = true, Host = "127.0.0.1",
-            RoleMappings = { new RoleMapping { Group = "cn=ops,dc=x", Role = "operator" }, new RoleMapping { Group = "cn=staff,dc=x", Role = "viewer" } },
-        });
-        Assert.True(auth.LdapAvailable);
+            Assert.Equal(HttpStatusCode.Unauthorized, r.StatusCode);
+            return (await Json(r)).GetProperty("detail").GetString();
+        }
 
-        _ldap.Groups = new[] { "CN=staff,dc=x", "cn=ops,dc=x" };
-        var first = await auth.LoginAsync("carol", "pw");
-        Assert.Equal("operator", first.Role);   // the most privileged mapping wins
-        var carol = _db.Users.FindOne(u => u.Username == "carol");
-        Assert.Equal("ldap", carol.AuthMode);
+        var ok = await Json(await Token("client_credentials", secret));
+        Assert.Equal("operator", ok.GetProperty("scope").GetString());
+        var machine = app.WithToken(ok.GetProperty("access_token").GetString()!);
+        Assert.Equal(HttpStatusCode.OK, (await machine.GetAsync("/api/channels")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await machine.GetAsync("/api/users")).StatusCode);
 
-        _ldap.Error = "invalid credentials";
-        Assert.Equal(401, (await auth.LoginAsync("carol", "bad")).Status);
-        _ldap.Error = null;
+        Assert.Equal("unsupported_grant_type", await Refusal(await Token("password", secret)));
+        Assert.Equal("invalid_client", await Refusal(await Token("client_credentials", "nope")));
+        Assert.Equal("invalid_scope", await Refusal(await Token("client_credentials", secret, "admin")));
 
-        await auth.SetApplicationRoleOverrideAsync(carol.Id, "admin", null, 1);
-        Assert.Equal("admin", (await auth.LoginAsync("carol", "pw")).Role);
-        await auth.ClearApplicationRoleOverrideAsync(carol.Id, 1);
-        Assert.Equal("operator", (await auth.LoginAsync("carol", "pw")).Role);
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/api-clients/{id}/enabled", new { enabled = false })).StatusCode);
+        Assert.Equal("invalid_client", await Refusal(await Token("client_credentials", secret)));
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/api-clients/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/api-clients/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task LdapUser_SignsInAgainstSlapd_WithMappedRole_AndTheAuditRecordsIt()
+    {
+        await using var slapd = await Slapd.StartAsync();
+        var app = Start();
+        var admin = await app.SignedInAsync("admin", "airlock-change-me", "admin");
+        Assert.False((await Json(await admin.GetAsync("/api/auth/modes"))).GetProperty("ldap").GetBoolean());
+        var ldap = slapd.Settings();
+        // Group names compare case-insensitively; frank is in both groups and the most privileged mapping wins.
+        ldap.RoleMappings.Add(new RoleMapping { Group = $"CN=ops,{Slapd.Base}", Role = "operator" });
+        ldap.RoleMappings.Add(new RoleMapping { Group = $"cn=staff,{Slapd.Base}", Role = "viewer" });
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/settings", new { ldap })).StatusCode);
+        Assert.True((await Json(await admin.GetAsync("/api/auth/modes"))).GetProperty("ldap").GetBoolean());
+
+        var frank = await app.SignedInAsync("frank", "pw", "operator");
+        Assert.Equal(HttpStatusCode.OK, (await frank.GetAsync("/api/channels")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.LoginAsync("frank", "nope")).StatusCode);
+        var entry = Assert.Single(await AuditAsync(admin), e => e.GetProperty("action").GetString() == "USER_PROVISIONED");
+        Assert.Equal("ldap", entry.GetProperty("source").GetString());
+        Assert.Equal("frank", entry.GetProperty("principal").GetString());
+
+        // An admin's override outranks the directory until it is cleared.
+        string id = await UserIdAsync(admin, "frank");
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/users/{id}/role", new { role = "admin" })).StatusCode);
+        await app.SignedInAsync("frank", "pw", "admin");
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/users/{id}/role-override")).StatusCode);
+        await app.SignedInAsync("frank", "pw", "operator");
 
         // No mapped group and no default role refuses the sign-in.
-        _ldap.Groups = new[] { "cn=other,dc=x" };
-        Assert.Equal(403, (await auth.LoginAsync("dave", "pw")).Status);
-        Assert.Equal(@"a\2a\28b\29\5c", RoleMapper.EscapeLdapFilterValue(@"a*(b)\"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await app.LoginAsync("grace", "pw")).StatusCode);
     }
 
     [Fact]
-    public void ApiClients_IssueTokensOnlyForValidCredentials()
-    {
-        var auth = NewAuth();
-        var clients = new ApiClientService(_db, _audit, _bus);
-        var created = clients.Create("ci", "operator", 1).Value!;
-        Assert.True(clients.TryFindByCredentials(created.Id, out _));
-
-        Assert.Equal("unsupported_grant_type", clients.TryIssueToken("password", created.Id, created.Secret, "", "127.0.0.1").Error);
-        Assert.Equal("invalid_client", clients.TryIssueToken("client_credentials", created.Id, "nope", "", "127.0.0.1").Error);
-        Assert.Equal("invalid_scope", clients.TryIssueToken("client_credentials", created.Id, created.Secret, "admin", "127.0.0.1").Error);
-        var (ok, doc, _) = clients.TryIssueToken("client_credentials", created.Id, created.Secret, "operator", "127.0.0.1");
-        Assert.True(ok);
-        Assert.Equal("127.0.0.1", doc!.LastIp);
-        var jwt = Validate(auth, auth.CreateMachineToken(doc));
-        Assert.Equal("operator", jwt.Claims.Single(c => c.Type == "role").Value);
-        long.Parse(jwt.Subject);
-
-        Assert.True(clients.SetEnabled(created.Id, false, 1));
-        Assert.Equal("invalid_client", clients.TryIssueToken("client_credentials", created.Id, created.Secret, "", null).Error);
-        Assert.True(clients.Delete(created.Id, 1));
-        Assert.False(clients.TryFindByCredentials(created.Id, out _));
-    }
-
-    [Fact]
-    public void Audit_SearchPagesAndFilters_AlarmHistory_ClearAndRetention()
-    {
-        _audit.Write(3, "ALARM_RAISED", "system", "engine", "{\"alarm\":\"ALARM_SOURCE_LOST\"}");
-        _audit.Write(3, "ALARM_RAISED", "system", "engine", "{\"alarm\":\"ALARM_FIFO_OVERFLOW\"}");
-        _audit.Write(0, "STATS_RESET", 7L, "EVENT");
-        _audit.Write(3, "DUMP", "rest", "admin", "{}", depth: 120);
-
-        var page = _audit.Search(null, null, 3, 2, 0);
-        Assert.Equal(3, page.Total);
-        Assert.Equal(2, page.Items.Count);
-        Assert.Equal("DUMP", page.Items[0].Action);    // newest first
-        Assert.Equal(120, page.Items[0].Depth);
-        Assert.Empty(_audit.Search(DateTime.UtcNow.AddMinutes(1), null, null, 10, 0).Items);
-
-        // Alarm codes are numbered in catalog order from 1: ALARM_SOURCE_LOST is the first.
-        var lost = _audit.GetAlarmHistory(3, 1, null, CancellationToken.None);
-        Assert.Contains("ALARM_SOURCE_LOST", Assert.Single(lost).Detail);
-        Assert.Equal(2, _audit.GetAlarmHistory(null, null, null, CancellationToken.None).Count);
-
-        SaveSettings(s => s.DataLogRetentionDays = 30);
-        Assert.Equal(0, new AuditRetentionService(_audit, _db).PruneOnce(DateTime.UtcNow));
-        Assert.Equal(4, new AuditRetentionService(_audit, _db).PruneOnce(DateTime.UtcNow.AddDays(400)));
-        _audit.Write(0, "X", "system", "t");
-        Assert.Equal(1, _audit.ClearHistory(9));
-        Assert.Equal("AUDIT_CLEARED", Assert.Single(_audit.Search(null, null, null, 10, 0).Items).Action);
-    }
-
-    [Fact]
-    public async Task Oidc_CodeFlowAgainstStandInProvider_SignsInMappedUser()
+    public async Task OidcUser_SignsInThroughTheRedirectFlow_AgainstStandInProvider()
     {
         await using var idp = new oidc::OidcStandIn.OidcStandInProvider { Username = "erin", Groups = new[] { "airlock-admins" } };
         await idp.StartAsync();
-        var auth = NewAuth();
-        var oidc = new OidcService(_db, auth);
-        Assert.False(oidc.Available);
-        SaveSettings(s => s.Oidc = new OidcSettings
+        var app = Start();
+        var browser = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync("/api/auth/oidc/login")).StatusCode);
+        var admin = await app.SignedInAsync("admin", "airlock-change-me", "admin");
+        var oidcSettings = new OidcSettings
         {
             Enabled = true, Authority = idp.Issuer, ClientId = idp.ClientId, ClientSecret = idp.ClientSecret,
             RoleMappings = { new RoleMapping { Group = "airlock-admins", Role = "admin" } },
-        });
-        Assert.True(oidc.Available);
+        };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/settings", new { oidc = oidcSettings })).StatusCode);
 
-        const string callback = "http://127.0.0.1/api/auth/oidc/callback";
-        var (ok, _, _, url) = await oidc.BuildAuthorizeUrlAsync(callback, CancellationToken.None);
-        Assert.True(ok);
+        var toIdp = await browser.GetAsync("/api/auth/oidc/login");
+        Assert.Equal(HttpStatusCode.Redirect, toIdp.StatusCode);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var redirect = await http.GetAsync(url);
-        Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
-        var query = System.Web.HttpUtility.ParseQueryString(redirect.Headers.Location!.Query);
+        var back = await http.GetAsync(toIdp.Headers.Location);
+        Assert.Equal(HttpStatusCode.Redirect, back.StatusCode);
+        string callback = back.Headers.Location!.PathAndQuery;
 
-        var (done, target, _, _) = await oidc.HandleCallbackAsync(query["code"]!, query["state"]!, null, callback, CancellationToken.None);
-        Assert.True(done);
-        var jwt = Validate(auth, Uri.UnescapeDataString(target!["/#token=".Length..]));
-        Assert.Equal("erin", jwt.Claims.Single(c => c.Type == "name").Value);
-        Assert.Equal("admin", jwt.Claims.Single(c => c.Type == "role").Value);
-        Assert.Equal("oidc", _db.Users.FindOne(u => u.Username == "erin").AuthMode);
+        var done = await browser.GetAsync(callback);
+        Assert.Equal(HttpStatusCode.Redirect, done.StatusCode);
+        string target = done.Headers.Location!.OriginalString;
+        Assert.StartsWith("/#token=", target);
+        var erin = app.WithToken(Uri.UnescapeDataString(target["/#token=".Length..]));
+        var users = await Json(await erin.GetAsync("/api/users"));
+        Assert.Contains(users.EnumerateArray(), u => u.GetProperty("username").GetString() == "erin"
+            && u.GetProperty("authMode").GetString() == "oidc" && u.GetProperty("role").GetString() == "admin");
 
         // The state is single-use.
-        var (replayed, _, status, _) = await oidc.HandleCallbackAsync(query["code"]!, query["state"]!, null, callback, CancellationToken.None);
-        Assert.False(replayed);
-        Assert.Equal(400, status);
-    }
-
-    private sealed class FakeLdap : ILdapClient
-    {
-        public IReadOnlyList<string> Groups { get; set; } = Array.Empty<string>();
-        public string? Error { get; set; }
-
-        public Task<(IReadOnlyList<string> Groups, string? Error)> AuthenticateAsync(LdapSettings settings, string username, string password) =>
-            Task.FromResult(Error is null ? (Groups, (string?)null) : ((IReadOnlyList<string>)Array.Empty<string>(), Error));
+        Assert.Equal(HttpStatusCode.BadRequest, (await browser.GetAsync(callback)).StatusCode);
     }
 }

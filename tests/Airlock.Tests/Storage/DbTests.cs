@@ -15,18 +15,16 @@ public sealed class DbTests : IDisposable
     }
 
     [Fact]
-    public void FreshDatabaseGetsBootstrapAdminOnceAndKeepsSettings()
+    public void SettingsAreOneDocumentKeptAcrossReopen()
     {
+        // The bootstrap admin (made once, on a fresh database) is tested through the program in Auth/AuthTests.
         using (var db = new Db(DbPath))
         {
-            Assert.True(db.BootstrapAdminCreated);
-            Assert.Equal("admin", Assert.Single(db.Users.FindAll()).Username);
             db.SetLockoutMessage("standby");
             db.MarkSetupComplete();
         }
         using (var db = new Db(DbPath))
         {
-            Assert.False(db.BootstrapAdminCreated);
             var s = db.GetSettings();
             Assert.Equal("standby", s.LockoutMessage);
             Assert.True(s.SetupCompleted);

@@ -119,7 +119,7 @@ public sealed class AlarmNotifier : BackgroundService
         if (_audioIo != null && _audioIo.Failures(_db.AudioIo.FindAll()).Count > 0)
             active.Add((0, "ALARM_AUDIO_IO_LOST"));
 
-        var transitions = _debouncer.Tick(nowMs, active, _db.GetSettings().AlarmEmail);
+        var transitions = _debouncer.Tick(nowMs, active, _db.GetSettings().AlarmEmail ?? new AlarmEmailSettings());
         foreach (var t in transitions)
         {
             var info = AlarmCatalog.Get(t.Code);

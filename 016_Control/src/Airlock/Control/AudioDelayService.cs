@@ -56,6 +56,8 @@ public sealed class AudioDelayService : IHostedService, IDisposable
         public readonly AudioMeter MeterIn = new();
         public readonly AudioMeter MeterOut = new();
         public OpusTapStreamer? TapIn, TapOut;
+        /// <summary>Open <see cref="PreviewStream"/>s of the output.</summary>
+        public readonly List<AacPreviewStream> Previews = new();
         public volatile Process? Process;
         public int Restarts;
         public string? LastExit;
@@ -269,6 +271,25 @@ public sealed class AudioDelayService : IHostedService, IDisposable
             if (!_channels.TryGetValue(id, out var ch)) return null;
             return tap == "in" ? ch.MeterIn : tap == "out" ? ch.MeterOut : null;
         }
+    }
+
+    /// <summary>
+    /// The channel's output (the delayed programme, mono) as an ADTS AAC stream for as long as the
+    /// reader keeps it open; it ends when the channel stops, at once when it isn't running.
+    /// </summary>
+    public Stream PreviewStream(int id)
+    {
+        Ch? ch;
+        lock (_lock) _channels.TryGetValue(id, out ch);
+        var stream = new AacPreviewStream(ch?.Tap.SampleRate ?? 48000);
+        if (ch is null)
+        {
+            stream.Complete();
+            return stream;
+        }
+        stream.Closed = s => { lock (ch.Previews) ch.Previews.Remove(s); };
+        lock (ch.Previews) ch.Previews.Add(stream);
+        return stream;
     }
 
     /// <summary>Supervisor status for one channel, with the core's state from its heartbeat.</summary>
@@ -498,6 +519,8 @@ public sealed class AudioDelayService : IHostedService, IDisposable
                 {
                     ch.MeterOut.Update(n, tap.SampleRate, peak, rms);
                     ch.TapOut?.PushMono(mono.AsSpan(0, frames), tap.SampleRate);
+                    lock (ch.Previews)
+                        foreach (var preview in ch.Previews) preview.Push(mono.AsSpan(0, frames));
                 }
             }
             if (!any)
@@ -564,6 +587,8 @@ public sealed class AudioDelayService : IHostedService, IDisposable
         catch { /* bounded wait */ }
         ch.TapIn?.Dispose();
         ch.TapOut?.Dispose();
+        lock (ch.Previews)
+            foreach (var preview in ch.Previews) preview.Complete();
         ch.Tap.Dispose();
         ch.Heartbeat.Dispose();
         try { File.Delete(TapPath(ch.Id)); } catch { /* absent */ }

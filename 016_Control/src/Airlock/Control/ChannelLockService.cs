@@ -72,9 +72,9 @@ public sealed class ChannelLockService
     public Func<int, AudioCommandKind, string, string, bool>? SendAudio { get; set; }
 
     /// <summary>
-    /// Mirrors one leader video event to the followers: a taken, break or freeze event becomes the
-    /// matching video command on a video follower and the matching audio command on an audio
-    /// follower. Other events are not mirrored.
+    /// Mirrors one leader video event to the followers: a build (take), dump (break) or freeze
+    /// event becomes the matching video command on a video follower and the matching audio command
+    /// on an audio follower. Other events are not mirrored.
     /// </summary>
     public void MirrorVideoEvent(int leaderId, ChannelEvent ev)
     {
@@ -83,8 +83,8 @@ public sealed class ChannelLockService
         if (!_followersOf.TryGetValue(leaderId, out var fs)) return;
         var mapped = ev switch
         {
-            ChannelEvent.TakeAccepted => (video: CommandKind.Build, audio: AudioCommandKind.Take),
-            ChannelEvent.BreakStarted => (video: CommandKind.Dump, audio: AudioCommandKind.Break),
+            ChannelEvent.EnteredBuilding => (video: CommandKind.Build, audio: AudioCommandKind.Take),
+            ChannelEvent.Dumped => (video: CommandKind.Dump, audio: AudioCommandKind.Break),
             ChannelEvent.FreezeStarted => (video: CommandKind.Build, audio: AudioCommandKind.Freeze),
             _ => ((CommandKind video, AudioCommandKind audio)?)null,
         };

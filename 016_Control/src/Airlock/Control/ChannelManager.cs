@@ -84,7 +84,8 @@ public sealed class ChannelManager : IHostedService, IDisposable
         var docs = _db.Channels.FindAll().OrderBy(d => d.Id).ToList();
 
         // Watchdog heartbeat file: one slot per channel, opened or created at the configured path.
-        _heartbeat = Airlock.Engine.Heartbeat.CreateOrOpen(_db.GetSettings().HeartbeatPath, docs.Count);
+        // It always has slot 0, which channels created later write to.
+        _heartbeat = Airlock.Engine.Heartbeat.CreateOrOpen(_db.GetSettings().HeartbeatPath, Math.Max(docs.Count, 1));
         // Every stored channel gets a slot, disabled and audio ones included, so a channel enabled
         // later still has its own slot.
         for (int i = 0; i < docs.Count; i++) _slotOf[docs[i].Id] = i;
@@ -258,6 +259,16 @@ public sealed class ChannelManager : IHostedService, IDisposable
         // The keys are copied because RestartRuntime changes _channels. Only channels running now
         // are rebuilt.
         foreach (var id in _channels.Keys.OrderBy(x => x).ToList()) RestartRuntime(id);
+    }
+
+    /// <summary>After a controller settings save: a runtime takes the global delay cap when it is
+    /// built, so each one whose depth the new cap changes is rebuilt.</summary>
+    public void RefreshConsoleRuntimePolicy()
+    {
+        int cap = _db.GetSettings().MaxDelayCapSeconds;
+        foreach (var (id, runtime) in _channels.OrderBy(kv => kv.Key).ToList())
+            if (_db.Channels.FindById(id) is { } doc && runtime.EffectiveMaxDepthSeconds != Math.Min(doc.MaxDepthSeconds, cap))
+                RestartRuntime(id);
     }
 
     /// <summary>Live rename: persist and patch the running runtime.</summary>

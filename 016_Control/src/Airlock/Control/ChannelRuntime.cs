@@ -803,11 +803,11 @@ public sealed class ChannelRuntime : IDisposable
     {
         switch (n.Event)
         {
-            case ChannelEvent.CommandRejected:
+            case ChannelEvent.InvalidCommand:
                 _audit.Write(Id, "ERR_INVALID_STATE", n.Command.Source, n.Command.Principal,
                     $$"""{"command":"{{n.Command.Kind}}","state":"{{Core.State}}"}""", Core.Depth, Core.Depth);
                 break;
-            case ChannelEvent.DumpRequested:
+            case ChannelEvent.Dumped:
             {
                 string? clipId = _clips.Commit(Fps, n.SkipFirst, n.SkipLast, n.Command.Principal, n.Command.Source);
                 // Queued metadata whose frames fall inside the dumped range is dropped with the
@@ -892,7 +892,7 @@ public sealed class ChannelRuntime : IDisposable
     {
         switch (n.Event)
         {
-            case ChannelEvent.DumpRequested:
+            case ChannelEvent.Dumped:
             {
                 // Dumps on an engine channel commit at the engine's bound frame rate, and fall
                 // back to 50 fps only if the engine has gone.
@@ -903,7 +903,7 @@ public sealed class ChannelRuntime : IDisposable
                 QueueDumpAlert(n, clipId, fps);
                 break;
             }
-            case ChannelEvent.CommandRejected:
+            case ChannelEvent.InvalidCommand:
                 _audit.Write(Id, "ERR_INVALID_STATE", n.Command.Source, n.Command.Principal,
                     $$"""{"command":"{{n.Command.Kind}}"}""");
                 break;

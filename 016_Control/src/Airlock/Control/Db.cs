@@ -48,7 +48,9 @@ public sealed class Db : IDisposable
     {
         _path = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        Database = new LiteDatabase(new ConnectionString { Filename = _path, Connection = ConnectionType.Direct });
+        // Each database maps its documents with its own mapper: the shared global one is built
+        // lazily and is not safe while two databases in one process map the same type.
+        Database = new LiteDatabase(new ConnectionString { Filename = _path, Connection = ConnectionType.Direct }, new BsonMapper());
 
         Channels = Database.GetCollection<ChannelDoc>("channels");
         Users = Database.GetCollection<UserDoc>("users");
@@ -230,19 +232,94 @@ public sealed class Db : IDisposable
         Settings.Upsert(s);
     }
 
-    /// <summary>Stores the controller-wide settings a PUT /api/settings carries.</summary>
+    /// <summary>
+    /// Stores the controller-wide settings a PUT /api/settings carries. Every check runs before the
+    /// one write, so a refused request changes nothing; the result says which live parts changed.
+    /// </summary>
     public Task<ControllerSettingsSaveResult> SetControllerSettingsAsync(UpdateSettingsRequest req)
     {
         try
         {
+            if (SettingsRequestError(req) is { } error)
+                return Task.FromResult(new ControllerSettingsSaveResult(false, error, Array.Empty<int>()));
             var s = GetSettings();
+            var old = System.Text.Json.JsonSerializer.Deserialize<SettingsDoc>(System.Text.Json.JsonSerializer.Serialize(s))!;
+            if (req.MaxDelayCapSeconds is { } cap) s.MaxDelayCapSeconds = cap;
+            if (req.PublicBaseUrl is not null) s.PublicBaseUrl = req.PublicBaseUrl.Trim();
+            if (req.PanelDisplayEnabled is { } display) s.PanelDisplayEnabled = display;
+            if (!string.IsNullOrWhiteSpace(req.DataLogDirectory)) s.DataLogDirectory = req.DataLogDirectory.Trim();
+            if (req.DataLogRetentionDays is { } days) s.DataLogRetentionDays = days;
+            if (req.NdiAdapters is not null) s.NdiAdapters = req.NdiAdapters.Select(a => a.Trim()).Where(a => a.Length > 0).Distinct().ToList();
+            if (req.Ndi is not null) s.Ndi = req.Ndi;
+            if (req.Aes67Ptp is not null) s.Aes67Ptp = req.Aes67Ptp;
+            if (req.LivewireClock is not null) s.LivewireClock = req.LivewireClock;
+            if (req.Smtp is { } smtp)
+            {
+                if (string.IsNullOrEmpty(smtp.Password)) smtp.Password = s.Smtp.Password;
+                s.Smtp = smtp;
+            }
+            if (req.AlarmEmail is not null) s.AlarmEmail = req.AlarmEmail;
+            if (req.Tcp is { } tcp)
+            {
+                if (tcp.Port is { } port) s.TcpPort = port;
+                if (tcp.BindAddress is not null) s.TcpBindAddress = tcp.BindAddress.Trim();
+                if (tcp.AllowList is not null) s.TcpAllowList = tcp.AllowList.Select(a => a.Trim()).Where(a => a.Length > 0).Distinct().ToArray();
+            }
+            if (req.Snmp is not null) s.Snmp = req.Snmp;
+            if (req.Panel is { } panel)
+            {
+                s.PanelEnabled = panel.Enabled ?? s.PanelEnabled;
+                if (panel.Port is { } port) s.PanelPort = port;
+                if (panel.BindAddress is not null) s.PanelBindAddress = panel.BindAddress.Trim();
+            }
+            if (req.Ldap is { } ldap)
+            {
+                if (string.IsNullOrEmpty(ldap.BindPassword)) ldap.BindPassword = s.Ldap?.BindPassword ?? "";
+                s.Ldap = ldap;
+            }
+            if (req.Oidc is { } oidc)
+            {
+                if (string.IsNullOrEmpty(oidc.ClientSecret)) oidc.ClientSecret = s.Oidc?.ClientSecret ?? "";
+                s.Oidc = oidc;
+            }
             Settings.Upsert(s);
-            return Task.FromResult(new ControllerSettingsSaveResult(true, null, Array.Empty<int>()));
+
+            bool Changed(Func<SettingsDoc, object?> part) =>
+                System.Text.Json.JsonSerializer.Serialize(part(old)) != System.Text.Json.JsonSerializer.Serialize(part(s));
+            bool aes67 = Changed(x => new { x.Aes67Ptp, x.LivewireClock });
+            return Task.FromResult(new ControllerSettingsSaveResult(true, null, Array.Empty<int>())
+            {
+                BasicChanged = Changed(x => new { x.MaxDelayCapSeconds, x.PublicBaseUrl, x.PanelDisplayEnabled, x.DataLogDirectory, x.DataLogRetentionDays, x.Smtp, x.Ldap, x.Oidc }),
+                ControlTimingChanged = Changed(x => x.AlarmEmail),
+                ProtocolListenerFactsChanged = Changed(x => new { x.TcpPort, x.TcpBindAddress, x.TcpAllowList }),
+                RestartNotice = Changed(x => new { x.NdiAdapters, x.Ndi }) && NdiConfig.RestartRequired(s) ? "NDI (applies after a restart)" : null,
+                SnmpListenerChanged = Changed(x => x.Snmp),
+                RemoteReceiverFacts = aes67 ? new { s.Aes67Ptp, s.LivewireClock } : null,
+                ControlPanelChanged = Changed(x => new { x.PanelEnabled, x.PanelPort, x.PanelBindAddress }),
+            });
         }
         catch (LiteException ex)
         {
             return Task.FromResult(new ControllerSettingsSaveResult(false, ex.Message, Array.Empty<int>()));
         }
+    }
+
+    /// <summary>Why a settings request is refused; null when every value sent is in range.</summary>
+    private static string? SettingsRequestError(UpdateSettingsRequest req)
+    {
+        static bool BadBind(string? a) =>
+            !string.IsNullOrWhiteSpace(a) && !System.Net.IPAddress.TryParse(a.Trim(), out _);
+        static bool BadPort(int? p) => p is < 1 or > 65535;
+        if (req.MaxDelayCapSeconds is < 1 or > 300) return "maxDelayCapSeconds must be 1..300";
+        if (req.Smtp?.Security is not (null or "starttls" or "ssl" or "none")) return "smtp.security must be starttls | ssl | none";
+        if (req.Smtp is { } smtp && BadPort(smtp.Port)) return "smtp.port must be 1..65535";
+        if (req.AlarmEmail is { ActiveHoldoffSeconds: < 0 or > 600 }) return "alarmEmail.activeHoldoffSeconds must be 0..600";
+        if (req.AlarmEmail is { RestoredStableSeconds: < 0 or > 3600 }) return "alarmEmail.restoredStableSeconds must be 0..3600";
+        if (req.AlarmEmail is { CooldownSeconds: < 0 or > 86400 }) return "alarmEmail.cooldownSeconds must be 0..86400";
+        if (req.Snmp is { } snmp && (BadPort(snmp.Port) || BadBind(snmp.BindAddress))) return "snmp.port must be 1..65535 and snmp.bindAddress a local IPv4 address (empty = all adapters)";
+        if (req.Tcp is { } tcp && (tcp.Port is { } tp && BadPort(tp) || BadBind(tcp.BindAddress))) return "tcp.port must be 1..65535 and tcp.bindAddress a local IPv4 address (empty = all adapters)";
+        if (req.Panel is { } panel && (panel.Port is { } pp && BadPort(pp) || BadBind(panel.BindAddress))) return "panel.port must be 1..65535 and panel.bindAddress a local IPv4 address (empty = all adapters)";
+        return null;
     }
 
     // --- backup, reset ---
@@ -354,5 +431,28 @@ public sealed record DbResult(bool Success, string? Error)
 }
 
 /// <summary>Outcome of <see cref="Db.SetControllerSettingsAsync"/>; AppliedExpandedControllers
-/// lists the control nodes a controller-local migration was applied for.</summary>
-public sealed record ControllerSettingsSaveResult(bool Success, string? Error, IReadOnlyList<int> AppliedExpandedControllers);
+/// lists the control nodes a controller-local migration was applied for. The flags say which live
+/// parts the saved change touches, so PUT /api/settings applies just those.</summary>
+public sealed record ControllerSettingsSaveResult(bool Success, string? Error, IReadOnlyList<int> AppliedExpandedControllers)
+{
+    /// <summary>The node the settings were saved for; 0 is this control node.</summary>
+    public int ControllerNodeId { get; init; }
+    public bool BasicChanged { get; init; }
+    /// <summary>Controller relationships (redundancy) are saved by PUT /api/redundancy, not here.</summary>
+    public bool RelationshipFactsChanged { get; init; }
+    /// <summary>The alarm e-mail timings.</summary>
+    public bool ControlTimingChanged { get; init; }
+    /// <summary>What applies only after a restart; null = nothing.</summary>
+    public string? RestartNotice { get; init; }
+    /// <summary>SCTE policy is per channel (PUT /api/channels/{n}/scte-policy); a settings save leaves it.</summary>
+    public bool SctePolicyChanged { get; init; }
+    public bool SctePolicyRuntimeChanged { get; init; }
+    public int SctePolicyRebuiltChannelCount { get; init; }
+    /// <summary>The TCP control listener.</summary>
+    public bool ProtocolListenerFactsChanged { get; init; }
+    public bool SnmpListenerChanged { get; init; }
+    /// <summary>The new AES67 PTP / Livewire clock settings when they changed; null otherwise.</summary>
+    public object? RemoteReceiverFacts { get; init; }
+    /// <summary>The hardware control panel listener.</summary>
+    public bool ControlPanelChanged { get; init; }
+}

@@ -46,6 +46,17 @@ public sealed class SnmpAgentService : BackgroundService
     private int _boundPort = -1;
     private string _boundBind = "";
     private bool _bindFailureAudited;
+    private CancellationTokenSource _restart = new();
+
+    /// <summary>
+    /// A settings save changed the listener: the loop re-reads the settings now instead of at its
+    /// next 5 s recheck, rebinding when the port, bind address or enabled flag changed.
+    /// </summary>
+    public Task RestartAsync()
+    {
+        Interlocked.Exchange(ref _restart, new CancellationTokenSource()).Cancel();
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// Runs until shutdown, re-reading settings at least every 5 s so a changed port, bind address
@@ -72,13 +83,15 @@ public sealed class SnmpAgentService : BackgroundService
                 // keeps its port remembered, so it is not retried until the settings change.
                 if (_udp == null)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(5), ct);
+                    using var wake = CancellationTokenSource.CreateLinkedTokenSource(ct, _restart.Token);
+                    try { await Task.Delay(TimeSpan.FromSeconds(5), wake.Token); }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* restart */ }
                     continue;
                 }
 
                 // Caps each receive loop at 5 s; cancelling only this linked source means a
                 // settings recheck, not shutdown.
-                using var recheck = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                using var recheck = CancellationTokenSource.CreateLinkedTokenSource(ct, _restart.Token);
                 recheck.CancelAfter(TimeSpan.FromSeconds(5));
                 try
                 {

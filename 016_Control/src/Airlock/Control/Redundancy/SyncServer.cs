@@ -67,6 +67,20 @@ public sealed class SyncServer : IHostedService
         .Select(c => (object)new { peer = c.Peer, connectedUtc = c.ConnectedUtc, lastSentUtc = c.LastSentUtc })
         .ToList();
 
+    /// <summary>Master while this node is the primary its backups follow.</summary>
+    public SyncRole Role => _redundancy.Role switch { "primary" => SyncRole.Master, "backup" => SyncRole.Backup, _ => SyncRole.None };
+
+    /// <summary>
+    /// Brings the served sessions in line with the role: a node that is no longer the primary
+    /// closes the backups' sessions. True when sessions were closed.
+    /// </summary>
+    public bool Ensure()
+    {
+        if (Role == SyncRole.Master || _children.IsEmpty) return false;
+        foreach (var child in _children.Values) child.Socket.Abort();
+        return true;
+    }
+
     /// <summary>One backup's sync session, until it disconnects.</summary>
     public async Task<IResult> HandleAsync(HttpContext http)
     {

@@ -1,0 +1,105 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Airlock.Control;
+using Airlock.Engine;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Airlock.Tests.Control;
+
+/// <summary>
+/// The program over a throw-away data folder, shared by the alarm, SNMP and settings tests (one
+/// collection, so they run one after another); it runs until the test process ends.
+/// </summary>
+internal sealed class AlarmApp : WebApplicationFactory<Program>
+{
+    public static readonly Lazy<AlarmApp> Shared = new(() => new AlarmApp());
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-alarm-").FullName;
+
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
+        builder.UseSetting("DataDir", _dir);
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public async Task<HttpClient> AdminAsync()
+    {
+        var http = CreateClient();
+        var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
+        login.EnsureSuccessStatusCode();
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return http;
+    }
+
+    /// <summary>
+    /// An enabled audio channel whose delay core is set to a device backend this host's core does not
+    /// serve: the core refuses its settings and stays down, so ALARM_AUDIO_DOWN is raised and stays.
+    /// </summary>
+    public void DownAudioChannel(int id, string name)
+    {
+        Get<Db>().Channels.Upsert(new ChannelDoc
+        {
+            Id = id, Name = name, Kind = ChannelKind.Audio, Enabled = true,
+            Audio = new AudioDelaySettings { DeviceBackend = "asio" },
+        });
+        Get<AudioDelayService>().Enable(id);
+    }
+
+    public static async Task<JsonElement> JsonOf(HttpResponseMessage r)
+    {
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {await r.Content.ReadAsStringAsync()}");
+        return await r.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public static int FreePort(SocketType type)
+    {
+        using var s = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.LocalEndPoint!).Port;
+    }
+}
+
+/// <summary>A one-connection SMTP listener on 127.0.0.1 that hands back the DATA it receives.</summary>
+internal sealed class SmtpSink : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    public readonly Task<string> Message;
+
+    public SmtpSink()
+    {
+        _listener.Start();
+        Message = ReceiveAsync();
+    }
+
+    private async Task<string> ReceiveAsync()
+    {
+        using var client = await _listener.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+        await writer.WriteLineAsync("220 localhost ready");
+        var data = new StringBuilder();
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            var verb = line.Split(' ')[0].ToUpperInvariant();
+            if (verb is "EHLO" or "HELO") await writer.WriteLineAsync("250 localhost");
+            else if (verb == "DATA")
+            {
+                await writer.WriteLineAsync("354 go ahead");
+                while (await reader.ReadLineAsync() is { } body && body != ".") data.AppendLine(body);
+                await writer.WriteLineAsync("250 queued");
+            }
+            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
+            else await writer.WriteLineAsync("250 OK");
+        }
+        return data.ToString();
+    }
+
+    public void Dispose() => _listener.Stop();
+}

@@ -1,0 +1,42 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Airlock.Tests.Control;
+
+/// <summary>Issue 9: a primary and a backup, two instances of the program on 127.0.0.1.</summary>
+public sealed class RedundancyTests
+{
+    [Fact]
+    public async Task Backup_SyncsFromPrimary_ReceivesItsChanges_AndLocksItsOwnControls()
+    {
+        using var primary = new LicensedAreaApp(listen: true);
+        var p = await primary.AdminAsync();
+        var key = (await LicensedAreaApp.JsonAsync(await p.PostAsync("/api/redundancy/regenerate-key", null)))
+            .GetProperty("key").GetString();
+        await LicensedAreaApp.JsonAsync(await p.PutAsJsonAsync("/api/redundancy", new { role = "primary" }));
+
+        using var backup = new LicensedAreaApp();
+        var b = await backup.AdminAsync();
+        // A backup without the master's key is refused before anything is saved.
+        Assert.Equal(HttpStatusCode.BadRequest, (await b.PutAsJsonAsync("/api/redundancy",
+            new { role = "backup", masterHost = "127.0.0.1", masterPort = primary.Port })).StatusCode);
+        await LicensedAreaApp.JsonAsync(await b.PutAsJsonAsync("/api/redundancy",
+            new { role = "backup", masterHost = "127.0.0.1", masterPort = primary.Port, key }));
+        await LicensedAreaApp.WaitForAsync(async () => State(await b.GetFromJsonAsync<JsonElement>("/api/redundancy")) == "BackupSynced",
+            "the backup to sync");
+        Assert.Single(await p.GetFromJsonAsync<JsonElement[]>("/api/redundancy/children") ?? []);
+
+        // A change made on the primary reaches the backup.
+        await LicensedAreaApp.JsonAsync(await p.PostAsJsonAsync("/api/paneltokens", new { label = "studio desk" }));
+        await LicensedAreaApp.WaitForAsync(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/paneltokens") ?? [])
+            .Any(t => t.GetProperty("label").GetString() == "studio desk"), "the change to reach the backup");
+
+        // The synced backup's own controls are locked.
+        var refused = await b.PostAsJsonAsync("/api/paneltokens", new { label = "local" });
+        Assert.Equal(HttpStatusCode.Locked, refused.StatusCode);
+        Assert.Equal("ERR_LOCKED", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+    }
+
+    private static string? State(JsonElement r) => r.GetProperty("redundancy").GetProperty("state").GetString();
+}
