@@ -107,6 +107,7 @@ public sealed class AuthTests : IDisposable
         var audit = await AuditAsync(sameToken);
         Assert.Single(audit, e => e.GetProperty("action").GetString() == "BOOTSTRAP_ADMIN_CREATED");
         Assert.Contains(audit, e => e.GetProperty("action").GetString() == "PASSWORD_CHANGED");
+        Assert.Contains(audit, e => e.GetProperty("action").GetString() == "LOGIN");
     }
 
     [Fact]

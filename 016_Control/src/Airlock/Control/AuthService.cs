@@ -154,8 +154,12 @@ public sealed class AuthService
         return Issue(user);
     }
 
-    private LoginResult Issue(UserDoc user) =>
-        LoginResult.Ok(CreateToken(user), user.Username, user.Role, (int)UserTokenLifetime.TotalSeconds);
+    /// <summary>Every successful sign-in is audited, whichever mode vouched for the user.</summary>
+    private LoginResult Issue(UserDoc user)
+    {
+        _audit.Write(0, "LOGIN", user.AuthMode is { Length: > 0 } mode ? mode : "local", user.Username);
+        return LoginResult.Ok(CreateToken(user), user.Username, user.Role, (int)UserTokenLifetime.TotalSeconds);
+    }
 
     public string CreateToken(UserDoc user) =>
         CreateToken(UserKey(user.Id), user.Username, user.Role, UserTokenLifetime);
