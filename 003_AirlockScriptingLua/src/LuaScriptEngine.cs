@@ -61,7 +61,7 @@ public sealed class LuaScriptEngine : IScriptEngine
     }
     /// <summary>
     /// Each tick gets a fresh sandboxed VM: the chunk runs, then its <c>tick(ch, au, ctx)</c>
-    /// function, with the decision globals of <see cref="LuaTickBridge"/> and no host bridge.
+    /// function, with the decision globals of <see cref="ScriptTickBridge"/> and no host bridge.
     /// The budget is enforced by the same instruction-count hook as <see cref="LuaScriptInstance"/>.
     /// </summary>
     public ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
@@ -70,12 +70,12 @@ public sealed class LuaScriptEngine : IScriptEngine
     {
         using var lua = new NLua.Lua(openLibs: true);
         using var cts = new CancellationTokenSource(budget);
-        var bridge = new LuaTickBridge(dec, kv, takeSetQuota);
-        lua.RegisterFunction("set_mode", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.SetMode)));
-        lua.RegisterFunction("hold", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Hold)));
+        var bridge = new ScriptTickBridge(dec, kv, takeSetQuota);
+        lua.RegisterFunction("set_mode", bridge, typeof(ScriptTickBridge).GetMethod(nameof(ScriptTickBridge.SetMode)));
+        lua.RegisterFunction("hold", bridge, typeof(ScriptTickBridge).GetMethod(nameof(ScriptTickBridge.Hold)));
         lua.NewTable("kv");
-        lua.RegisterFunction("kv.get", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Get)));
-        lua.RegisterFunction("kv.set", bridge, typeof(LuaTickBridge).GetMethod(nameof(LuaTickBridge.Set)));
+        lua.RegisterFunction("kv.get", bridge, typeof(ScriptTickBridge).GetMethod(nameof(ScriptTickBridge.Get)));
+        lua.RegisterFunction("kv.set", bridge, typeof(ScriptTickBridge).GetMethod(nameof(ScriptTickBridge.Set)));
 
         var handle = lua.State;
         KeraLua.LuaHookFunction hook = (_, _) =>

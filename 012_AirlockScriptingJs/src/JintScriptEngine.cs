@@ -36,7 +36,7 @@ public sealed class JintScriptEngine : IScriptEngine
 
     /// <summary>
     /// Each tick gets a fresh engine: the script runs, then its <c>tick(ch, au, ctx)</c> function,
-    /// with the decision globals of <see cref="JsTickBridge"/> and no host bridge. Member names
+    /// with the decision globals of <see cref="ScriptTickBridge"/> and no host bridge. Member names
     /// of the snapshot and of <c>kv</c> match without regard to case (<c>ch.state</c>, <c>kv.get</c>).
     /// </summary>
     public ScriptRunResult RunTick(string source, ScriptMeta meta, in ChannelInfo ch, in AudioInfo? au,
@@ -49,7 +49,7 @@ public sealed class JintScriptEngine : IScriptEngine
             o.TimeoutInterval(budget);
             o.Interop.TypeResolver = new Jint.Runtime.Interop.TypeResolver { MemberNameComparer = StringComparer.OrdinalIgnoreCase };
         });
-        var bridge = new JsTickBridge(dec, kv, takeSetQuota);
+        var bridge = new ScriptTickBridge(dec, kv, takeSetQuota);
         engine.SetValue("set_mode", new Action<string>(bridge.SetMode));
         engine.SetValue("hold", new Action<string>(bridge.Hold));
         engine.SetValue("kv", bridge);

@@ -907,11 +907,27 @@ app.MapPut("/api/script-vars/{name}", fnh.SetScriptVar).RequireAuthorization("ad
 app.MapDelete("/api/script-vars/{name}", fnh.DeleteScriptVar).RequireAuthorization("admin");
 
 // ---- Web preview SPA + hubs ----
+app.MapGet("/panel", () => Results.Content(PanelHtml.Content, "text/html"));
 // #105 back-to-console helper: resolve the current operator's own control URL
 // from this controller's preview feeders (each preview's ndi_stream_name binds
 // to a managed channel / encoder on this very controller; see learning.md
 // "machine portal URL" for why there is no stored URL to drift).
 app.MapGet("/api/panel-display/snapshot", (EncodeService enc, AudioEncodeService aenc, AudioDecodeService adec, AudioDelayService delay) => Results.Ok(app.Services.GetRequiredService<PanelControlService>().Snapshot()));
+
+// #109 / 2026-06-08 gap closure: proxy one encoder's own local preview
+// JPEG as a MJPEG stream for the video previews of the panel display.
+// Unlike /ws/preview/{n}/{tap} (a per-channel, authenticated PreviewHub
+// WebSocket), encoder previews are served as a single-frame JPEG endpoint
+// (PipelineTap is channel-only; see learning.md "video-encoder"), so each
+// MJPEG frame is the encoder's latest JPEG rather than a second
+// WebSocket for a still image.
+// The video-encoder counterpart to channel preview (mirrors panel-display
+// preview/audio-encoder preview, but single JPEG - PipelineTap is the only
+// channel stream source, see learning.md "video-encoder").
+app.MapGet("/api/panel-display/venc-preview/{id:int}", (int id) =>
+    RemotePreviewProxy.VideoEncoder(id, redundancy, app.Lifetime.ApplicationStopping));
+
+app.MapGet("/api/panel-display/preview/{n:int}/{tap}", (int n, string tap, PreviewHub hub) => hub.ServeWebSocket(null, n, tap));
 
 // #135 live script log stream: admin-only WebSocket of every subscribed
 // script's log entries (ring backlog sent first), broadcast by the engine

@@ -36,12 +36,6 @@ public class AudioProgramsTests
         return d;
     }
 
-    private static int FreeUdpPort()
-    {
-        using var s = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.Client.LocalEndPoint!).Port;
-    }
-
     /// <summary>Writes <paramref name="blocks"/> 20 ms blocks of a 440 Hz stereo tone at 48 kHz, paced.</summary>
     private static void FeedTone(EncodeRing ring, int blocks, ref long index)
     {
@@ -115,7 +109,7 @@ public class AudioProgramsTests
     public void DecoderProgram_ReceivesOpusRtpOnLoopback_AndReportsAudio()
     {
         var dir = TempDir();
-        var port = FreeUdpPort();
+        var port = TestApp.FreePort(SocketType.Dgram);
         var cfg = new AudioDecoderConfig { ListenAddress = "127.0.0.1", ListenPort = port, Codec = "opus", JitterMs = 40, DeviceBackend = "sim" };
         cfg.Save(Path.Combine(dir, "dec1.json"));
         var statusPath = Path.Combine(dir, "dec1.status.json");
@@ -189,7 +183,7 @@ public class AudioProgramsTests
     public void Aes67Program_TxToLoopback_IsReceivedByItsRx()
     {
         var dir = TempDir();
-        var port = FreeUdpPort();
+        var port = TestApp.FreePort(SocketType.Dgram);
         new Aes67TxConfig { Address = "127.0.0.1", Port = port, Channels = 2, RingSampleRate = 48000, SapAnnounce = false }
             .Save(Path.Combine(dir, "tx.json"));
         new Aes67RxConfig { Address = "127.0.0.1", Port = port, Channels = 2 }.Save(Path.Combine(dir, "rx.json"));

@@ -16,12 +16,9 @@ namespace Airlock.Tests.Auth;
 /// </summary>
 public sealed class AuthTests : IDisposable
 {
-    private sealed class App(string dir) : WebApplicationFactory<Program>
+    private sealed class App(string dir) : TestApp(dir)
     {
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", dir);
-
-        public Db Db => Services.GetRequiredService<Db>();
+        public Db Db => Get<Db>();
 
         public Task<HttpResponseMessage> LoginAsync(string username, string password) =>
             CreateClient().PostAsJsonAsync("/api/auth/login", new { username, password });

@@ -41,7 +41,7 @@ internal sealed class Slapd : IAsyncDisposable
 {
     public const string Base = "dc=airlock,dc=test";
     private readonly string _dir = Directory.CreateTempSubdirectory("airlock-slapd-").FullName;
-    public int Port { get; } = FreePort();
+    public int Port { get; } = TestApp.FreePort();
     private Process? _process;
 
     /// <summary>Enabled settings for this server, searching under the admin account.</summary>
@@ -126,14 +126,5 @@ internal sealed class Slapd : IAsyncDisposable
         try { _process?.Kill(); _process?.WaitForExit(5000); } catch (InvalidOperationException) { }
         try { Directory.Delete(_dir, true); } catch (IOException) { }
         return ValueTask.CompletedTask;
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

@@ -1,13 +1,8 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using Airlock.Control;
 using Airlock.Engine;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Airlock.Tests.Control;
 
@@ -15,26 +10,9 @@ namespace Airlock.Tests.Control;
 /// The program over a throw-away data folder, shared by the alarm, SNMP and settings tests (one
 /// collection, so they run one after another); it runs until the test process ends.
 /// </summary>
-internal sealed class AlarmApp : WebApplicationFactory<Program>
+internal sealed class AlarmApp : TestApp
 {
     public static readonly Lazy<AlarmApp> Shared = new(() => new AlarmApp());
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-alarm-").FullName;
-
-    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-        builder.UseSetting("DataDir", _dir);
-
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
-
-    public async Task<HttpClient> AdminAsync()
-    {
-        var http = CreateClient();
-        var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return http;
-    }
 
     /// <summary>
     /// An enabled audio channel whose delay core is set to a device backend this host's core does not
@@ -48,19 +26,6 @@ internal sealed class AlarmApp : WebApplicationFactory<Program>
             Audio = new AudioDelaySettings { DeviceBackend = "asio" },
         });
         Get<AudioDelayService>().Enable(id);
-    }
-
-    public static async Task<JsonElement> JsonOf(HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    public static int FreePort(SocketType type)
-    {
-        using var s = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.LocalEndPoint!).Port;
     }
 }
 

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Airlock.Control;
 using static Airlock.Tests.Control.AlarmApp;
+using static Airlock.Tests.TestApp;
 
 namespace Airlock.Tests.Control;
 

@@ -1,11 +1,9 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Airlock.Tests.Control;
 
@@ -15,43 +13,13 @@ namespace Airlock.Tests.Control;
 /// </summary>
 public sealed class DataRouteTests
 {
-    // Program is internal, so the factory is a private nested class shared through a static field
-    // rather than a class fixture; the program runs until the test process ends.
-    private static readonly Lazy<App> Shared = new(() => new App());
+    // One program for these tests, shared through a static field; it runs until the test process ends.
+    private static readonly Lazy<TestApp> Shared = new(() => new TestApp());
 
-    private sealed class App : WebApplicationFactory<Program>
-    {
-        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-data-").FullName;
+    private readonly TestApp _app = Shared.Value;
 
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", _dir);
-
-        public async Task<HttpClient> AdminAsync()
-        {
-            var http = CreateClient();
-            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-            login.EnsureSuccessStatusCode();
-            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return http;
-        }
-    }
-
-    private readonly App _app = Shared.Value;
-
-    private static int FreePort(SocketType type)
-    {
-        using var s = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.LocalEndPoint!).Port;
-    }
-
-    private static async Task<string> AddAsync(HttpClient http, string url, object body)
-    {
-        var r = await http.PostAsJsonAsync(url, body);
-        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
-        return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
-    }
+    private static async Task<string> AddAsync(HttpClient http, string url, object body) =>
+        (await TestApp.JsonOf(await http.PostAsJsonAsync(url, body))).GetProperty("id").GetString()!;
 
     /// <summary>A route with no channel and a UDP send to a socket of the test's own.</summary>
     private static Task<string> AddRouteAsync(HttpClient http, string receiverId, int offsetMs, int udpPort) =>
@@ -73,7 +41,7 @@ public sealed class DataRouteTests
     {
         var http = await _app.AdminAsync();
         using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = FreePort(SocketType.Stream);
+        var port = TestApp.FreePort(SocketType.Stream);
         var rx = await AddAsync(http, "/api/receivers", new
         {
             name = "tcp in", kind = "tcpServer", port, bindAddress = "127.0.0.1", framing = "lines",
@@ -96,7 +64,7 @@ public sealed class DataRouteTests
     {
         var http = await _app.AdminAsync();
         using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = FreePort(SocketType.Dgram);
+        var port = TestApp.FreePort(SocketType.Dgram);
         var rx = await AddAsync(http, "/api/receivers", new
         {
             name = "udp in", kind = "udpServer", port, bindAddress = "127.0.0.1", framing = "raw",

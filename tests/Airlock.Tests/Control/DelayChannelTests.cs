@@ -1,12 +1,11 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Airlock.Interop;
-using Microsoft.AspNetCore.Mvc.Testing;
+using static Airlock.Tests.TestApp;
 
 namespace Airlock.Tests.Control;
 
@@ -33,30 +32,15 @@ public sealed class DelayChannelTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("NDI_STUB_DIR", dir);
     }
 
-    // Program is internal, so the factory is a private nested class shared through a static field.
+    // One program for these tests, shared through a static field.
     private static readonly Lazy<App> Shared = new(() => new App());
 
-    private sealed class App : WebApplicationFactory<Program>
+    private sealed class App : TestApp
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-delay-").FullName;
-
-        // SAP discovery listens on 127.0.0.1 rather than joining its multicast group.
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", _dir).UseSetting("Aes67:SapGroup", "127.0.0.1");
-
         private HttpClient? _admin;
 
         /// <summary>One signed-in client for every test: sign-ins are rate limited.</summary>
-        public async Task<HttpClient> AdminAsync()
-        {
-            if (_admin is not null) return _admin;
-            var http = CreateClient();
-            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-            login.EnsureSuccessStatusCode();
-            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return _admin = http;
-        }
+        public new async Task<HttpClient> AdminAsync() => _admin ??= await base.AdminAsync();
     }
 
     private readonly App _app = Shared.Value;
@@ -71,13 +55,6 @@ public sealed class DelayChannelTests : IAsyncLifetime
     {
         var http = await _app.AdminAsync();
         foreach (var url in _switchOff) await http.PostAsJsonAsync(url, new { enabled = false });
-    }
-
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage r)
-    {
-        var text = await r.Content.ReadAsStringAsync();
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
     }
 
     private static async Task Until(Func<Task<bool>> done, int timeoutMs, Func<string> what)

@@ -1,35 +1,14 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Mvc.Testing;
+using static Airlock.Tests.TestApp;
 
 namespace Airlock.Tests.Control;
 
 /// <summary>Channel, settings, encoder and audio IO routes through the program's HTTP API.</summary>
 public sealed class EndpointsTests
 {
-    private static readonly Lazy<App> Shared = new(() => new App());
-
-    private sealed class App : WebApplicationFactory<Program>
-    {
-        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-endpoints-").FullName;
-
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", _dir);
-
-        public async Task<HttpClient> AdminAsync()
-        {
-            var http = CreateClient();
-            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-            login.EnsureSuccessStatusCode();
-            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return http;
-        }
-    }
-
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
+    private static readonly Lazy<TestApp> Shared = new(() => new TestApp());
 
     // Audio channels have no runtime, so they exercise the document rules alone.
     private static async Task<int> AudioChannelAsync(HttpClient http, string name) =>

@@ -1,35 +1,14 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Mvc.Testing;
+using static Airlock.Tests.TestApp;
 
 namespace Airlock.Tests.Control;
 
 /// <summary>LWRP mappings and audio decoders through the program's HTTP API.</summary>
 public sealed class HandlersTests
 {
-    private static readonly Lazy<App> Shared = new(() => new App());
-
-    private sealed class App : WebApplicationFactory<Program>
-    {
-        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-handlers-").FullName;
-
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", _dir);
-
-        public async Task<HttpClient> AdminAsync()
-        {
-            var http = CreateClient();
-            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-            login.EnsureSuccessStatusCode();
-            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return http;
-        }
-    }
-
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
+    private static readonly Lazy<TestApp> Shared = new(() => new TestApp());
 
     [Fact]
     public async Task LwrpGpoMapping_OwnsItsPin_AndGoesWithItsDevice()
@@ -52,7 +31,7 @@ public sealed class HandlersTests
             new { deviceId, port = 1, pinIndex = 0, channelId = 999, command = "dump" })).StatusCode);
         var noScript = await http.PostAsJsonAsync("/api/lwrp/mappings/gpi",
             new { deviceId, port = 1, pinIndex = 0, channelId = 0, command = "runscript" });
-        Assert.Contains("requires scriptId", (await JsonOf(noScript)).GetProperty("error").GetString());
+        Assert.Contains("requires scriptId", (await noScript.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
         // Deleting the device takes its mappings with it.
         Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"/api/lwrp/devices/{deviceId}")).StatusCode);

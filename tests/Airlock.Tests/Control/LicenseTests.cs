@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -7,7 +6,6 @@ using Airlock.Control;
 using Airlock.Control.Redundancy;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Airlock.Tests.Control;
@@ -16,10 +14,8 @@ namespace Airlock.Tests.Control;
 /// One instance of the program on its own data folder, optionally on a real 127.0.0.1 port (for a
 /// peer that connects to it). Used by the licence, redundancy and panel tests.
 /// </summary>
-internal sealed class LicensedAreaApp : WebApplicationFactory<Program>
+internal sealed class LicensedAreaApp : TestApp
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-data-").FullName;
-
     public LicensedAreaApp(bool listen = false)
     {
         if (!listen) return;
@@ -27,47 +23,14 @@ internal sealed class LicensedAreaApp : WebApplicationFactory<Program>
         StartServer();
     }
 
-    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-        builder.UseSetting("DataDir", _dir).UseSetting("Aes67:SapGroup", "127.0.0.1");
-
     /// <summary>The port Kestrel bound (listening instances only).</summary>
     public int Port => new Uri(Services.GetRequiredService<IServer>().Features
         .Get<IServerAddressesFeature>()!.Addresses.First()).Port;
 
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
-
-    public async Task<HttpClient> AdminAsync()
-    {
-        var http = CreateClient();
-        var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return http;
-    }
-
-    public static async Task<JsonElement> JsonAsync(HttpResponseMessage r)
-    {
-        var body = await r.Content.ReadAsStringAsync();
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
-
-    /// <summary>Polls until <paramref name="condition"/> holds (20 s at most).</summary>
-    public static async Task WaitForAsync(Func<Task<bool>> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what);
-            await Task.Delay(50);
-        }
-    }
-
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        try { Directory.Delete(_dir, true); } catch { }
+        try { Directory.Delete(Dir, true); } catch { }
     }
 }
 
@@ -80,7 +43,7 @@ public sealed class LicenseTests
         using var app = new LicensedAreaApp();
         var http = await app.AdminAsync();
 
-        var status = await LicensedAreaApp.JsonAsync(await http.GetAsync("/api/license"));
+        var status = await LicensedAreaApp.JsonOf(await http.GetAsync("/api/license"));
         Assert.False(status.GetProperty("valid").GetBoolean());
         Assert.Equal("none", status.GetProperty("source").GetString());
         Assert.Equal(0, status.GetProperty("channels").GetInt32());
@@ -95,11 +58,11 @@ public sealed class LicenseTests
         Assert.Equal(HttpStatusCode.BadRequest, trial.StatusCode);
         Assert.Contains("refused", (await trial.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
-        Assert.False((await LicensedAreaApp.JsonAsync(await http.GetAsync("/api/license"))).GetProperty("valid").GetBoolean());
-        var server = await LicensedAreaApp.JsonAsync(await http.GetAsync("/api/server/status"));
+        Assert.False((await LicensedAreaApp.JsonOf(await http.GetAsync("/api/license"))).GetProperty("valid").GetBoolean());
+        var server = await LicensedAreaApp.JsonOf(await http.GetAsync("/api/server/status"));
         Assert.False(server.GetProperty("licensed").GetBoolean());
         Assert.StartsWith("Unlicensed", server.GetProperty("licenseWarning").GetString());
-        var audit = await LicensedAreaApp.JsonAsync(await http.GetAsync("/api/audit"));
+        var audit = await LicensedAreaApp.JsonOf(await http.GetAsync("/api/audit"));
         var actions = audit.GetProperty("items").EnumerateArray().Select(e => e.GetProperty("action").GetString()).ToList();
         Assert.Contains("LICENSE_ACTIVATE_FAILED", actions);
         Assert.Contains("LICENSE_TRIAL_FAILED", actions);
@@ -115,9 +78,9 @@ public sealed class LicenseTests
     {
         using var app = new LicensedAreaApp();
         var http = await app.AdminAsync();
-        var first = FreePort();
+        var first = TestApp.FreePort();
         await AddReceiverAsync(http, first);
-        await LicensedAreaApp.WaitForAsync(() => Task.FromResult(Accepts(first)), "the receiver to listen");
+        await LicensedAreaApp.Until(() => Task.FromResult(Accepts(first)), "the receiver to listen");
 
         var clock = DateTime.UtcNow;
         var limiter = new UnlicensedRuntimeLimiter(app.Get<LicenseService>(), app.Get<Db>(), app.Get<AuditService>(),
@@ -136,19 +99,19 @@ public sealed class LicenseTests
         Assert.False(Accepts(first));
 
         // Adding a receiver reconciles the receiver manager, which starts every enabled receiver again.
-        var second = FreePort();
+        var second = TestApp.FreePort();
         await AddReceiverAsync(http, second);
         clock += TimeSpan.FromMinutes(1);
         await limiter.TickAsync();
         Assert.False(Accepts(first));
         Assert.False(Accepts(second));
 
-        var audit = await LicensedAreaApp.JsonAsync(await http.GetAsync("/api/audit"));
+        var audit = await LicensedAreaApp.JsonOf(await http.GetAsync("/api/audit"));
         Assert.Single(audit.GetProperty("items").EnumerateArray(), e => e.GetProperty("action").GetString() == "UNLICENSED_RUNTIME_CAP");
     }
 
     private static async Task AddReceiverAsync(HttpClient http, int port) =>
-        await LicensedAreaApp.JsonAsync(await http.PostAsJsonAsync("/api/receivers", new
+        await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/receivers", new
         {
             name = "rx" + port, kind = "tcpServer", port, bindAddress = "127.0.0.1", framing = "lines",
             enabled = true, keepAliveIntervalSec = 30, host = "",
@@ -159,14 +122,5 @@ public sealed class LicenseTests
         using var c = new TcpClient();
         try { c.Connect(IPAddress.Loopback, port); return true; }
         catch (SocketException) { return false; }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

@@ -16,8 +16,8 @@ public sealed class PanelTests
     {
         using var app = new LicensedAreaApp();
         var http = await app.AdminAsync();
-        await LicensedAreaApp.JsonAsync(await http.PostAsJsonAsync("/api/channels", new { name = "talk", audioInputUrl = "alsa:null" }));
-        var token = (await LicensedAreaApp.JsonAsync(await http.PostAsJsonAsync("/api/paneltokens", new { label = "desk" })))
+        await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/channels", new { name = "talk", audioInputUrl = "alsa:null" }));
+        var token = (await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/paneltokens", new { label = "desk" })))
             .GetProperty("token").GetString();
 
         // The panel listener follows the settings (enabled, port, bind address) and rebinds when
@@ -30,7 +30,7 @@ public sealed class PanelTests
         db.Settings.Upsert(s);
         app.Get<ConfigChangeBus>().Publish("settings");
         var port = 0;
-        await LicensedAreaApp.WaitForAsync(async () =>
+        await LicensedAreaApp.Until(async () =>
         {
             var panel = await http.GetFromJsonAsync<JsonElement>("/api/panel");
             if (!panel.GetProperty("listening").GetBoolean() || panel.GetProperty("port").ValueKind != JsonValueKind.Number) return false;

@@ -12,24 +12,24 @@ public sealed class RedundancyTests
     {
         using var primary = new LicensedAreaApp(listen: true);
         var p = await primary.AdminAsync();
-        var key = (await LicensedAreaApp.JsonAsync(await p.PostAsync("/api/redundancy/regenerate-key", null)))
+        var key = (await LicensedAreaApp.JsonOf(await p.PostAsync("/api/redundancy/regenerate-key", null)))
             .GetProperty("key").GetString();
-        await LicensedAreaApp.JsonAsync(await p.PutAsJsonAsync("/api/redundancy", new { role = "primary" }));
+        await LicensedAreaApp.JsonOf(await p.PutAsJsonAsync("/api/redundancy", new { role = "primary" }));
 
         using var backup = new LicensedAreaApp();
         var b = await backup.AdminAsync();
         // A backup without the master's key is refused before anything is saved.
         Assert.Equal(HttpStatusCode.BadRequest, (await b.PutAsJsonAsync("/api/redundancy",
             new { role = "backup", masterHost = "127.0.0.1", masterPort = primary.Port })).StatusCode);
-        await LicensedAreaApp.JsonAsync(await b.PutAsJsonAsync("/api/redundancy",
+        await LicensedAreaApp.JsonOf(await b.PutAsJsonAsync("/api/redundancy",
             new { role = "backup", masterHost = "127.0.0.1", masterPort = primary.Port, key }));
-        await LicensedAreaApp.WaitForAsync(async () => State(await b.GetFromJsonAsync<JsonElement>("/api/redundancy")) == "BackupSynced",
+        await LicensedAreaApp.Until(async () => State(await b.GetFromJsonAsync<JsonElement>("/api/redundancy")) == "BackupSynced",
             "the backup to sync");
         Assert.Single(await p.GetFromJsonAsync<JsonElement[]>("/api/redundancy/children") ?? []);
 
         // A change made on the primary reaches the backup.
-        await LicensedAreaApp.JsonAsync(await p.PostAsJsonAsync("/api/paneltokens", new { label = "studio desk" }));
-        await LicensedAreaApp.WaitForAsync(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/paneltokens") ?? [])
+        await LicensedAreaApp.JsonOf(await p.PostAsJsonAsync("/api/paneltokens", new { label = "studio desk" }));
+        await LicensedAreaApp.Until(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/paneltokens") ?? [])
             .Any(t => t.GetProperty("label").GetString() == "studio desk"), "the change to reach the backup");
 
         // The synced backup's own controls are locked.

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Airlock.Control;
 using Airlock.Engine;
 using Airlock.Scripting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Airlock.Tests.Control;
@@ -19,28 +17,13 @@ public sealed class ScriptTests : IDisposable
 {
     public const int Channel = 1;
 
-    private sealed class App : WebApplicationFactory<Program>
+    private sealed class App : TestApp
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory("airlock-scripts-").FullName;
-
         public App()
         {
             // One enabled video channel with no NDI source: the program runs it on its sim loop.
-            using var db = new Db(Path.Combine(_dir, "airlock.db"));
+            using var db = new Db(Path.Combine(Dir, "airlock.db"));
             db.Channels.Upsert(new ChannelDoc { Id = Channel, Name = "Main", Kind = ChannelKind.Video, Enabled = true });
-        }
-
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("DataDir", _dir);
-
-        public async Task<HttpClient> AdminAsync()
-        {
-            var http = CreateClient();
-            var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-            login.EnsureSuccessStatusCode();
-            var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return http;
         }
     }
 

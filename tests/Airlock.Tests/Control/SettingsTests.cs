@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using static Airlock.Tests.Control.AlarmApp;
+using static Airlock.Tests.TestApp;
 
 namespace Airlock.Tests.Control;
 

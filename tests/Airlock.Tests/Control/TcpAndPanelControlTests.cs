@@ -1,13 +1,10 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Airlock.Control;
 using Airlock.Engine;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Airlock.Tests.Control;
 
@@ -16,7 +13,7 @@ namespace Airlock.Tests.Control;
 /// device (started with the program) and the panel listener on 127.0.0.1. Shared by the TCP, panel
 /// and LWRP tests; the program runs until the test process ends.
 /// </summary>
-internal sealed class ControlRig : WebApplicationFactory<Program>
+internal sealed class ControlRig : TestApp
 {
     // The host is built here, once: test classes running side by side would otherwise race to build it.
     public static readonly Lazy<ControlRig> Shared = new(() =>
@@ -30,13 +27,12 @@ internal sealed class ControlRig : WebApplicationFactory<Program>
     // directory, which every program in this test process shares.
     public const int Talk = 41, Gpio = 42;
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("airlock-ctl-").FullName;
     private readonly SemaphoreSlim _tcpOnce = new(1, 1);
     private int _tcpPort;
 
     private ControlRig()
     {
-        using var db = new Db(Path.Combine(_dir, "airlock.db"));
+        using var db = new Db(Path.Combine(Dir, "airlock.db"));
         foreach (var (id, name) in new[] { (Talk, "talk"), (Gpio, "gpio") })
             db.Channels.Insert(new ChannelDoc
             {
@@ -50,17 +46,10 @@ internal sealed class ControlRig : WebApplicationFactory<Program>
         db.Settings.Upsert(s);
     }
 
-    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-        builder.UseSetting("DataDir", _dir).UseSetting("Aes67:SapGroup", "127.0.0.1");
-
     /// <summary>An admin client, once the channel's audio core beats.</summary>
     public async Task<HttpClient> AdminAsync(int channel)
     {
-        var http = CreateClient();
-        var login = await http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "airlock-change-me" });
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var http = await AdminAsync();
         await Until(async () =>
         {
             var s = await JsonOf(await http.GetAsync($"/api/v1/channels/{channel}/audio-delay"));
@@ -87,23 +76,6 @@ internal sealed class ControlRig : WebApplicationFactory<Program>
         (await JsonOf(await http.GetAsync($"/api/audit?channel={channel}&limit=500"))).GetProperty("items").EnumerateArray()
             .Where(e => e.GetProperty("action").GetString() == action).ToList();
 
-    public static async Task<JsonElement> JsonOf(HttpResponseMessage r)
-    {
-        var text = await r.Content.ReadAsStringAsync();
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    public static async Task Until(Func<Task<bool>> done, string what, int timeoutMs = 20000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!await done())
-        {
-            Assert.True(sw.ElapsedMilliseconds < timeoutMs, $"timed out waiting for {what}");
-            await Task.Delay(50);
-        }
-    }
-
     public static async Task<TcpClient> ConnectAsync(int port)
     {
         for (var i = 0; ; i++)
@@ -119,15 +91,6 @@ internal sealed class ControlRig : WebApplicationFactory<Program>
 
     public static async Task<string?> ReadLineAsync(StreamReader reader) =>
         await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 }
 
 /// <summary>Issue 13: the TCP control protocol and the panel's channel-state push.</summary>

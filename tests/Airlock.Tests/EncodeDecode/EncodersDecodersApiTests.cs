@@ -15,16 +15,9 @@ public sealed class ControlHost : IAsyncLifetime
     public HttpClient Http = null!;
     private Process? _proc;
 
-    public static int FreePort(SocketType type = SocketType.Stream)
-    {
-        using var s = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.LocalEndPoint!).Port;
-    }
-
     public async Task InitializeAsync()
     {
-        int port = FreePort();
+        int port = TestApp.FreePort();
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Airlock.Control.dll"), "--urls", $"http://127.0.0.1:{port}",
                      "--DataDir", Dir, "--Aes67:SapGroup", "127.0.0.1" })
@@ -97,7 +90,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
     [Fact]
     public async Task VideoEncoderOnTestPattern_StreamsTsOverUdp_AndVideoDecoderReportsFrames()
     {
-        int port = ControlHost.FreePort(SocketType.Dgram);
+        int port = TestApp.FreePort(SocketType.Dgram);
         var source = (await host.Send(HttpMethod.Post, "/api/test-pattern", new { enabled = true }))["source"]!.ToString();
 
         int dec = (await host.Send(HttpMethod.Post, "/api/video-decoders", new { name = "vdec" }))["id"]!.GetValue<int>();
@@ -144,7 +137,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
     [Fact]
     public async Task AudioEncoder_SendsToIcecast()
     {
-        int port = ControlHost.FreePort();
+        int port = TestApp.FreePort();
         var dir = Directory.CreateDirectory(Path.Combine(host.Dir, "icecast")).FullName;
         // icecast2 drops root to nobody (changeowner) and logs to stderr.
         File.SetUnixFileMode(dir, (UnixFileMode)0x1FF);
@@ -182,7 +175,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
     [Fact]
     public async Task AudioDecoder_ReceivesRtpFromAnAudioEncoder_AndReportsLevel()
     {
-        int port = ControlHost.FreePort(SocketType.Dgram);
+        int port = TestApp.FreePort(SocketType.Dgram);
         int dec = (await host.Send(HttpMethod.Post, "/api/audio-decoders", new { name = "adec" }))["id"]!.GetValue<int>();
         await host.Send(HttpMethod.Put, $"/api/audio-decoders/{dec}", new
         {

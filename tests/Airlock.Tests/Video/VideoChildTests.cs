@@ -17,12 +17,6 @@ public class VideoChildTests
 {
     private const int W = 320, H = 240;
 
-    private static int FreeUdpPort()
-    {
-        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-    }
-
     // As ChildProcess.Launcher falls back to: `dotnet <dll> args…`.
     private static Process Start(string dll, params string[] args)
     {
@@ -65,7 +59,7 @@ public class VideoChildTests
     public async Task EncoderChild_StreamsPatternAsTs_BeatsInTheRing_AndEndsWithItsParent()
     {
         var dir = TempDir();
-        int port = FreeUdpPort();
+        int port = TestApp.FreePort(SocketType.Dgram);
         using var listen = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
         using var parent = Process.Start(new ProcessStartInfo("sleep", "30"))!;
         var (child, ring) = StartEncoder(dir, port, parent.Id);
@@ -99,7 +93,7 @@ public class VideoChildTests
     public void DecoderChild_PutsTheStreamOutAsAnNdiSource_WithStatusAndHeartbeat()
     {
         var dir = TempDir();
-        int port = FreeUdpPort();
+        int port = TestApp.FreePort(SocketType.Dgram);
         var name = "airlock-test-" + Guid.NewGuid().ToString("N")[..8];
         // Watermarked, as the service starts a decoder that holds no seat.
         new DecodeConfig { NdiName = name, Transport = "udp", UdpAddress = "127.0.0.1", UdpPort = port, Watermarked = true,

@@ -1035,7 +1035,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
     internal static int BackoffSeconds(int consecutiveFailures) =>
         (int)Math.Min(MaxBackoffSeconds, 1L << Math.Min(MaxBackoffSeconds, Math.Max(0, consecutiveFailures - 1)));
 
-    private static async Task Backoff(int consecutiveFailures, CancellationToken ct)
+    internal static async Task Backoff(int consecutiveFailures, CancellationToken ct)
     {
         try
         {

@@ -30,7 +30,6 @@ public sealed class AudioDelayService : IHostedService, IDisposable
     private const int HealthyHeartbeatSeconds = 3;
     /// <summary>A core gets this long without a heartbeat before it is killed.</summary>
     private const int StallKillSeconds = 15;
-    private const int MaxBackoffSeconds = 30;
     /// <summary>Frames read from each tap lane per monitor pass.</summary>
     private const int MonitorChunkFrames = 960;
 
@@ -358,7 +357,7 @@ public sealed class AudioDelayService : IHostedService, IDisposable
             {
                 ch.LastExit = $"spawn failed: {ex.Message}";
                 _log.Error(ex, "Audio delay core spawn failed for channel {Id}", ch.Id);
-                await Backoff(++consecutiveFailures, ct);
+                await AudioDecodeService.Backoff(++consecutiveFailures, ct);
                 continue;
             }
             ch.Process = proc;
@@ -427,17 +426,8 @@ public sealed class AudioDelayService : IHostedService, IDisposable
                 break;
             }
             _log.Warning("Audio delay core for channel {Id} exited ({Exit}) — restarting", ch.Id, ch.LastExit);
-            await Backoff(++consecutiveFailures, ct);
+            await AudioDecodeService.Backoff(++consecutiveFailures, ct);
         }
-    }
-
-    internal static int BackoffSeconds(int consecutiveFailures) =>
-        (int)Math.Min(MaxBackoffSeconds, 1L << Math.Min(30, Math.Max(0, consecutiveFailures - 1)));
-
-    private static async Task Backoff(int consecutiveFailures, CancellationToken ct)
-    {
-        try { await Task.Delay(TimeSpan.FromSeconds(BackoffSeconds(consecutiveFailures)), ct); }
-        catch (OperationCanceledException) { /* stopping */ }
     }
 
     private Process StartChild(Ch ch)
@@ -488,27 +478,7 @@ public sealed class AudioDelayService : IHostedService, IDisposable
                 int frames = tap.Read(lane, interleaved, MonitorChunkFrames);
                 if (frames <= 0) continue;
                 any = true;
-                Array.Clear(peak);
-                Array.Clear(rms);
-                float maxPeak = 0;
-                for (int f = 0; f < frames; f++)
-                {
-                    float sum = 0;
-                    for (int c = 0; c < n; c++)
-                    {
-                        float s = interleaved[f * n + c];
-                        sum += s;
-                        float abs = Math.Abs(s);
-                        if (abs > peak[c]) peak[c] = abs;
-                        rms[c] += s * s;
-                    }
-                    mono[f] = sum / n;
-                }
-                for (int c = 0; c < n; c++)
-                {
-                    rms[c] = MathF.Sqrt(rms[c] / frames);
-                    maxPeak = Math.Max(maxPeak, peak[c]);
-                }
+                float maxPeak = AudioMeter.Measure(interleaved, frames, n, peak, rms, mono);
                 if (lane == "in")
                 {
                     ch.MeterIn.Update(n, tap.SampleRate, peak, rms);

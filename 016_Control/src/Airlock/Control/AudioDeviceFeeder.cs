@@ -10,52 +10,18 @@ namespace Airlock.Control;
 /// created, the IO object busy) or that stops is opened again every second. The ring belongs to
 /// the caller.
 /// </summary>
-public sealed class AudioDeviceFeeder : IDisposable
+public sealed class AudioDeviceFeeder(Func<ICaptureDevice> open, EncodeRing ring, int sampleRate, int channels,
+    ILogger log, Action<float[], int, int, int>? push = null) : AudioRingFeeder(ring, log, push, "device-feed")
 {
-    private readonly Func<ICaptureDevice> _open;
-    private readonly EncodeRing _ring;
-    private readonly int _sampleRate;
-    private readonly int _channels;
-    private readonly ILogger _log;
-    private readonly Action<float[], int, int, int>? _push;
+    private readonly Func<ICaptureDevice> _open = open;
+    private readonly int _sampleRate = sampleRate;
+    private readonly int _channels = channels;
     private readonly object _lock = new();
-    private Thread? _thread;
-    private volatile bool _running;
     private ICaptureDevice? _device;
     private float[] _block = [];
-    private long _lastBlockMs;
-    private long _index;
-
-    public AudioDeviceFeeder(Func<ICaptureDevice> open, EncodeRing ring, int sampleRate, int channels,
-        ILogger log, Action<float[], int, int, int>? push = null)
-    {
-        _open = open;
-        _ring = ring;
-        _sampleRate = sampleRate;
-        _channels = channels;
-        _log = log;
-        _push = push;
-    }
-
-    /// <summary>True while captured blocks keep arriving (last one within 1.5 s).</summary>
-    public bool Receiving
-    {
-        get
-        {
-            var t = Interlocked.Read(ref _lastBlockMs);
-            return t != 0 && Environment.TickCount64 - t < 1500;
-        }
-    }
-
-    public void Start()
-    {
-        _running = true;
-        _thread = new Thread(Keep) { IsBackground = true, Name = $"device-feed-{_ring.ChannelId}" };
-        _thread.Start();
-    }
 
     /// <summary>Opens the device and keeps it open while the feeder runs.</summary>
-    private void Keep()
+    protected override void Loop()
     {
         string? lastError = null;
         while (_running)
@@ -98,15 +64,12 @@ public sealed class AudioDeviceFeeder : IDisposable
         frames = samples / channels;
         if (_block.Length < samples) _block = new float[samples];
         input[..samples].CopyTo(_block);
-        Interlocked.Exchange(ref _lastBlockMs, Environment.TickCount64);
-        AudioEncodeFeeder.WriteBlock(_ring, _block, frames, channels, ref _index);
-        _push?.Invoke(_block, frames, channels, rate);
+        Deliver(_block, frames, channels, rate);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _running = false;
-        _thread?.Join(2000);
+        base.Dispose();
         lock (_lock)
         {
             try { _device?.Dispose(); } catch { /* already gone */ }

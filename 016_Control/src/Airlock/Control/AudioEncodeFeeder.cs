@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Airlock.Engine;
 
 namespace Airlock.Control;
@@ -12,24 +11,10 @@ namespace Airlock.Control;
 /// service has created it, and re-attached when a delay restart recreates it. The ring belongs
 /// to the caller.
 /// </summary>
-public sealed class AudioEncodeFeeder : IDisposable
+public sealed class AudioEncodeFeeder(string tapPath, EncodeRing ring, ILogger log, Action<float[], int, int, int>? push = null)
+    : AudioRingFeeder(ring, log, push, "aenc-feed")
 {
-    private readonly string _tapPath;
-    private readonly EncodeRing _ring;
-    private readonly ILogger _log;
-    private readonly Action<float[], int, int, int>? _push;
-    private Thread? _thread;
-    private volatile bool _running;
-    private long _lastBlockMs;
-    private long _index;
-
-    public AudioEncodeFeeder(string tapPath, EncodeRing ring, ILogger log, Action<float[], int, int, int>? push = null)
-    {
-        _tapPath = tapPath;
-        _ring = ring;
-        _log = log;
-        _push = push;
-    }
+    private readonly string _tapPath = tapPath;
 
     /// <summary>Source rate of the attached tap; 0 before it is attached.</summary>
     public int SampleRate { get; private set; }
@@ -37,24 +22,7 @@ public sealed class AudioEncodeFeeder : IDisposable
     /// <summary>Source channel count of the attached tap; 0 before it is attached.</summary>
     public int Channels { get; private set; }
 
-    /// <summary>True while audio keeps arriving (last block within 1.5 s).</summary>
-    public bool Receiving
-    {
-        get
-        {
-            var t = Interlocked.Read(ref _lastBlockMs);
-            return t != 0 && Environment.TickCount64 - t < 1500;
-        }
-    }
-
-    public void Start()
-    {
-        _running = true;
-        _thread = new Thread(Loop) { IsBackground = true, Name = $"aenc-feed-{_ring.ChannelId}" };
-        _thread.Start();
-    }
-
-    private void Loop()
+    protected override void Loop()
     {
         AudioTapRing? tap = null;
         float[] buf = [];
@@ -89,9 +57,7 @@ public sealed class AudioEncodeFeeder : IDisposable
                 if (frames > 0)
                 {
                     idle = 0;
-                    Interlocked.Exchange(ref _lastBlockMs, Environment.TickCount64);
-                    WriteBlock(_ring, buf, frames, tap.Channels, ref _index);
-                    _push?.Invoke(buf, frames, tap.Channels, tap.SampleRate);
+                    Deliver(buf, frames, tap.Channels, tap.SampleRate);
                     continue;
                 }
                 Thread.Sleep(5);
@@ -118,27 +84,5 @@ public sealed class AudioEncodeFeeder : IDisposable
         {
             tap?.Dispose();
         }
-    }
-
-    /// <summary>Writes an interleaved block into the ring, one record per at most 4096 frames
-    /// (fewer when the block has more channels than the ring was sized for).</summary>
-    internal static void WriteBlock(EncodeRing ring, float[] interleaved, int frames, int channels, ref long index)
-    {
-        if (frames <= 0 || channels <= 0) return;
-        int perRecord = Math.Max(1, Math.Min(EncodeRing.AudioPlaneSamples, ring.AudioCapacity / (sizeof(float) * channels)));
-        for (int done = 0; done < frames; done += perRecord)
-        {
-            int n = Math.Min(perRecord, frames - done);
-            var audio = MemoryMarshal.AsBytes(interleaved.AsSpan(done * channels, n * channels));
-            index++;
-            var stamp = new EncodeFrameStamp(index, index, 0, 0, audio.Length, n, 0, 0, 0, 0);
-            ring.WriteFrame(stamp, ReadOnlySpan<byte>.Empty, audio);
-        }
-    }
-
-    public void Dispose()
-    {
-        _running = false;
-        _thread?.Join(2000);
     }
 }

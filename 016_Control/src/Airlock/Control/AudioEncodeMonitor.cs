@@ -46,27 +46,7 @@ public sealed class AudioEncodeMonitor : IDisposable
         {
             if (_peak.Length != channels) { _peak = new float[channels]; _rms = new float[channels]; }
             if (_mono.Length < frames) _mono = new float[frames];
-            Array.Clear(_peak);
-            Array.Clear(_rms);
-            float maxPeak = 0;
-            for (int f = 0; f < frames; f++)
-            {
-                float sum = 0;
-                for (int c = 0; c < channels; c++)
-                {
-                    float s = interleaved[f * channels + c];
-                    sum += s;
-                    float abs = Math.Abs(s);
-                    if (abs > _peak[c]) _peak[c] = abs;
-                    _rms[c] += s * s;
-                }
-                _mono[f] = sum / channels;
-            }
-            for (int c = 0; c < channels; c++)
-            {
-                _rms[c] = MathF.Sqrt(_rms[c] / frames);
-                maxPeak = Math.Max(maxPeak, _peak[c]);
-            }
+            float maxPeak = AudioMeter.Measure(interleaved, frames, channels, _peak, _rms, _mono);
             Meter.Update(channels, sampleRate, _peak, _rms);
             _streamer.PushMono(_mono.AsSpan(0, frames), sampleRate);
             Interlocked.Exchange(ref _lastPushMs, nowMs);

@@ -46,6 +46,35 @@ public sealed class AudioMeter
         }
     }
 
+    /// <summary>One interleaved block's per-channel peak and RMS (linear, into <paramref name="peak"/> and
+    /// <paramref name="rms"/>) and its mono mix, each frame the average of its channels (into
+    /// <paramref name="mono"/>); returns the highest channel peak.</summary>
+    public static float Measure(ReadOnlySpan<float> interleaved, int frames, int channels, float[] peak, float[] rms, float[] mono)
+    {
+        Array.Clear(peak);
+        Array.Clear(rms);
+        float maxPeak = 0;
+        for (int f = 0; f < frames; f++)
+        {
+            float sum = 0;
+            for (int c = 0; c < channels; c++)
+            {
+                float s = interleaved[f * channels + c];
+                sum += s;
+                float abs = Math.Abs(s);
+                if (abs > peak[c]) peak[c] = abs;
+                rms[c] += s * s;
+            }
+            mono[f] = sum / channels;
+        }
+        for (int c = 0; c < channels; c++)
+        {
+            rms[c] = MathF.Sqrt(rms[c] / frames);
+            maxPeak = Math.Max(maxPeak, peak[c]);
+        }
+        return maxPeak;
+    }
+
     /// <summary>Fed within the last window.</summary>
     public bool Active => Environment.TickCount64 - Interlocked.Read(ref _updatedMs) <= AudioMeterWindow.Ms;
 

@@ -11,26 +11,16 @@ namespace Airlock.Control;
 /// learned from its frames (<see cref="SampleRate"/>, <see cref="Channels"/>; 0 until the first one)
 /// and reported through the format callback whenever they change. The ring belongs to the caller.
 /// </summary>
-public sealed class AudioNdiFeeder : IDisposable
+public sealed class AudioNdiFeeder : AudioRingFeeder
 {
     private readonly string _sourceName;
-    private readonly EncodeRing _ring;
-    private readonly ILogger _log;
     private readonly Action<int, int> _onFormat;
-    private readonly Action<float[], int, int, int>? _push;
-    private Thread? _thread;
-    private volatile bool _running;
-    private long _lastBlockMs;
-    private long _index;
 
     public AudioNdiFeeder(string sourceName, EncodeRing ring, int sampleRate, int channels, ILogger log,
-        Action<int, int> onFormat, Action<float[], int, int, int>? push = null)
+        Action<int, int> onFormat, Action<float[], int, int, int>? push = null) : base(ring, log, push, "aenc-ndi")
     {
         _sourceName = sourceName;
-        _ring = ring;
-        _log = log;
         _onFormat = onFormat;
-        _push = push;
     }
 
     /// <summary>The sender's sample rate; 0 until its first audio frame.</summary>
@@ -39,24 +29,7 @@ public sealed class AudioNdiFeeder : IDisposable
     /// <summary>The sender's channel count; 0 until its first audio frame.</summary>
     public int Channels { get; private set; }
 
-    /// <summary>True while audio frames keep arriving (last one within 1.5 s).</summary>
-    public bool Receiving
-    {
-        get
-        {
-            var t = Interlocked.Read(ref _lastBlockMs);
-            return t != 0 && Environment.TickCount64 - t < 1500;
-        }
-    }
-
-    public void Start()
-    {
-        _running = true;
-        _thread = new Thread(Loop) { IsBackground = true, Name = $"aenc-ndi-{_ring.ChannelId}" };
-        _thread.Start();
-    }
-
-    private void Loop()
+    protected override void Loop()
     {
         IntPtr name = Marshal.StringToCoTaskMemUTF8(_sourceName);
         IntPtr recv = 0;
@@ -94,9 +67,7 @@ public sealed class AudioNdiFeeder : IDisposable
                             _log.Information("Audio NDI feeder {Id}: '{Src}' delivers {Rate} Hz/{Ch} ch", _ring.ChannelId, _sourceName, rate, channels);
                             _onFormat(rate, channels);
                         }
-                        Interlocked.Exchange(ref _lastBlockMs, Environment.TickCount64);
-                        AudioEncodeFeeder.WriteBlock(_ring, block, frames, channels, ref _index);
-                        _push?.Invoke(block, frames, channels, rate);
+                        Deliver(block, frames, channels, rate);
                         break;
                     case frame_type_e.frame_type_video:
                         Ndi.recv_free_video_v2(recv, ref video);
@@ -134,11 +105,5 @@ public sealed class AudioNdiFeeder : IDisposable
                 block[f * channels + c] = plane[f];
         }
         return block;
-    }
-
-    public void Dispose()
-    {
-        _running = false;
-        _thread?.Join(2000);
     }
 }

@@ -106,6 +106,34 @@ namespace Airlock.Control
         /// <summary>A framing assembler for this receiver's mode, or null for <c>raw</c>.</summary>
         protected LineAssembler NewAssembler() => Doc.Framing == "lines" ? new LineAssembler() : null;
 
+        /// <summary>Delivers what the peer sends on the stream until it closes.</summary>
+        protected async Task ReadAllAsync(string endpoint, Stream stream, CancellationToken ct)
+        {
+            var lines = NewAssembler();
+            var buffer = new byte[4096];
+            int n;
+            while ((n = await stream.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
+                Deliver(endpoint, buffer, n, lines);
+        }
+
+        /// <summary>Sends the keep-alive message on its interval until cancelled; nothing when it is unset.</summary>
+        protected async Task KeepAliveLoopAsync(CancellationToken ct)
+        {
+            if (string.IsNullOrEmpty(Doc.KeepAliveMessage) || Doc.KeepAliveIntervalSec < 1) return;
+            try
+            {
+                while (true)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(Doc.KeepAliveIntervalSec), ct).ConfigureAwait(false);
+                    TrySend(Doc.KeepAliveMessage);
+                }
+            }
+            catch (OperationCanceledException) { }
+        }
+
+        /// <summary>In <c>lines</c> framing each sent message ends with a newline.</summary>
+        protected byte[] Line(string text) => Encoding.UTF8.GetBytes(Doc.Framing == "lines" ? text + "\n" : text);
+
         /// <summary>The configured bind address, or any-address (0.0.0.0) when left blank.</summary>
         protected IPAddress BindAddressOrAny() =>
             string.IsNullOrWhiteSpace(Doc.BindAddress) ? IPAddress.Any : IPAddress.Parse(Doc.BindAddress);

@@ -26,4 +26,17 @@ public sealed class PreviewHub
     /// <summary>Stream a tap's thumbnails to the socket until it closes, the last one first.</summary>
     public Task ServeAsync(int channel, string tap, WebSocket ws, CancellationToken ct) =>
         _fanout.ServeAsync(channel, tap, ws, Snapshot(channel, tap), ct);
+
+    /// <summary>A result that streams a tap's thumbnails over the WebSocket of <paramref name="http"/>, or of
+    /// the request it is executed for when that is null.</summary>
+    public IResult ServeWebSocket(HttpContext? http, int channel, string tap) => new SocketResult(this, http, channel, tap);
+
+    private sealed class SocketResult(PreviewHub hub, HttpContext? http, int channel, string tap) : IResult
+    {
+        public async Task ExecuteAsync(HttpContext context)
+        {
+            var result = await (http ?? context).Request.MapPreviewWebSocket(channel, tap, hub);
+            await result.ExecuteAsync(http ?? context);
+        }
+    }
 }

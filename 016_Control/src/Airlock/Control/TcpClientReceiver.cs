@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
@@ -51,11 +50,7 @@ public sealed class TcpClientReceiver : DataReceiverBase
                 try
                 {
                     if (!string.IsNullOrEmpty(Doc.OnConnectMessage)) TrySend(Doc.OnConnectMessage);
-                    var lines = NewAssembler();
-                    var buffer = new byte[4096];
-                    int n;
-                    while ((n = await stream.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-                        Deliver(endpoint, buffer, n, lines);
+                    await ReadAllAsync(endpoint, stream, ct).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -78,26 +73,12 @@ public sealed class TcpClientReceiver : DataReceiverBase
         await keepAlive.ConfigureAwait(false);
     }
 
-    private async Task KeepAliveLoopAsync(CancellationToken ct)
-    {
-        if (string.IsNullOrEmpty(Doc.KeepAliveMessage) || Doc.KeepAliveIntervalSec < 1) return;
-        try
-        {
-            while (true)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(Doc.KeepAliveIntervalSec), ct).ConfigureAwait(false);
-                TrySend(Doc.KeepAliveMessage);
-            }
-        }
-        catch (OperationCanceledException) { }
-    }
-
     /// <summary>Writes the text to the connection (newline-terminated in <c>lines</c> framing); false when not connected.</summary>
     public override bool TrySend(string text)
     {
         var stream = _stream;
         if (stream == null) return false;
-        var payload = Encoding.UTF8.GetBytes(Doc.Framing == "lines" ? text + "\n" : text);
+        var payload = Line(text);
         try
         {
             lock (_sendLock) stream.Write(payload);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
@@ -78,12 +77,7 @@ public sealed class TcpServerReceiver : DataReceiverBase
         try
         {
             if (!string.IsNullOrEmpty(Doc.OnConnectMessage)) peer.Write(Line(Doc.OnConnectMessage));
-            var stream = tcp.GetStream();
-            var lines = NewAssembler();
-            var buffer = new byte[4096];
-            int n;
-            while ((n = await stream.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-                Deliver(endpoint, buffer, n, lines);
+            await ReadAllAsync(endpoint, tcp.GetStream(), ct).ConfigureAwait(false);
         }
         catch (Exception) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
@@ -98,20 +92,6 @@ public sealed class TcpServerReceiver : DataReceiverBase
         }
     }
 
-    private async Task KeepAliveLoopAsync(CancellationToken ct)
-    {
-        if (string.IsNullOrEmpty(Doc.KeepAliveMessage) || Doc.KeepAliveIntervalSec < 1) return;
-        try
-        {
-            while (true)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(Doc.KeepAliveIntervalSec), ct).ConfigureAwait(false);
-                TrySend(Doc.KeepAliveMessage);
-            }
-        }
-        catch (OperationCanceledException) { }
-    }
-
     /// <summary>Writes the text to every connected client; false when none took it.</summary>
     public override bool TrySend(string text)
     {
@@ -120,9 +100,6 @@ public sealed class TcpServerReceiver : DataReceiverBase
         foreach (var peer in _peers.Values) sent |= peer.Write(payload);
         return sent;
     }
-
-    /// <summary>In <c>lines</c> framing each sent message ends with a newline.</summary>
-    private byte[] Line(string text) => Encoding.UTF8.GetBytes(Doc.Framing == "lines" ? text + "\n" : text);
 
     protected override void CloseCore()
     {

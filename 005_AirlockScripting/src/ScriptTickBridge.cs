@@ -1,19 +1,17 @@
-namespace Airlock.Scripting.Lua;
-
-using Airlock.Scripting;
+namespace Airlock.Scripting;
 
 /// <summary>
-/// What a tick script reaches besides its snapshot: registered into the tick's VM as the globals
-/// <c>set_mode(mode)</c>, <c>hold(action)</c>, <c>kv.get(key)</c> and <c>kv.set(key, value)</c>,
-/// each writing into the tick's <see cref="ScriptDecisions"/>.
+/// What a tick script reaches besides its snapshot: registered into the tick's VM or engine (Lua,
+/// JavaScript) as the globals <c>set_mode(mode)</c>, <c>hold(action)</c>, <c>kv.get(key)</c> and
+/// <c>kv.set(key, value)</c>, each writing into the tick's <see cref="ScriptDecisions"/>.
 /// </summary>
-public sealed class LuaTickBridge
+public sealed class ScriptTickBridge
 {
     private readonly ScriptDecisions _dec;
     private readonly Func<string, string?>? _kv;
     private readonly Func<bool>? _takeSetQuota;
 
-    public LuaTickBridge(ScriptDecisions dec, Func<string, string?>? kv, Func<bool>? takeSetQuota)
+    public ScriptTickBridge(ScriptDecisions dec, Func<string, string?>? kv, Func<bool>? takeSetQuota)
     {
         _dec = dec; _kv = kv; _takeSetQuota = takeSetQuota;
     }
