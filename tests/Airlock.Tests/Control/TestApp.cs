@@ -23,6 +23,17 @@ internal class TestApp(string? dir = null) : WebApplicationFactory<Program>
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    /// <summary>
+    /// The program's own <c>app.Run()</c> also stops the host when the factory stops it, and disposes
+    /// the services as it returns; the factory's second stop may then meet them disposed. That race
+    /// belongs to the test host alone, so it is not a failure of the test.
+    /// </summary>
+    public override async ValueTask DisposeAsync()
+    {
+        try { await base.DisposeAsync(); }
+        catch (AggregateException e) when (e.InnerExceptions.All(x => x is ObjectDisposedException)) { }
+    }
+
     /// <summary>A client signed in as the bootstrap admin.</summary>
     public async Task<HttpClient> AdminAsync()
     {
