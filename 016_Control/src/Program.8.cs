@@ -61,64 +61,6 @@ internal partial class Program {
       t.Id, t.Label, t.Enabled, t.CreatedAt, LastSeenAt = t.LastUsed, t.LastChannel, t.LastIp
     })).RequireAuthorization("Admin");
 
-    app.MapPost("/api/paneltokens", (CreatePanelTokenRequest r, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) => {
-      if (string.IsNullOrWhiteSpace(r.Label)) return Results.BadRequest(new { error = "label required" });
-      var created = panelTokens.Create(r.Label.Trim());
-      audit.Write(0, "PANEL_TOKEN_CREATE", "rest", ActorName(user), $"{{\"id\":\"{created.Id}\"}}");
-      // The token value is returned only on creation; the list endpoint leaves it out.
-      return Results.Ok(new { created.Id, created.Token, created.Label });
-    }).RequireAuthorization("Admin");
-
-    app.MapPut("/api/paneltokens/{id}/enabled", (string id, EnabledRequest r, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) => {
-      if (!panelTokens.SetEnabled(id, r.Enabled)) return Results.NotFound();
-      audit.Write(0, "PANEL_TOKEN_ENABLED", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"enabled\":{r.Enabled.ToString().ToLowerInvariant()}}}");
-      return Results.NoContent();
-    }).RequireAuthorization("Admin");
-
-    app.MapDelete("/api/paneltokens/{id}", (string id, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) => {
-      if (!panelTokens.Delete(id)) return Results.NotFound();
-      audit.Write(0, "PANEL_TOKEN_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\"}}");
-      return Results.NoContent();
-    }).RequireAuthorization("Admin");
-
-    app.MapGet("/api/panel", ([FromServices] PanelControlService panel) => {
-      var s = panel.Snapshot();
-      return Results.Ok(new {
-        licensed = license.HasFeature("PANEL"),
-        listening = s.Listening,
-        port = s.Port,
-        connections = s.Connections.Select(c => new { c.Peer, c.Client, c.ClientVersion, c.ConnectedAt, c.Token })
-      });
-    }).RequireAuthorization("Admin");
-
-    app.MapPost("/api/encoders/video/{id}/stats/reset", (int id, [FromServices] EncodeService venc, ClaimsPrincipal user) => {
-      // Each stats reset checks the stored configuration first, so 404 means no such record, not
-      // that the running service has no counters.
-      if (db.VideoEncoders.FindById(id) == null) return Results.NotFound();
-      venc.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"videoEncoder\":{id}}}");
-      // 202 is returned because ResetStats is only asked to reset, and the response does not wait
-      // to confirm the counters were cleared.
-      return Results.Accepted();
-    }).RequireAuthorization("Admin");
-
-    app.MapPost("/api/encoders/audio/{id}/stats/reset", (int id, [FromServices] AudioEncodeService aenc, ClaimsPrincipal user) => {
-      if (db.AudioEncoders.FindById(id) == null) return Results.NotFound();
-      aenc.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"audioEncoder\":{id}}}");
-      return Results.Accepted();
-    }).RequireAuthorization("Admin");
-
-    app.MapPost("/api/decoders/audio/{id}/stats/reset", (int id, [FromServices] AudioDecodeService adec, ClaimsPrincipal user) => {
-      if (db.AudioDecoders.FindById(id) == null) return Results.NotFound();
-      adec.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"audioDecoder\":{id}}}");
-      return Results.Accepted();
-    }).RequireAuthorization("Admin");
-
-    app.MapPost("/api/decoders/video/{id}/stats/reset", (int id, [FromServices] VideoDecodeService vdec, ClaimsPrincipal user) => {
-      if (db.VideoDecoders.FindById(id) == null) return Results.NotFound();
-      vdec.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"videoDecoder\":{id}}}");
-      return Results.Accepted();
-    }).RequireAuthorization("Admin");
-
     app.MapPost("/api/datareceivers/{id}/stats/reset", (string id, [FromServices] DataReceiverManager receiverMgr, ClaimsPrincipal user) => {
       if (db.DataReceivers.FindById(id) == null) return Results.NotFound();
       receiverMgr.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"receiver\":\"{id}\"}}");
@@ -131,26 +73,84 @@ internal partial class Program {
       return Results.Accepted();
     }).RequireAuthorization("Admin");
 
-    app.MapPost("/api/alarms/ack", (AlarmActionRequest r,
-      [FromServices] AlarmSnapshotProvider alarms, [FromServices] AlarmOverlayService overlay, ClaimsPrincipal user) =>
-      AlarmCommand(r, alarms, user, (a, since) => overlay.Ack(a, since, ActorName(user)), "ALARM_ACKED"))
-      .RequireAuthorization("Admin");
-
-    app.MapPost("/api/alarms/dismiss", (AlarmActionRequest r,
-      [FromServices] AlarmSnapshotProvider alarms, [FromServices] AlarmOverlayService overlay, ClaimsPrincipal user) =>
-      AlarmCommand(r, alarms, user, (a, since) => overlay.Dismiss(a, since), "ALARM_DISMISSED"))
-      .RequireAuthorization("Admin");
-
     // Counters come from each channel's ActiveCore, snapshotted with that core's Depth, so after a
     // switch to another core the numbers come from the new core.
     app.MapGet("/api/channelstats", () => Results.Ok(channels.Channels.Values.Select(c =>
         new { channel = c.Id,
           stats = c.ActiveCore.Counters.Snapshot(c.ActiveCore.Depth)
         }))).RequireAuthorization();
+  }
 
-    app.MapGet("/api/audio/{id:int}/levels", (int id,
-      [FromQuery] string? tap,
-      [FromServices] AudioDelayService audioDelay) => {
+  private sealed partial class Handlers {
+    public IResult CreatePanelToken(CreatePanelTokenRequest r, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) {
+      if (string.IsNullOrWhiteSpace(r.Label)) return Results.BadRequest(new { error = "label required" });
+      var created = panelTokens.Create(r.Label.Trim());
+      audit.Write(0, "PANEL_TOKEN_CREATE", "rest", ActorName(user), $"{{\"id\":\"{created.Id}\"}}");
+      // The token value is returned only on creation; the list endpoint leaves it out.
+      return Results.Ok(new { created.Id, created.Token, created.Label });
+    }
+
+    public IResult SetPanelTokenEnabled(string id, EnabledRequest r, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) {
+      if (!panelTokens.SetEnabled(id, r.Enabled)) return Results.NotFound();
+      audit.Write(0, "PANEL_TOKEN_ENABLED", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"enabled\":{r.Enabled.ToString().ToLowerInvariant()}}}");
+      return Results.NoContent();
+    }
+
+    public IResult DeletePanelToken(string id, [FromServices] PanelTokenService panelTokens, ClaimsPrincipal user) {
+      if (!panelTokens.Delete(id)) return Results.NotFound();
+      audit.Write(0, "PANEL_TOKEN_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\"}}");
+      return Results.NoContent();
+    }
+
+    public IResult GetPanelStatus([FromServices] PanelControlService panel) {
+      var s = panel.Snapshot();
+      return Results.Ok(new {
+        licensed = license.HasFeature("PANEL"),
+        listening = s.Listening,
+        port = s.Port,
+        connections = s.Connections.Select(c => new { c.Peer, c.Client, c.ClientVersion, c.ConnectedAt, c.Token })
+      });
+    }
+
+    public IResult ResetVideoEncoderStats(int id, [FromServices] EncodeService venc, ClaimsPrincipal user) {
+      // Each stats reset checks the stored configuration first, so 404 means no such record, not
+      // that the running service has no counters.
+      if (db.VideoEncoders.FindById(id) == null) return Results.NotFound();
+      venc.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"videoEncoder\":{id}}}");
+      // 202 is returned because ResetStats is only asked to reset, and the response does not wait
+      // to confirm the counters were cleared.
+      return Results.Accepted();
+    }
+
+    public IResult ResetAudioEncoderStats(int id, [FromServices] AudioEncodeService aenc, ClaimsPrincipal user) {
+      if (db.AudioEncoders.FindById(id) == null) return Results.NotFound();
+      aenc.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"audioEncoder\":{id}}}");
+      return Results.Accepted();
+    }
+
+    public IResult ResetAudioDecoderStats(int id, [FromServices] AudioDecodeService adec, ClaimsPrincipal user) {
+      if (db.AudioDecoders.FindById(id) == null) return Results.NotFound();
+      adec.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"audioDecoder\":{id}}}");
+      return Results.Accepted();
+    }
+
+    public IResult ResetVideoDecoderStats(int id, [FromServices] VideoDecodeService vdec, ClaimsPrincipal user) {
+      if (db.VideoDecoders.FindById(id) == null) return Results.NotFound();
+      vdec.ResetStats(id); audit.Write(0, "STATS_RESET", "rest", ActorName(user), $"{{\"videoDecoder\":{id}}}");
+      return Results.Accepted();
+    }
+
+    public IResult AckAlarm(AlarmActionRequest r,
+      [FromServices] AlarmSnapshotProvider alarms, [FromServices] AlarmOverlayService overlay, ClaimsPrincipal user) =>
+      AlarmCommand(r, alarms, user, (a, since) => overlay.Ack(a, since, ActorName(user)), "ALARM_ACKED");
+
+    public IResult DismissAlarm(AlarmActionRequest r,
+      [FromServices] AlarmSnapshotProvider alarms, [FromServices] AlarmOverlayService overlay, ClaimsPrincipal user) =>
+      AlarmCommand(r, alarms, user, (a, since) => overlay.Dismiss(a, since), "ALARM_DISMISSED");
+
+    public IResult GetChannelMeter([FromRoute(Name = "n")] int id,
+      string? tap,
+      [FromServices] AudioDelayService audioDelay) {
         var ch = channels.Get(id);
         // The channel's own meter is tried first; the delay service is asked only when the channel
         // is unknown or has no meter for this tap.
@@ -163,17 +163,22 @@ internal partial class Program {
             ? Results.NotFound()
             : Results.BadRequest(new { error = "tap must be 'in' or 'out'" });
         return Results.Ok(meter.Snapshot());
-      })
-      .RequireAuthorization();
+    }
+
     // An unknown channel gives an empty list rather than 404.
-    app.MapGet("/api/audio/{id:int}/auxmeters", (int id) =>
-      Results.Ok(channels.Get(id)?.AuxTrackMeters() ?? []))
-      .RequireAuthorization();
+    public IResult GetChannelAuxMeters([FromRoute(Name = "n")] int id) =>
+      Results.Ok(channels.Get(id)?.AuxTrackMeters() ?? []);
 
-    app.MapGet("/api/audiofills/{ch:int}", (int ch) =>
-      Results.Ok(db.AudioFillSchedules.Find(s => s.ChannelId == ch))).RequireAuthorization("Admin");
+    public IResult ListAudioSchedules([FromRoute(Name = "n")] int ch) =>
+      Results.Ok(db.AudioFillSchedules.Find(s => s.ChannelId == ch));
 
-    app.MapPost("/api/audiofills/{ch:int}", (int ch, AudioFillScheduleDoc req, ClaimsPrincipal user) => {
+    public IResult ListFillSchedules([FromRoute(Name = "n")] int ch) =>
+      Results.Ok(db.VideoFillSchedules.Find(s => s.ChannelId == ch));
+
+    public IResult ListCensorSchedules([FromRoute(Name = "n")] int ch) =>
+      Results.Ok(db.CensorSchedules.Find(s => s.ChannelId == ch));
+
+    public IResult SaveAudioSchedule([FromRoute(Name = "n")] int ch, AudioFillScheduleDoc req, ClaimsPrincipal user) {
       if (db.AudioFills.FindById(req.FillId) == null)
         return Results.BadRequest(new { error = "unknown fill asset" });
       // StartMinute and EndMinute are minutes since midnight; 1440 is accepted so a window can run
@@ -197,9 +202,9 @@ internal partial class Program {
         $"{{\"id\":\"{req.Id}\",\"fill\":\"{req.FillId}\"}}");
       bus.Publish("audioFillSchedules");
       return Results.Ok(req);
-    }).RequireAuthorization("Admin");
+    }
 
-    app.MapDelete("/api/audiofills/{ch:int}/{id}", (int ch, string id, ClaimsPrincipal user) => {
+    public IResult DeleteAudioSchedule([FromRoute(Name = "n")] int ch, string id, ClaimsPrincipal user) {
       // The delete is looked up by id only; a schedule under another channel is still removed, and
       // the audit row records the route channel.
       if (db.AudioFillSchedules.FindById(id) == null) return Results.NotFound();
@@ -208,12 +213,9 @@ internal partial class Program {
         $"{{\"id\":\"{id}\"}}");
       bus.Publish("audioFillSchedules");
       return Results.NoContent();
-    }).RequireAuthorization("Admin");
+    }
 
-    app.MapGet("/api/fills/{ch:int}", (int ch) =>
-      Results.Ok(db.VideoFillSchedules.Find(s => s.ChannelId == ch))).RequireAuthorization("Admin");
-
-    app.MapPost("/api/fills/{ch:int}", (int ch, VideoFillScheduleDoc req, ClaimsPrincipal user) => {
+    public IResult SaveFillSchedule([FromRoute(Name = "n")] int ch, VideoFillScheduleDoc req, ClaimsPrincipal user) {
       var fill = db.Fills.FindById(req.FillId);
       if (fill == null) return Results.BadRequest(new { error = "unknown fill asset" });
       // Only a fill whose Status is exactly "ready" can be scheduled; audio fills and censor files
@@ -231,20 +233,17 @@ internal partial class Program {
         $"{{\"id\":\"{req.Id}\",\"fill\":\"{req.FillId}\"}}");
       bus.Publish("videoFillSchedules");
       return Results.Ok(req);
-    }).RequireAuthorization("Admin");
+    }
 
-    app.MapDelete("/api/fills/{ch:int}/{id}", (int ch, string id, ClaimsPrincipal user) => {
+    public IResult DeleteFillSchedule([FromRoute(Name = "n")] int ch, string id, ClaimsPrincipal user) {
       if (db.VideoFillSchedules.FindById(id) == null) return Results.NotFound();
       db.VideoFillSchedules.Delete(id); audit.Write(ch, "FILL_SCHEDULE_DELETE", "rest", ActorName(user),
         $"{{\"id\":\"{id}\"}}");
       bus.Publish("videoFillSchedules");
       return Results.NoContent();
-    }).RequireAuthorization("Admin");
+    }
 
-    app.MapGet("/api/censor/{ch:int}", (int ch) =>
-      Results.Ok(db.CensorSchedules.Find(s => s.ChannelId == ch))).RequireAuthorization("Admin");
-
-    app.MapPost("/api/censor/{ch:int}", (int ch, CensorScheduleDoc req, ClaimsPrincipal user) => {
+    public IResult SaveCensorSchedule([FromRoute(Name = "n")] int ch, CensorScheduleDoc req, ClaimsPrincipal user) {
       // Censor files are looked up in the audio fill collection, so any audio fill asset can serve
       // as a censor file.
       if (db.AudioFills.FindById(req.CensorFileId) == null)
@@ -260,18 +259,18 @@ internal partial class Program {
         $"{{\"id\":\"{req.Id}\",\"censorFile\":\"{req.CensorFileId}\"}}");
       bus.Publish("censorSchedules");
       return Results.Ok(req);
-    }).RequireAuthorization("Admin");
+    }
 
-    app.MapDelete("/api/censor/{ch:int}/{id}", (int ch, string id, ClaimsPrincipal user) => {
+    public IResult DeleteCensorSchedule([FromRoute(Name = "n")] int ch, string id, ClaimsPrincipal user) {
       if (db.CensorSchedules.FindById(id) == null) return Results.NotFound();
       db.CensorSchedules.Delete(id);
       audit.Write(ch, "CENSOR_SCHEDULE_DELETE", "rest", ActorName(user),
         $"{{\"id\":\"{id}\"}}");
       bus.Publish("censorSchedules");
       return Results.NoContent();
-    }).RequireAuthorization("Admin");
+    }
 
-    IResult AlarmCommand(AlarmActionRequest r, AlarmSnapshotProvider alarms, ClaimsPrincipal user,
+    private IResult AlarmCommand(AlarmActionRequest r, AlarmSnapshotProvider alarms, ClaimsPrincipal user,
         Func<ActiveAlarm, DateTime, bool> apply, string auditAction) {
       // An alarm is matched on channel number, channel name and code together, so a request built
       // from an older page must match all three.

@@ -17,5 +17,7 @@ partial class Program
         public LwrpStore lwrpStore = null!;
         public LwrpGpoDriver gpoDriver = null!;
         public LwrpSnakeEngine snake = null!;
+        public ChannelLockService locks = null!;
+        public Action<int> RecalcVideoLicenceFlags = null!;
     }
 }

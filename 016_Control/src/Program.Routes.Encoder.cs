@@ -16,10 +16,9 @@ using Microsoft.AspNetCore.Http;
 /// </summary>
 internal partial class Program
 {
-    public static void MapEncoderRoutes(WebApplication app, DataChannelEndpointService dataChannels, Db db, AuditService audit,
-        ConfigChangeBus bus, LicenseService license, Action<int> RecalcVideoLicenceFlags)
+    private sealed partial class Handlers
     {
-        app.MapGet("/control/api/encoders/{id:int}/config", (int id) =>
+        public IResult GetVideoEncoderConfig(int id)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -36,16 +35,16 @@ internal partial class Program
                 c.AudioEnabled, c.AudioEncoderElement, c.AudioPid, c.AudioSampleRate, c.AudioChannels,
                 c.TargetLufs, c.TruePeakCeilingDb, c.AudioProcessing, c.DataChannelEnabled, c.DataPid, doc.DataInputs,
             });
-        });
+        }
 
-        app.MapGet("/control/api/encoders/{id:int}/data-inputs/status", (int id, DataChannelEndpointService dataChannels) =>
+        public IResult GetVideoEncoderDataInputs(int id, DataChannelEndpointService dataChannels)
         {
             var doc = db.VideoEncoders.FindById(id);
             return doc == null ? Results.NotFound() : Results.Ok(dataChannels.VideoEncoderInputStatuses(doc));
-        });
+        }
 
-        app.MapPut("/control/api/encoders/{id:int}/config", async (int id, UpdateVideoEncoderRequest req,
-            EncodeService encode, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user) =>
+        public async Task<IResult> UpdateVideoEncoderConfig(int id, UpdateVideoEncoderRequest req,
+            EncodeService encode, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -100,9 +99,9 @@ internal partial class Program
             await encode.ReconfigureAsync(id);                         // live-apply into a running pipeline
             dataChannels.Reconcile();
             return Results.Ok(encode.Status(id));
-        });
+        }
 
-        app.MapDelete("/control/api/encoders/{id:int}", async (int id, EncodeService encode, System.Security.Claims.ClaimsPrincipal user) =>
+        public async Task<IResult> DeleteVideoEncoder(int id, EncodeService encode, System.Security.Claims.ClaimsPrincipal user)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -120,10 +119,10 @@ internal partial class Program
             // the app's services.
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
             return Results.NoContent();
-        });
+        }
 
-        app.MapPost("/control/api/encoders/{id:int}/enable", async (int id, EncodeToggleRequest req,
-            EncodeService encode, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user) =>
+        public async Task<IResult> EnableVideoEncoder(int id, EncodeToggleRequest req,
+            EncodeService encode, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -140,10 +139,10 @@ internal partial class Program
             audit.Write(0, req.Enabled ? "ENCODE_ENABLE" : "ENCODE_DISABLE", "rest", ActorName(user), $"{{\"encoder\":{id}}}");
             bus.Publish("videoEncoders");
             return Results.Ok(encode.Status(id));
-        });
+        }
 
-        app.MapPut("/control/api/encoders/{id:int}/audio-processing", (int id, AudioProcessingSettings req,
-            EncodeService encode, System.Security.Claims.ClaimsPrincipal user) =>
+        public IResult SetVideoEncoderAudioProcessing(int id, AudioProcessingSettings req,
+            EncodeService encode, System.Security.Claims.ClaimsPrincipal user)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -164,10 +163,10 @@ internal partial class Program
                 $"\"eq\":{req.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{req.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{pushed.ToString().ToLowerInvariant()}}}");
             bus.Publish("videoEncoders");
             return Results.Ok(new { mode = pushed ? "live" : "persisted" });
-        });
+        }
 
-        app.MapPost("/control/api/encoders/{id:int}/license", async (int id, EncodeLicenseRequest req,
-            EncodeService encode, System.Security.Claims.ClaimsPrincipal user) =>
+        public async Task<IResult> LicenseVideoEncoder(int id, EncodeLicenseRequest req,
+            EncodeService encode, System.Security.Claims.ClaimsPrincipal user)
         {
             var doc = db.VideoEncoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -187,10 +186,10 @@ internal partial class Program
             // Reconfigured so a running encoder picks up the seat change.
             await encode.ReconfigureAsync(id);
             return Results.Ok(encode.Status(id));
-        });
+        }
 
-        app.MapPost("/control/api/delay-channels/{n:int}/license", (int n, EncodeLicenseRequest req,
-            System.Security.Claims.ClaimsPrincipal user) =>
+        public IResult LicenseChannelDelay(int n, EncodeLicenseRequest req,
+            System.Security.Claims.ClaimsPrincipal user)
         {
             var ch = db.Channels.FindById(n);
             if (ch == null) return Results.NotFound();
@@ -207,41 +206,37 @@ internal partial class Program
                 effective = license.SeatedDelayChannels(kind).Contains(n),
                 watermarked = license.DelayWatermarked(n, kind),
             });
-        });
-    }
+        }
 
-    /// <summary>Every audio encoder with its row state + the audio-encode seat usage.</summary>
-    public static void MapAudioEncoderRoutes(WebApplication app, Db db) =>
-    app.MapGet("/control/api/audio-encoders", (AudioEncodeService aenc) =>
-    {
-        var (used, seated) = aenc.SeatUsage();
-        var rows = db.AudioEncoders.FindAll().OrderBy(e => e.Id).Select(e => AudioEncoderRowFor(e, aenc)).ToList();
-        return Results.Ok(new { enabled = seated, used, rows });
-    });
+        /// <summary>Every audio encoder with its row state + the audio-encode seat usage.</summary>
+        public IResult ListAudioEncoders(AudioEncodeService aenc)
+        {
+            var (used, seated) = aenc.SeatUsage();
+            var rows = db.AudioEncoders.FindAll().OrderBy(e => e.Id).Select(e => AudioEncoderRowFor(e, aenc)).ToList();
+            return Results.Ok(new { enabled = seated, used, rows });
+        }
 
-    /// <summary>Create a new (disabled, default-config) audio encoder with a trimmed 1–40 char name.</summary>
-    public static void CreateAudioEncoder(WebApplication app, Db db, AuditService audit, ConfigChangeBus bus) =>
-    app.MapPost("/control/api/audio-encoders", (CreateAudioEncoderRequest req, AudioEncodeService aenc,
-        System.Security.Claims.ClaimsPrincipal user) =>
-    {
-        // A missing name becomes empty and is refused by the length rule below.
-        var name = (req.Name ?? "").Trim();
-        // The length is taken after trimming, so a name of only spaces is refused.
-        if (name.Length is > 40 or 0) return Results.BadRequest(new { error = "name must be 1–40 characters" });
-        // The new row starts with the default config and the default enabled state.
-        var doc = new AudioEncoderDoc { Name = name, Config = new() };
-        db.AudioEncoders.Insert(doc);
-        // The id is read after Insert, which assigns it.
-        audit.Write(0, "AENCODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
-        bus.Publish("audioEncoders");
-        return Results.Ok(AudioEncoderRowFor(doc, aenc));
-    });
+        /// <summary>Create a new (disabled, default-config) audio encoder with a trimmed 1–40 char name.</summary>
+        public IResult CreateAudioEncoder(CreateAudioEncoderRequest req, AudioEncodeService aenc,
+            System.Security.Claims.ClaimsPrincipal user)
+        {
+            // A missing name becomes empty and is refused by the length rule below.
+            var name = (req.Name ?? "").Trim();
+            // The length is taken after trimming, so a name of only spaces is refused.
+            if (name.Length is > 40 or 0) return Results.BadRequest(new { error = "name must be 1–40 characters" });
+            // The new row starts with the default config and the default enabled state.
+            var doc = new AudioEncoderDoc { Name = name, Config = new() };
+            db.AudioEncoders.Insert(doc);
+            // The id is read after Insert, which assigns it.
+            audit.Write(0, "AENCODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            bus.Publish("audioEncoders");
+            return Results.Ok(AudioEncoderRowFor(doc, aenc));
+        }
 
-    /// <summary>Which rendition profiles the console offers, with their supported sample rates, the per-rate
-    /// bitrate ladder, and whether the active licence carries the <c>XHEAAC</c> feature. Publish still refuses
-    /// xHE-AAC without the licence.</summary>
-    public static void MapAudioEncodeCodecCapabilityRoutes(WebApplication app, LicenseService license) =>
-        app.MapGet("/control/api/audio-encoders/codecs", () =>
+        /// <summary>Which rendition profiles the console offers, with their supported sample rates, the per-rate
+        /// bitrate ladder, and whether the active licence carries the <c>XHEAAC</c> feature. Publish still refuses
+        /// xHE-AAC without the licence.</summary>
+        public IResult GetAudioCodecProfiles()
         {
             var xheLicensed = license.HasFeature("XHEAAC");
             var rows = new[]
@@ -263,143 +258,141 @@ internal partial class Program
                 entitled = p.Item2 != CodecProfile.XheAac || xheLicensed,
             }).ToList();
             return Results.Ok(rows);
-        });
+        }
 
-    /// <summary>One encoder's named config: source, renditions, silence detection, the egress outputs and the
-    /// auto-cue. Secrets (stream keys, passwords, s3 secret key) are set-only and surface as a bare flag.</summary>
-    public static void MapAudioEncoderConfigReadRoute(WebApplication app, Db db) =>
-    app.MapGet("/control/api/audio-encoders/{id:int}/config", (int id) =>
-    {
-        var doc = db.AudioEncoders.FindById(id);
-        if (doc == null) return Results.NotFound();
-        var c = doc.Config ?? new AudioEncoderConfig();
-        c.Normalize();
-        return Results.Ok(new
+        /// <summary>One encoder's named config: source, renditions, silence detection, the egress outputs and the
+        /// auto-cue. Secrets (stream keys, passwords, s3 secret key) are set-only and surface as a bare flag.</summary>
+        public IResult GetAudioEncoder(int id)
         {
-            doc.Id, doc.Name, doc.Enabled, doc.LicenseAssigned,
-            dataGpio = doc.DataGpio,
-            dataInputs = doc.DataInputs,
-            config = new
+            var doc = db.AudioEncoders.FindById(id);
+            if (doc == null) return Results.NotFound();
+            var c = doc.Config ?? new AudioEncoderConfig();
+            c.Normalize();
+            return Results.Ok(new
             {
-                sourceKind = c.SourceKind, sourceChannel = c.SourceChannel, ndiSourceName = c.NdiSourceName,
-                channels = c.Channels, audioIoId = c.AudioIoId, deviceChannelOffset = c.DeviceChannelOffset,
-                audioProcessing = c.AudioProcessing,
-                loudnessEnabled = c.LoudnessEnabled, targetLufs = c.TargetLufs, truePeakCeilingDb = c.TruePeakCeilingDb,
-                silenceDetectEnabled = c.SilenceDetectEnabled, silenceThresholdDbFs = c.SilenceThresholdDbFs,
-                silenceHoldSeconds = c.SilenceHoldSeconds, silenceHysteresisDb = c.SilenceHysteresisDb,
-                silenceRestoreSeconds = c.SilenceRestoreSeconds,
-                renditions = c.Renditions,
-                rtp = c.Rtp,
-                aes67 = c.Aes67,
-                rtmp = c.Rtmp.Select(o => new { o.Name, o.Enabled, o.Url, streamKeySet = o.StreamKey.Length > 0, o.Username, passwordSet = o.Password.Length > 0, o.Rendition }),
-                hls = new
+                doc.Id, doc.Name, doc.Enabled, doc.LicenseAssigned,
+                dataGpio = doc.DataGpio,
+                dataInputs = doc.DataInputs,
+                config = new
                 {
-                    enabled = c.Hls.Enabled, segmentSeconds = c.Hls.SegmentSeconds, windowSegments = c.Hls.WindowSegments,
-                    programDateTime = c.Hls.ProgramDateTime, container = c.Hls.Container,
-                    outputs = c.Hls.Outputs.Select(o => new
+                    sourceKind = c.SourceKind, sourceChannel = c.SourceChannel, ndiSourceName = c.NdiSourceName,
+                    channels = c.Channels, audioIoId = c.AudioIoId, deviceChannelOffset = c.DeviceChannelOffset,
+                    audioProcessing = c.AudioProcessing,
+                    loudnessEnabled = c.LoudnessEnabled, targetLufs = c.TargetLufs, truePeakCeilingDb = c.TruePeakCeilingDb,
+                    silenceDetectEnabled = c.SilenceDetectEnabled, silenceThresholdDbFs = c.SilenceThresholdDbFs,
+                    silenceHoldSeconds = c.SilenceHoldSeconds, silenceHysteresisDb = c.SilenceHysteresisDb,
+                    silenceRestoreSeconds = c.SilenceRestoreSeconds,
+                    renditions = c.Renditions,
+                    rtp = c.Rtp,
+                    aes67 = c.Aes67,
+                    rtmp = c.Rtmp.Select(o => new { o.Name, o.Enabled, o.Url, streamKeySet = o.StreamKey.Length > 0, o.Username, passwordSet = o.Password.Length > 0, o.Rendition }),
+                    hls = new
                     {
-                        o.Kind, o.Name, o.Enabled,
-                        o.Bucket, o.Region, o.KeyPrefix, o.AccessKey, secretSet = o.SecretKey.Length > 0,
-                        o.Host, o.Port, o.Username, passwordSet = o.Password.Length > 0, o.RemotePath,
-                        o.Directory,
+                        enabled = c.Hls.Enabled, segmentSeconds = c.Hls.SegmentSeconds, windowSegments = c.Hls.WindowSegments,
+                        programDateTime = c.Hls.ProgramDateTime, container = c.Hls.Container,
+                        outputs = c.Hls.Outputs.Select(o => new
+                        {
+                            o.Kind, o.Name, o.Enabled,
+                            o.Bucket, o.Region, o.KeyPrefix, o.AccessKey, secretSet = o.SecretKey.Length > 0,
+                            o.Host, o.Port, o.Username, passwordSet = o.Password.Length > 0, o.RemotePath,
+                            o.Directory,
+                        }),
+                    },
+                    icecast = c.Icecast.Select(o => new
+                    {
+                        o.Name, o.Enabled, o.Host, o.Port, o.Mount, o.Username,
+                        passwordSet = o.Password.Length > 0, o.Protocol, o.IcyName, o.IcyGenre, o.IcyUrl,
+                        o.IcyPublic, o.Codec, o.Profile, o.BitrateKbps, o.SampleRate,
                     }),
+                    autoCue = c.AutoCue,
                 },
-                icecast = c.Icecast.Select(o => new
-                {
-                    o.Name, o.Enabled, o.Host, o.Port, o.Mount, o.Username,
-                    passwordSet = o.Password.Length > 0, o.Protocol, o.IcyName, o.IcyGenre, o.IcyUrl,
-                    o.IcyPublic, o.Codec, o.Profile, o.BitrateKbps, o.SampleRate,
-                }),
-                autoCue = c.AutoCue,
-            },
-        });
-    });
+            });
+        }
 
-    /// <summary>Update one encoder's named config. Invalid → 400 with the reason; the LicenseAssigned seat bit
-    /// is not touched by this editor. A running encoder is reconfigured in place.</summary>
-    public static void MapAudioEncoderConfigWriteRoute(WebApplication app, Db db, AuditService audit, ConfigChangeBus bus, LicenseService license) =>
-    app.MapPut("/control/api/audio-encoders/{id:int}/config", async (int id, UpdateAudioEncoderRequest req,
-        AudioEncodeService aenc, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user) =>
-    {
-        var doc = db.AudioEncoders.FindById(id);
-        if (doc == null) return Results.NotFound();
-        if (req.Config == null) return Results.BadRequest(new { error = "config required" });
-        var cfg = req.Config;
-        var current = doc.Config ?? new AudioEncoderConfig();
-        current.Normalize();
-        // Set-only secrets left empty by the client are taken from the stored config, because the
-        // GET reports only whether they are set.
-        cfg.MergeSecretsFrom(current);                      // echo-preserve set-only secrets
-        cfg.AudioProcessing ??= current.AudioProcessing;    // keep the stored DSP params on a config save
-        // Copied from the stored config before validation, so client values for these two fields
-        // are always replaced.
-        cfg.Watermarked = current.Watermarked;             // server-only: never taken from the client
-        cfg.SuppressOutputs = current.SuppressOutputs;     // server-only too
-        var cfgErr = cfg.Validate();
-        if (cfgErr != null) return Results.BadRequest(new { error = cfgErr });
-        // xHE-AAC is licence-gated: no feature, no xHE-AAC.
-        if (cfg.UsesXheAac() && !license.HasFeature("XHEAAC"))
-            return Results.BadRequest(new { error = "xHE-AAC is not licensed on this instance — remove the xHE-AAC rendition or install a licence with the XHEAAC feature" });
-        if (cfg.SourceKind == "device")
+        /// <summary>Update one encoder's named config. Invalid → 400 with the reason; the LicenseAssigned seat bit
+        /// is not touched by this editor. A running encoder is reconfigured in place.</summary>
+        public async Task<IResult> UpdateAudioEncoder(int id, UpdateAudioEncoderRequest req,
+            AudioEncodeService aenc, DataChannelEndpointService dataChannels, System.Security.Claims.ClaimsPrincipal user)
         {
-            // a device source must be an input, and the capture window must fit the device's channels
-            var dev = db.AudioIo.FindById(cfg.AudioIoId);
-            if (dev == null) return Results.BadRequest(new { error = "unknown audio IO object" });
-            if (dev.Direction != "input") return Results.BadRequest(new { error = $"'{dev.Name}' is not an input" });
-            // The offset and channel count must fit inside the device; an offset of 6 with 4
-            // channels needs at least 10 device channels.
-            if (cfg.DeviceChannelOffset + cfg.Channels > dev.Channels)
-                return Results.BadRequest(new { error = $"capture window exceeds '{dev.Name}' ({dev.Channels} ch)" });
-        }
-        if (req.Name is { } audioEncoderName)
-        {
-            var trimmed = audioEncoderName.Trim();
-            if (trimmed.Length is > 40 or 0) return Results.BadRequest(new { error = "name must be 1–40 characters" });
-            doc.Name = trimmed;
-        }
-        // Assigned before the GPIO and data-input checks but only stored at line 335, so a later
-        // 400 leaves the database row unchanged.
-        doc.Config = cfg;
-        if (req.DataGpio is { } dataGpio)
-        {
-            foreach (var g in dataGpio)
+            var doc = db.AudioEncoders.FindById(id);
+            if (doc == null) return Results.NotFound();
+            if (req.Config == null) return Results.BadRequest(new { error = "config required" });
+            var cfg = req.Config;
+            var current = doc.Config ?? new AudioEncoderConfig();
+            current.Normalize();
+            // Set-only secrets left empty by the client are taken from the stored config, because the
+            // GET reports only whether they are set.
+            cfg.MergeSecretsFrom(current);                      // echo-preserve set-only secrets
+            cfg.AudioProcessing ??= current.AudioProcessing;    // keep the stored DSP params on a config save
+            // Copied from the stored config before validation, so client values for these two fields
+            // are always replaced.
+            cfg.Watermarked = current.Watermarked;             // server-only: never taken from the client
+            cfg.SuppressOutputs = current.SuppressOutputs;     // server-only too
+            var cfgErr = cfg.Validate();
+            if (cfgErr != null) return Results.BadRequest(new { error = cfgErr });
+            // xHE-AAC is licence-gated: no feature, no xHE-AAC.
+            if (cfg.UsesXheAac() && !license.HasFeature("XHEAAC"))
+                return Results.BadRequest(new { error = "xHE-AAC is not licensed on this instance — remove the xHE-AAC rendition or install a licence with the XHEAAC feature" });
+            if (cfg.SourceKind == "device")
             {
-                if (g.Slot is < 0 or > 255) return Results.BadRequest(new { error = "dataGpio slot must be 0..255" });
-                if (string.IsNullOrWhiteSpace(g.DeviceId)) return Results.BadRequest(new { error = "dataGpio deviceId required" });
-                // A missing id gets the first 8 hex characters of a new GUID. This mutates the
-                // request items even if a later check refuses the request.
-                if (string.IsNullOrEmpty(g.Id)) g.Id = Guid.NewGuid().ToString("n")[..8];
+                // a device source must be an input, and the capture window must fit the device's channels
+                var dev = db.AudioIo.FindById(cfg.AudioIoId);
+                if (dev == null) return Results.BadRequest(new { error = "unknown audio IO object" });
+                if (dev.Direction != "input") return Results.BadRequest(new { error = $"'{dev.Name}' is not an input" });
+                // The offset and channel count must fit inside the device; an offset of 6 with 4
+                // channels needs at least 10 device channels.
+                if (cfg.DeviceChannelOffset + cfg.Channels > dev.Channels)
+                    return Results.BadRequest(new { error = $"capture window exceeds '{dev.Name}' ({dev.Channels} ch)" });
             }
+            if (req.Name is { } audioEncoderName)
+            {
+                var trimmed = audioEncoderName.Trim();
+                if (trimmed.Length is > 40 or 0) return Results.BadRequest(new { error = "name must be 1–40 characters" });
+                doc.Name = trimmed;
+            }
+            // Assigned before the GPIO and data-input checks but only stored at line 335, so a later
+            // 400 leaves the database row unchanged.
+            doc.Config = cfg;
+            if (req.DataGpio is { } dataGpio)
+            {
+                foreach (var g in dataGpio)
+                {
+                    if (g.Slot is < 0 or > 255) return Results.BadRequest(new { error = "dataGpio slot must be 0..255" });
+                    if (string.IsNullOrWhiteSpace(g.DeviceId)) return Results.BadRequest(new { error = "dataGpio deviceId required" });
+                    // A missing id gets the first 8 hex characters of a new GUID. This mutates the
+                    // request items even if a later check refuses the request.
+                    if (string.IsNullOrEmpty(g.Id)) g.Id = Guid.NewGuid().ToString("n")[..8];
+                }
 
-            // Duplicate slots are checked after every entry passes the per-entry checks, so a bad
-            // entry is reported before a duplicate.
-            if (dataGpio.GroupBy(g => g.Slot).Any(grp => grp.Count() > 1))
-                return Results.BadRequest(new { error = "dataGpio slots must be unique" });
-            doc.DataGpio = dataGpio;
+                // Duplicate slots are checked after every entry passes the per-entry checks, so a bad
+                // entry is reported before a duplicate.
+                if (dataGpio.GroupBy(g => g.Slot).Any(grp => grp.Count() > 1))
+                    return Results.BadRequest(new { error = "dataGpio slots must be unique" });
+                doc.DataGpio = dataGpio;
+            }
+            if (req.DataInputs is { } dataInputs)
+            {
+                var dataErr = DataChannelValidation.ValidateInputs(dataInputs);
+                if (dataErr != null) return Results.BadRequest(new { error = dataErr });
+                doc.DataInputs = dataInputs;
+            }
+            db.AudioEncoders.Update(doc);
+            audit.Write(0, "AENCODE_CONFIG", "rest", ActorName(user),
+                $"{{\"id\":{id},\"sourceKind\":\"{cfg.SourceKind}\",\"renditions\":{cfg.Renditions.Count}}}");
+            bus.Publish("audioEncoders");
+            // a running encoder re-publishes the new config before the response is returned
+            if (doc.Enabled) await aenc.ReconfigureAsync(id);
+            // Reconciled after the store so data inputs and GPIO changes take effect whether or not
+            // the encoder runs.
+            dataChannels.Reconcile();
+            return Results.Ok(AudioEncoderRowFor(doc, aenc));
         }
-        if (req.DataInputs is { } dataInputs)
+
+        /// <summary>The in-band metadata input status for one audio encoder.</summary>
+        public IResult GetAudioEncoderDataInputs(int id, DataChannelEndpointService dataChannels)
         {
-            var dataErr = DataChannelValidation.ValidateInputs(dataInputs);
-            if (dataErr != null) return Results.BadRequest(new { error = dataErr });
-            doc.DataInputs = dataInputs;
+            var doc = db.AudioEncoders.FindById(id);
+            return doc == null ? Results.NotFound() : Results.Ok(dataChannels.EncoderInputStatuses(doc));
         }
-        db.AudioEncoders.Update(doc);
-        audit.Write(0, "AENCODE_CONFIG", "rest", ActorName(user),
-            $"{{\"id\":{id},\"sourceKind\":\"{cfg.SourceKind}\",\"renditions\":{cfg.Renditions.Count}}}");
-        bus.Publish("audioEncoders");
-        // a running encoder re-publishes the new config before the response is returned
-        if (doc.Enabled) await aenc.ReconfigureAsync(id);
-        // Reconciled after the store so data inputs and GPIO changes take effect whether or not
-        // the encoder runs.
-        dataChannels.Reconcile();
-        return Results.Ok(AudioEncoderRowFor(doc, aenc));
-    });
-
-    /// <summary>The in-band metadata input status for one audio encoder.</summary>
-    public static void MapAudioEncoderDataInputStatusRoute(WebApplication app, Db db) =>
-    app.MapGet("/control/api/audio-encoders/{id:int}/data-inputs/status", (int id, DataChannelEndpointService dataChannels) =>
-    {
-        var doc = db.AudioEncoders.FindById(id);
-        return doc == null ? Results.NotFound() : Results.Ok(dataChannels.EncoderInputStatuses(doc));
-    });
+    }
 }

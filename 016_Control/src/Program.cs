@@ -332,6 +332,7 @@ var handlers = new Handlers
 {
     db = db, audit = audit, bus = bus, app = app, license = license, alarmOverlay = alarmOverlay,
     channels = channels, lwrp = lwrp, lwrpStore = lwrpStore, gpoDriver = gpoDriver, snake = snake,
+    locks = locks, RecalcVideoLicenceFlags = fnh.ApplyVfaForChannel,
 };
 
 if (db.BootstrapAdminCreated)
@@ -657,20 +658,24 @@ app.MapPost("/api/channels/{n:int}/dump", fnh.DumpChannel).RequireAuthorization(
 app.MapGet("/api/video-encoders", fnh.ListVideoEncoders).RequireAuthorization("viewer");
 app.MapPost("/api/video-encoders", fnh.CreateVideoEncoder).RequireAuthorization("admin");
 app.MapGet("/api/video-encoders/{id:int}", fnh.GetVideoEncoder).RequireAuthorization("viewer");
+app.MapGet("/api/video-encoders/{id:int}/config", handlers.GetVideoEncoderConfig).RequireAuthorization("admin");
+app.MapGet("/api/video-encoders/{id:int}/data-inputs", handlers.GetVideoEncoderDataInputs).RequireAuthorization("viewer");
+app.MapPut("/api/video-encoders/{id:int}/config", handlers.UpdateVideoEncoderConfig).RequireAuthorization("admin");
+app.MapDelete("/api/video-encoders/{id:int}", handlers.DeleteVideoEncoder).RequireAuthorization("admin");
+app.MapPost("/api/video-encoders/{id:int}/enable", handlers.EnableVideoEncoder).RequireAuthorization("admin");
+app.MapPut("/api/video-encoders/{id:int}/audio-processing", handlers.SetVideoEncoderAudioProcessing).RequireAuthorization("operator");
 app.MapGet("/api/video-encoders/{id:int}/preview", GetEncoderPreview).RequireAuthorization("viewer");
+app.MapPost("/api/video-encoders/{id:int}/license", handlers.LicenseVideoEncoder).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/delay-license", handlers.LicenseChannelDelay).RequireAuthorization("admin");
 
 // Audio encoders.
-// Audio encoder, video encoder and video decoder configuration routes, and the schedules,
-// panel tokens, stats resets, audio I/O and panel display pages, are mapped by their own methods.
-MapEncoderRoutes(app, app.Services.GetRequiredService<DataChannelEndpointService>(), db, audit, bus, license, fnh.ApplyVfaForChannel);
-MapAudioEncoderRoutes(app, db);
-CreateAudioEncoder(app, db, audit, bus);
-MapAudioEncodeCodecCapabilityRoutes(app, license);
-MapAudioEncoderConfigReadRoute(app, db);
-MapAudioEncoderConfigWriteRoute(app, db, audit, bus, license);
-MapAudioEncoderDataInputStatusRoute(app, db);
-RegisterSpaReadApiRoutes(app, db, bus, channels, locks, audit, alarmOverlay, license);
-MapAdminEndpoints(app, license, channels, audit, db, bus);
+app.MapGet("/api/audio-encoders", handlers.ListAudioEncoders).RequireAuthorization("viewer");
+app.MapPost("/api/audio-encoders", handlers.CreateAudioEncoder).RequireAuthorization("admin");
+app.MapGet("/api/audio-encoders/codec-profiles", handlers.GetAudioCodecProfiles).RequireAuthorization("viewer");
+app.MapGet("/api/audio-encoders/{id:int}", handlers.GetAudioEncoder).RequireAuthorization("admin");
+app.MapPut("/api/audio-encoders/{id:int}", handlers.UpdateAudioEncoder).RequireAuthorization("admin");
+app.MapGet("/api/audio-encoders/{id:int}/data-inputs", handlers.GetAudioEncoderDataInputs).RequireAuthorization("viewer");
+// The /panel page's data routes.
 MapPanelDisplay(app, channels, db);
 app.MapDelete("/api/audio-encoders/{id:int}", handlers.DeleteAudioEncoder).RequireAuthorization("admin");
 app.MapPost("/api/audio-encoders/{id:int}/enable", handlers.SetAudioEncoderEnabled).RequireAuthorization("admin");
@@ -698,6 +703,11 @@ app.MapGet("/api/video-decoders", handlers.ListVideoDecoders).RequireAuthorizati
 app.MapPost("/api/video-decoders", handlers.CreateVideoDecoder).RequireAuthorization("admin");
 app.MapGet("/api/video-decoders/{id:int}", handlers.GetVideoDecoder).RequireAuthorization("viewer");
 app.MapGet("/api/video-decoders/{id:int}/data-outputs", handlers.GetVideoDecoderDataOutputs).RequireAuthorization("viewer");
+app.MapPut("/api/video-decoders/{id:int}", handlers.UpdateVideoDecoder).RequireAuthorization("admin");
+app.MapDelete("/api/video-decoders/{id:int}", handlers.DeleteVideoDecoder).RequireAuthorization("admin");
+app.MapPost("/api/video-decoders/{id:int}/enable", handlers.EnableVideoDecoder).RequireAuthorization("admin");
+app.MapPost("/api/video-decoders/{id:int}/license", handlers.LicenseVideoDecoder).RequireAuthorization("admin");
+app.MapGet("/api/video-decoders/{id:int}/status", handlers.GetVideoDecoderStatus).RequireAuthorization("viewer");
 app.MapGet("/api/video-decoders/{id:int}/preview", GetVideoDecoderPreview).RequireAuthorization("viewer");
 
 app.MapGet("/api/fills", fnh.ListFills).RequireAuthorization("viewer");
@@ -709,6 +719,17 @@ app.MapDelete("/api/fills/{id}", fnh.DeleteFill).RequireAuthorization("admin");
 app.MapGet("/api/audio-fills", fnh.ListAudioFills).RequireAuthorization("viewer");
 app.MapPost("/api/audio-fills", fnh.UploadAudioFill).RequireAuthorization("admin");
 app.MapDelete("/api/audio-fills/{id}", fnh.DeleteAudioFill).RequireAuthorization("admin");
+
+// Fill, audio-fill and censor schedules.
+app.MapGet("/api/channels/{n:int}/audio-schedule", handlers.ListAudioSchedules).RequireAuthorization("viewer");
+app.MapPost("/api/channels/{n:int}/audio-schedule", handlers.SaveAudioSchedule).RequireAuthorization("operator");
+app.MapDelete("/api/channels/{n:int}/audio-schedule/{id}", handlers.DeleteAudioSchedule).RequireAuthorization("operator");
+app.MapGet("/api/channels/{n:int}/fill-schedule", handlers.ListFillSchedules).RequireAuthorization("viewer");
+app.MapPost("/api/channels/{n:int}/fill-schedule", handlers.SaveFillSchedule).RequireAuthorization("operator");
+app.MapDelete("/api/channels/{n:int}/fill-schedule/{id}", handlers.DeleteFillSchedule).RequireAuthorization("operator");
+app.MapGet("/api/channels/{n:int}/censor-schedule", handlers.ListCensorSchedules).RequireAuthorization("viewer");
+app.MapPost("/api/channels/{n:int}/censor-schedule", handlers.SaveCensorSchedule).RequireAuthorization("operator");
+app.MapDelete("/api/channels/{n:int}/censor-schedule/{id}", handlers.DeleteCensorSchedule).RequireAuthorization("operator");
 
 // ADR-010 M5: resolved machine hardware identity, for the server-detail page
 // (channel refs name a physical card, not a raw index). Probe results are
@@ -769,6 +790,10 @@ app.MapDelete("/api/api-clients/{id}", (string id, ApiClientService svc, ClaimsP
 // HTTP; the port runs its own static server (app-control contract
 // plane only; no media loopback).
 app.MapGet("/api/panel/tokens", (PanelTokenService svc) => Results.Ok(svc.List())).RequireAuthorization("admin");
+app.MapPost("/api/panel/tokens", handlers.CreatePanelToken).RequireAuthorization("admin");
+app.MapPost("/api/panel/tokens/{id}/enabled", handlers.SetPanelTokenEnabled).RequireAuthorization("admin");
+app.MapDelete("/api/panel/tokens/{id}", handlers.DeletePanelToken).RequireAuthorization("admin");
+app.MapGet("/api/panel/status", handlers.GetPanelStatus).RequireAuthorization("admin");
 
 // #93 front-end audit search (paged).
 app.MapGet("/api/audit", (DateTime? from, DateTime? to, int? channel, int? limit, int? offset, AuditService svc) =>
@@ -790,6 +815,10 @@ app.MapPost("/api/channels/{n:int}/dev/source", fnh.SetSourcePresent).RequireAut
 // Stats: reset accumulators (#108). Video reset also clears event logs.
 app.MapPost("/api/channels/{n:int}/stats/reset", fnh.ResetStats).RequireAuthorization("operator");
 app.MapPost("/api/server/failback", fnh.RequestFailback).RequireAuthorization("operator");
+app.MapPost("/api/video-encoders/{id:int}/stats/reset", handlers.ResetVideoEncoderStats).RequireAuthorization("operator");
+app.MapPost("/api/audio-encoders/{id:int}/stats/reset", handlers.ResetAudioEncoderStats).RequireAuthorization("operator");
+app.MapPost("/api/audio-decoders/{id:int}/stats/reset", handlers.ResetAudioDecoderStats).RequireAuthorization("operator");
+app.MapPost("/api/video-decoders/{id:int}/stats/reset", handlers.ResetVideoDecoderStats).RequireAuthorization("operator");
 app.MapPost("/api/receivers/{id}/stats/reset", (string id, DataReceiverManager svc, ClaimsPrincipal me) =>
 {
     long uid = long.Parse(me.FindFirst("sub")!.Value);
@@ -808,6 +837,10 @@ app.MapPost("/api/data-routes/{id}/stats/reset", (string id, DataRouteManager sv
 // C20d production metrics (counters + pipeline-depth gauge, Prometheus text).
 app.MapGet("/api/metrics", () => Results.Text(MetricsService.Render(channels),
     "text/plain; version=0.0.4", System.Text.Encoding.UTF8)).RequireAuthorization("viewer");
+
+// Channel meters: a tap of the channel ("in" or "out"), and a video channel's aux tracks.
+app.MapGet("/api/channels/{n:int}/meter/{tap}", handlers.GetChannelMeter).RequireAuthorization("viewer");
+app.MapGet("/api/channels/{n:int}/aux-meters", handlers.GetChannelAuxMeters).RequireAuthorization("viewer");
 
 // Web preview streamer (C18): named endpoints on the three tap points.
 // Remote monitoring is admin-gated; the control-node local guard admits
@@ -842,8 +875,17 @@ app.MapGet("/api/audio/devices", ProbeAudioDevicesAsync).RequireAuthorization("v
 app.MapGet("/api/audio/devices/{name}/channels", ProbeAudioDeviceAsync).RequireAuthorization("viewer");
 
 // Audio I/O, AES67 and Livewire clock.
+app.MapGet("/api/audio-io", handlers.ListAudioIo).RequireAuthorization("viewer");
+app.MapGet("/api/audio-io/{id}/monitor", handlers.MonitorAudioIo).RequireAuthorization("viewer");
 app.MapGet("/api/aes67/sources", ListAes67Sources).RequireAuthorization("viewer");
 app.MapGet("/api/livewire/clock", GetLivewireClock).RequireAuthorization("viewer");
+app.MapGet("/api/aes67/sync", handlers.GetAes67Sync).RequireAuthorization("viewer");
+app.MapPost("/api/audio-io", handlers.CreateAudioIo).RequireAuthorization("admin");
+app.MapPut("/api/audio-io/{id}", handlers.UpdateAudioIo).RequireAuthorization("admin");
+app.MapDelete("/api/audio-io/{id}", handlers.DeleteAudioIo).RequireAuthorization("admin");
+app.MapPut("/api/channels/{n:int}/audio-config", handlers.UpdateChannelAudioConfig).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/audio/enabled", handlers.SetChannelAudioEnabled).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/audio/{action}", handlers.RunChannelAudioAction).RequireAuthorization("operator");
 app.MapPost("/api/channels/{n:int}/trigger", fnh.TriggerChannel).RequireAuthorization("operator");
 
 app.MapGet("/api/alarms/history", (int? channel, int? code, int? limit, AuditService audit) =>
@@ -852,6 +894,8 @@ app.MapGet("/api/alarms/history", (int? channel, int? code, int? limit, AuditSer
 
 app.MapGet("/api/alarms", (AlarmSnapshotProvider snapshots, AlarmOverlayService overlay) =>
     overlay.Apply(snapshots.Snapshot()) is var (rows, chips) ? Results.Ok(new { alarms = rows, chipVisibleCount = chips }) : Results.Ok()).RequireAuthorization("viewer");
+app.MapPost("/api/alarms/ack", handlers.AckAlarm).RequireAuthorization("operator");
+app.MapPost("/api/alarms/dismiss", handlers.DismissAlarm).RequireAuthorization("operator");
 
 // C24/C26 users, keys and subscriptions.
 app.MapGet("/api/users", async (Db db, AuthService au) => Results.Ok(await au.GetAllUsersAsync(db, excludeSystem: true))).RequireAuthorization("admin");

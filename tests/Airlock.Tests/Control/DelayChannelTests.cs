@@ -71,7 +71,7 @@ public sealed class DelayChannelTests : IAsyncLifetime
     {
         int n = (await JsonOf(await http.PostAsJsonAsync("/api/channels", audio ? new { name, audioInputUrl = "sim" } : (object)new { name })))
             .GetProperty("channels").GetInt32();
-        _switchOff.Add(audio ? $"/api/v1/channels/{n}/audio/enabled" : $"/api/channels/{n}/enabled");
+        _switchOff.Add(audio ? $"/api/channels/{n}/audio/enabled" : $"/api/channels/{n}/enabled");
         return n;
     }
 
@@ -85,9 +85,9 @@ public sealed class DelayChannelTests : IAsyncLifetime
     private async Task<int> AudioChannelAsync(HttpClient http, string name)
     {
         int n = await CreateChannelAsync(http, name, audio: true);
-        await JsonOf(await http.PostAsJsonAsync($"/api/v1/channels/{n}/audio-io-attach",
+        await JsonOf(await http.PutAsJsonAsync($"/api/channels/{n}/audio-config",
             new { deviceBackend = "sim", delaySizeMs = 2000, buildRatePct = 50 }));
-        await JsonOf(await http.PostAsJsonAsync($"/api/v1/channels/{n}/audio/enabled", new { enabled = true }));
+        await JsonOf(await http.PostAsJsonAsync($"/api/channels/{n}/audio/enabled", new { enabled = true }));
         JsonElement s = default;
         await Until(async () => (s = await AudioStatus(http, n)).GetProperty("running").GetBoolean()
                                 && s.GetProperty("heartbeatAgeSeconds").ValueKind == JsonValueKind.Number
@@ -95,9 +95,6 @@ public sealed class DelayChannelTests : IAsyncLifetime
             20000, () => $"audio core of ch{n} never beat: {s}");
         return n;
     }
-
-    private static async Task<JsonElement> AudioStatus(HttpClient http, int n) =>
-        await JsonOf(await http.GetAsync($"/api/v1/channels/{n}/audio-delay"));
 
     private static async Task<int> AudioDepth(HttpClient http, int n) =>
         (await AudioStatus(http, n)).GetProperty("depthMs").GetInt32();
@@ -115,10 +112,10 @@ public sealed class DelayChannelTests : IAsyncLifetime
         var http = await _app.AdminAsync();
         int n = await AudioChannelAsync(http, "Audio " + Guid.NewGuid().ToString("N")[..6]);
 
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/build", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{n}/audio/build", null)).StatusCode);
         int depth = 0;
         await Until(async () => (depth = await AudioDepth(http, n)) > 500, 10000, () => $"no depth built: {depth} ms");
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/dump", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{n}/audio/dump", null)).StatusCode);
         int before = depth;
         await Until(async () => (depth = await AudioDepth(http, n)) < before - 200, 5000, () => $"dump left {depth} of {before} ms");
 
@@ -314,8 +311,8 @@ public sealed class DelayChannelTests : IAsyncLifetime
         var (a, b) = (await AudioChannelAsync(http, "Leader"), await AudioChannelAsync(http, "Follower"));
         Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{b}/lock-to", new { channelId = a })).StatusCode);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsync($"/api/v1/channels/{b}/audio-cmd/build", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{a}/audio-cmd/build", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsync($"/api/channels/{b}/audio/build", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{a}/audio/build", null)).StatusCode);
         int depth = 0;
         await Until(async () => (depth = await AudioDepth(http, b)) > 300, 10000, () => $"follower depth {depth} ms");
     }

@@ -68,10 +68,10 @@ public sealed class LwrpGpioTests : IAsyncLifetime
         Assert.Equal(System.Net.HttpStatusCode.Conflict, (await _http.PostAsJsonAsync("/api/lwrp/gpo/set",
             new { deviceId = _id, port = 3, pinIndex = 1, high = false })).StatusCode);
 
-        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await _http.PostAsync($"/api/v1/channels/{ch}/audio-cmd/build", null)).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await _http.PostAsync($"/api/channels/{ch}/audio/build", null)).StatusCode);
         await ControlRig.Until(() => Task.FromResult(_device.Pins("gpi", 3) == "hlhhh"), "the in-delay tally");   // active low
 
-        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await _http.PostAsync($"/api/v1/channels/{ch}/audio-cmd/exit", null)).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await _http.PostAsync($"/api/channels/{ch}/audio/exit", null)).StatusCode);
         await ControlRig.Until(() => Task.FromResult(_device.Pins("gpi", 3) == "hhhhh"), "the tally back at rest");
     }
 

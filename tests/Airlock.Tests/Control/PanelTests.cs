@@ -17,11 +17,11 @@ public sealed class PanelTests
         using var app = new LicensedAreaApp();
         var http = await app.AdminAsync();
         await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/channels", new { name = "talk", audioInputUrl = "alsa:null" }));
-        var token = (await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/paneltokens", new { label = "desk" })))
+        var token = (await LicensedAreaApp.JsonOf(await http.PostAsJsonAsync("/api/panel/tokens", new { label = "desk" })))
             .GetProperty("token").GetString();
 
         // The panel listener follows the settings (enabled, port, bind address) and rebinds when
-        // they change; port 0 lets it pick one, which GET /api/panel reports.
+        // they change; port 0 lets it pick one, which GET /api/panel/status reports.
         var db = app.Get<Db>();
         var s = db.GetSettings();
         s.PanelEnabled = true;
@@ -32,7 +32,7 @@ public sealed class PanelTests
         var port = 0;
         await LicensedAreaApp.Until(async () =>
         {
-            var panel = await http.GetFromJsonAsync<JsonElement>("/api/panel");
+            var panel = await http.GetFromJsonAsync<JsonElement>("/api/panel/status");
             if (!panel.GetProperty("listening").GetBoolean() || panel.GetProperty("port").ValueKind != JsonValueKind.Number) return false;
             port = panel.GetProperty("port").GetInt32();
             return true;
@@ -65,7 +65,7 @@ public sealed class PanelTests
         var result = await ReadUntilAsync(reader, "commandResult");
         Assert.Equal(7, result.GetProperty("id").GetInt32());
         Assert.Equal("ERR_UNLICENSED", result.GetProperty("error").GetString());
-        var listed = await http.GetFromJsonAsync<JsonElement>("/api/panel");
+        var listed = await http.GetFromJsonAsync<JsonElement>("/api/panel/status");
         Assert.Equal("desk", listed.GetProperty("connections")[0].GetProperty("token").GetString());
 
         // A wrong token gets one refusal, then the connection closes.

@@ -28,12 +28,12 @@ public sealed class RedundancyTests
         Assert.Single(await p.GetFromJsonAsync<JsonElement[]>("/api/redundancy/children") ?? []);
 
         // A change made on the primary reaches the backup.
-        await LicensedAreaApp.JsonOf(await p.PostAsJsonAsync("/api/paneltokens", new { label = "studio desk" }));
-        await LicensedAreaApp.Until(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/paneltokens") ?? [])
+        await LicensedAreaApp.JsonOf(await p.PostAsJsonAsync("/api/panel/tokens", new { label = "studio desk" }));
+        await LicensedAreaApp.Until(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/panel/tokens") ?? [])
             .Any(t => t.GetProperty("label").GetString() == "studio desk"), "the change to reach the backup");
 
         // The synced backup's own controls are locked.
-        var refused = await b.PostAsJsonAsync("/api/paneltokens", new { label = "local" });
+        var refused = await b.PostAsJsonAsync("/api/panel/tokens", new { label = "local" });
         Assert.Equal(HttpStatusCode.Locked, refused.StatusCode);
         Assert.Equal("ERR_LOCKED", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }

@@ -52,7 +52,7 @@ internal sealed class ControlRig : TestApp
         var http = await AdminAsync();
         await Until(async () =>
         {
-            var s = await JsonOf(await http.GetAsync($"/api/v1/channels/{channel}/audio-delay"));
+            var s = await AudioStatus(http, channel);
             return s.GetProperty("running").GetBoolean() && s.GetProperty("heartbeatAgeSeconds") is { ValueKind: JsonValueKind.Number } age && age.GetDouble() < 1;
         }, $"the audio core of channel {channel}");
         return http;
@@ -133,11 +133,11 @@ public sealed class TcpAndPanelControlTests
     {
         const int ch = ControlRig.Talk;
         var http = await _rig.AdminAsync(ch);
-        var token = (await ControlRig.JsonOf(await http.PostAsJsonAsync("/api/paneltokens", new { label = "push" }))).GetProperty("token").GetString();
+        var token = (await ControlRig.JsonOf(await http.PostAsJsonAsync("/api/panel/tokens", new { label = "push" }))).GetProperty("token").GetString();
         var port = 0;
         await ControlRig.Until(async () =>
         {
-            var panel = await ControlRig.JsonOf(await http.GetAsync("/api/panel"));
+            var panel = await ControlRig.JsonOf(await http.GetAsync("/api/panel/status"));
             return panel.GetProperty("listening").GetBoolean() && (port = panel.GetProperty("port").GetInt32()) > 0;
         }, "the panel listener");
         using var client = await ControlRig.ConnectAsync(port);
@@ -149,14 +149,14 @@ public sealed class TcpAndPanelControlTests
         Assert.Equal("Idle", (await NextStateAsync(reader, ch)).GetProperty("state").GetString());
 
         // A build started elsewhere (the REST API) reaches the subscribed panel unasked.
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{ch}/audio-cmd/build", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{ch}/audio/build", null)).StatusCode);
         JsonElement pushed;
         do pushed = await NextStateAsync(reader, ch);
         while (pushed.GetProperty("state").GetString() == "Idle");
         Assert.Equal("Building", pushed.GetProperty("state").GetString());
         Assert.True(pushed.GetProperty("running").GetBoolean());
 
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{ch}/audio-cmd/exit", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{ch}/audio/exit", null)).StatusCode);
     }
 
     private static JsonElement Json(string? line) => JsonDocument.Parse(line!).RootElement.Clone();

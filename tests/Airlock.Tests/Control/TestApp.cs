@@ -53,6 +53,11 @@ internal class TestApp(string? dir = null) : WebApplicationFactory<Program>
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
+    /// <summary>An audio channel's delay status, from the program's list of audio channels.</summary>
+    public static async Task<JsonElement> AudioStatus(HttpClient http, int n) =>
+        (await JsonOf(await http.GetAsync("/api/audio-channels"))).EnumerateArray()
+            .First(c => c.GetProperty("channelId").GetInt32() == n).GetProperty("status");
+
     /// <summary>Polls until <paramref name="done"/> holds (20 s at most by default).</summary>
     public static async Task Until(Func<Task<bool>> done, string what, int timeoutMs = 20000)
     {

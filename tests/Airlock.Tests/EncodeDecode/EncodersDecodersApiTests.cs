@@ -77,12 +77,12 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
 {
     /// <summary>A "sim" audio-IO input: the in-process 440 Hz tone the audio encoders capture.</summary>
     private async Task<string> SimInput(string name) =>
-        (await host.Send(HttpMethod.Post, "/api/v1/audio-io", new { name, direction = "input", backend = "sim", channels = 2, sampleRate = 48000 }))["id"]!.GetValue<string>();
+        (await host.Send(HttpMethod.Post, "/api/audio-io", new { name, direction = "input", backend = "sim", channels = 2, sampleRate = 48000 }))["id"]!.GetValue<string>();
 
     private async Task<int> AudioEncoder(string name, object config)
     {
-        int id = (await host.Send(HttpMethod.Post, "/control/api/audio-encoders", new { name }))["id"]!.GetValue<int>();
-        await host.Send(HttpMethod.Put, $"/control/api/audio-encoders/{id}/config", new { name, config });
+        int id = (await host.Send(HttpMethod.Post, "/api/audio-encoders", new { name }))["id"]!.GetValue<int>();
+        await host.Send(HttpMethod.Put, $"/api/audio-encoders/{id}", new { name, config });
         await host.Send(HttpMethod.Post, $"/api/audio-encoders/{id}/enable", new { enabled = true });
         return id;
     }
@@ -94,15 +94,15 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
         var source = (await host.Send(HttpMethod.Post, "/api/test-pattern", new { enabled = true }))["source"]!.ToString();
 
         int dec = (await host.Send(HttpMethod.Post, "/api/video-decoders", new { name = "vdec" }))["id"]!.GetValue<int>();
-        await host.Send(HttpMethod.Post, $"/api/v1/video-decoders/{dec}", new
+        await host.Send(HttpMethod.Put, $"/api/video-decoders/{dec}", new
         {
             name = "vdec",
             config = new { ndiName = "vdec", transport = "udp", udpAddress = "127.0.0.1", udpPort = port, videoCodec = "h264" },
         });
-        await host.Send(HttpMethod.Post, $"/api/v1/video-decoders/{dec}/enabled", new { enabled = true });
+        await host.Send(HttpMethod.Post, $"/api/video-decoders/{dec}/enable", new { enabled = true });
 
         int enc = (await host.Send(HttpMethod.Post, "/api/video-encoders", new { name = "venc" }))["id"]!.GetValue<int>();
-        await host.Send(HttpMethod.Put, $"/control/api/encoders/{enc}/config", new
+        await host.Send(HttpMethod.Put, $"/api/video-encoders/{enc}/config", new
         {
             name = "venc",
             config = new
@@ -111,12 +111,12 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
                 videoEncoderElement = "x264enc tune=zerolatency speed-preset=ultrafast bitrate=2000 key-int-max=25",
             },
         });
-        await host.Send(HttpMethod.Post, $"/control/api/encoders/{enc}/enable", new { enabled = true });
+        await host.Send(HttpMethod.Post, $"/api/video-encoders/{enc}/enable", new { enabled = true });
 
         await ControlHost.Eventually(async () =>
             (await host.Send(HttpMethod.Get, $"/api/video-encoders/{enc}"))["framesConsumed"]!.GetValue<long>() > 0, 60, "encoder consuming frames");
         await ControlHost.Eventually(async () =>
-            (await host.Send(HttpMethod.Get, $"/api/v1/video-decoders/{dec}/status"))["stats"]?["videoFrames"]?.GetValue<long>() > 0, 60, "decoder frames");
+            (await host.Send(HttpMethod.Get, $"/api/video-decoders/{dec}/status"))["stats"]?["videoFrames"]?.GetValue<long>() > 0, 60, "decoder frames");
     }
 
     [Fact]
@@ -207,8 +207,8 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
         await Refused(HttpMethod.Post, "/api/video-encoders", new { name = "  " }, "name must be 1–40 characters");
         await Refused(HttpMethod.Post, "/api/video-decoders", new { name = "" }, "name must be 1..64 characters");
 
-        int enc = (await host.Send(HttpMethod.Post, "/control/api/audio-encoders", new { name = "bad" }))["id"]!.GetValue<int>();
-        await Refused(HttpMethod.Put, $"/control/api/audio-encoders/{enc}/config",
+        int enc = (await host.Send(HttpMethod.Post, "/api/audio-encoders", new { name = "bad" }))["id"]!.GetValue<int>();
+        await Refused(HttpMethod.Put, $"/api/audio-encoders/{enc}",
             new { name = "bad", config = new { rtp = new[] { new { host = "127.0.0.1", port = 5004, codec = "flac" } } } },
             "rtp[0]: codec must be opus|aac|mp3");
 
@@ -217,7 +217,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
             new { name = "bad", config = new { codec = "flac", listenPort = 5004 } }, "codec must be ");
 
         int venc = (await host.Send(HttpMethod.Post, "/api/video-encoders", new { name = "bad" }))["id"]!.GetValue<int>();
-        await Refused(HttpMethod.Put, $"/control/api/encoders/{venc}/config",
+        await Refused(HttpMethod.Put, $"/api/video-encoders/{venc}/config",
             new { name = "bad", config = new { sourceKind = "ndi", ndiSourceName = "x", transport = "rist" } }, "transport must be srt|udp");
     }
 }

@@ -1,4 +1,4 @@
 namespace Airlock.Control;
 
-/// <summary>Body of POST /control/api/audio-encoders.</summary>
+/// <summary>Body of POST /api/audio-encoders.</summary>
 public record CreateAudioEncoderRequest(string? Name);

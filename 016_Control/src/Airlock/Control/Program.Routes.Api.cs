@@ -29,7 +29,26 @@ internal partial class Program
         ChannelManager channels, ChannelLockService locks, AuditService audit,
         AlarmOverlayService alarmOverlay, LicenseService license)
     {
-        app.MapPost("/api/v1/video-decoders/{id:int}", async (int id, UpdateVideoDecoderRequest req, VideoDecodeService vdec, DataChannelEndpointService dataChannels, ClaimsPrincipal user) =>
+        app.MapGet("/api/v1/channels/{n:int}/audio-delay", (int n, AudioDelayService audioDelay) =>
+        {
+            var ch = db.Channels.FindById(n);
+            // If the channel has no stored record, the raw status is returned without a channel
+            // name.
+            return Results.Ok(ch != null ? WithChannel(n, ch.Name, audioDelay.Status(n)) : audioDelay.Status(n));
+        });
+
+        app.MapGet("/api/v1/monitoring/audio-delay", (AudioDelayService audioDelay) => Results.Ok(
+            db.Channels.FindAll().Where(c => c.Kind == ChannelKind.Audio).OrderBy(c => c.Id)
+              .Select(c => new { channelId = c.Id, name = c.Name, enabled = c.Enabled,
+                                  config = c.Audio, status = audioDelay.Status(c.Id),
+                                  showAlarm = c.Enabled && audioDelay.Status(c.Id).Alarm && alarmOverlay.IsVisible(c.Id, c.Name, AudioDelayService.Alarm, audioDelay.Status(c.Id).AlarmSinceUtc ?? DateTime.UtcNow),
+                                  audioIoInId = c.Audio?.AudioIoInId, audioIoOutId = c.Audio?.AudioIoOutId,
+                                  preferLowestChannelCount = c.Audio?.PreferLowestChannelCount ?? false })));
+    }
+
+    private sealed partial class Handlers
+    {
+        public async Task<IResult> UpdateVideoDecoder(int id, UpdateVideoDecoderRequest req, VideoDecodeService vdec, DataChannelEndpointService dataChannels, ClaimsPrincipal user)
         {
             var doc = db.VideoDecoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -71,9 +90,9 @@ internal partial class Program
             // always follows the stored decoders.
             dataChannels.Reconcile();
             return Results.Ok(VideoDecoderRowFor(doc, vdec));
-        });
+        }
 
-        app.MapDelete("/api/v1/video-decoders/{id:int}", async (int id, VideoDecodeService vdec, ClaimsPrincipal user) =>
+        public async Task<IResult> DeleteVideoDecoder(int id, VideoDecodeService vdec, ClaimsPrincipal user)
         {
             var doc = db.VideoDecoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -85,9 +104,9 @@ internal partial class Program
             bus.Publish("videoDecoders");
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
             return Results.Ok();
-        });
+        }
 
-        app.MapPost("/api/v1/video-decoders/{id:int}/enabled", async (int id, EnabledRequest req, VideoDecodeService vdec, ClaimsPrincipal user) =>
+        public async Task<IResult> EnableVideoDecoder(int id, EnabledRequest req, VideoDecodeService vdec, ClaimsPrincipal user)
         {
             var doc = db.VideoDecoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -105,9 +124,9 @@ internal partial class Program
             if (req.Enabled) vdec.Enable(id); else await vdec.DisableAsync(id);
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
             return Results.Ok(VideoDecoderRowFor(doc, vdec));
-        });
+        }
 
-        app.MapPost("/api/v1/video-decoders/{id:int}/license", async (int id, EncodeLicenseRequest req, VideoDecodeService vdec, ClaimsPrincipal user) =>
+        public async Task<IResult> LicenseVideoDecoder(int id, EncodeLicenseRequest req, VideoDecodeService vdec, ClaimsPrincipal user)
         {
             var doc = db.VideoDecoders.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -127,10 +146,10 @@ internal partial class Program
             // A running decoder is reconfigured so the licence change takes effect immediately.
             if (doc.Enabled) await vdec.ReconfigureAsync(id);
             return Results.Ok(VideoDecoderRowFor(doc, vdec));
-        });
+        }
 
         // --- per-decoder status ---
-        app.MapGet("/api/v1/video-decoders/{id:int}/status", (int id, VideoDecodeService vdec) =>
+        public IResult GetVideoDecoderStatus(int id, VideoDecodeService vdec)
         {
             // The stored name is needed because alarm dismissals are keyed by name.
             if (db.VideoDecoders.FindById(id) is not { } doc) return Results.NotFound();
@@ -141,26 +160,11 @@ internal partial class Program
                 DownAlarm = raw.DownAlarm && alarmOverlay.IsVisible(0, doc.Name, "ALARM_VDECODE_DOWN", raw.DownSinceUtc ?? DateTime.UtcNow),
                 StreamAlarm = raw.StreamAlarm && alarmOverlay.IsVisible(0, doc.Name, "ALARM_VDECODE_STREAM", raw.StreamSinceUtc ?? DateTime.UtcNow),
             });
-        });
+        }
 
-        app.MapGet("/api/v1/channels/{n:int}/audio-delay", (int n, AudioDelayService audioDelay) =>
-        {
-            var ch = db.Channels.FindById(n);
-            // If the channel has no stored record, the raw status is returned without a channel
-            // name.
-            return Results.Ok(ch != null ? WithChannel(n, ch.Name, audioDelay.Status(n)) : audioDelay.Status(n));
-        });
-
-        app.MapGet("/api/v1/monitoring/audio-delay", (AudioDelayService audioDelay) => Results.Ok(
-            db.Channels.FindAll().Where(c => c.Kind == ChannelKind.Audio).OrderBy(c => c.Id)
-              .Select(c => new { channelId = c.Id, name = c.Name, enabled = c.Enabled,
-                                  config = c.Audio, status = audioDelay.Status(c.Id),
-                                  showAlarm = c.Enabled && audioDelay.Status(c.Id).Alarm && alarmOverlay.IsVisible(c.Id, c.Name, AudioDelayService.Alarm, audioDelay.Status(c.Id).AlarmSinceUtc ?? DateTime.UtcNow),
-                                  audioIoInId = c.Audio?.AudioIoInId, audioIoOutId = c.Audio?.AudioIoOutId,
-                                  preferLowestChannelCount = c.Audio?.PreferLowestChannelCount ?? false })));
 
         // --- Audio IO (sound card) registry ---
-        app.MapGet("/api/v1/audio-io", (AudioIoRegistry registry) =>
+        public IResult ListAudioIo(AudioIoRegistry registry)
         {
             var docs = db.AudioIo.FindAll().OrderBy(d => d.Name).ToList();
             var status = registry.Status(docs).ToDictionary(s => s.ObjectId);
@@ -175,12 +179,12 @@ internal partial class Program
                     claims = s.Claims.Select(c => new { owner = c.Owner, channelOffset = c.ChannelOffset, channels = c.Channels }),
                 } : null,
             }));
-        });
+        }
 
         // Live meter snapshot for one audio IO object. An input object's level is taken from whichever
         // live pipeline claims it: an audio channel's delay input, a video channel's audio IO monitor,
         // or an audio encoder. If nothing claims it, no meter is available.
-        app.MapGet("/api/v1/audio-io/{id}/levels", (string id, AudioDelayService audioDelay, AudioEncodeService aenc) =>
+        public IResult MonitorAudioIo(string id, AudioDelayService audioDelay, AudioEncodeService aenc)
         {
             var doc = db.AudioIo.FindById(id);
             if (doc == null) return Results.NotFound();
@@ -209,10 +213,10 @@ internal partial class Program
             }
             // Output objects always land here, because only inputs have meters.
             return Results.Ok(new { available = false });
-        });
+        }
 
         // --- AES67 network (PTP + stream seat usage + live sync probe) ---
-        app.MapGet("/api/v1/aes67/network", (LicenseService license) =>
+        public IResult GetAes67Sync(LicenseService license)
         {
             var settings = db.GetSettings();
             var sync = Aes67SyncProbe.Probe();
@@ -291,9 +295,9 @@ internal partial class Program
                              nics = sync.Nics.Select(n => new { name = n.Name, hwTimestamping = n.HardwareTimestamps, phcIndex = n.PhcIndex }) },
                 endpoints,
             });
-        });
+        }
 
-        app.MapPost("/api/v1/audio-io", (AudioIoDoc req, ClaimsPrincipal user) =>
+        public IResult CreateAudioIo(AudioIoDoc req, ClaimsPrincipal user)
         {
             // A blank id is replaced by the first 12 hex characters of a new GUID. A
             // client-supplied id is kept as given.
@@ -307,9 +311,9 @@ internal partial class Program
             audit.Write(0, "AUDIO_IO_CREATE", "rest", ActorName(user), $"{{\"id\":\"{req.Id}\",\"name\":\"{req.Name}\",\"direction\":\"{req.Direction}\"}}");
             bus.Publish("audioIo");
             return Results.Ok(req);
-        });
+        }
 
-        app.MapPost("/api/v1/audio-io/{id}", (string id, AudioIoDoc req, ClaimsPrincipal user, AudioIoRegistry registry) =>
+        public IResult UpdateAudioIo(string id, AudioIoDoc req, ClaimsPrincipal user, AudioIoRegistry registry)
         {
             var existing = db.AudioIo.FindById(id);
             if (existing == null) return Results.NotFound();
@@ -328,9 +332,9 @@ internal partial class Program
             // An update is allowed even while the object is claimed. The claimed state is recorded
             // in the audit entry so the effect on running consumers can be traced.
             return Results.Accepted();
-        });
+        }
 
-        app.MapDelete("/api/v1/audio-io/{id}", (string id, ClaimsPrincipal user, AudioIoRegistry registry) =>
+        public IResult DeleteAudioIo(string id, ClaimsPrincipal user, AudioIoRegistry registry)
         {
             var existing = db.AudioIo.FindById(id);
             if (existing == null) return Results.NotFound();
@@ -340,10 +344,10 @@ internal partial class Program
             audit.Write(0, "AUDIO_IO_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":\"{existing.Name}\"}}");
             bus.Publish("audioIo");
             return Results.Accepted();
-        });
+        }
 
         // --- Audio channels (AUDIO mode) — delay config / engine state / commands ---
-        app.MapPost("/api/v1/channels/{n:int}/audio-io-attach", async (int n, AudioDelaySettings req, AudioDelayService audioDelay, ClaimsPrincipal user) =>
+        public async Task<IResult> UpdateChannelAudioConfig(int n, AudioDelaySettings req, AudioDelayService audioDelay, ClaimsPrincipal user)
         {
             // Unlike the enable route, this route does not check the channel kind.
             if (db.Channels.FindById(n) == null) return Results.NotFound();
@@ -369,9 +373,9 @@ internal partial class Program
             audit.Write(n, "AUDIO_CONFIG", "rest", ActorName(user), "{}");
             bus.Publish("channels");
             return Results.Ok(audioDelay.Status(n));
-        });
+        }
 
-        app.MapPost("/api/v1/channels/{n:int}/audio/enabled", async (int n, EnabledRequest req, AudioDelayService audioDelay, ClaimsPrincipal user) =>
+        public async Task<IResult> SetChannelAudioEnabled(int n, EnabledRequest req, AudioDelayService audioDelay, ClaimsPrincipal user)
         {
             var doc = db.Channels.FindById(n);
             if (doc == null) return Results.NotFound();
@@ -382,9 +386,9 @@ internal partial class Program
             audit.Write(n, req.Enabled ? "AUDIO_ENABLE" : "AUDIO_DISABLE", "rest", ActorName(user), "{}");
             bus.Publish("channels");
             return Results.Ok(audioDelay.Status(n));
-        });
+        }
 
-        app.MapPost("/api/v1/channels/{n:int}/audio-cmd/{action}", (int n, string action, AudioDelayService audioDelay, LicenseService license, ClaimsPrincipal user) =>
+        public IResult RunChannelAudioAction(int n, string action, AudioDelayService audioDelay, LicenseService license, ClaimsPrincipal user)
         {
             if (!TryParseAudioCommand(action, out var kind))
                 return Results.BadRequest(new { error = "unknown command", valid = "build|dump|dumpall|exit|exitcompress|exitrollout|cough|coughon|coughoff|censor|censoron|censoroff|forcecensoroff|coughposton|coughpostoff|censorposton|censorpostoff" });
@@ -401,8 +405,7 @@ internal partial class Program
             if (!audioDelay.SendCommand(n, kind, "rest", ActorName(user)))
                 return Results.Conflict(new { error = "ERR_NOT_RUNNING", message = "audio delay not enabled for this channel" });
             return Results.Accepted();
-        });
-
+        }
     }
 
     /// <summary>An audio delay status with the channel's id and name added to its fields.</summary>
