@@ -165,8 +165,8 @@ public sealed class DelayChannelTests : IAsyncLifetime
     }
 
     /// <summary>What a receiver got over <paramref name="ms"/>: its last video frame's timecode and mean
-    /// luma (UYVY), and the metadata frames.</summary>
-    private static unsafe (long Timecode, double Luma, List<string> Metadata) Capture(IntPtr recv, int ms)
+    /// luma (UYVY), the metadata frames, and how many different pictures it saw.</summary>
+    private static unsafe (long Timecode, double Luma, List<string> Metadata, int Pictures) Capture(IntPtr recv, int ms)
     {
         var v = new video_frame_v2_t();
         var a = new audio_frame_v3_t();
@@ -174,6 +174,7 @@ public sealed class DelayChannelTests : IAsyncLifetime
         long tc = -1;
         double luma = -1;
         var meta = new List<string>();
+        var pictures = new HashSet<int>();
         for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms;)
         {
             switch (Ndi.recv_capture_v3(recv, ref v, ref a, ref m, 10))
@@ -189,6 +190,9 @@ public sealed class DelayChannelTests : IAsyncLifetime
                             for (int x = 1; x < v.xres * 2; x += 2) sum += row[x];
                         }
                         luma = (double)sum / (v.xres * v.yres);
+                        var hash = new HashCode();
+                        hash.AddBytes(new ReadOnlySpan<byte>((void*)v.p_data, v.yres * v.line_stride_in_bytes));
+                        pictures.Add(hash.ToHashCode());
                     }
                     Ndi.recv_free_video_v2(recv, ref v);
                     break;
@@ -201,7 +205,7 @@ public sealed class DelayChannelTests : IAsyncLifetime
                     break;
             }
         }
-        return (tc, luma, meta);
+        return (tc, luma, meta, pictures.Count);
     }
 
     /// <summary>Seconds the output runs behind the test pattern, both read side by side: the pattern's
@@ -270,6 +274,59 @@ public sealed class DelayChannelTests : IAsyncLifetime
         finally
         {
             Ndi.recv_destroy(input);
+            Ndi.recv_destroy(output);
+        }
+    }
+
+    [Fact]
+    public async Task VideoFill_UploadedProbed_AirsMovingOnBuild_AndTheDumpClipServesVideoAndAudio()
+    {
+        var http = await _app.AdminAsync();
+        // A 2 s 320x180 25 fps fill with a tone, made by ffmpeg itself.
+        var file = Path.Combine(Directory.CreateTempSubdirectory("airlock-fill-").FullName, "fill.mp4");
+        using (var ff = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x180:rate=25:duration=2",
+                   "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-pix_fmt", "yuv420p", "-shortest", file])!)
+            await ff.WaitForExitAsync();
+        using var form = new MultipartFormDataContent();
+        form.Add(new ByteArrayContent(await File.ReadAllBytesAsync(file)), "file", "fill.mp4");
+        var fill = await JsonOf(await http.PostAsync("/api/fills", form));
+        Assert.Equal(("ready", 320, 180, 50), (fill.GetProperty("status").GetString(), fill.GetProperty("w").GetInt32(),
+            fill.GetProperty("h").GetInt32(), fill.GetProperty("frames").GetInt32()));
+        Assert.InRange(fill.GetProperty("durationSeconds").GetDouble(), 1.9, 2.1);
+
+        await TestPatternAsync(http);
+        string name = "F" + Guid.NewGuid().ToString("N")[..6];
+        int n = await CreateChannelAsync(http, name, audio: false);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/source", new { ndiName = "Airlock Test Pattern" })).StatusCode);
+        var output = Receiver($"Airlock {name}");
+        try
+        {
+            await Until(() => Task.FromResult(Capture(output, 100).Timecode > 0), 20000, () => "no output");
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/fill", new { fillId = fill.GetProperty("id").GetString() })).StatusCode);
+            await Until(() => Task.FromResult(Capture(output, 100).Timecode > 0), 20000, () => "no output with the fill");
+
+            // Building airs the fill (its 100 frames at the pattern's 25 fps): moving pictures, not one.
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{n}/build", null)).StatusCode);
+            string? state = null;
+            await Until(async () => (state = (await ChannelStatus(http, n)).GetProperty("state").GetString()) == "Building", 5000, () => $"never building: {state}");
+            int pictures = Capture(output, 1500).Pictures;
+            Assert.Equal("Building", (await ChannelStatus(http, n)).GetProperty("state").GetString());
+            Assert.True(pictures > 20, $"{pictures} different pictures in 1.5 s of fill");
+
+            // Dumped once delayed, the dump is a clip whose video and audio are served.
+            await Until(async () => (state = (await ChannelStatus(http, n)).GetProperty("state").GetString()) == "Delayed", 20000, () => $"never delayed: {state}");
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/dump", new { confirm = true })).StatusCode);
+            JsonElement clips = default;
+            await Until(async () => (clips = await JsonOf(await http.GetAsync($"/api/clips?ch={n}"))).EnumerateArray()
+                .Any(c => c.GetProperty("status").GetString() == "ready"), 20000, () => $"no ready clip: {clips}");
+            string clip = clips[0].GetProperty("id").GetString()!;
+            var video = await http.GetAsync($"/api/clips/{clip}/video");
+            var audio = await http.GetAsync($"/api/clips/{clip}/audio");
+            Assert.Equal((HttpStatusCode.OK, "video/mp4"), (video.StatusCode, video.Content.Headers.ContentType?.MediaType));
+            Assert.Equal((HttpStatusCode.OK, "audio/wav"), (audio.StatusCode, audio.Content.Headers.ContentType?.MediaType));
+        }
+        finally
+        {
             Ndi.recv_destroy(output);
         }
     }

@@ -136,11 +136,12 @@ public sealed class ChannelManager : IHostedService, IDisposable
             ResolveFill = fillId => {
                 // Duration is rounded up at 50 frames per second: 2.5 s gives 125 frames and 2.01
                 // s gives 101. A zero or negative duration gives 0. Files are sorted so the same
-                // file is picked each time.
+                // file is picked each time; the web UI's preview.mp4 beside the upload is not the fill.
                 if (string.IsNullOrEmpty(fillId)) return (null, 0);
                 var fill = _db.Fills.FindById(fillId); if (fill is null) return (null, 0);
                 int frames = fill.DurationSeconds > 0 ? (int)Math.Ceiling(fill.DurationSeconds * 50) : 0;
-                string? file = Directory.Exists(fill.Path) ? Directory.GetFiles(fill.Path).OrderBy(x => x).FirstOrDefault() : null;
+                string? file = Directory.Exists(fill.Path) ? Directory.GetFiles(fill.Path)
+                    .Where(x => Path.GetFileName(x) != "preview.mp4").OrderBy(x => x).FirstOrDefault() : null;
                 return (file, frames);
             },
         };

@@ -289,7 +289,7 @@ public sealed class ChannelRuntime : IDisposable
     public string? FfmpegPath { get; init; }
 
     /// <summary>Licence/depth-checked assignment for the management API and scheduler.
-    /// A live NDI fill is dropped; a running engine then rebuilds to pick up the file fill.</summary>
+    /// A live NDI fill is dropped; a running engine rebuilds to conform the file fill.</summary>
     public FillAssignResult TryAssignFill(FillDoc fill)
     {
         if (Core.State != ChannelState.Live)
@@ -306,15 +306,13 @@ public sealed class ChannelRuntime : IDisposable
 
         FillId = fill.Id;
         _doc.FreezeFill = false;
-        if (!string.IsNullOrEmpty(_doc.FillNdiSourceName))
+        _doc.FillNdiSourceName = null;
+        // The engine conforms its fill only when it is built.
+        if (_engine != null)
         {
-            _doc.FillNdiSourceName = null;
-            if (_engine != null)
-            {
-                _engine.Dispose();
-                _engine = null;
-                StartDelayEngine(NdiSourceName!);
-            }
+            _engine.Dispose();
+            _engine = null;
+            StartDelayEngine(NdiSourceName!);
         }
 
         return FillAssignResult.Accepted;

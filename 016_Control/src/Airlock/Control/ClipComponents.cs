@@ -169,7 +169,7 @@ public sealed class ClipWriter : ISlotRecycler
 
     /// <summary>
     /// Encodes the raw video (H.264) and the s16le audio (AAC) into <c>clip.mp4</c> in the
-    /// dump directory.
+    /// dump directory, and the audio alone into <c>clip.wav</c>.
     /// </summary>
     bool Transcode(string dir, string videoPath, string? audioPath, double fps)
     {
@@ -184,6 +184,8 @@ public sealed class ClipWriter : ISlotRecycler
             args.AddRange(new[] { "-c:v", "libx264", "-preset", "veryfast", "-crf", "23", "-pix_fmt", "yuv420p" });
             if (audioPath is not null) args.AddRange(new[] { "-c:a", "aac", "-b:a", "128k", "-shortest" });
             args.AddRange(new[] { "-movflags", "+faststart", Path.Combine(dir, "clip.mp4") });
+            // A second output: WAV takes only the audio stream, as 16-bit PCM.
+            if (audioPath is not null) args.Add(Path.Combine(dir, "clip.wav"));
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi);
             if (p is null) return false;
