@@ -7,7 +7,7 @@ namespace Airlock.Lwrp;
 /// A parsed LWRP protocol line — the bytes shown between the surrounding CR LF. Classification is
 /// purely syntactic: a line whose command code (the number before the single space) falls in the
 /// GPIO (100–150 input, 151–199 output) range and carries a pin-state run parses as <see cref="GpioLine"/>, which carries
-/// the extra fields; a code in 200–216 parses as <see cref="ErrorLine"/> (code + message) and
+/// the extra fields; a code in 200–216 or 1000–1004 parses as <see cref="ErrorLine"/> (code + message) and
 /// anything else as <see cref="RawLine"/> (unstructured chatter). "Begin"/"End" parse as their
 /// surrounding lines.
 /// </summary>
@@ -22,7 +22,7 @@ public abstract record LwrpLine(string Raw)
         if (trimmed == "Begin") return new BeginLine(line);
         if (trimmed == "End") return new EndLine(line);
 
-        // A code needs exactly three digits followed by a space, so a bare "100" or "Begin" falls
+        // A code needs three or four digits followed by a space, so a bare "100" or "Begin" falls
         // through to RawLine.
         var code = MessageCodeRegex.Match(trimmed);
         if (code.Success && int.TryParse(code.Groups[1].Value, out int value))
@@ -41,14 +41,14 @@ public abstract record LwrpLine(string Raw)
                 }
                 return new RawLine(line); // GPIO range but no state run — treat as unstructured
             }
-            if (value >= 200 && value <= 216)
+            if (value is >= 200 and <= 216 or >= 1000 and <= 1004)
                 return new ErrorLine(line, value, trimmed[code.Length..].TrimStart());
         }
         // Lines with no code, and codes outside both ranges, end up here.
         return new RawLine(line);
     }
 
-    private static readonly Regex MessageCodeRegex = new(@"^(?<code>\d{3}) ", RegexOptions.Compiled);
+    private static readonly Regex MessageCodeRegex = new(@"^(?<code>\d{3,4}) ", RegexOptions.Compiled);
 
     // GPIO body: "<code> [C/OV ID:…] <five level pins: l/h/L/H> [N=…]". The five-pin run is taken
     // as the longest trailing run of 'l';'h';'L';'H' characters that has at least five.

@@ -15,6 +15,7 @@ public class LwrpTests
         var err = Assert.IsType<ErrorLine>(LwrpLine.Parse("201 bad command"));
         Assert.Equal(201, err.Code);
         Assert.Equal("bad command", err.Message);
+        Assert.True(Assert.IsType<ErrorLine>(LwrpLine.Parse("1000 login refused")).IsAuthError);
 
         Assert.IsType<BeginLine>(LwrpLine.Parse("Begin\r\n"));
         Assert.IsType<EndLine>(LwrpLine.Parse("End"));

@@ -1,6 +1,7 @@
 // Stand-in LWRP device, for runs and tests only: a TCP server on 127.0.0.1 with a number of GPI and
 // GPO ports of five pins each (all resting high). It answers the lines the control program sends:
-// LOGIN (any password), VER (a capability line), ADD GPI / ADD GPO (a Begin/End dump of the ports,
+// LOGIN (any password, unless the device is given one: then a wrong LOGIN gets
+// "1000 login refused"), VER (a capability line), ADD GPI / ADD GPO (a Begin/End dump of the ports,
 // and from then on every change of that kind is reported to the client), GPI/GPO <port> <pins>
 // (sets the pins given as 'h'/'l', leaves those given as 'x') and CFG (kept, not acted on). Any
 // other line gets "201 unknown command". A port line reads "<code> <pins> N=<port>" with code 100
@@ -21,8 +22,11 @@ public sealed class LwrpDevice : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private TcpListener? _listener;
 
-    public LwrpDevice(int gpiPorts = 8, int gpoPorts = 8)
+    private readonly string? _password;
+
+    public LwrpDevice(int gpiPorts = 8, int gpoPorts = 8, string? password = null)
     {
+        _password = password;
         _gpi = Enumerable.Range(0, gpiPorts).Select(_ => "hhhhh".ToCharArray()).ToArray();
         _gpo = Enumerable.Range(0, gpoPorts).Select(_ => "hhhhh".ToCharArray()).ToArray();
     }
@@ -74,6 +78,9 @@ public sealed class LwrpDevice : IAsyncDisposable
                 var verb = parts.Length > 0 ? parts[0].ToUpperInvariant() : "";
                 switch (verb)
                 {
+                    case "LOGIN" when _password is not null && (parts.Length < 2 || parts[1] != _password):
+                        client.Send("1000 login refused");
+                        break;
                     case "LOGIN" or "CFG":
                         break;
                     case "VER":

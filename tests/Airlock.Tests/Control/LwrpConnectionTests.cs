@@ -38,6 +38,18 @@ public class LwrpConnectionTests
         await WaitUntil(() => device.Pins("gpo", 1) == "hhhhl");
     }
 
+    [Fact]
+    public async Task RefusedLogin_ShowsAuthFailed()
+    {
+        await using var device = new LwrpDevice(password: "secret");
+        device.Start();
+        await using var conn = new LwrpConnection(new LwrpConnectionOptions { Host = "127.0.0.1", Port = device.Port, Password = "wrong" });
+        var refused = new TaskCompletionSource();
+        conn.StateChanged += s => { if (s == LwrpConnectionState.AuthFailed) refused.TrySetResult(); };
+        conn.Start();
+        await refused.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
     private static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);

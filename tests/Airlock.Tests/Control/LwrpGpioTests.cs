@@ -48,13 +48,31 @@ public sealed class LwrpGpioTests : IAsyncLifetime
 
         List<JsonElement> dumps = [];
         await ControlRig.Until(async () => (dumps = (await ControlRig.AuditAsync(_http, ch, "AUDIO_CMD"))
-            .Where(e => e.GetProperty("source").GetString() == "gpio").ToList()).Count >= 2, "the GPIO dumps");
+            .Where(e => e.GetProperty("principal").GetString() == $"{_id}/2.1").ToList()).Count >= 2, "the GPIO dumps");
         Assert.Equal(2, dumps.Count);
         Assert.All(dumps, e =>
         {
-            Assert.Equal($"{_id}/2.1", e.GetProperty("principal").GetString());
+            Assert.Equal("gpio", e.GetProperty("source").GetString());
             Assert.Contains("Dump", e.GetProperty("detail").GetString());
         });
+    }
+
+    [Fact]
+    public async Task SimulatedGpi_FiresTheGpiMapping_AndTheMappingStatusFollows()
+    {
+        var map = (await ControlRig.JsonOf(await _http.PostAsJsonAsync("/api/lwrp/mappings/gpi",
+            new { deviceId = _id, port = 1, pinIndex = 0, channelId = ControlRig.Gpio, command = "dump" }))).GetProperty("id").GetString();
+        async Task<bool?> Active() => (await ControlRig.JsonOf(await _http.GetAsync("/api/lwrp/mappings/status"))).GetProperty("gpi")
+            .EnumerateArray().Single(m => m.GetProperty("id").GetString() == map).GetProperty("active") is { ValueKind: not JsonValueKind.Null } a ? a.GetBoolean() : null;
+        Task Simulate(bool high) => _http.PostAsJsonAsync("/api/lwrp/gpi/set", new { deviceId = _id, port = 1, pinIndex = 0, high });
+
+        Assert.False(await Active());
+        await Simulate(high: false);
+        await ControlRig.Until(async () => (await ControlRig.AuditAsync(_http, ControlRig.Gpio, "AUDIO_CMD"))
+            .Any(e => e.GetProperty("principal").GetString() == $"{_id}/1.1"), "the GPI mapping's dump");
+        Assert.True(await Active());
+        await Simulate(high: true);
+        await ControlRig.Until(async () => await Active() == false, "the mapping status back at rest");
     }
 
     [Fact]

@@ -52,16 +52,16 @@ public sealed class LwrpDeviceManager : Microsoft.Extensions.Hosting.IHostedServ
     }
 
     /// <summary>
-    /// The cached level of one pin of a device's GPO port, or <c>null</c> when the device or the port is not known.
+    /// The cached level of one pin of a device's GPI port, or <c>null</c> when the device or the port is not known.
     /// </summary>
     public bool? ControlPinHigh(string deviceId, int port, int pinIndex)
     {
         lock (_sync)
         {
             if (!_running.TryGetValue(deviceId, out var rt)) return null;
-            // Only GPO ports are looked up; a port with no indication seen yet returns null, not
+            // Only GPI ports are looked up; a port with no indication seen yet returns null, not
             // false.
-            lock (rt.Pins) return rt.Pins.TryGetValue((GpioKind.Gpo, port), out var state) ? state.IsHigh(pinIndex) : null;
+            lock (rt.Pins) return rt.Pins.TryGetValue((GpioKind.Gpi, port), out var state) ? state.IsHigh(pinIndex) : null;
         }
     }
 

@@ -5,6 +5,7 @@ using System.Security.Claims;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Airlock.Lwrp;
 
 using Airlock.Control; // These members belong to the one Program that src/Program.cs starts.
 
@@ -287,14 +288,8 @@ internal partial class Program
         {
             if (req.PinIndex is < 0 or > 4 || req.Port < 1)
                 return Results.BadRequest(new { error = "invalid pin/port" });
-            // The pattern has one character per pin. Only the chosen pin gets 'h' or 'l', and the
-            // rest are 'x'. For example, PinIndex 2 set high gives "xxhxx". The result is sent to
-            // the device as a GPO command.
-            var pattern = new string(Enumerable.Range(0, 5)
-                .Select(i => i == req.PinIndex ? (req.High ? 'h' : 'l') : 'x')
-                .ToArray());
             // Nothing is audited when the device is not connected and the send fails.
-            if (!lwrp.TrySend(req.DeviceId, $"GPO {req.Port} {pattern}"))
+            if (!lwrp.TrySend(req.DeviceId, LwrpCommands.SetGpiPin(req.Port, req.PinIndex, req.High)))
                 return Results.BadRequest(new { error = "device not connected" });
             audit.Write(0, "LWRP_GPI_SIMULATE", "rest", ActorName(user),
                 $"{{\"device\":\"{req.DeviceId}\",\"pin\":\"{req.Port}.{req.PinIndex + 1}\",\"level\":\"{(req.High ? "high" : "low")}\"}}");
