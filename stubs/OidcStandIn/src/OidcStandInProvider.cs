@@ -77,6 +77,9 @@ public sealed class OidcStandInProvider : IAsyncDisposable
         Issuer = _app.Urls.First().TrimEnd('/');
     }
 
+    /// <summary>Completes once the host stops (SIGTERM or Ctrl+C).</summary>
+    public Task WaitForShutdownAsync() => _app?.WaitForShutdownAsync() ?? Task.CompletedTask;
+
     private string Sign(Dictionary<string, object?> claims)
     {
         string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid = _kid }));

@@ -15,4 +15,4 @@ await using var provider = new OidcStandInProvider
 };
 await provider.StartAsync(Arg("--url", "http://127.0.0.1:5099"));
 Console.WriteLine($"OIDC stand-in provider at {provider.Issuer}");
-await Task.Delay(Timeout.Infinite);
+await provider.WaitForShutdownAsync();

@@ -1,9 +1,12 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// What starts a script: Kind is "manual", "startup", "shutdown", "interval", "cron",
-/// "channelEvent", "audioEvent", "encoderEvent", … ; Channel (null = any) and EventName
-/// (empty = any) narrow the event kinds.
+/// What starts a script: Kind is one of the kinds <see cref="ScriptEngineService"/> acts on:
+/// "manual" (run on demand only), "startup", "shutdown", "timer" (every IntervalMs), "schedule"
+/// (Cron), "status", "gpi", "channelEvent", "audioEvent", "encoderEvent", "audioEncoderEvent",
+/// "audioDecoderEvent", "videoDecoderEvent", "dataReceived", "dataDelayed", "dataClientEvent",
+/// "scteReceived", "scteAired", "scriptDelayed" or "scriptCompleted"; a script of any other kind is
+/// stored but never runs. Channel (null = any) and EventName (empty = any) narrow the event kinds.
 /// </summary>
 public sealed class ScriptTriggerSpec
 {
