@@ -203,6 +203,12 @@ public sealed class AudioDelaySettings
     public string CensorStrategy { get; set; } = "tone"; // "tone" | "silence" | "file"
     /// <summary>Persisted censor-file id; only under "file".</summary>
     public string CensorFileId { get; set; } = "";
+    /// <summary>
+    /// The files <see cref="FillId"/> and <see cref="CensorFileId"/> name, written by Control for the
+    /// core (which has no database to look the ids up in); "" = none.
+    /// </summary>
+    public string FillPath { get; set; } = "";
+    public string CensorFilePath { get; set; } = "";
     public double CensorToneHz { get; set; } = 1000;
     public double CensorToneAmp { get; set; } = 0.5;
     public int CensorSizeMs { get; set; } = 500;

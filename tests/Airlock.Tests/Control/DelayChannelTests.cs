@@ -148,6 +148,47 @@ public sealed class DelayChannelTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"/api/audio-fills/{id}")).StatusCode);
     }
 
+    /// <summary>One second of a 1 kHz sine at <paramref name="amp"/>: a 48 kHz mono 16-bit WAV.</summary>
+    private static byte[] SineWav(double amp)
+    {
+        const int rate = 48000;
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + rate * 2); w.Write("WAVEfmt "u8);
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(rate * 2);
+        for (int i = 0; i < rate; i++) w.Write((short)(amp * short.MaxValue * Math.Sin(2 * Math.PI * 1000 * i / rate)));
+        w.Flush();
+        return ms.ToArray();
+    }
+
+    /// <summary>The audio channel's output peak in dBFS (held over the meter's window), read through
+    /// the levels route: the one place the test reads the output meter.</summary>
+    private static async Task<double> OutPeakDb(HttpClient http, int n) =>
+        (await JsonOf(await http.GetAsync($"/api/audio/{n}/levels?tap=out"))).GetProperty("peakDb").EnumerateArray().Max(p => p.GetDouble());
+
+    [Fact]
+    public async Task AudioChannel_CensoringWithAnUploadedFile_PlaysThatFileAtItsOutput()
+    {
+        var http = await _app.AdminAsync();
+        using var form = new MultipartFormDataContent();
+        form.Add(new ByteArrayContent(SineWav(0.9)), "file", "cue.wav");
+        string cue = (await JsonOf(await http.PostAsync("/api/audio-fills", form))).GetProperty("id").GetString()!;
+        int n = await AudioChannelAsync(http, "Censor " + Guid.NewGuid().ToString("N")[..6]);
+        // Rewritten while the core runs: it reloads its settings and reads the file they name.
+        await JsonOf(await http.PostAsJsonAsync($"/api/v1/channels/{n}/audio-io-attach",
+            new { deviceBackend = "sim", delaySizeMs = 2000, buildRatePct = 50, censorStrategy = "file", censorFileId = cue }));
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/build", null)).StatusCode);
+        int depth = 0;
+        await Until(async () => (depth = await AudioDepth(http, n)) > 1500, 10000, () => $"no depth built: {depth} ms");
+
+        // The simulated music peaks near -10 dBFS and the censor tone at -6: only the file (-1) reaches -3.
+        double peak = await OutPeakDb(http, n);
+        Assert.True(peak < -3, $"output peaks at {peak:F1} dBFS before the censor");
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/censoron", null)).StatusCode);
+        await Until(async () => (peak = await OutPeakDb(http, n)) is > -3 and < 0, 10000, () => $"censored output peaks at {peak:F1} dBFS");
+    }
+
     /// <summary>An NDI receiver on <paramref name="name"/>, UYVY frames as sent.</summary>
     private static IntPtr Receiver(string name)
     {

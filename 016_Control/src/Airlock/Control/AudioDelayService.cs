@@ -148,6 +148,7 @@ public sealed class AudioDelayService : IHostedService, IDisposable
             Directory.CreateDirectory(BaseDir);
             settings.Watermarked = watermarked;
             settings.LocalOutputMuted = muted;
+            ResolveFiles(settings);
             // The settings are written before launch, so the new core never reads an old file.
             settings.Save(ConfigPath(id));
             var heartbeat = AudioDelayHeartbeat.CreateOrOpen(HeartbeatPath(id));
@@ -228,12 +229,22 @@ public sealed class AudioDelayService : IHostedService, IDisposable
         $"{s.DeviceBackend}|{s.DeviceName}|{s.AudioIoInId}|{s.AudioIoOutId}|{s.InputChannelOffset}|{s.OutputChannelOffset}|" +
         $"{s.RolloutChannelOffset}|{s.RolloutReturnEnabled}|{s.BufferFrames}|{s.SampleRate}|{s.Channels}";
 
+    /// <summary>The fill and censor ids resolved to their uploaded files, which the core loads.</summary>
+    private void ResolveFiles(AudioDelaySettings s)
+    {
+        string FileOf(string id) =>
+            !string.IsNullOrEmpty(id) && _db.AudioFills.FindById(id) is { } fill ? Path.GetFullPath(fill.Path) : "";
+        s.FillPath = FileOf(s.FillId);
+        s.CensorFilePath = FileOf(s.CensorFileId);
+    }
+
     /// <summary>Rewrite the core's settings and bump the config seq so it reloads them.</summary>
     private void PushConfig(Ch ch, AudioDelaySettings settings)
     {
         lock (ch)
         {
             ch.Settings = settings;
+            ResolveFiles(settings);
             settings.Save(ConfigPath(ch.Id));
             ch.Heartbeat.WriteConfigSeq(++ch.ConfigSeq);
         }
