@@ -162,7 +162,7 @@ public sealed class DelayChannelTests : IAsyncLifetime
     /// <summary>The audio channel's output peak in dBFS (held over the meter's window), read through
     /// the levels route: the one place the test reads the output meter.</summary>
     private static async Task<double> OutPeakDb(HttpClient http, int n) =>
-        (await JsonOf(await http.GetAsync($"/api/audio/{n}/levels?tap=out"))).GetProperty("peakDb").EnumerateArray().Max(p => p.GetDouble());
+        (await JsonOf(await http.GetAsync($"/api/channels/{n}/meter/out"))).GetProperty("peakDb").EnumerateArray().Max(p => p.GetDouble());
 
     [Fact]
     public async Task AudioChannel_CensoringWithAnUploadedFile_PlaysThatFileAtItsOutput()
@@ -173,16 +173,16 @@ public sealed class DelayChannelTests : IAsyncLifetime
         string cue = (await JsonOf(await http.PostAsync("/api/audio-fills", form))).GetProperty("id").GetString()!;
         int n = await AudioChannelAsync(http, "Censor " + Guid.NewGuid().ToString("N")[..6]);
         // Rewritten while the core runs: it reloads its settings and reads the file they name.
-        await JsonOf(await http.PostAsJsonAsync($"/api/v1/channels/{n}/audio-io-attach",
+        await JsonOf(await http.PutAsJsonAsync($"/api/channels/{n}/audio-config",
             new { deviceBackend = "sim", delaySizeMs = 2000, buildRatePct = 50, censorStrategy = "file", censorFileId = cue }));
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/build", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{n}/audio/build", null)).StatusCode);
         int depth = 0;
         await Until(async () => (depth = await AudioDepth(http, n)) > 1500, 10000, () => $"no depth built: {depth} ms");
 
         // The simulated music peaks near -10 dBFS and the censor tone at -6: only the file (-1) reaches -3.
         double peak = await OutPeakDb(http, n);
         Assert.True(peak < -3, $"output peaks at {peak:F1} dBFS before the censor");
-        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/v1/channels/{n}/audio-cmd/censoron", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{n}/audio/censoron", null)).StatusCode);
         await Until(async () => (peak = await OutPeakDb(http, n)) is > -3 and < 0, 10000, () => $"censored output peaks at {peak:F1} dBFS");
     }
 
