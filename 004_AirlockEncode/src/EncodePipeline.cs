@@ -287,8 +287,16 @@ public static class EncodePipeline
         public bool InjectScte35(ReadOnlySpan<byte> section) =>
             Mux != IntPtr.Zero && Gst.SendScteSection(Mux, section, Scte35Pid);
 
-        public bool PushFrame(ReadOnlySpan<byte> data, ulong ptsNs, ulong durationNs) =>
-            PushBuffer(AppSrc, data, ptsNs, durationNs);
+        /// <summary>
+        /// The mux writes only once every sink pad holds a buffer, so the data pad, which carries
+        /// only what is sent to it, is given a gap for each frame's span.
+        /// </summary>
+        public bool PushFrame(ReadOnlySpan<byte> data, ulong ptsNs, ulong durationNs)
+        {
+            if (AppDataSrc != IntPtr.Zero)
+                Gst.gst_element_send_event(AppDataSrc, Gst.gst_event_new_gap(ptsNs, durationNs));
+            return PushBuffer(AppSrc, data, ptsNs, durationNs);
+        }
 
         /// <summary>
         /// KLV buffers carry no duration, only a timestamp.

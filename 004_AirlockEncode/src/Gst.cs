@@ -163,6 +163,13 @@ internal static partial class Gst
     [return: MarshalAs(UnmanagedType.I1)]
     public static partial bool gst_mpegts_section_send_event(IntPtr section, IntPtr element);
 
+    [LibraryImport(Core)]
+    public static partial IntPtr gst_event_new_gap(ulong timestampNs, ulong durationNs);
+
+    [LibraryImport(Core)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static partial bool gst_element_send_event(IntPtr element, IntPtr gstEvent);
+
     private static bool _initialized;
     private static bool _mpegtsInitialized;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Airlock.Engine;
 
@@ -9,7 +10,8 @@ namespace Airlock.Encode;
 /// The encode child, started by the controller's EncodeService as
 /// <c>--ring &lt;path&gt; --channel &lt;id&gt; --parent-pid &lt;pid&gt; --config &lt;path&gt;</c>. Encodes the
 /// ring's UYVY frames and PCM into the configured MPEG-TS output; while the ring delivers nothing
-/// it sends the pattern source with silence. The consumer heartbeat in the ring is the
+/// it sends the pattern source with silence. The ring's control records become SCTE-35 splices,
+/// data PID buffers and audio-processing settings. The consumer heartbeat in the ring is the
 /// supervisor's health signal. Runs until the parent goes away or the pipeline fails.
 /// </summary>
 internal static class Program
@@ -29,12 +31,22 @@ internal static class Program
         // Silence for one pattern frame: rate × den / num samples per frame.
         var silence = new byte[config.AudioSampleRate * config.FpsDen / config.FpsNum * config.AudioChannels * 4];
         var frameNs = EncodeClock.ContentNs(1, config.FpsNum, config.FpsDen);
+        // Ring audio is planar float, one plane every AudioPlaneSamples; the pipeline takes it
+        // interleaved.
+        var interleaved = new float[EncodeRing.AudioPlaneSamples * config.AudioChannels];
+        var processor = new AudioProcessor(config.AudioChannels);
+        processor.Configure(config.AudioProcessing);
+        var control = new byte[EncodeRing.ControlSlotBytes];
+        var section = new byte[40];
 
         var format = "I420";
         var run = EncodePipeline.Start(config, format);
         Console.WriteLine($"encoding {config.Width}x{config.Height}@{config.FpsNum}/{config.FpsDen} to {EncodePipeline.SinkFragment(config)}");
-        long seq = 0, frames = 0, drops = 0;
-        ulong audioNs = 0;
+        long seq = 0, frames = 0, drops = 0, controlSeq = 0;
+        // The last ring frame's output frame index and PTS: the anchor a trigger's splice time is
+        // counted from.
+        long anchorFrame = 0;
+        ulong audioNs = 0, anchorNs = 0;
         var clock = Stopwatch.StartNew();
         var tick = Stopwatch.StartNew();
         var lastRingFrame = Stopwatch.StartNew();
@@ -52,6 +64,23 @@ internal static class Program
             while (true)
             {
                 var busy = false;
+                while (ring.TryReadControl(ref controlSeq, control, out var controlLength))
+                {
+                    var record = control.AsSpan(0, controlLength);
+                    if (EncodeTriggerRecord.TryParse(record, out var trigger))
+                    {
+                        var pts = EncodeTriggerRecord.ComputeSplicePts90k(anchorNs, anchorFrame, trigger.TriggerOutputFrameIndex, frameNs, trigger.PreRoll35Ms);
+                        var length = Scte35Encoder.WriteSpliceInsert(new Scte35SpliceInsert(trigger.SpliceEventId, trigger.OutOfNetwork, pts,
+                            trigger.BreakDurationMs == 0 ? null : trigger.BreakDurationMs * 90UL, trigger.AutoReturn, trigger.UniqueProgramId,
+                            trigger.AvailNum, trigger.AvailsExpected, trigger.Cancel), section);
+                        if (run.InjectScte35(section.AsSpan(0, length)))
+                            ring.WriteScte35Emitted(trigger.SpliceEventId, (long)pts);
+                    }
+                    else if (EncodeDataRecord.TryParse(record, out _, out _, out var payload))
+                        run.PushData(payload, EncodeClock.ContentNs(frames, config.FpsNum, config.FpsDen));
+                    else if (EncodeAudioParamsRecord.TryParse(record, out var settings))
+                        processor.Configure(settings);
+                }
                 while (ring.TryReadFrame(ref seq, video, audio, out var stamp, out var dropped))
                 {
                     busy = true;
@@ -60,10 +89,23 @@ internal static class Program
                     if (format != "UYVY")
                         Switch("UYVY");
                     lastRingFrame.Restart();
-                    run.PushFrame(video.AsSpan(0, Math.Min(stamp.VideoBytes, video.Length)), EncodeClock.ContentNs(frames, config.FpsNum, config.FpsDen), frameNs);
+                    anchorFrame = stamp.OutputFrameIndex;
+                    anchorNs = EncodeClock.ContentNs(frames, config.FpsNum, config.FpsDen);
+                    run.PushFrame(video.AsSpan(0, Math.Min(stamp.VideoBytes, video.Length)), anchorNs, frameNs);
                     frames++;
                     if (config.AudioEnabled && stamp.AudioSamples > 0)
-                        audioNs = PushAudio(run, audio.AsSpan(0, Math.Min(stamp.AudioBytes, audio.Length)), stamp.AudioSamples, config.AudioSampleRate, audioNs);
+                    {
+                        var planes = MemoryMarshal.Cast<byte, float>(audio.AsSpan(0, Math.Min(stamp.AudioBytes, audio.Length)));
+                        int channels = Math.Min(config.AudioChannels, planes.Length / EncodeRing.AudioPlaneSamples);
+                        int samples = Math.Min(stamp.AudioSamples, EncodeRing.AudioPlaneSamples);
+                        processor.Process(planes, EncodeRing.AudioPlaneSamples, channels, samples, config.AudioSampleRate);
+                        var pcm = interleaved.AsSpan(0, samples * config.AudioChannels);
+                        pcm.Clear();
+                        for (int c = 0; c < channels; c++)
+                            for (int i = 0; i < samples; i++)
+                                pcm[i * config.AudioChannels + c] = planes[c * EncodeRing.AudioPlaneSamples + i];
+                        audioNs = PushAudio(run, MemoryMarshal.AsBytes(pcm), samples, config.AudioSampleRate, audioNs);
+                    }
                 }
                 // A ring quiet for a second hands back to the pattern, sent on the frame clock.
                 if (format == "UYVY" && lastRingFrame.ElapsedMilliseconds > 1000)

@@ -146,6 +146,14 @@ public sealed partial class EncodeRing
         _view.Write(OffConsumerHeartbeat, DateTime.UtcNow.Ticks);
     }
 
+    /// <summary>Consumer: counts one SCTE-35 section it sent, with its event id and splice PTS.</summary>
+    public void WriteScte35Emitted(long spliceEventId, long splicePts90k)
+    {
+        _view.Write(OffScte35Emitted, Scte35Emitted + 1);
+        _view.Write(OffLastSpliceEventId, spliceEventId);
+        _view.Write(OffLastSplicePts90k, splicePts90k);
+    }
+
     /// <summary>Consumer: publishes its audio measurements, in thousandths (mLUFS, mdB, µs).</summary>
     public void WriteAudioStats(long integratedMlufs, long grMdb, long avOffsetMicros, long procGrMdb)
     {

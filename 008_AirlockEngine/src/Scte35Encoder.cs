@@ -81,6 +81,48 @@ public static class Scte35Encoder
     private static void WriteCrc(Span<byte> dest, int total)
         => BinaryPrimitives.WriteUInt32BigEndian(dest[(total - 4)..], Crc32Mpeg2(dest[..(total - 4)]));
 
+    /// <summary>
+    /// Writes a program splice_insert section with an empty descriptor loop into
+    /// <paramref name="dest"/> (at most 40 bytes) and returns its length. A SplicePts90k of 0 is
+    /// written as an immediate splice, the way <see cref="Scte35Decoder"/> reads it back.
+    /// </summary>
+    public static int WriteSpliceInsert(in Scte35SpliceInsert cmd, Span<byte> dest)
+    {
+        bool immediate = cmd.SplicePts90k == 0;
+        // event id (4) and cancel byte (1); then flags (1), splice time (5), break duration (5) and
+        // unique_program_id + avail_num + avails_expected (4).
+        int cmdLen = cmd.Cancel ? 5 : 6 + (immediate ? 0 : 5) + (cmd.BreakDuration90k is null ? 0 : 5) + 4;
+        int total = SectionBytes(cmdLen, 0);
+        // tier 0xFFF: no tier restriction.
+        var w = WriteSectionHeader(dest, total, 0, 0xFFF, cmdLen, CmdSpliceInsert);
+        BinaryPrimitives.WriteUInt32BigEndian(w, cmd.SpliceEventId);
+        // splice_event_cancel_indicator, then 7 reserved bits.
+        w[4] = (byte)(cmd.Cancel ? 0xFF : 0x7F);
+        w = w[5..];
+        if (!cmd.Cancel)
+        {
+            // out_of_network, program_splice (always), duration, immediate, then 4 reserved bits.
+            w[0] = (byte)((cmd.OutOfNetwork ? 0x80 : 0) | 0x40 | (cmd.BreakDuration90k is null ? 0 : 0x20) | (immediate ? 0x10 : 0) | 0x0F);
+            w = w[1..];
+            if (!immediate) w = WriteSpliceTime(w, cmd.SplicePts90k);
+            if (cmd.BreakDuration90k is { } duration)
+            {
+                // auto_return, 6 reserved bits, then the 33-bit duration.
+                ulong d = duration & PtsMask;
+                w[0] = (byte)((cmd.AutoReturn ? 0x80 : 0) | 0x7E | (byte)(d >> 32));
+                BinaryPrimitives.WriteUInt32BigEndian(w[1..], (uint)d);
+                w = w[5..];
+            }
+            BinaryPrimitives.WriteUInt16BigEndian(w, cmd.UniqueProgramId);
+            w[2] = cmd.AvailNum;
+            w[3] = cmd.AvailsExpected;
+            w = w[4..];
+        }
+        BinaryPrimitives.WriteUInt16BigEndian(w, 0); // descriptor_loop_length
+        WriteCrc(dest, total);
+        return total;
+    }
+
     // ── CRC-32/MPEG-2  (poly 0x04C11DB7, init 0xFFFFFFFF, no reflection, no xorout) ──
 
     public static uint Crc32Mpeg2(ReadOnlySpan<byte> data)

@@ -2,8 +2,7 @@ namespace Airlock.Engine;
 
 /// <summary>
 /// A SCTE-35 splice_insert command in conversion-ready (decoded) form. 90 kHz vs SCTE-104's ms
-/// and u16-tenths durations — the conversion writes the <c>splice_schedule()</c> section from
-/// this; no production encoder here, the TS injector renders it.
+/// and u16-tenths durations — <see cref="Scte35Encoder.WriteSpliceInsert"/> writes its section.
 /// </summary>
 public readonly record struct Scte35SpliceInsert(
     uint SpliceEventId, bool OutOfNetwork, ulong SplicePts90k, ulong? BreakDuration90k,

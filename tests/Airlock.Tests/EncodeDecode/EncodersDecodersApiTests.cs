@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Airlock.Engine;
 
 namespace Airlock.Tests.EncodeDecode;
 
@@ -117,6 +118,51 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
             (await host.Send(HttpMethod.Get, $"/api/video-encoders/{enc}"))["framesConsumed"]!.GetValue<long>() > 0, 60, "encoder consuming frames");
         await ControlHost.Eventually(async () =>
             (await host.Send(HttpMethod.Get, $"/api/v1/video-decoders/{dec}/status"))["stats"]?["videoFrames"]?.GetValue<long>() > 0, 60, "decoder frames");
+    }
+
+    [Fact]
+    public async Task ChannelTrigger_WithConvertToScte35_IsASpliceInsertOnTheVideoEncodersScte35Pid_AndCounted()
+    {
+        int port = TestApp.FreePort(SocketType.Dgram);
+        using var listen = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+        await host.Send(HttpMethod.Post, "/api/test-pattern", new { enabled = true });
+        int n = (await host.Send(HttpMethod.Post, "/api/channels", new { name = "scte" }))["channels"]!.GetValue<int>();
+        await host.Send(HttpMethod.Post, $"/api/channels/{n}/source", new { ndiName = "Airlock Test Pattern" }, HttpStatusCode.Accepted);
+        await host.Send(HttpMethod.Put, $"/api/channels/{n}/scte-policy", new { convertToScte35 = true }, HttpStatusCode.Accepted);
+
+        int enc = (await host.Send(HttpMethod.Post, "/api/video-encoders", new { name = "scte-enc" }))["id"]!.GetValue<int>();
+        await host.Send(HttpMethod.Put, $"/control/api/encoders/{enc}/config", new
+        {
+            name = "scte-enc",
+            config = new
+            {
+                sourceKind = "channel", sourceChannel = n, transport = "udp", udpHost = "127.0.0.1", udpPort = port, scte35Pid = 500,
+                videoEncoderElement = "x264enc tune=zerolatency speed-preset=ultrafast bitrate=1000 key-int-max=25",
+            },
+        });
+        await host.Send(HttpMethod.Post, $"/control/api/encoders/{enc}/enable", new { enabled = true });
+        await ControlHost.Eventually(async () =>
+            (await host.Send(HttpMethod.Get, $"/api/video-encoders/{enc}"))["framesConsumed"]!.GetValue<long>() > 0, 60, "encoder consuming the channel");
+
+        var template = (await host.Send(HttpMethod.Post, "/api/trigger-templates",
+            new { name = "break", operation = "spliceStartNormal", preRollMs = 4000, breakDurationSeconds = 30 }))["id"]!.ToString();
+        await host.Send(HttpMethod.Post, $"/api/channels/{n}/trigger", new { template }, HttpStatusCode.Accepted);
+
+        // The encoder's TS: the first splice_insert section on its SCTE-35 PID.
+        var reader = new TsReader();
+        Scte35Section splice = default;
+        for (var until = DateTime.UtcNow.AddSeconds(30); splice.SpliceInsert is null;)
+            TsReader.Feed(reader, (await listen.ReceiveAsync().WaitAsync(until - DateTime.UtcNow)).Buffer, s =>
+            {
+                if (s.Pid == 500 && Scte35Decoder.Decode(s.Bytes) is { SpliceInsert: not null } d) splice = d;
+            });
+        var trigger = (await host.Send(HttpMethod.Get, $"/api/audit?channel={n}"))["items"]!.AsArray().Single(e => e!["action"]!.ToString() == "TRIGGER");
+        uint eventId = JsonNode.Parse(trigger!["detail"]!.ToString())!["eventId"]!.GetValue<uint>();
+        Assert.True(splice.CrcOk);
+        Assert.Equal((eventId, true, 2_700_000UL), (splice.SpliceInsert!.Value.SpliceEventId, splice.SpliceInsert.Value.OutOfNetwork, splice.SpliceInsert.Value.BreakDuration90k!.Value));
+
+        var status = await host.Send(HttpMethod.Get, $"/api/video-encoders/{enc}");
+        Assert.Equal((1L, (long)eventId), (status["scte35Emitted"]!.GetValue<long>(), status["lastSpliceEventId"]!.GetValue<long>()));
     }
 
     [Fact]
