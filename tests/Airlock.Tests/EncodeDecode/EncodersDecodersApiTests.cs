@@ -131,7 +131,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
         await host.Send(HttpMethod.Put, $"/api/channels/{n}/scte-policy", new { convertToScte35 = true }, HttpStatusCode.Accepted);
 
         int enc = (await host.Send(HttpMethod.Post, "/api/video-encoders", new { name = "scte-enc" }))["id"]!.GetValue<int>();
-        await host.Send(HttpMethod.Put, $"/control/api/encoders/{enc}/config", new
+        await host.Send(HttpMethod.Put, $"/api/video-encoders/{enc}/config", new
         {
             name = "scte-enc",
             config = new
@@ -140,7 +140,7 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
                 videoEncoderElement = "x264enc tune=zerolatency speed-preset=ultrafast bitrate=1000 key-int-max=25",
             },
         });
-        await host.Send(HttpMethod.Post, $"/control/api/encoders/{enc}/enable", new { enabled = true });
+        await host.Send(HttpMethod.Post, $"/api/video-encoders/{enc}/enable", new { enabled = true });
         await ControlHost.Eventually(async () =>
             (await host.Send(HttpMethod.Get, $"/api/video-encoders/{enc}"))["framesConsumed"]!.GetValue<long>() > 0, 60, "encoder consuming the channel");
 
