@@ -323,8 +323,9 @@ public sealed class AudioCaptureHub : IDisposable
             if (_attached) throw new InvalidOperationException("already started");
             _cb = onCapture;
             _attached = true;
+            // Attach joins before it refuses, so a refused facade leaves the stream again.
             try { dev.Attach(this); }
-            catch { _attached = false; _cb = null; throw; }
+            catch { _attached = false; _cb = null; dev.Detach(this); throw; }
         }
 
         public void Stop()

@@ -80,7 +80,15 @@ builder.Services.AddSingleton<AuthService>();
 builder.Services.AddSingleton<ApiClientService>();  // #199 machine credentials
 builder.Services.AddSingleton<OidcService>();       // C16 OIDC Add-on
 builder.Services.AddSingleton<TriggerService>();    // C13a ad-hoc triggers
-builder.Services.AddSingleton(static sp => new AudioIoRegistry(sp.GetRequiredService<Serilog.ILogger>()));
+builder.Services.AddSingleton(static sp =>
+{
+    var registry = new AudioIoRegistry(sp.GetRequiredService<Serilog.ILogger>());
+    // "aes67" inputs: the hub opens one by its id; an rx child receives the input's SDP stream.
+    registry.Hub.RegisterBackend("aes67", (_, id, _, channels) => new Aes67RxCaptureDevice(
+        sp.GetRequiredService<Db>().AudioIo.FindById(id) ?? throw new InvalidOperationException($"audio IO object '{id}' not found"),
+        channels, sp.GetRequiredService<Serilog.ILogger>()));
+    return registry;
+});
 builder.Services.AddSingleton<LivewireClockService>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<LivewireClockService>());
 builder.Services.AddSingleton<Aes67DiscoveryService>();

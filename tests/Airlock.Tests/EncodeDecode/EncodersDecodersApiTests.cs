@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Airlock.AudioIo;
 
 namespace Airlock.Tests.EncodeDecode;
 
@@ -196,6 +197,38 @@ public sealed class EncodersDecodersApiTests(ControlHost host) : IClassFixture<C
             var stats = (await host.Send(HttpMethod.Get, $"/api/audio-decoders/{dec}/status"))["stats"];
             return stats?["state"]?.ToString() == "Playing" && stats["outputPeak"]!.GetValue<double>() > 0.05;
         }, 30, "decoder playing with level");
+    }
+
+    [Fact]
+    public async Task Aes67Input_OnTheProgramsOwnLoopbackStream_ShowsItsLevel_FeedsAnEncoder_AndItsRxChildStops()
+    {
+        // The audio I/O monitor (/api/audio-io/{id}/monitor once the first commit's routes are back).
+        string Monitor(string ioId) => $"/api/v1/audio-io/{ioId}/levels";
+        int port = TestApp.FreePort(SocketType.Dgram);
+        await AudioEncoder("aes67-tx", new
+        {
+            sourceKind = "device", audioIoId = await SimInput("aes67-src"), channels = 2,
+            aes67 = new[] { new { address = "127.0.0.1", port, channels = 2, sapAnnounce = false } },
+        });
+        var sdp = Aes67SdpBuilder.Build(new Aes67SdpSpec { Name = "aes67-tx", OriginAddress = "127.0.0.1", GroupAddress = "127.0.0.1", Port = port });
+        var io = (await host.Send(HttpMethod.Post, "/api/v1/audio-io", new { name = "aes67-in", direction = "input", backend = "aes67", channels = 2, sampleRate = 48000, aes67Sdp = sdp }))["id"]!.GetValue<string>();
+        int rx = await AudioEncoder("aes67-rx", new { sourceKind = "device", audioIoId = io, channels = 2 });
+
+        await ControlHost.Eventually(async () =>
+        {
+            var peaks = (await host.Send(HttpMethod.Get, Monitor(io)))["snapshot"]?["peakDb"]?.AsArray();
+            return peaks?.Count == 2 && peaks.All(p => p!.GetValue<double>() > -20);
+        }, 60, "the encoder on the aes67 input carrying the tone");
+        bool RxChild() => Directory.EnumerateDirectories("/proc").Any(d =>
+        {
+            try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains($"aes67-{io}.json"); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        });
+        Assert.True(RxChild(), "no rx child for the input");
+
+        await host.Send(HttpMethod.Delete, $"/api/audio-encoders/{rx}", expect: HttpStatusCode.NoContent);
+        await host.Send(HttpMethod.Delete, $"/api/v1/audio-io/{io}", expect: HttpStatusCode.Accepted);
+        await ControlHost.Eventually(() => Task.FromResult(!RxChild()), 15, "the rx child gone");
     }
 
     [Fact]

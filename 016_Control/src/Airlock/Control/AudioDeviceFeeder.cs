@@ -37,7 +37,9 @@ public sealed class AudioDeviceFeeder(Func<ICaptureDevice> open, EncodeRing ring
                         var device = _open();
                         int channels = device.Channels > 0 ? device.Channels : _channels;
                         int rate = device.SampleRate > 0 ? device.SampleRate : _sampleRate;
-                        device.Start((input, frames) => OnCapture(input, frames, channels, rate));
+                        // A device that fails to start is disposed, so its claim on the input goes with it.
+                        try { device.Start((input, frames) => OnCapture(input, frames, channels, rate)); }
+                        catch { device.Dispose(); throw; }
                         _device = device;
                         lastError = null;
                         _log.Information("Device feeder {Id}: capturing {Rate} Hz/{Ch} ch", _ring.ChannelId, rate, channels);
