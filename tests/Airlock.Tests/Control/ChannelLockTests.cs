@@ -36,20 +36,36 @@ public sealed class ChannelLockTests : IDisposable
         Assert.Null(locks.LeaderOf(4));   // a self-lock is ignored
         Assert.True(locks.HasFollowers(1));
 
-        foreach (var k in new[] { AudioCommandKind.Take, AudioCommandKind.Hold, AudioCommandKind.Dump, AudioCommandKind.Silence, AudioCommandKind.Exit })
+        foreach (var k in new[] { AudioCommandKind.Build, AudioCommandKind.Take, AudioCommandKind.Hold, AudioCommandKind.Dump, AudioCommandKind.Silence, AudioCommandKind.Exit })
             locks.MirrorAudioCommand(1, k);
 
-        // Take and Hold build the video follower's delay, Dump and Silence dump it; Exit has no
-        // video equivalent and is skipped.
+        // Build, Take and Hold build the video follower's delay, Dump and Silence dump it; Exit has
+        // no video equivalent and is skipped.
         Assert.Equal(new[]
         {
-            (2, CommandKind.Build, "lock", "ch1"), (2, CommandKind.Build, "lock", "ch1"),
+            (2, CommandKind.Build, "lock", "ch1"), (2, CommandKind.Build, "lock", "ch1"), (2, CommandKind.Build, "lock", "ch1"),
             (2, CommandKind.Dump, "lock", "ch1"), (2, CommandKind.Dump, "lock", "ch1"),
         }, video);
         Assert.Equal(new[]
         {
-            (3, AudioCommandKind.Take), (3, AudioCommandKind.Hold), (3, AudioCommandKind.Dump),
+            (3, AudioCommandKind.Build), (3, AudioCommandKind.Take), (3, AudioCommandKind.Hold), (3, AudioCommandKind.Dump),
             (3, AudioCommandKind.Silence), (3, AudioCommandKind.Exit),
         }, audio);
+    }
+
+    [Fact]
+    public void LeaderVideoBuildAndDump_ReachAudioFollowersAsCoreCommands()
+    {
+        _db.Channels.Upsert(new ChannelDoc { Id = 1, Name = "leader", Kind = ChannelKind.Video });
+        _db.Channels.Upsert(new ChannelDoc { Id = 2, Name = "audio", Kind = ChannelKind.Audio, LockToChannelId = 1 });
+        var locks = new ChannelLockService(_db, new AuditService(_db), new LoggerConfiguration().CreateLogger());
+        var audio = new List<(int, AudioCommandKind)>();
+        locks.SendAudio = (n, k, s, p) => { audio.Add((n, k)); return true; };
+        locks.Reload();
+
+        locks.MirrorVideoEvent(1, ChannelEvent.EnteredBuilding);
+        locks.MirrorVideoEvent(1, ChannelEvent.Dumped);
+
+        Assert.Equal(new[] { (2, AudioCommandKind.Build), (2, AudioCommandKind.Dump) }, audio);
     }
 }

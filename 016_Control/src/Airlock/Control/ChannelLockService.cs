@@ -83,8 +83,8 @@ public sealed class ChannelLockService
         if (!_followersOf.TryGetValue(leaderId, out var fs)) return;
         var mapped = ev switch
         {
-            ChannelEvent.EnteredBuilding => (video: CommandKind.Build, audio: AudioCommandKind.Take),
-            ChannelEvent.Dumped => (video: CommandKind.Dump, audio: AudioCommandKind.Break),
+            ChannelEvent.EnteredBuilding => (video: CommandKind.Build, audio: AudioCommandKind.Build),
+            ChannelEvent.Dumped => (video: CommandKind.Dump, audio: AudioCommandKind.Dump),
             ChannelEvent.FreezeStarted => (video: CommandKind.Build, audio: AudioCommandKind.Freeze),
             _ => ((CommandKind video, AudioCommandKind audio)?)null,
         };
@@ -162,7 +162,7 @@ public sealed class ChannelLockService
     public Action<int, bool>? SetVideoSlate { get; set; }
 
     /// <summary>Mirrors a leader's audio switch to its followers: audio followers get the same
-    /// audio command; video followers get the video equivalent (take, freeze, break or censor
+    /// audio command; video followers get the video equivalent (build, take, freeze, break or censor
     /// command), and a command without one is skipped.</summary>
     public void MirrorAudioCommand(int leaderId, AudioCommandKind kind)
     {
@@ -173,6 +173,7 @@ public sealed class ChannelLockService
             if (kind2 == ChannelKind.Audio) SendAudio?.Invoke(followerId, kind, Source, Principal(leaderId));
             else switch (kind)
             { // video follower: ride the audio switch's video equivalent
+                case AudioCommandKind.Build:
                 case AudioCommandKind.Take:
                     EnqueueVideo?.Invoke(followerId, CommandKind.Build, Source, Principal(leaderId));
                     break;

@@ -293,8 +293,8 @@ public sealed class SnmpAgentService : BackgroundService
 
         if (doc.Kind == ChannelKind.Audio)
         {
-            AudioCommandKind? kind = command switch { 1 => AudioCommandKind.Take, 2 => AudioCommandKind.Release, 3 => AudioCommandKind.Reset,
-                                         4 => AudioCommandKind.Silence, 5 => AudioCommandKind.PunchIn, 6 => AudioCommandKind.PunchOut,
+            // The core's commands for what the video branch does with the same code (reset ≡ release).
+            AudioCommandKind? kind = command switch { 1 => AudioCommandKind.Build, 2 or 3 => AudioCommandKind.Exit, 4 => AudioCommandKind.Dump,
                                          7 => AudioCommandKind.CoughOn, 8 => AudioCommandKind.CoughOff, _ => null };
             if (kind == null) { error = ErrorCode.WrongValue; return false; }
             // False means no running delay for this channel.
