@@ -100,7 +100,7 @@ internal partial class Program {
     internal static object AlertGroupView(Airlock.Control.AlertGroupDoc g) {
         // Only the presence of the webhook secret is exposed, never its value. A null WebhookUrl
         // reads as "".
-        return new { g.Id, g.Name, g.Emails, g.AlarmCategories, g.NotifyActive, g.NotifyRestored, WebhookUrl = g.WebhookUrl ?? "", HasWebhookSecret = !string.IsNullOrEmpty(g.WebhookSecret) };
+        return new { g.Id, g.Name, g.Emails, g.AlarmCategories, g.NotifyActive, g.NotifyRestored, WebhookUrl = g.WebhookUrl ?? "", g.WebhookUrls, HasWebhookSecret = !string.IsNullOrEmpty(g.WebhookSecret) };
     }
 
     // Copies the editable fields of a receiver request onto its document (trims text, null-safes the

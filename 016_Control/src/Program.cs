@@ -431,6 +431,7 @@ app.MapPost("/api/channels", (CreateChannelRequest req, ClaimsPrincipal me) =>
     }
     long id = long.Parse(me.FindFirst("sub")!.Value);
     int channels = app.Services.GetRequiredService<ChannelManager>().CreateChannel(req.Name, req.VideoInputUrl is null && req.AudioInputUrl is not null ? ChannelKind.Audio : ChannelKind.Video);
+    bus.Publish("channels");
     return Results.Ok(new { channels });
 }).RequireAuthorization("admin");
 
@@ -576,7 +577,9 @@ app.MapPost("/api/alert-groups", (AlertGroupDoc doc, Db db, ClaimsPrincipal me) 
     string? problem = AlertTargets.Validate(doc.Emails, doc.WebhookUrls);
     if (problem is not null)
         return Results.Problem(statusCode: StatusCodes.Status400BadRequest, detail: problem);
-    return Results.Ok(db.SaveAlertGroup(doc));
+    var saved = db.SaveAlertGroup(doc);
+    bus.Publish("alertGroups");
+    return Results.Ok(saved);
 }).RequireAuthorization("admin");
 app.MapPost("/api/alert-groups/{id}/webhook-test", handlers.TestAlertGroupWebhook).RequireAuthorization("admin");
 app.MapDelete("/api/alert-groups/{id}", handlers.DeleteAlertGroup).RequireAuthorization("admin");

@@ -29,6 +29,33 @@ internal sealed class AlarmApp : TestApp
     }
 }
 
+/// <summary>An HTTP listener on 127.0.0.1 that answers each request 200 and hands back its body.</summary>
+internal sealed class WebhookSink : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public readonly string Url = $"http://127.0.0.1:{TestApp.FreePort()}/hook/";
+    public readonly System.Threading.Channels.Channel<string> Bodies = System.Threading.Channels.Channel.CreateUnbounded<string>();
+
+    public WebhookSink()
+    {
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = ServeAsync();
+    }
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            var ctx = await _listener.GetContextAsync();
+            using (var reader = new StreamReader(ctx.Request.InputStream)) Bodies.Writer.TryWrite(await reader.ReadToEndAsync());
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
 /// <summary>A one-connection SMTP listener on 127.0.0.1 that hands back the DATA it receives.</summary>
 internal sealed class SmtpSink : IDisposable
 {

@@ -24,12 +24,13 @@ public sealed class AlarmTests
         var app = Shared.Value;
         var http = await app.AdminAsync();
         using var smtp = new SmtpSink();
+        using var hook = new WebhookSink();
         // Only the mail server is set: the alarm e-mail timings stay at their defaults.
         await JsonOf(await http.PutAsJsonAsync("/api/settings", new
         {
             smtp = new { host = "127.0.0.1", port = smtp.Port, security = "none", fromAddress = "airlock@example.test" },
         }));
-        var group = (await JsonOf(await http.PostAsJsonAsync("/api/alert-groups", new { name = "ops", emails = new[] { "ops@example.test" } })))
+        var group = (await JsonOf(await http.PostAsJsonAsync("/api/alert-groups", new { name = "ops", emails = new[] { "ops@example.test" }, webhookUrls = new[] { hook.Url } })))
             .GetProperty("id").GetString();
         app.DownAudioChannel(Channel, "Talk");
         Assert.Equal(HttpStatusCode.Accepted,
@@ -59,6 +60,17 @@ public sealed class AlarmTests
         Assert.Contains("ops@example.test", mail);
         Assert.Contains("(ALARM_AUDIO_DOWN)", mail);
         Assert.Contains("State: ACTIVE", mail);
+
+        // The group's webhook gets the alarm too, and passes the webhook test.
+        async Task<string> Posted(string what)
+        {
+            string body;
+            while (!(body = await hook.Bodies.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15))).Contains(what)) { }
+            return body;
+        }
+        Assert.Contains("\"active\":true", await Posted("ALARM_AUDIO_DOWN"));
+        await JsonOf(await http.PostAsync($"/api/alert-groups/{group}/webhook-test", null));
+        await Posted("\"type\":\"test\"");
     }
 
     [Fact]

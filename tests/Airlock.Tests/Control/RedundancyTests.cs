@@ -32,6 +32,18 @@ public sealed class RedundancyTests
         await LicensedAreaApp.Until(async () => (await b.GetFromJsonAsync<JsonElement[]>("/api/paneltokens") ?? [])
             .Any(t => t.GetProperty("label").GetString() == "studio desk"), "the change to reach the backup");
 
+        // So do a new channel and a new alert group, and a deleted group leaves the backup too.
+        int channel = (await LicensedAreaApp.JsonOf(await p.PostAsJsonAsync("/api/channels", new { name = "synced" })))
+            .GetProperty("channels").GetInt32();
+        var group = (await LicensedAreaApp.JsonOf(await p.PostAsJsonAsync("/api/alert-groups", new { name = "synced ops" })))
+            .GetProperty("id").GetString();
+        async Task<bool> BackupHasGroup() => (await b.GetFromJsonAsync<JsonElement[]>("/api/alert-groups") ?? [])
+            .Any(g => g.GetProperty("id").GetString() == group);
+        await LicensedAreaApp.Until(async () => await BackupHasGroup() && (await b.GetFromJsonAsync<JsonElement[]>("/api/channels") ?? [])
+            .Any(c => c.GetProperty("id").GetInt32() == channel), "the channel and the group to reach the backup");
+        Assert.Equal(HttpStatusCode.NoContent, (await p.DeleteAsync($"/api/alert-groups/{group}")).StatusCode);
+        await LicensedAreaApp.Until(async () => !await BackupHasGroup(), "the deleted group to leave the backup");
+
         // The synced backup's own controls are locked.
         var refused = await b.PostAsJsonAsync("/api/paneltokens", new { label = "local" });
         Assert.Equal(HttpStatusCode.Locked, refused.StatusCode);

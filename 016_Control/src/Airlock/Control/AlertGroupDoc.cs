@@ -15,4 +15,8 @@ public class AlertGroupDoc
     public string? WebhookUrl { get; set; }
     public List<string> WebhookUrls { get; set; } = new();
     public string? WebhookSecret { get; set; }
+
+    /// <summary>Every webhook URL the group holds, in either field, each once.</summary>
+    public IEnumerable<string> AllWebhookUrls() =>
+        (WebhookUrls ?? new()).Prepend(WebhookUrl ?? "").Where(u => !string.IsNullOrWhiteSpace(u)).Distinct();
 }

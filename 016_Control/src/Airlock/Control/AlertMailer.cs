@@ -92,7 +92,7 @@ public sealed class AlertMailer : BackgroundService
         }
     }
 
-    /// <summary>Posts a test payload to the group's webhook now; null on success, else the error text.</summary>
+    /// <summary>Posts a test payload to each of the group's webhooks now; null on success, else the first error text.</summary>
     public async Task<string?> SendWebhookTestAsync(string groupId)
     {
         var group = _db.AlertGroups.FindById(groupId);
@@ -102,10 +102,11 @@ public sealed class AlertMailer : BackgroundService
 
     public async Task<string?> SendWebhookTestAsync(AlertGroupDoc group)
     {
-        if (string.IsNullOrWhiteSpace(group.WebhookUrl)) return "group has no webhook URL";
+        if (!group.AllWebhookUrls().Any()) return "group has no webhook URL";
         try
         {
-            await PostWebhookAsync(group, new { type = "test", group = group.Name, whenUtc = DateTime.UtcNow }, CancellationToken.None);
+            foreach (var url in group.AllWebhookUrls())
+                await PostWebhookAsync(group, url, new { type = "test", group = group.Name, whenUtc = DateTime.UtcNow }, CancellationToken.None);
             return null;
         }
         catch (Exception ex)
@@ -128,9 +129,9 @@ public sealed class AlertMailer : BackgroundService
                     try { await SendMailAsync(o.Subject, o.Body, emails, ct); }
                     catch (Exception ex) when (ex is not OperationCanceledException) { _log.Warning(ex, "alert mail '{Subject}' failed", o.Subject); }
                 }
-                foreach (var g in o.Groups.Where(g => !string.IsNullOrWhiteSpace(g.WebhookUrl)))
+                foreach (var (g, url) in o.Groups.SelectMany(g => g.AllWebhookUrls().Select(u => (g, u))))
                 {
-                    try { await PostWebhookAsync(g, o.Payload, ct); }
+                    try { await PostWebhookAsync(g, url, o.Payload, ct); }
                     catch (Exception ex) when (ex is not OperationCanceledException) { _log.Warning(ex, "alert webhook for group {Group} failed", g.Name); }
                 }
             }
@@ -171,10 +172,10 @@ public sealed class AlertMailer : BackgroundService
     }
 
     /// <summary>JSON POST; with a secret, X-Airlock-Signature carries sha256=HMAC(secret, body) in hex.</summary>
-    private static async Task PostWebhookAsync(AlertGroupDoc group, object payload, CancellationToken ct)
+    private static async Task PostWebhookAsync(AlertGroupDoc group, string url, object payload, CancellationToken ct)
     {
         var json = JsonSerializer.Serialize(payload, JsonSerializerOptions.Web);
-        using var req = new HttpRequestMessage(HttpMethod.Post, group.WebhookUrl)
+        using var req = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json"),
         };

@@ -16,14 +16,14 @@ internal partial class Program
         {
             var group = db.AlertGroups.FindById(id);
             if (group == null) return Results.NotFound();
-            if (string.IsNullOrWhiteSpace(group.WebhookUrl))
+            if (!group.AllWebhookUrls().Any())
                 return Results.BadRequest(new { error = "group has no webhook URL" });
 
             // The webhook is sent for real and its outcome is audited either way. A failure comes
             // back as a 400 carrying the mailer's error text.
             var error = await mailer.SendWebhookTestAsync(group);
             audit.Write(0, error == null ? "WEBHOOK_TEST_OK" : "WEBHOOK_TEST_FAILED", "rest", ActorName(user),
-                JsonSerializer.Serialize(new { name = group.Name, url = group.WebhookUrl, error }));
+                JsonSerializer.Serialize(new { name = group.Name, urls = group.AllWebhookUrls(), error }));
             return error == null ? Results.Ok(new { ok = true }) : Results.BadRequest(new { error = error });
         }
 
@@ -41,9 +41,9 @@ internal partial class Program
                 channels.Get(doc.Id)?.SetAlarmAlertGroups(doc.AlarmAlertGroupIds);
             }
             audit.Write(0, "ALERT_GROUP_DELETE", "rest", ActorName(user), "{\"id\":\"" + id + "\"}");
+            if (!db.AlertGroups.Delete(id)) return Results.NotFound();
             bus.Publish("alertGroups");
             bus.Publish("channels");
-            if (!db.AlertGroups.Delete(id)) return Results.NotFound();
             return Results.NoContent();
         }
 
