@@ -254,6 +254,7 @@ public static class EncodePipeline
             if (dataSrc != IntPtr.Zero)
                 Gst.gst_object_unref(dataSrc);
             Gst.gst_object_unref(videoSrc);
+            Gst.gst_element_set_state(pipeline, GstStateNull);
             Gst.gst_object_unref(pipeline);
             throw new InvalidOperationException("pipeline failed to reach PLAYING");
         }

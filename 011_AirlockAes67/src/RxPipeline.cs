@@ -95,6 +95,7 @@ public static class RxPipeline
         if (Gst.gst_element_set_state(pipeline, Gst.GST_STATE_PLAYING) == Gst.GST_STATE_CHANGE_FAILURE)
         {
             Gst.gst_object_unref(sink);
+            Gst.gst_element_set_state(pipeline, Gst.GST_STATE_NULL);
             Gst.gst_object_unref(pipeline);
             throw new InvalidOperationException("pipeline failed to reach PLAYING");
         }

@@ -215,6 +215,7 @@ public static class TxPipeline
             Gst.gst_object_unref(src);
             if (sink != IntPtr.Zero)
                 Gst.gst_object_unref(sink);
+            Gst.gst_element_set_state(pipeline, Gst.NULL);
             Gst.gst_object_unref(pipeline);
             throw new InvalidOperationException("pipeline failed to reach PLAYING");
         }
