@@ -277,12 +277,12 @@ public static class EncodeDataRecord
 /// Bit-exact suppress record encoder/parser.
 /// </summary>
 /// <remarks>
-/// Layout: <c>u32 magic</c> (ASCII <c>"AUSP"</c> as LE u32), version <c>1</c>,
+/// Layout: <c>u32 magic</c> (ASCII <c>"ASUP"</c> as LE u32), version <c>1</c>,
 /// a suppress-bool byte (<c>1</c> = suppress, <c>0</c> = release), one pad byte.
 /// </remarks>
 public static class EncodeSuppressRecord
 {
-    public const uint Magic = 1347769153; // 'A','U','S','P' (ASCII, LE u32)
+    public const uint Magic = 1347769153; // 'A','S','U','P' (ASCII, LE u32)
     public const int Bytes = 8;
 
     /// <summary>Encode into <paramref name="dest"/> (≥ <see cref="Bytes"/> bytes); returns bytes written.</summary>
