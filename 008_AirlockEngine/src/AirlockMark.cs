@@ -94,7 +94,7 @@ public static class AirlockMark
 
     /// <summary>
     /// TGA output: uncompressed 32-bit true-colour, top-down (attribute byte 0x28 = 8 alpha bits +
-    /// top origin), pixel bytes written straight from the buffer.
+    /// top origin), pixel bytes taken from the buffer with red and blue exchanged into B, G, R, A order.
     /// </summary>
     public static void WriteTga(string path, byte[] bgra, int width, int height)
     {
@@ -107,9 +107,11 @@ public static class AirlockMark
         h[16] = 32; // bits per pixel
         h[17] = 0x28; // 8 alpha bits, top-left origin
         f.Write(h);
-        // Writes the buffer as is; the byte count assumes bgra holds at least width*height*4
-        // bytes.
-        f.Write(bgra, 0, width * height * 4);
+        // Writes the buffer with red and blue exchanged; the byte count assumes bgra holds at
+        // least width*height*4 bytes.
+        var px = bgra.AsSpan(0, width * height * 4).ToArray();
+        for (int i = 0; i < px.Length; i += 4) (px[i], px[i + 2]) = (px[i + 2], px[i]);
+        f.Write(px);
     }
 
     /// <summary>
@@ -139,7 +141,8 @@ public static class AirlockMark
         const int BlockMax = 32768;
         // A stored DEFLATE block can hold at most 65535 bytes; 32768 keeps each LEN well below
         // that.
-        int blocks = (rawLen + BlockMax - 1) / BlockMax;
+        int blockBytes = BlockMax / (rowBytes + 1) * (rowBytes + 1);
+        int blocks = (rawLen + Math.Max(blockBytes, 1) - 1) / Math.Max(blockBytes, 1);
         // Room for the 2-byte zlib header, a 5-byte header per stored block, the raw data and the
         // 4-byte Adler-32.
         var payload = new byte[2 + blocks * (1 + 4) + rawLen + 4];
@@ -155,18 +158,18 @@ public static class AirlockMark
             // throws.
             if (r % (BlockMax / (rowBytes + 1)) == 0) // block boundary: `last` bit | type 0 | LEN (LE) | NLEN
             {
-                int bl = (int)Math.Min(remaining, BlockMax);
+                int bl = (int)Math.Min(remaining, blockBytes);
                 // The BFINAL bit is set only on the block that uses up the remaining bytes.
-                payload[p++] = remaining <= BlockMax ? (byte)1 : (byte)0;
+                payload[p++] = remaining <= bl ? (byte)1 : (byte)0;
                 payload[p++] = (byte)(bl & 0xFF); payload[p++] = (byte)((bl >> 8) & 0xFF);
                 payload[p++] = (byte)(~bl & 0xFF); payload[p++] = (byte)((~bl >> 8) & 0xFF);
                 remaining -= bl;
             }
             payload[p++] = 0; // filter byte for this scanline
             bgra.AsSpan(r * rowBytes, rowBytes).CopyTo(payload.AsSpan(p)); p += rowBytes;
-            // The checksum covers every byte written since outBase, which includes the block
-            // header bytes as well as the filter byte and pixel data.
-            for (int i = outBase; i < p; i++) // Adler-32, MOD 65521 per RFC 1950
+            // The checksum covers only the filter byte and pixel data of this scanline, not the
+            // block header bytes.
+            for (int i = p - rowBytes - 1; i < p; i++) // Adler-32, MOD 65521 per RFC 1950
             {
                 s1 = (s1 + payload[i]) % 65521;
                 s2 = (s2 + s1) % 65521;

@@ -200,9 +200,10 @@ public sealed class TestPatternRenderer
                 // Only fully transparent pixels are skipped; any other alpha is drawn opaque.
                 if (_logo[o + 3] == 0) continue;
                 int d = (sy * Width + lx + x) * 4;
-                Frame[d] = _logo[o];
+                // The mark's bytes are R, G, B, A, and the frame's are B, G, R, A.
+                Frame[d] = _logo[o + 2];
                 Frame[d + 1] = _logo[o + 1];
-                Frame[d + 2] = _logo[o + 2];
+                Frame[d + 2] = _logo[o];
                 Frame[d + 3] = 0xFF;
             }
         }
