@@ -81,10 +81,12 @@ public sealed class AlsaPlaybackDevice(string deviceName, int sampleRate = 48000
             long wrote = AlsaNative.snd_pcm_writei(_playback, outPtr, (ulong)BlockFrames);
             if (wrote < 0)
             {
-                // Recovery results are ignored here, so a stream that keeps failing is retried on
-                // every pass.
-                if ((int)wrote == -AlsaNative.EPipe) { Xruns++; AlsaNative.snd_pcm_prepare(_playback); }
-                else AlsaNative.snd_pcm_recover(_playback, (int)wrote, 1);
+                // A recovery that fails ends the loop and clears Running, so a stream that keeps
+                // failing is not retried on every pass.
+                long rc;
+                if ((int)wrote == -AlsaNative.EPipe) { Xruns++; rc = AlsaNative.snd_pcm_prepare(_playback); }
+                else rc = AlsaNative.snd_pcm_recover(_playback, (int)wrote, 1);
+                if (rc < 0) { _running = false; break; }
             }
         }
     }
