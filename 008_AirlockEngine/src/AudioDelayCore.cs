@@ -330,7 +330,7 @@ public sealed class AudioDelayCore
     public void Tick(ReadOnlySpan<float> input, Span<float> output,
         Span<float> postOutput, Span<float> returnOutput, int frames)
     {
-        if (frames > _cfg.MaxBlockFrames)
+        if (frames > _delayed.Length / _ch)
             throw new ArgumentOutOfRangeException(nameof(frames), "exceeds MaxBlockFrames");
 
         int samples = frames * _ch;
