@@ -89,10 +89,9 @@ public sealed class AudioPeakMeter
 
         for (int ch = 0; ch < count; ch++)
         {
-            double peak = _peak[ch];
             // Zeroing here starts the next window, so each read reports only the peaks since the
             // previous read.
-            _peak[ch] = 0;
+            double peak = Interlocked.Exchange(ref _peak[ch], 0);
             // Silence gives the floor instead of negative infinity. A peak of 0.5 gives
             // 20·log10(0.5) ≈ -6.02 dBFS, and 1e-6 would give -120, which is clamped to -100.
             _reported[ch] = peak <= 0 ? FloorDbfs : Math.Max(FloorDbfs, 20.0 * Math.Log10(peak));
