@@ -75,9 +75,10 @@ public sealed class LoudnessMeter
         return closed;
     }
 
-    // BS.1770-4: 5.1 surrounds (items 4 and 5) are weighted +1.5 dB.
+    // BS.1770-4: 5.1 surrounds (items 4 and 5) are weighted +1.5 dB; the LFE (item 3) is excluded.
     private static double ChannelWeight(int ch, int channels)
-        => channels >= 5 && (ch == 4 || ch == 5) ? 1.41 : 1.0; // +1.5 dB
+        => channels >= 6 && ch == 3 ? 0.0
+        : channels >= 5 && (ch == 4 || ch == 5) ? 1.41 : 1.0; // +1.5 dB
 
     private double CloseHop()
     {
