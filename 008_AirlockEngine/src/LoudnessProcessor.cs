@@ -80,7 +80,7 @@ public sealed class LoudnessProcessor
             // toward unity so genuine headroom isn't permanently wasted after one spike
             var targetEnv = worstThisFrame > peakLimit ? peakLimit / worstThisFrame : 1.0;
             if (targetEnv < _limiterEnv) _limiterEnv = targetEnv;
-            else _limiterEnv += (targetEnv - _limiterEnv) * ReleaseCoef(frames);
+            else _limiterEnv += (targetEnv - _limiterEnv) * ReleaseCoef(1);
 
             var slot = _laWrite;
             for (var channel = 0; channel < _channels; channel++)
