@@ -72,7 +72,7 @@ public static class Scte35Decoder
         var rest = b[6..];
         ulong pts = 0;
         // An immediate insert leaves pts at 0, and RequestFor reads 0 as immediate.
-        if (!immediate) { if (!TryReadSpliceTime(rest, out var v)) return false; pts = v.GetValueOrDefault(); rest = rest[5..]; }
+        if (!immediate) { if (!TryReadSpliceTime(rest, out var v)) return false; pts = v.GetValueOrDefault(); rest = rest[(v.HasValue ? 5 : 1)..]; }
         ulong? dur = null; bool autoRet = false;
         if (durFlag)
         {
