@@ -36,7 +36,7 @@ public sealed class TsDataSender
         var packet = new byte[TsDataChannel.BytesFor(payload.Length)];
         // Each element takes one eventId when it is built. All its repeats reuse the same bytes,
         // which is what lets TsDataDedupe drop them.
-        TsDataChannel.Write(kind, slot, _nextEventId++, payload, packet);
+        TsDataChannel.Write(kind, slot, Interlocked.Increment(ref _nextEventId) - 1u, payload, packet);
         lock (_owed)
             _owed.Add((packet, TsDataChannel.Repeats));
         return true;
@@ -66,7 +66,7 @@ public sealed class TsDataSender
             {
                 var hb = new byte[TsDataChannel.BytesFor(0)];
                 TsDataChannel.Write(TsDataChannel.KindHeartbeat, 0,
-                    _nextEventId++, ReadOnlySpan<byte>.Empty, hb);
+                    Interlocked.Increment(ref _nextEventId) - 1u, ReadOnlySpan<byte>.Empty, hb);
                 // A failed heartbeat still uses up an eventId, and the heartbeat is retried on the
                 // next idle tick.
                 if (push(hb))
