@@ -52,10 +52,24 @@ public sealed class TsReader
             byte pointer = payload[0];
             // A pointer that runs past the packet cannot start a section here.
             if (1 + pointer > payload.Length) return null;
+            TsSection? finished = null;
+            if (_partial.TryGetValue(pid, out var pending))
+            {
+                pending.AddRange(payload.Slice(1, pointer));
+                int pendingTotal = pending.Count >= 3 ? ((pending[1] & 0x0F) << 8 | pending[2]) + 3 : int.MaxValue;
+                if (pending.Count >= pendingTotal)
+                {
+                    var done = pending.GetRange(0, pendingTotal).ToArray();
+                    if (pid == 0) ReadPat(done);
+                    else if (_pmtPid != 0 && pid == _pmtPid) ReadPmt(done);
+                    finished = new TsSection(pid, done, _lastPcr);
+                }
+            }
             _partial.Remove(pid);
             payload = payload[(1 + pointer)..];
-            if (payload.Length == 0) return null;
+            if (payload.Length == 0) return finished;
             _partial[pid] = new List<byte>(payload.Length);
+            if (finished is not null) { _partial[pid].AddRange(payload); return finished; }
         }
         else if (!_partial.ContainsKey(pid)) return null;
 
