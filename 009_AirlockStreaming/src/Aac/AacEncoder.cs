@@ -123,7 +123,7 @@ namespace Airlock.Streaming.Aac {
 			}
 			
 			int spareBytesRead = spareAudio.Read (_frameInputBuffer, primeSegmentPadding, spareAudio.Count);
-			int fileBytesRead = SourceStream.Read (_frameInputBuffer, spareBytesRead + primeSegmentPadding, _frameInputBuffer.Length-primeSegmentPadding-spareBytesRead);
+			int fileBytesRead = SourceStream.Read (_frameInputBuffer, spareBytesRead + primeSegmentPadding, FrameSize-primeSegmentPadding-spareBytesRead);
 			// Too little audio for a frame: everything read is parked in spareAudio and no output
 			// is produced.
 			if (fileBytesRead + spareBytesRead < FrameSize) {
