@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Airlock.Streaming.Aac;
 using NAudio.Wave;
@@ -263,6 +264,11 @@ namespace Airlock.Streaming.Hls
                 // encoder's output.
                 segmentAuSizes.Clear();
                 prevAuFlagged = false;
+                // fMP4 bytes need matching access-unit sizes, so buffered output is dropped with them.
+                if (container == HlsContainer.Fmp4)
+                {
+                    middleBufferPosition = 0;
+                }
             }
         }
 
@@ -632,7 +638,7 @@ namespace Airlock.Streaming.Hls
 
                 firstInQueue = false;
                 
-                m3u8Parts += $"#EXTINF:{part.SegmentLength},\r\n";
+                m3u8Parts += $"#EXTINF:{part.SegmentLength.ToString(CultureInfo.InvariantCulture)},\r\n";
                 foreach (string additionalString in part.AdditionalManifestStrings)
                 {
                     m3u8Parts += additionalString + "\r\n";
@@ -711,7 +717,7 @@ namespace Airlock.Streaming.Hls
                         // An OATCLS SCTE-35 line goes before CUE-OUT only when a message and a
                         // positive duration are both present.
                         cueString = (scte35Message is not null ? ("#EXT-OATCLS-SCTE35:" + scte35Message.SpliceInfoSection.EncodeToBase64() + "\r\n" + cueString) : cueString);
-                        cueString += ": Duration=" + duration.ToString("F2");
+                        cueString += ": Duration=" + duration.ToString("F2", CultureInfo.InvariantCulture);
                     }
                 }
                 else
@@ -719,7 +725,7 @@ namespace Airlock.Streaming.Hls
                     cueString += "-CONT";
                     if(duration > -1 && elapsed > -1)
                     {
-                        cueString += ": ElapsedTime=" + elapsed.ToString("F2") + ",Duration=" + duration.ToString("F2") + ",SCTE35=" + scte35Message?.SpliceInfoSection.EncodeToBase64();
+                        cueString += ": ElapsedTime=" + elapsed.ToString("F2", CultureInfo.InvariantCulture) + ",Duration=" + duration.ToString("F2", CultureInfo.InvariantCulture) + ",SCTE35=" + scte35Message?.SpliceInfoSection.EncodeToBase64();
                     }
                 }
 
