@@ -291,10 +291,13 @@ namespace Airlock.Streaming.Hls
         /// </summary>
         private void RecordError(string msg, Exception e = null)
         {
-            errorCount++;
-            _lastErrorUtc = DateTime.UtcNow;
-            _lastError = msg;
-            AddToQueue(msg);
+            lock (queue)
+            {
+                errorCount++;
+                _lastErrorUtc = DateTime.UtcNow;
+                _lastError = msg;
+                AddToQueue(msg);
+            }
             Log?.Invoke(msg, e);
         }
     }

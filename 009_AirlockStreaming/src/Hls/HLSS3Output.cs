@@ -114,10 +114,13 @@ public class HLSS3Output : IHLSOutput, IHasMonitoringStatus
     /// </summary>
     private void RecordError(string msg)
     {
-        errorCount++;
-        _lastErrorUtc = DateTime.UtcNow;
-        _lastError = msg;
-        AddToQueue(msg);
+        lock (queue)
+        {
+            errorCount++;
+            _lastErrorUtc = DateTime.UtcNow;
+            _lastError = msg;
+            AddToQueue(msg);
+        }
         Log?.Invoke(msg, null);
     }
 

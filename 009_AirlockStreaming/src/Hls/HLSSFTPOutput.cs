@@ -98,10 +98,13 @@ public class HLSSFTPOutput : IHLSOutput, IHasMonitoringStatus
 
     private void RecordError(string msg, Exception? e = null)
     {
-        errorCount++;
-        _lastErrorUtc = DateTime.UtcNow;
-        _lastError = msg;
-        AddToQueue(msg);
+        lock (queue)
+        {
+            errorCount++;
+            _lastErrorUtc = DateTime.UtcNow;
+            _lastError = msg;
+            AddToQueue(msg);
+        }
         Log?.Invoke(msg, e);
     }
 
