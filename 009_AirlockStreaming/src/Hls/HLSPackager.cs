@@ -567,12 +567,13 @@ namespace Airlock.Streaming.Hls
                 int bytesRead = sourceStream.Read(readBuffer, 0, readBytes);
                 ByteCount -= bytesRead;
                 segmentByteCount += bytesRead;
-                // A short read is only logged; the encoders are fed just the bytes actually read
-                // and the loop reads again.
+                // A short read is logged; the encoders are fed just the bytes actually read
+                // and the loop reads again, unless nothing was read, which ends the call.
                 if (bytesRead != readBytes)
                 {
                     Log?.Invoke("[HLSPackager] -[" + Name + "] - Input buffer underfilled", null);
                 }
+                if (bytesRead <= 0) break;
 
                 foreach (var encoder in encoders.Values)
                 {
