@@ -98,7 +98,7 @@ namespace Airlock.Streaming.Icecast
             if (Encoder == null || sourceStream == null)
                 throw new InvalidOperationException("Packager:" + Name + " - Play() before BitrateKbps/SampleRate/Channels/Init configured the encoder");
             // Frame duration derived from the encoder's frame size and the source byte rate.
-            _frameTime = Encoder.FrameSize / (sourceStream.WaveFormat.AverageBytesPerSecond / 1000);
+            _frameTime = Encoder.FrameSize / (sourceStream.WaveFormat.AverageBytesPerSecond / 1000.0);
             Enabled = true;
             Logger?.Invoke("Packager:" + Name + " - starting packager externally triggered", null);
 
