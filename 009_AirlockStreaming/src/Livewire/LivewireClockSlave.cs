@@ -250,7 +250,7 @@ public sealed class LivewireClockSlave
         }
         uint delta = raw - _lastRawTimestamp;   // modular: the true forward distance, 0 .. 2³²-1
         // Signed view of the same modular distance tells us whether that's really "forward" or a reboot.
-        if (unchecked((int)delta) < 0 && _lastRawTimestamp > 0xC0000000u && raw < 0x40000000u)
+        if (unchecked((int)delta) >= 0 && _lastRawTimestamp > 0xC0000000u && raw < 0x40000000u)
         {
             // Top of the range wrapped into the bottom — a genuine 2³² wrap on a long-running master.
             _timestampWrapBase += 1L << 32;
