@@ -49,6 +49,7 @@ namespace Airlock.Streaming.Aac {
 			// 4096*16000/192000, about 4437 bytes.
 			_frameOutputBuffer = BufferHelpers.Ensure (_frameOutputBuffer, (int)(FrameSize + (double)(FrameSize * (BitRate / 8)) / SourceStream.WaveFormat.AverageBytesPerSecond));
 			_frameInputBuffer = BufferHelpers.Ensure (_frameInputBuffer, FrameSize);
+			spareAudio.Reset ();
 		}
 		public void Pause() {
 			Stop ();

@@ -102,6 +102,7 @@ public class Mp3Encoder : IAudioEncoder
         _frameInputBuffer = BufferHelpers.Ensure(_frameInputBuffer, FrameSize);
         // One short for each 16-bit sample.
         _encodeBuffer = Ensure(_encodeBuffer, FrameSize / 2);
+        spareAudio.Reset();
     }
 
     private static short[] Ensure(short[] buffer, int length) => buffer.Length >= length ? buffer : new short[length];

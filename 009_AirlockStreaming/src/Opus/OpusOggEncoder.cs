@@ -132,6 +132,7 @@ namespace Airlock.Streaming.Opus
 
                 // Every Init starts a new logical stream with a fresh serial and a granule of
                 // zero.
+                spareAudio.Reset();
                 StartStreamLocked();
             }
         }
