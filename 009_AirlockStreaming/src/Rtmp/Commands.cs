@@ -210,7 +210,7 @@ namespace Airlock.Streaming.Rtmp
             {
                 if (Information != null)
                 {
-                    return ((MessageObject)Information).Convert<ResultInformation>();
+                    return Information as ResultInformation ?? ((MessageObject)Information).Convert<ResultInformation>();
                 }
                 return null;
             }
@@ -236,7 +236,7 @@ namespace Airlock.Streaming.Rtmp
             {
                 if (Information != null)
                 {
-                    return ((MessageObject)Information).Convert<ResultInformation>();
+                    return Information as ResultInformation ?? ((MessageObject)Information).Convert<ResultInformation>();
                 }
                 return null;
             }
