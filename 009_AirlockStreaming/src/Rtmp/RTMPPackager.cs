@@ -178,10 +178,10 @@ namespace Airlock.Streaming.Rtmp
         /// </summary>
         public void Play()
         {
-            // Integer division. For example, at 44.1 kHz 16-bit stereo the rate is 176400 B/s,
-            // giving 176 B/ms, and a 4096-byte frame gives 23, not 23.27. It requires Encoder and
+            // Floating-point division. For example, at 44.1 kHz 16-bit stereo the rate is 176400 B/s,
+            // and a 4096-byte frame gives about 23.22 ms. It requires Encoder and
             // sourceStream to be set.
-            _frameTime = ((Encoder.FrameSize / (sourceStream.WaveFormat.AverageBytesPerSecond / 1000)));
+            _frameTime = ((Encoder.FrameSize * 1000.0 / sourceStream.WaveFormat.AverageBytesPerSecond));
 
             Enabled = true;
             _log?.Invoke($"Packager:{Name} - starting packager externally triggered", null);
