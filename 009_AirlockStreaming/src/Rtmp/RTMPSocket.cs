@@ -723,7 +723,7 @@ namespace Airlock.Streaming.Rtmp
                                     if (chunk != null)
                                     {
                                         // Outgoing chunks are split at maxChunkSizeOut, which is
-                                        // the size the peer announced.
+                                        // the size this client announced.
                                         bs.AddRange(chunk.GetBytes(maxChunkSizeOut));
                                     }
                                     else // this should never be hit but in case there is a failure occuring somewhere, debug
@@ -958,7 +958,7 @@ namespace Airlock.Streaming.Rtmp
             };
 
             TxChunkStreams[2].Enqueue(controlChunk, false);
-            maxChunkSizeIn = size;
+            maxChunkSizeOut = size;
         }
 
         private void SendFCPublish()
@@ -1297,7 +1297,7 @@ namespace Airlock.Streaming.Rtmp
                         // state changes to RELEASING.
                         case ClientState.STATE_HANDSHAKED:
                             // 0x2800 is 10240 bytes. SetChunkSizeIn sends it to the peer and
-                            // records it as the incoming limit.
+                            // records it as the outgoing limit.
                             SetChunkSizeIn(0x2800);
                             SendReleaseStream();
                             SendFCPublish();
@@ -1428,10 +1428,8 @@ namespace Airlock.Streaming.Rtmp
 
         private void HandleUserControlMessage(byte[] payload)
         {
-            // The event type is read in host order without reversing. On little endian hosts the
-            // ping request arrives as 0x0600, so the PingRequest case matches only when this
-            // conversion yields 6.
-            EventType eventType = (EventType)BitConverter.ToUInt16(payload, 0);
+            // The event type is read big endian from the first two bytes.
+            EventType eventType = (EventType)(ushort)((payload[0] << 8) | payload[1]);
             switch (eventType)
             {
                 case EventType.StreamBegin:
@@ -1498,8 +1496,8 @@ namespace Airlock.Streaming.Rtmp
             {
                 throw new RTMPException($"Invalid chunk size received: {chunkSize}");
             }
-            // The peer's incoming chunk size becomes the size used to split outgoing chunks.
-            maxChunkSizeOut = chunkSize;
+            // The peer's announced chunk size becomes the size used for incoming chunks.
+            maxChunkSizeIn = chunkSize;
         }
         // various monitoring bits
 
