@@ -31,8 +31,8 @@ namespace Airlock.Streaming.Rtmp
             int destIndex = 0;
             while (sourceIndex < sourceBytesRead)
             {
-                // Values outside -1..1 are not clamped, so the short cast wraps them around.
-                short sample = (short)(BitConverter.ToSingle(sourceBuffer, sourceIndex) * 32767f);
+                // Values outside -1..1 are clamped, so the short cast cannot wrap them around.
+                short sample = (short)(Math.Max(-1f, Math.Min(1f, BitConverter.ToSingle(sourceBuffer, sourceIndex))) * 32767f);
                 buffer[offset + destIndex] = (byte)(sample & 0xFF);
                 buffer[offset + destIndex + 1] = (byte)((sample >> 8) & 0xFF);
                 sourceIndex += 4;
