@@ -78,14 +78,14 @@ public sealed class JitterBuffer : IDisposable
 
         // Signed 16-bit distance, so wraparound counts as forward (0 after 65535 is +1).
         int diff = RtpSeq.Diff(seq, _next);
-        if (diff < 0)
+        if (diff < 0 && diff > -_slots.Length)
         {
             Late++;
             return JitterInsert.TooOld;
         }
-        // A distance of Capacity or more would collide with live slots, so the buffer restarts at
-        // this packet.
-        if (diff >= _slots.Length)
+        // A distance of Capacity or more in either direction would collide with live slots, so the
+        // buffer restarts at this packet.
+        if (diff >= _slots.Length || diff <= -_slots.Length)
         {
             // far jump — sender restarted or we fell behind: soft reset
             Flush();
