@@ -113,8 +113,13 @@ public sealed class NdiOutput : IDisposable
     /// </summary>
     private static long TimecodeOf(ulong ptsNs) => ptsNs == ulong.MaxValue ? 0 : (long)(ptsNs / 100); // ns → 100ns ticks
 
+    private bool _disposed;
+
     public void Dispose()
     {
+        if (_disposed)
+            return;
+        _disposed = true;
         Ndi.send_destroy(_send);
         Marshal.FreeHGlobal(_namePtr);
     }
