@@ -245,7 +245,13 @@ public sealed class PacedSender : IDisposable
         if (r.Count == r.Slots.Length)
         {
             // The ring is full here, so Tail equals Head; advancing Head drops the oldest frame
-            // and frees its slot for the newest.
+            // and frees its slot for the newest. A head slot still being sent is kept: it swaps
+            // places with the next slot, and that next frame is dropped instead.
+            if (r.Sending)
+            {
+                int next = (r.Head + 1) % r.Slots.Length;
+                (r.Slots[r.Head], r.Slots[next]) = (r.Slots[next], r.Slots[r.Head]);
+            }
             r.Head = (r.Head + 1) % r.Slots.Length;
             r.Count--;
             r.Drops++;
@@ -284,7 +290,7 @@ public sealed class PacedSender : IDisposable
                     // Only the head is examined, so frames leave in ring order even if a later one
                     // has an earlier deadline.
                     waitMs = head.DeadlineMs - NowMs;
-                    if (waitMs <= 0) due = head;
+                    if (waitMs <= 0) { due = head; r.Sending = true; }
                 }
             }
             if (due == null)
@@ -315,6 +321,7 @@ public sealed class PacedSender : IDisposable
             {
                 r.Head = (r.Head + 1) % r.Slots.Length;
                 r.Count--;
+                r.Sending = false;
             }
         }
     }
@@ -380,6 +387,7 @@ public sealed class PacedSender : IDisposable
         public readonly Slot[] Slots;
         public int Head, Tail, Count;
         public long Drops;
+        public bool Sending; // the head slot is being sent outside the lock
         public readonly AutoResetEvent Kick = new(false);
 
         public Ring(int slots) => Slots = Enumerable.Range(0, slots).Select(_ => new Slot()).ToArray();
