@@ -93,7 +93,7 @@ public sealed class AlarmOverlayService
     /// Project a full snapshot through the overlay state for display. Also a cleanup sweep, all under
     /// one lock: ack and dismissal entries are dropped once their alarm is no longer in the snapshot or
     /// has been raised again (marker no longer matches within the <see cref="SameRaise"/> tolerance).
-    /// Dismissed alarms are left out of the rows and counted in the returned count.
+    /// Dismissed alarms are left out of the rows and not counted; the returned count is of visible rows.
     /// </summary>
     public (IReadOnlyList<ActiveAlarmView> Rows, int ChipVisibleCount) Apply(IReadOnlyList<ActiveAlarm> snapshot)
     {
@@ -118,13 +118,13 @@ public sealed class AlarmOverlayService
             {
                 var key = (a.Channel, a.ChannelName, a.Code);
                 // After the sweep every remaining dismissal matches its live raise, so presence
-                // alone is enough. Duplicate snapshot entries under a dismissed key each add to
+                // alone is enough. Duplicate snapshot entries under a visible key each add to
                 // the count.
                 if (_dismissals.ContainsKey(key))
                 {
-                    chip++;               // dismissed: no row, but counted
-                    continue;
+                    continue;             // dismissed: no row, not counted
                 }
+                chip++;                   // visible: counted
                 // Every snapshot row with an acked key shows the ack, including duplicates of that
                 // key.
                 var acked = _acks.TryGetValue(key, out var ack);
