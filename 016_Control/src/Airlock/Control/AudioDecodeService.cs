@@ -614,6 +614,29 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
 
         AudioDecoderConfig apply = persisted;
         apply.Normalize();
+        // resolve an IO-object output the same way Enable does, so the child's sidecar names a real device backend
+        if (string.Equals(apply.DeviceBackend, "io", StringComparison.OrdinalIgnoreCase))
+        {
+            AudioIoDoc? outIo = Db.AudioIo.FindById(apply.AudioIoOutId ?? "");
+            if (outIo == null)
+            {
+                return false;
+            }
+
+            if (outIo.Backend.Equals("aes67", StringComparison.OrdinalIgnoreCase))
+            {
+                apply.DeviceBackend = "sim";
+                apply.DeviceName = "";
+            }
+            else
+            {
+                apply.DeviceBackend = outIo.Backend;
+                apply.DeviceName = outIo.DeviceName;
+                apply.OutputChannelOffset = outIo.BaseOffset;
+                apply.DeviceSampleRate = outIo.SampleRate;
+            }
+        }
+
         // The persisted config doesn't hold seating; the flag captured at spawn is reapplied so a
         // live reload can't change the watermark.
         apply.Watermarked = dec.Watermarked;
@@ -752,7 +775,9 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
                         dec.Id, dec.Watermarked ? "off" : "ON");
                     // Fire-and-forget: ReconfigureAsync disables this decoder, which waits on this
                     // very supervise task, so this task must return rather than await it.
-                    _ = ReconfigureAsync(dec.Id);
+                    _ = ReconfigureAsync(dec.Id).ContinueWith(
+                        t => Log.Error(t.Exception, "Audio decoder {Id}: reconfigure after seat change failed", dec.Id),
+                        TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
 

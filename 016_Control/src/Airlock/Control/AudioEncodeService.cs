@@ -694,7 +694,9 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                     // s for this very supervisor task. Returning at once lets that wait end. It
                     // also skips the exit bookkeeping below, so the restart count and alarms are
                     // not touched.
-                    _ = ReconfigureAsync(enc.Id);
+                    _ = ReconfigureAsync(enc.Id).ContinueWith(
+                        t => _log.Error(t.Exception, "Audio encoder {Id}: reconfigure after seat change failed", enc.Id),
+                        TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
                 if (enc.UsesXhe && enc.XheLicensed != _license.HasFeature("XHEAAC"))

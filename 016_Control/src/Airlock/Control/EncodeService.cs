@@ -459,7 +459,9 @@ public sealed class EncodeService : IHostedService, IDisposable
                     // This is fire and forget. ReconfigureAsync awaits DisableAsync, which waits
                     // on this Monitor task, so awaiting it here would deadlock until the 5s
                     // timeout.
-                    _ = ReconfigureAsync(child.EncoderId);
+                    _ = ReconfigureAsync(child.EncoderId).ContinueWith(
+                        t => _log.Error(t.Exception, "Encoder {Id}: reconfigure after watermark change failed", child.EncoderId),
+                        TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
                 if ((SuppressOutputs?.Invoke() ?? false) != child.Suppressed)

@@ -371,7 +371,9 @@ public sealed class VideoDecodeService : IHostedService, IDisposable
                     // This returns instead of breaking so no exit is recorded. ReconfigureAsync
                     // awaits this monitor through DisableAsync, so it must not be awaited here or
                     // the two would wait on each other.
-                    _ = ReconfigureAsync(dec.Id);
+                    _ = ReconfigureAsync(dec.Id).ContinueWith(
+                        t => _log.Error(t.Exception, "Video decoder {Id}: reconfigure after seat change failed", dec.Id),
+                        TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
                 try { await Task.Delay(500, ct); } catch (OperationCanceledException) { break; }
