@@ -84,7 +84,7 @@ public sealed class ChannelManager : IHostedService, IDisposable
         var docs = _db.Channels.FindAll().OrderBy(d => d.Id).ToList();
 
         // Watchdog heartbeat file: one slot per channel, opened or created at the configured path.
-        // It always has slot 0, which channels created later write to.
+        // It always has slot 0, which a channel created later takes while no other channel holds it.
         _heartbeat = Airlock.Engine.Heartbeat.CreateOrOpen(_db.GetSettings().HeartbeatPath, Math.Max(docs.Count, 1));
         // Every stored channel gets a slot, disabled and audio ones included, so a channel enabled
         // later still has its own slot.
@@ -120,13 +120,15 @@ public sealed class ChannelManager : IHostedService, IDisposable
 
     private void StartRuntime(ChannelDoc doc)
     {
-        // A channel created after startup has no slot and writes to slot 0.
-        int slotIndex = _slotOf.TryGetValue(doc.Id, out var s) ? s : 0;
+        // A channel created after startup has no slot of its own. It takes slot 0 while no other
+        // channel holds it, else it writes no heartbeat.
+        if (!_slotOf.TryGetValue(doc.Id, out var slotIndex))
+            slotIndex = _slotOf.ContainsValue(0) ? -1 : _slotOf[doc.Id] = 0;
         var runtime = new ChannelRuntime(doc, _audit, _triggers, _db.GetSettings().ClipDirectory, _db.GetSettings().MaxDelayCapSeconds, _db, _audioIoRegistry)
         {
             AlarmDisplayFilter = AlarmDisplayFilter,
             NdiNameSuffix = NdiSuffixProvider?.Invoke() ?? "",
-            HeartbeatWriter = _heartbeat is not null ? (_heartbeat, slotIndex) : null,
+            HeartbeatWriter = _heartbeat is not null && slotIndex >= 0 ? (_heartbeat, slotIndex) : null,
             NdiAvailable = _ndi.Available,   // so an NDI encoder never starts without its SDK
             Preview = _preview,
             AudioHub = _audioHub,
