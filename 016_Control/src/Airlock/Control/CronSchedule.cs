@@ -14,6 +14,8 @@ public sealed class CronSchedule
     /// </summary>
     readonly bool[] _min = new bool[60], _hour = new bool[24], _dom = new bool[32], _month = new bool[13], _dow = new bool[7];
 
+    bool _domAny, _dowAny;
+
     CronSchedule() {}
 
     public static CronSchedule? TryParse(string expression)
@@ -23,6 +25,8 @@ public sealed class CronSchedule
         var f = expression.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (f.Length != 5) return null;
         var s = new CronSchedule();
+        s._domAny = f[2].StartsWith('*');
+        s._dowAny = f[4].StartsWith('*');
         if (!Fill(f[0], 0, 59, s._min)) return null;
         if (!Fill(f[1], 0, 23, s._hour)) return null;
         if (!Fill(f[2], 1, 31, s._dom)) return null;
@@ -32,7 +36,10 @@ public sealed class CronSchedule
     }
 
     public bool Matches(DateTime local) =>
-        _min[local.Minute] && _hour[local.Hour] && _month[local.Month] && _dom[local.Day] && _dow[(int)local.DayOfWeek];
+        _min[local.Minute] && _hour[local.Hour] && _month[local.Month] &&
+        (_domAny || _dowAny
+            ? _dom[local.Day] && _dow[(int)local.DayOfWeek]
+            : _dom[local.Day] || _dow[(int)local.DayOfWeek]);
 
     static bool Fill(string field, int lo, int hi, bool[] set, bool dowWrap = false)
     {
