@@ -53,11 +53,14 @@ public sealed class DataChannelEndpoints : IAsyncDisposable
                 rt.Doc = doc; // Slot/Name change without a restart
                 wanted.Remove(id);
             }
+        }
+        // The old receivers are disposed outside the lock and waited for, so a replacement
+        // starts only after the old one has let go.
+        foreach (var rt in stopList) rt.Rx.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        lock (_sync)
+        {
             foreach (var doc in wanted.Values) _inputs[doc.Id] = StartInput(doc);
         }
-        // The old receivers are disposed outside the lock and not awaited, so a reload doesn't
-        // block on their shutdown and a replacement may start before the old one has let go.
-        foreach (var rt in stopList) rt.Rx.DisposeAsync().AsTask();
     }
 
     // All inputs act as servers (UDP or TCP).
@@ -105,12 +108,15 @@ public sealed class DataChannelEndpoints : IAsyncDisposable
                 rt.Doc = doc;
                 wanted.Remove(id);
             }
-            foreach (var doc in wanted.Values) _outputs[doc.Id] = StartOutput(doc);
         }
 
-        // Same as for inputs: disposal runs after the lock is released and the task is not
-        // awaited.
-        foreach (var rt in stopList) DisposeOutputAsync(rt);
+        // Same as for inputs: disposal runs after the lock is released and is waited for
+        // before the replacements start.
+        foreach (var rt in stopList) DisposeOutputAsync(rt).GetAwaiter().GetResult();
+        lock (_sync)
+        {
+            foreach (var doc in wanted.Values) _outputs[doc.Id] = StartOutput(doc);
+        }
     }
 
     // tcpServer reuses TcpServerReceiver as a listener that sends to its connected clients.

@@ -81,9 +81,15 @@ public sealed class DataReceiverManager : IHostedService
                 stopping.Add(rt);
                 _running.Remove(id);
             }
-            foreach (var doc in wanted.Values) _running[doc.Id] = Start(doc);
         }
-        foreach (var rt in stopping) _ = rt.Rx.DisposeAsync().AsTask();
+        // The old receivers are disposed and waited for, so a replacement binds only after the
+        // old one has let go of its port.
+        foreach (var rt in stopping) rt.Rx.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        lock (_sync)
+        {
+            foreach (var doc in wanted.Values)
+                if (!_running.ContainsKey(doc.Id)) _running[doc.Id] = Start(doc);
+        }
     }
 
     private static bool Same(DataReceiverDoc a, DataReceiverDoc b) =>
