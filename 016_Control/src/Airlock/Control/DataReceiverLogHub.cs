@@ -23,6 +23,7 @@ public sealed class DataReceiverLogHub
     {
         public required WebSocket Socket;
         public readonly SemaphoreSlim SendLock = new(1, 1);
+        public int Pending;
     }
 
     /// <summary>
@@ -70,8 +71,17 @@ public sealed class DataReceiverLogHub
         }
         var bytes = Encoding.UTF8.GetBytes(payload);
         // Sends are not awaited, so a slow client never stalls the publisher; each client's
-        // SendLock keeps its frames from overlapping.
-        foreach (var (id, c) in _clients) _ = SendAsync(id, c, bytes);
+        // SendLock keeps its frames from overlapping. A client already holding RecentMax queued
+        // sends skips new lines until it catches up.
+        foreach (var (id, c) in _clients)
+        {
+            if (Interlocked.Increment(ref c.Pending) > RecentMax)
+            {
+                Interlocked.Decrement(ref c.Pending);
+                continue;
+            }
+            _ = SendCountedAsync(id, c, bytes);
+        }
     }
 
     public async Task ServeAsync(WebSocket ws, CancellationToken ct)
@@ -103,6 +113,12 @@ public sealed class DataReceiverLogHub
         {
             _clients.TryRemove(id, out _);
         }
+    }
+
+    private async Task SendCountedAsync(Guid id, Client c, byte[] bytes)
+    {
+        try { await SendAsync(id, c, bytes); }
+        finally { Interlocked.Decrement(ref c.Pending); }
     }
 
     private async Task SendAsync(Guid id, Client c, byte[] bytes)
