@@ -16,6 +16,9 @@ namespace Airlock.Control
         private long _discarded;
         private long _discardEvents;
 
+        // Guards every read-modify-write of Fill between producer and consumer.
+        private readonly object _fillLock = new object();
+
         // Timestamp of the newest Offer; long.MinValue means no Offer has happened yet.
         private long _lastOfferTick;
 
@@ -89,7 +92,7 @@ namespace Airlock.Control
         {
             // Nothing here caps Fill at Capacity, so callers should commit no more than Offer
             // returned.
-            if (samples > 0) Fill += samples;
+            if (samples > 0) lock (_fillLock) Fill += samples;
         }
 
         /// <summary>
@@ -100,8 +103,12 @@ namespace Airlock.Control
         {
             // The whole buffer is handed out at once, so a frame takes everything staged since the
             // last take or drop.
-            int material = Fill;
-            Fill = 0;
+            int material;
+            lock (_fillLock)
+            {
+                material = Fill;
+                Fill = 0;
+            }
             if (material > 0) Interlocked.Add(ref _written, material);
             return material;
         }
@@ -112,10 +119,13 @@ namespace Airlock.Control
         public void DropInterval()
         {
             // Dropping an empty buffer records no discard event.
-            if (Fill <= 0) return;
-            Interlocked.Add(ref _discarded, Fill);
-            Interlocked.Increment(ref _discardEvents);
-            Fill = 0;
+            lock (_fillLock)
+            {
+                if (Fill <= 0) return;
+                Interlocked.Add(ref _discarded, Fill);
+                Interlocked.Increment(ref _discardEvents);
+                Fill = 0;
+            }
         }
 
         /// <summary>Whether the producer has offered any samples yet.</summary>
