@@ -170,8 +170,8 @@ public sealed class GpioDelayRelay(Db db, AuditService audit,
                 _lastDepthMs[ch] = depth;
             }
 
-            // The loop walks backwards so RemoveAt does not shift entries not yet visited. As a
-            // result, relays due in the same sweep fire in reverse insertion order.
+            // The loop walks backwards so RemoveAt does not shift entries not yet visited. The
+            // collected list is reversed before firing so relays fire in insertion order.
             for (var i = _armed.Count - 1; i >= 0; i--)
             {
                 if (_armed[i].DueTick > now) continue;
@@ -182,6 +182,7 @@ public sealed class GpioDelayRelay(Db db, AuditService audit,
         // Firing happens outside the lock, so the database query, audit write and converge
         // callback (which reads StaticActive) never run while _sync is held.
         if (fire is null) return;
+        fire.Reverse();
         foreach (var a in fire)
             Fire(a.ChannelId, a.IsPulse, a.Index, a.Active);
     }
