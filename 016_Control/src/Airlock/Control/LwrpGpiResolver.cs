@@ -81,9 +81,9 @@ public sealed class LwrpGpiResolver
             {
                 if (!HeldCommands.Contains(m.Command)) continue;
                 var audio = _isAudioChannel?.Invoke(m.ChannelId) == true;
-                // Non-audio channels keep only the held cough variants, and audio channels drop
+                // Non-audio channels drop the held cough variants, and audio channels drop
                 // censorboth and slate.
-                if (!audio && m.Command is "censor" or "censorpost" or "censorboth" or "slate") continue;
+                if (!audio && m.Command is "cough" or "coughpost") continue;
                 if (audio && m.Command is "censorboth" or "slate") continue;
                 // Held pins are active-low: a low pin means the switch is pressed and yields the
                 // "on" command, a high pin yields "off".
