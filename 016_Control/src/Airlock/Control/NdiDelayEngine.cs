@@ -479,6 +479,8 @@ public sealed partial class NdiDelayEngine : IDisposable
             Marshal.FreeCoTaskMem(outputName);
             // The pool is disposed only after this thread and the fill receiver are done with its
             // slots.
+            _fillRecvRunning = false;
+            _fillRecvThread?.Join();
             _pool?.Dispose();
         }
     }
@@ -857,7 +859,8 @@ public sealed partial class NdiDelayEngine : IDisposable
     /// </summary>
     private void StartFillReceiver(VideoFormat fmt)
     {
-        _fillRecvRunning = true;
+        _fillRecvRunning = _running;
+        if (!_fillRecvRunning) return;
         _fillRecvThread = new Thread(() => FillReceiverLoop(fmt))
             { IsBackground = true, Name = $"ndi-fill-{_channelId}" };
         _fillRecvThread.Start();
@@ -951,9 +954,10 @@ public sealed partial class NdiDelayEngine : IDisposable
                             s = _fillSlots[ring];
                         }
                         int stride = fmt.StrideBytes, frameBytes = stride * fmt.Yres;
-                        // The copy uses the channel stride; a sender with a different line stride
-                        // is not checked.
-                        Buffer.MemoryCopy((byte*)v.p_data, (byte*)_pool!.VideoPtr(s), _pool.VideoSlotBytes, frameBytes);
+                        // The copy uses the channel stride, and a sender with a smaller line
+                        // stride is copied only as far as its frame reaches.
+                        int receivedBytes = (v.line_stride_in_bytes > 0 ? v.line_stride_in_bytes : v.xres * 2) * v.yres;
+                        Buffer.MemoryCopy((byte*)v.p_data, (byte*)_pool!.VideoPtr(s), _pool.VideoSlotBytes, Math.Min(frameBytes, receivedBytes));
                         ref var hdr = ref _pool.Header(s);
                         hdr.VideoBytes = frameBytes;
                         // Live fill slots carry no metadata; fill metadata is never forwarded.
@@ -1003,7 +1007,9 @@ public sealed partial class NdiDelayEngine : IDisposable
     private unsafe void StoreFrame(int slot, VideoFormat fmt, ref video_frame_v2_t v, float[] audioAccum, int samples, int channels)
     {
         int frameBytes = fmt.StrideBytes * fmt.Yres;
-        Buffer.MemoryCopy((byte*)v.p_data, (byte*)_pool!.VideoPtr(slot), _pool.VideoSlotBytes, frameBytes);
+        // A frame smaller than the locked format is copied only as far as it reaches.
+        int receivedBytes = (v.line_stride_in_bytes > 0 ? v.line_stride_in_bytes : v.xres * 2) * v.yres;
+        Buffer.MemoryCopy((byte*)v.p_data, (byte*)_pool!.VideoPtr(slot), _pool.VideoSlotBytes, Math.Min(frameBytes, receivedBytes));
 
         ref var hdr = ref _pool.Header(slot);
         // The pre-increment gives input indices starting at 1, and the metadata queue stamps
