@@ -212,6 +212,7 @@ public sealed class PanelControlService : BackgroundService
         try
         {
             while (await timer.WaitForNextTickAsync(ct))
+            try
             {
                 // With no subscribers the tick counter and baselines stand still. The first tick
                 // after a subscriber arrives is still diffed against the last frame that was sent,
@@ -241,6 +242,7 @@ public sealed class PanelControlService : BackgroundService
 
                 if (toSend.Count > 0) Broadcast(ComposeStatusFrame(toSend, isFull), ct);
             }
+            catch (Exception ex) when (ex is not OperationCanceledException) { _log.Debug(ex, "panel tick failed"); }
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { _log.Debug(ex, "panel tick failed"); }
@@ -482,7 +484,7 @@ public sealed class PanelControlService : BackgroundService
         if (_locks.LeaderOf(chId) is { } leader)
         {
             _audit.Write(chId, "CMD_REFUSED_LOCKED", "panel", session.Principal,
-                $"{{\"command\":\"{action}\",\"leader\":{leader}}}");
+                PanelProtocol.ToJson(new { command = action, leader }));
             return CommandResult(msg.Id, false, "ERR_LOCKED", $"channel locked to channel {leader}");
         }
 
