@@ -52,6 +52,8 @@ public sealed class ScriptEngineService : IHostedService
     private readonly object _afterGate = new();
     private readonly Dictionary<string, long> _afterDue = new();        // identifier → due tick (ms)
     private readonly object _gate = new(); // guards _instances, _timers
+    private int _instanceGeneration; // bumped under _gate on every invalidation
+    private long _lastCronMinute = -1;
 
     private readonly Func<bool> _scriptingLicensed;
     private int _unlicensedDrops;
@@ -173,7 +175,7 @@ public sealed class ScriptEngineService : IHostedService
     {
         // The instance and status-level cache are dropped even when the service is stopped. That
         // way a script saved during shutdown never reuses a stale compile.
-        if (invalidateScriptId is int id) lock (_gate) { _instances.Remove(id); _statusLevels.Remove(id); }
+        if (invalidateScriptId is int id) lock (_gate) { _instances.Remove(id); _statusLevels.Remove(id); _instanceGeneration++; }
         if (!_running) return;
         lock (_gate)
         {
@@ -576,6 +578,8 @@ public sealed class ScriptEngineService : IHostedService
         // Cron matching uses local time. The first tick comes at 1 s and then every minute from
         // start, not at the top of each minute.
         var now = DateTime.Now;
+        var minute = now.Ticks / TimeSpan.TicksPerMinute;
+        if (Interlocked.Exchange(ref _lastCronMinute, minute) == minute) return;
         foreach (var s in ActiveScripts())
         {
             if (s.Trigger.Kind != "schedule") continue;
@@ -596,12 +600,16 @@ public sealed class ScriptEngineService : IHostedService
 
     private void Execute(Job job)
     {
+        // Taken before the doc is read, so a save landing after the read keeps the instance from
+        // being cached.
+        int gen;
+        lock (_gate) gen = _instanceGeneration;
         var doc = _db.Scripts.FindById(job.ScriptId);
         // The script is checked again at run time, so a job queued before the script was disabled
         // or deleted does nothing, and no completion triggers fire.
         if (doc is not { Enabled: true, IsActive: true }) return; // disabled pauses cleanly (AIR-60 acceptance)
 
-        var instance = GetOrLoad(doc);
+        var instance = GetOrLoad(doc, gen);
         if (instance is null) return;
 
         // An explicit Entry overrides the trigger-based default for every trigger, startup and
@@ -694,7 +702,7 @@ public sealed class ScriptEngineService : IHostedService
         _ => "main",
     };
 
-    private IScriptInstance? GetOrLoad(ScriptDoc doc)
+    private IScriptInstance? GetOrLoad(ScriptDoc doc, int gen)
     {
         lock (_gate)
         {
@@ -711,7 +719,7 @@ public sealed class ScriptEngineService : IHostedService
         try
         {
             var instance = engine.Load(doc.Source, CreateHost(doc.Name));
-            lock (_gate) _instances[doc.Id] = instance;
+            lock (_gate) { if (gen == _instanceGeneration) _instances[doc.Id] = instance; }
             return instance;
         }
         catch (Exception ex)
