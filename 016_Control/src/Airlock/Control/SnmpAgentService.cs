@@ -145,7 +145,7 @@ public sealed class SnmpAgentService : BackgroundService
             _bindFailureAudited = false;
             _log.Information("snmp: agent listening on udp/{Bind}:{Port}", string.IsNullOrWhiteSpace(bindAddress) ? "*" : bindAddress, port);
         }
-        catch (Exception ex) when (ex is SocketException or FormatException)
+        catch (Exception ex) when (ex is SocketException or FormatException or ArgumentOutOfRangeException)
         {
             _udp = null;
             // Storing the failed port and address makes the outer loop see no change, so the bind
@@ -205,19 +205,23 @@ public sealed class SnmpAgentService : BackgroundService
                 // results.
                 int maxRep = Math.Clamp(pdu.ErrorIndex.ToInt32(), 0, 200);
                 var vars = new List<Variable>();
-                for (int i = 0; i < pdu.Variables.Count; i++)
+                int n = Math.Min(nonRepeaters, pdu.Variables.Count);
+                for (int i = 0; i < n; i++)
+                    vars.Add(Next(tree, pdu.Variables[i].Id));
+                var ids = pdu.Variables.Skip(n).Select(v => v.Id).ToList();
+                for (int r = 0; r < maxRep && ids.Count > 0; r++)
                 {
-                    var id = pdu.Variables[i].Id;
-                    int reps = i < nonRepeaters ? 1 : maxRep;
-                    for (int r = 0; r < reps; r++)
+                    bool allEnd = true;
+                    for (int j = 0; j < ids.Count; j++)
                     {
-                        var next = Next(tree, id);
+                        var next = Next(tree, ids[j]);
                         vars.Add(next);
-                        // A walk stops at the end of the tree, keeping the EndOfMibView marker as
-                        // the last result.
-                        if (next.Data is EndOfMibView) break;
-                        id = next.Id;
+                        if (next.Data is not EndOfMibView) allEnd = false;
+                        ids[j] = next.Id;
                     }
+                    // A walk stops once every repeating varbind has reached the end of the tree,
+                    // keeping the EndOfMibView markers as the last round.
+                    if (allEnd) break;
                 }
                 return new ResponseMessage(reqId, VersionCode.V2, message.Parameters.UserName, ErrorCode.NoError, 0, vars);
             }

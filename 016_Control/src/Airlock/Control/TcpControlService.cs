@@ -93,7 +93,7 @@ public sealed class TcpControlService : BackgroundService
             listener = new TcpListener(string.IsNullOrWhiteSpace(bind) ? IPAddress.Any : IPAddress.Parse(bind), port);
             listener.Start();
         }
-        catch (Exception ex) when (ex is SocketException or FormatException)
+        catch (Exception ex) when (ex is SocketException or FormatException or ArgumentOutOfRangeException)
         {
             _log.Error(ex, "TCP control bind {Bind}:{Port} unavailable (retrying)", string.IsNullOrWhiteSpace(bind) ? "*" : bind, port);
             await wake.WaitAsync(TimeSpan.FromSeconds(30), outerCt);

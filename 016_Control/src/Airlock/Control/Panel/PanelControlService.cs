@@ -128,7 +128,7 @@ public sealed class PanelControlService : BackgroundService
             listener = new TcpListener(address, configuredPort);
             listener.Start();
         }
-        catch (Exception ex) when (ex is SocketException or FormatException)
+        catch (Exception ex) when (ex is SocketException or FormatException or ArgumentOutOfRangeException)
         {
             _log.Error(ex, "Panel control bind {Bind}:{Port} unavailable — panel control offline (retrying)",
                 string.IsNullOrWhiteSpace(configuredBind) ? "*" : configuredBind, configuredPort);
