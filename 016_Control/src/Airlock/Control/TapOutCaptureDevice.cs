@@ -76,8 +76,19 @@ public sealed class TapOutCaptureDevice : ICaptureDevice, IDisposable
                     {
                         if (File.Exists(_tapPath) && AudioTapRing.PeekCreationId(_tapPath) != ring.CreationId)
                         {
-                            ring.Dispose();
-                            _ring = AudioTapRing.Attach(_tapPath);
+                            var fresh = AudioTapRing.Attach(_tapPath);
+                            // A new format ends the pump, so the owner reopens the device and Start
+                            // reports the mismatch.
+                            if (fresh.SampleRate != SampleRate || fresh.Channels != Channels)
+                            {
+                                fresh.Dispose();
+                                _running = false;
+                            }
+                            else
+                            {
+                                _ring = fresh;
+                                ring.Dispose();
+                            }
                         }
                     }
                     catch { /* transient; next poll retries */ }
