@@ -13,13 +13,15 @@ namespace Airlock.Control;
 /// StopAsync takes longer than a threshold. Used to surface hung startup
 /// (one slow service blocking all the rest) and hung shutdown.
 /// </summary>
-public sealed class TimedHostedService : IHostedService
+public sealed class TimedHostedService : IHostedService, IDisposable, IAsyncDisposable
 {
     public static readonly TimeSpan DefaultThreshold = TimeSpan.FromMilliseconds(500);
 
     private readonly IHostedService inner;
     private readonly ILogger log;
     private readonly TimeSpan threshold;
+    // True when the container would have disposed the inner service itself (type or factory).
+    private bool ownsInner;
 
     public TimedHostedService(IHostedService inner, ILogger log, TimeSpan threshold)
     {
@@ -31,6 +33,19 @@ public sealed class TimedHostedService : IHostedService
     public Task StartAsync(CancellationToken ct) => TimeAsync("start", () => inner.StartAsync(ct));
 
     public Task StopAsync(CancellationToken ct) => TimeAsync("stop", () => inner.StopAsync(ct));
+
+    public void Dispose()
+    {
+        if (ownsInner) (inner as IDisposable)?.Dispose();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        if (!ownsInner) return default;
+        if (inner is IAsyncDisposable ad) return ad.DisposeAsync();
+        (inner as IDisposable)?.Dispose();
+        return default;
+    }
 
     private async Task TimeAsync(string phase, Func<Task> op)
     {
@@ -78,7 +93,8 @@ public sealed class TimedHostedService : IHostedService
                     // than once, since the earlier wrapper's factory is what resolve calls.
                     return service is TimedHostedService already
                         ? already
-                        : new TimedHostedService((IHostedService)service, log, limit);
+                        : new TimedHostedService((IHostedService)service, log, limit)
+                            { ownsInner = d.ImplementationInstance is null };
                 },
                 d.Lifetime);
         }
