@@ -359,7 +359,8 @@ public sealed class DataRouteManager : IHostedService
 
     /// <summary>
     /// Audio-dump cancel: a dump of DumpSizeMs (or the delay size when that is
-    /// 0) cancels the messages at depth [DepthMs − dump, DepthMs]; a cue cancels
+    /// 0) cancels the messages at depth [DepthMs + PostCensorOffsetMs − dump,
+    /// DepthMs + PostCensorOffsetMs]; a cue cancels
     /// all pending messages of the channel. Other commands cancel nothing.
     /// </summary>
     private void OnAudioCommand(int channelId, Airlock.Engine.AudioCommandKind kind)
@@ -391,10 +392,10 @@ public sealed class DataRouteManager : IHostedService
         {
             return;
         }
-        // The lower bound is clamped to zero. Worked example: with DepthMs 3000 and a 5000 ms
-        // dump, the window is [0, 3000].
-        var after = Math.Max(0, info.DepthMs - depthMs);
-        CancelSpan(channelId, after, info.DepthMs);
+        // The lower bound is clamped to zero. Worked example: with DepthMs 3000, no post-censor
+        // offset and a 5000 ms dump, the window is [0, 3000].
+        var after = Math.Max(0, info.DepthMs + info.PostCensorOffsetMs - depthMs);
+        CancelSpan(channelId, after, info.DepthMs + info.PostCensorOffsetMs);
     }
 
     /// <summary>

@@ -69,8 +69,8 @@ public sealed class GpioDelayRelay(Db db, AuditService audit,
                 case AudioDelayState.PendingWithhold:
                     return;
             }
-            // The post-censor offset is added only on the audio path. The dump-drop check in
-            // SweepOnce compares raw depths without it.
+            // The post-censor offset is added only on the audio path, and the dump-drop check in
+            // SweepOnce compares depths with it too.
             depthMs = block.DepthMs + audioPostCensorOffsetMs(channelId);
         }
         else
@@ -191,7 +191,7 @@ public sealed class GpioDelayRelay(Db db, AuditService audit,
     private int CurrentDepthMs(int channelId)
     {
         var block = audioStatus(channelId);
-        return block is { Enabled: true } ? block.DepthMs : videoDepthMs(channelId).GetValueOrDefault();
+        return block is { Enabled: true } ? block.DepthMs + audioPostCensorOffsetMs(channelId) : videoDepthMs(channelId).GetValueOrDefault();
     }
 
     // Fires the pulse mapping rows or stores the static level and converges, then audits the relay.
