@@ -30,7 +30,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 // (appsettings.json UseUrls / Kestrel) and the icctl endpoint settings
 // (appsettings.json) silently fall back to defaults. Use the exe directory — where
 // the service binary and all supporting files live — unless a root is forced.
-if (!WindowsServiceHelpers.IsWindowsService())
+if (WindowsServiceHelpers.IsWindowsService())
 {
     builder.Host.UseWindowsService(options => options.ServiceName = "icctl");
 }
@@ -119,6 +119,7 @@ builder.Services.AddSingleton<DataLogService>();
 builder.Services.AddSingleton<AlertMailer>();
 builder.Services.AddSingleton<AlarmNotificationService>();
 builder.Services.AddSingleton<AuditNotificationService>();
+builder.Services.AddSingleton<AuditService>();
 builder.Services.AddSingleton<ConfigChangeBus>();
 builder.Services.AddSingleton<GroupSyncManager>();
 builder.Services.AddSingleton<SnmpService>();
@@ -183,8 +184,8 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<MacroRunner>());
 builder.Services.AddHostedService(sp => sp.GetRequiredService<AudioSource>());
 builder.Services.AddHostedService(sp => sp.GetRequiredService<DataLogService>());
 builder.Services.AddHostedService(sp => sp.GetRequiredService<DiskStatisticsService>());
-// Resolves StatisticsService directly.
-builder.Services.AddHostedService(sp => sp.GetRequiredService<StatisticsService>());
+// Resolves the StatisticsService registered as IStatisticsSink.
+builder.Services.AddHostedService(sp => (StatisticsService)sp.GetRequiredService<IStatisticsSink>());
 builder.Services.AddSingleton<WsHub>();
 builder.Services.AddSignalR();
 
@@ -198,7 +199,8 @@ if (!string.IsNullOrWhiteSpace(authority))
         o.Authority = authority;
         o.TokenValidationParameters = new TokenValidationParameters
         {
-            ValidateAudience = false,
+            ValidateAudience = builder.Configuration["Auth:Audience"] is not null,
+            ValidAudience = builder.Configuration["Auth:Audience"],
             ValidateIssuer = true,
             ValidIssuer = builder.Configuration["Auth:Issuer"] ?? authority,
             ValidateLifetime = true,
