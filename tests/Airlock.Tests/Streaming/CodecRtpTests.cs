@@ -2,6 +2,7 @@ using Airlock.Streaming.Aac;
 using Airlock.Streaming.Mp3;
 using Airlock.Streaming.Opus;
 using Airlock.Streaming.Rtp;
+using NAudio.Wave;
 
 namespace Airlock.Tests.Streaming;
 
@@ -90,5 +91,25 @@ public class CodecRtpTests
             OpusPayloadFormat.Instance, new OpusRtpDecoder(2, 20));
         Assert.Equal(48000, samples);
         Assert.InRange(peak, 0.2f, 0.6f);
+    }
+
+    [Fact]
+    public void Opus_ogg_encoder_reinit_drops_the_previous_streams_partial_frame()
+    {
+        using var encoder = new OpusOggEncoder(64, 1);
+        var stereo = new BufferedWaveProvider(new WaveFormat(48000, 16, 2)) { ReadFully = false };
+        encoder.Init(stereo);
+        // Less than one 3840-byte stereo frame: it is held back for the next call.
+        stereo.AddSamples(new byte[3000], 0, 3000);
+        int size = 0, consumed = 0;
+        encoder.EncodeBytes(3000, ref size, ref consumed);
+        Assert.Equal((0, 3000), (size, consumed));
+
+        var mono = new BufferedWaveProvider(new WaveFormat(48000, 16, 1)) { ReadFully = false };
+        encoder.Init(mono);
+        mono.AddSamples(new byte[1920], 0, 1920);
+        encoder.EncodeBytes(1920, ref size, ref consumed);
+        Assert.Equal(1920, consumed);
+        Assert.True(size > 0);
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Airlock.Streaming.Aac;
 using Airlock.Streaming.Hls;
 using NAudio.Wave;
@@ -55,6 +56,44 @@ public class HlsPackagerTests
         }
         finally
         {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public async Task Packager_returns_when_the_source_runs_dry_and_writes_durations_with_a_dot()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        var dir = Path.Combine(Path.GetTempPath(), "airlock-hls-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // German formats 1.02 as "1,02", which would cut the EXTINF duration short.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var source = new BufferedWaveProvider(new WaveFormat(48000, 16, 2)) { BufferDuration = TimeSpan.FromSeconds(5), ReadFully = false };
+            using var packager = new HLSPackager("test") { MediaSegmentDuration = TimeSpan.FromSeconds(1) };
+            packager.AddEncoding(CodecProfile.AAClc, 128000);
+            var output = new HLSFileOutput(dir) { Id = 1, Name = "file" };
+            output.Init();
+            packager.AddOutput(output);
+            packager.Init(source);
+            packager.Play();
+
+            var pcm = CodecRtpTests.Sine(48000, 2, 1.0);
+            var bytes = new byte[pcm.Length * 2];
+            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            source.AddSamples(bytes, 0, bytes.Length);
+            // Twice what the source holds: the one second present is packaged and the call returns.
+            await Task.Run(() => packager.EncodeBytes(bytes.Length * 2)).WaitAsync(TimeSpan.FromSeconds(10));
+
+            string playlist = Path.Combine(dir, packager.Encoders.Single().Name + ".m3u8");
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (DateTime.UtcNow < deadline && !(File.Exists(playlist) && File.ReadAllText(playlist).Contains(".aac")))
+                Thread.Sleep(20);
+            Assert.Matches(@"#EXTINF:\d+\.\d+,\r\n", File.ReadAllText(playlist));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }

@@ -76,6 +76,18 @@ public class RtpTransportTests
     }
 
     [Fact]
+    public void Jitter_buffer_restarts_when_the_sender_restarts_far_behind()
+    {
+        using var jb = new JitterBuffer(16);
+        Assert.Equal(JitterInsert.Inserted, jb.Insert(1000, 0, false, new byte[] { 1 }));
+        // A restarted sender counts again from far below the cursor: the buffer follows it
+        // rather than rejecting every packet as late.
+        Assert.Equal(JitterInsert.Reset, jb.Insert(100, 0, false, new byte[] { 2 }));
+        Assert.Equal((ushort)100, jb.NextSequence);
+        Assert.Equal(JitterInsert.Inserted, jb.Insert(101, 960, false, new byte[] { 3 }));
+    }
+
+    [Fact]
     public async Task Data_channel_events_cross_udp_once_each()
     {
         using var receiver = new RtpReceiver(new RtpListenConfig("127.0.0.1", 0));
