@@ -101,4 +101,19 @@ public class ScteTests
         var ret = Scte35Decoder.Decode(SpliceInsertSection(4242, false, 0, 0, 9));
         Assert.Equal(SpliceInsertType.SpliceEndImmediate, Scte35To104.RequestFor(ret, 0).InsertType);
     }
+
+    [Fact]
+    public void Splice_insert_without_a_specified_time_reads_the_fields_after_its_one_byte_splice_time()
+    {
+        // The timed section with its 5-byte splice_time cut down to the 1-byte time_specified=0 form.
+        var timed = SpliceInsertSection(42, true, 900_000, 2_700_000, 9);
+        byte[] s = [.. timed[..20], 0x7F, .. timed[25..]];
+        s[2] -= 4;                                                  // section_length
+        s[12] -= 4;                                                 // splice_command_length
+        BinaryPrimitives.WriteUInt32BigEndian(s.AsSpan(s.Length - 4), Scte35Encoder.Crc32Mpeg2(s.AsSpan(0, s.Length - 4)));
+
+        var section = Scte35Decoder.Decode(s);
+        Assert.True(section.IsValid && section.CrcOk);
+        Assert.Equal(new Scte35SpliceInsert(42, true, 0, 2_700_000, true, 9, 1, 2), section.SpliceInsert);
+    }
 }

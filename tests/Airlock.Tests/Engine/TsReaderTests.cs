@@ -79,4 +79,20 @@ public class TsReaderTests
         stray[1] &= 0xBF;
         Assert.Null(reader.Push(stray));
     }
+
+    [Fact]
+    public void A_section_completed_by_the_pointer_bytes_of_the_next_start_is_emitted()
+    {
+        // A 202-byte section spans two packets; the next section's start packet carries its last
+        // 19 bytes ahead of the pointer_field's target.
+        var big = Psi(0xC0, 1, new byte[190]);
+        var scte = ScteTests.SpliceInsertSection(7, true, 900_000, 2_700_000, 1);
+        var next = Packet(0x01F0, [.. big[183..], .. scte]);
+        next[4] = (byte)(big.Length - 183);                                      // pointer_field
+
+        var sections = new List<TsSection>();
+        TsReader.Feed(new TsReader(), [.. Packet(0x01F0, big[..183]), .. next], sections.Add);
+
+        Assert.Equal(big, Assert.Single(sections).Bytes);
+    }
 }
