@@ -74,6 +74,23 @@ public sealed class AlarmTests
     }
 
     [Fact]
+    public void Chip_counts_the_visible_alarm_and_not_the_dismissed_one()
+    {
+        var overlay = new AlarmOverlayService();
+        var since = DateTime.UtcNow;
+        var alarm = new ActiveAlarm(Channel, "Talk", "ALARM_AUDIO_DOWN", "Audio down", "audio", "critical", since);
+
+        var (rows, chip) = overlay.Apply([alarm]);
+        Assert.Single(rows);
+        Assert.Equal(1, chip);
+
+        Assert.True(overlay.Dismiss(alarm, since));
+        (rows, chip) = overlay.Apply([alarm]);
+        Assert.Empty(rows);
+        Assert.Equal(0, chip);
+    }
+
+    [Fact]
     public async Task Smtp_test_reports_a_refused_connection()
     {
         var http = await Shared.Value.AdminAsync();

@@ -4,6 +4,8 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Airlock.Control;
+using Airlock.Engine;
 
 namespace Airlock.Tests.Control;
 
@@ -21,11 +23,11 @@ public sealed class DataRouteTests
     private static async Task<string> AddAsync(HttpClient http, string url, object body) =>
         (await TestApp.JsonOf(await http.PostAsJsonAsync(url, body))).GetProperty("id").GetString()!;
 
-    /// <summary>A route with no channel and a UDP send to a socket of the test's own.</summary>
-    private static Task<string> AddRouteAsync(HttpClient http, string receiverId, int offsetMs, int udpPort) =>
+    /// <summary>A route (with no channel unless one is given) and a UDP send to a socket of the test's own.</summary>
+    private static Task<string> AddRouteAsync(HttpClient http, string receiverId, int offsetMs, int udpPort, int? channelId = null) =>
         AddAsync(http, "/api/data-routes", new
         {
-            receiverId, channelId = (int?)null, postOffsetMs = offsetMs, enabled = true,
+            receiverId, channelId, postOffsetMs = offsetMs, enabled = true,
             sends = new[] { new { kind = "udpOut", host = "127.0.0.1", port = udpPort, appendNewline = true, enabled = true } },
         });
 
@@ -79,6 +81,61 @@ public sealed class DataRouteTests
         var (text, elapsed) = await ReceiveAsync(sink, sw);
         Assert.Equal("text line\n", text);
         Assert.InRange(elapsed, 580, 3000);
+    }
+
+    [Fact]
+    public async Task AudioDump_CancelsTheMessageHeldAtDepthPlusPostCensorOffset()
+    {
+        const int ch = 716;
+        var http = await _app.AdminAsync();
+        _app.Get<Db>().Channels.Upsert(new ChannelDoc { Id = ch, Name = "data", Kind = ChannelKind.Audio,
+            Audio = new AudioDelaySettings { DelaySizeMs = 2000, BuildRatePct = 50, PostCensorOffsetMs = 3000 } });
+        await _app.Get<AudioDelayService>().SetEnabledAsync(ch, true);
+        try
+        {
+            using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var port = TestApp.FreePort(SocketType.Dgram);
+            var rx = await AddAsync(http, "/api/receivers", new
+            {
+                name = "cue in", kind = "udpServer", port, bindAddress = "127.0.0.1", framing = "raw",
+                enabled = true, keepAliveIntervalSec = 30, host = "",
+            });
+            var route = await AddRouteAsync(http, rx, 0, ((IPEndPoint)sink.Client.LocalEndPoint!).Port, ch);
+            async Task<JsonElement> Route() => (await TestApp.JsonOf(await http.GetAsync("/api/data-routes"))).EnumerateArray()
+                .Single(r => r.GetProperty("id").GetString() == route);
+            async Task<int> Status(string field) => (await TestApp.AudioStatus(http, ch)).GetProperty(field).GetInt32();
+            await TestApp.Until(async () => (await TestApp.AudioStatus(http, ch)).GetProperty("heartbeatAgeSeconds") is { ValueKind: JsonValueKind.Number } age
+                                            && age.GetDouble() < 1, "the audio core to beat");
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{ch}/audio/build", null)).StatusCode);
+            await TestApp.Until(async () => await Status("state") == (int)AudioDelayState.Building, "the build to start");
+
+            // A message early in the build is held for the depth plus the 3 s post-censor offset;
+            // the dump's span ends at that point too, so the message is cancelled, not released.
+            using var src = new UdpClient();
+            await src.SendAsync(Encoding.UTF8.GetBytes("cue"), new IPEndPoint(IPAddress.Loopback, port));
+            await TestApp.Until(async () => (await Route()).GetProperty("queuedCount").GetInt32() == 1, "the message to be held");
+            await TestApp.Until(async () => await Status("depthMs") > 400, "the delay to build");
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync($"/api/channels/{ch}/audio/dump", null)).StatusCode);
+            await TestApp.Until(async () => (await Route()).GetProperty("queuedCount").GetInt32() == 0, "the message to leave the queue");
+            var done = await Route();
+            Assert.Equal((1L, 0L), (done.GetProperty("cancelledCount").GetInt64(), done.GetProperty("releasedCount").GetInt64()));
+        }
+        finally { await _app.Get<AudioDelayService>().SetEnabledAsync(ch, false); }
+    }
+
+    [Fact]
+    public async Task DataInputFramingChange_RebindsTheSamePort()
+    {
+        await using var endpoints = new DataChannelEndpoints("test", _app.Get<Serilog.ILogger>());
+        var port = TestApp.FreePort(SocketType.Dgram);
+        DataChannelInputDoc Input(string framing) =>
+            new() { Id = "in", Kind = "udpServer", Port = port, BindAddress = "127.0.0.1", Framing = framing };
+
+        endpoints.ReconcileInputs([Input("raw")]);
+        Assert.Equal("Listening", endpoints.InputStatuses([Input("raw")]).Single().State);
+        // A reload that changes only the framing restarts the input on the same port.
+        endpoints.ReconcileInputs([Input("lines")]);
+        Assert.Equal("Listening", endpoints.InputStatuses([Input("lines")]).Single().State);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Airlock.Control;
+using Airlock.Engine;
 using LwrpDeviceStandIn;
 
 namespace Airlock.Tests.Control;
@@ -91,6 +93,38 @@ public sealed class LwrpGpioTests : IAsyncLifetime
 
         Assert.Equal(System.Net.HttpStatusCode.Accepted, (await _http.PostAsync($"/api/channels/{ch}/audio/exit", null)).StatusCode);
         await ControlRig.Until(() => Task.FromResult(_device.Pins("gpi", 3) == "hhhhh"), "the tally back at rest");
+    }
+
+    [Fact]
+    public async Task HeldCensorMapping_OnAVideoChannel_RaisesTheVideoCensor()
+    {
+        var cam = (await ControlRig.JsonOf(await _http.PostAsJsonAsync("/api/channels", new { name = "cam" }))).GetProperty("channels").GetInt32();
+        await ControlRig.JsonOf(await _http.PostAsJsonAsync("/api/lwrp/mappings/gpi",
+            new { deviceId = _id, port = 4, pinIndex = 0, channelId = cam, command = "censor", activeOn = "held" }));
+
+        _device.SetGpi(4, 0, high: false);   // switch held down: censor on
+        await ControlRig.Until(async () => (await ControlRig.AuditAsync(_http, cam, "CENSORON"))
+            .Any(e => e.GetProperty("principal").GetString() == $"{_id}/4.1"), "the video censor");
+    }
+
+    [Fact]
+    public void StaticRelaySwitchedOnThenOff_FiredInOneSweep_LeavesTheLampOff()
+    {
+        // A video channel 2 s into its delay (no audio delay), on a clock of the test's own.
+        const int ch = 90;
+        long now = 0;
+        var converged = 0;
+        var noAudio = new AudioDelayStatus(false, false, null, 0, false, AudioDelayState.Idle, 0, null, null, null);
+        var relay = new GpioDelayRelay(_rig.Get<Db>(), _rig.Get<AuditService>(), _ => ChannelState.Delayed, _ => 2000,
+            _ => noAudio, _ => 0, _ => { }, () => converged++, _ => { }, _rig.Get<Serilog.ILogger>(), () => now);
+
+        relay.OnRelayInput(ch, "static 3", true);
+        relay.OnRelayInput(ch, "static 3", false);
+        now = 2500;
+        relay.SweepOnce();
+
+        Assert.Equal(2, converged);
+        Assert.False(relay.StaticActive(ch, 3));
     }
 
     public async Task DisposeAsync()

@@ -93,4 +93,15 @@ public sealed class ScriptTests : IDisposable
             new { name = "versions", language = "Lua", source = "function main() end", trigger = new { kind = "scriptCompleted", scriptId = id } })).StatusCode);
         Assert.Equal(3, (await Json(await http.GetAsync($"/api/scripts/{id}"))).GetProperty("version").GetInt32());
     }
+
+    [Fact]
+    public void ScheduleWithDayOfMonthAndDayOfWeek_FiresOnEither()
+    {
+        // Standard cron: with both day fields restricted, a day matching either one fires.
+        var cron = CronSchedule.TryParse("0 9 1 * 1")!;
+        Assert.True(cron.Matches(new DateTime(2025, 6, 2, 9, 0, 0)));    // Monday the 2nd
+        Assert.True(cron.Matches(new DateTime(2025, 7, 1, 9, 0, 0)));    // Tuesday the 1st
+        Assert.False(cron.Matches(new DateTime(2025, 6, 3, 9, 0, 0)));   // Tuesday the 3rd
+        Assert.False(cron.Matches(new DateTime(2025, 6, 2, 10, 0, 0)));  // Monday, wrong hour
+    }
 }

@@ -53,6 +53,28 @@ public sealed class SnmpAgentTests
     }
 
     [Fact]
+    public async Task Getbulk_interleaves_the_repeating_varbinds_per_round()
+    {
+        var app = Shared.Value;
+        var http = await app.AdminAsync();
+        foreach (var id in new[] { 717, 718 })
+            app.Get<Db>().Channels.Upsert(new ChannelDoc { Id = id, Name = $"Bulk {id}" });
+        int port = FreePort(SocketType.Dgram);
+        await JsonOf(await http.PutAsJsonAsync("/api/settings", new
+        {
+            snmp = new { enabled = true, port, bindAddress = "127.0.0.1", readCommunity = "airlock" },
+        }));
+
+        // Two rounds over the name column (.1) and the lock-state column (.12): name, lock, name, lock.
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        (int Exit, string Output) got;
+        while ((got = await Snmp("snmpbulkget", port, "airlock", "-Cn0", "-Cr2", $"{Root}.10.1.1", $"{Root}.10.1.12")).Exit != 0 && DateTime.UtcNow < deadline) { }
+        Assert.Equal(0, got.Exit);
+        Assert.Equal(new[] { "name", "0", "name", "0" },
+            got.Output.Split('\n', StringSplitOptions.TrimEntries).Select(v => v.StartsWith('"') ? "name" : v));
+    }
+
+    [Fact]
     public async Task Set_take_then_silence_builds_then_dumps_an_audio_channel()
     {
         const int ch = 715;
