@@ -49,6 +49,7 @@ namespace Airlock.Streaming.Aac {
 			// 4096*16000/192000, about 4437 bytes.
 			_frameOutputBuffer = BufferHelpers.Ensure (_frameOutputBuffer, (int)(FrameSize + (double)(FrameSize * (BitRate / 8)) / SourceStream.WaveFormat.AverageBytesPerSecond));
 			_frameInputBuffer = BufferHelpers.Ensure (_frameInputBuffer, FrameSize);
+			spareAudio.Reset ();
 		}
 		public void Pause() {
 			Stop ();
@@ -123,7 +124,7 @@ namespace Airlock.Streaming.Aac {
 			}
 			
 			int spareBytesRead = spareAudio.Read (_frameInputBuffer, primeSegmentPadding, spareAudio.Count);
-			int fileBytesRead = SourceStream.Read (_frameInputBuffer, spareBytesRead + primeSegmentPadding, _frameInputBuffer.Length-primeSegmentPadding-spareBytesRead);
+			int fileBytesRead = SourceStream.Read (_frameInputBuffer, spareBytesRead + primeSegmentPadding, FrameSize-primeSegmentPadding-spareBytesRead);
 			// Too little audio for a frame: everything read is parked in spareAudio and no output
 			// is produced.
 			if (fileBytesRead + spareBytesRead < FrameSize) {
