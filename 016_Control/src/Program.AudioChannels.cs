@@ -9,7 +9,7 @@ partial class Program
         Results.Ok(db.Channels.Find(c => c.Kind == ChannelKind.Audio).OrderBy(c => c.Id)
             .Select(c => new { channelId = c.Id, name = c.Name, enabled = c.Enabled, config = c.Audio, status = audioDelay.Status(c.Id) }));
 
-    private sealed partial class fn
+    private sealed partial class ServerHandlers
     {
         /// <summary>
         /// An audio fill upload (multipart, one file): stored as fillsaudio/&lt;id&gt;/&lt;file&gt;, which

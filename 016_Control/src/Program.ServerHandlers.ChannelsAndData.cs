@@ -28,7 +28,7 @@ using Novell.Directory.Ldap;
 
 internal partial class Program
 {
-    private sealed partial class fn
+    private sealed partial class ServerHandlers
     {
         /// <summary>
         /// Returns null when the request is valid, or the first failing rule as a 400. Checks run

@@ -3,8 +3,8 @@ using Airlock.Control.Redundancy;
 
 partial class Program
 {
-    // The values fn's route handlers capture, set by Program.cs when it creates the instance.
-    private sealed partial class fn
+    // The values the ServerHandlers route handlers capture, set by Program.cs when it creates the instance.
+    private sealed partial class ServerHandlers
     {
         public Db db = null!;
         public AuditService audit = null!;

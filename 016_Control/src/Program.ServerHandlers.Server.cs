@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Http;
 
 partial class Program
 {
-    private sealed partial class fn
+    private sealed partial class ServerHandlers
     {
         internal IResult TriggerChannel(int n, TriggerApiRequest req, ClaimsPrincipal user)
         {

@@ -328,7 +328,7 @@ var receivers = app.Services.GetRequiredService<DataReceiverManager>();
 var routes = app.Services.GetRequiredService<DataRouteManager>();
 
 // Route handler instances: each holds the services its handlers use (see Program.<Class>.Fields.cs).
-var fnh = new fn
+var serverHandlers = new ServerHandlers
 {
     db = db, audit = audit, bus = bus, receivers = receivers, routes = routes, channels = channels,
     commandGate = commandGate, license = license, redundancy = redundancy, app = app,
@@ -340,7 +340,7 @@ var handlers = new Handlers
 {
     db = db, audit = audit, bus = bus, app = app, license = license, alarmOverlay = alarmOverlay,
     channels = channels, lwrp = lwrp, lwrpStore = lwrpStore, gpoDriver = gpoDriver, snake = snake,
-    locks = locks, RecalcVideoLicenceFlags = fnh.ApplyVfaForChannel,
+    locks = locks, RecalcVideoLicenceFlags = serverHandlers.ApplyVfaForChannel,
 };
 
 if (db.BootstrapAdminCreated)
@@ -630,45 +630,45 @@ app.MapPut("/api/lwrp/devices/{id}", handlers.UpdateLwrpDevice).RequireAuthoriza
 app.MapDelete("/api/lwrp/devices/{id}", handlers.DeleteLwrpDevice).RequireAuthorization("admin");
 
 // C24/C26 user-defined data receivers, edges and host routes.
-app.MapGet("/api/receivers", fnh.ListDataReceivers).RequireAuthorization("viewer");
+app.MapGet("/api/receivers", serverHandlers.ListDataReceivers).RequireAuthorization("viewer");
 // Claim-completion access control: list this hardware controller's own claimable
 // physical interfaces only (the producer-side half of the guardrail; see
 // ListNetworkInterfaces).
 app.MapGet("/api/system/network-interfaces", ListNetworkInterfaces).RequireAuthorization("viewer");
-app.MapPost("/api/receivers", fnh.AddDataReceiver).RequireAuthorization("admin");
-app.MapPut("/api/receivers/{id}", fnh.UpdateDataReceiver).RequireAuthorization("admin");
-app.MapDelete("/api/receivers/{id}", fnh.DeleteDataReceiver).RequireAuthorization("admin");
-app.MapGet("/api/data-routes", fnh.ListDataRoutes).RequireAuthorization("viewer");
-app.MapPost("/api/data-routes", fnh.AddDataRoute).RequireAuthorization("admin");
-app.MapPut("/api/data-routes/{id}", fnh.UpdateDataRoute).RequireAuthorization("admin");
-app.MapDelete("/api/data-routes/{id}", fnh.DeleteDataRoute).RequireAuthorization("admin");
+app.MapPost("/api/receivers", serverHandlers.AddDataReceiver).RequireAuthorization("admin");
+app.MapPut("/api/receivers/{id}", serverHandlers.UpdateDataReceiver).RequireAuthorization("admin");
+app.MapDelete("/api/receivers/{id}", serverHandlers.DeleteDataReceiver).RequireAuthorization("admin");
+app.MapGet("/api/data-routes", serverHandlers.ListDataRoutes).RequireAuthorization("viewer");
+app.MapPost("/api/data-routes", serverHandlers.AddDataRoute).RequireAuthorization("admin");
+app.MapPut("/api/data-routes/{id}", serverHandlers.UpdateDataRoute).RequireAuthorization("admin");
+app.MapDelete("/api/data-routes/{id}", serverHandlers.DeleteDataRoute).RequireAuthorization("admin");
 
 // #24 per-channel alert notification groups (empty list = all enabled).
-app.MapPost("/api/channels/{n:int}/alert-groups", fnh.SetChannelAlertGroups).RequireAuthorization("admin");
-app.MapPost("/api/channels/{n:int}/alarm-alert-groups", fnh.SetChannelAlarmAlertGroups).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/alert-groups", serverHandlers.SetChannelAlertGroups).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/alarm-alert-groups", serverHandlers.SetChannelAlarmAlertGroups).RequireAuthorization("admin");
 
 // #178 frame clips (on-demand seamless VCAP captures).
-app.MapGet("/api/clips", fnh.ListClips).RequireAuthorization("viewer");
-app.MapGet("/api/clips/{id}", fnh.GetClip).RequireAuthorization("viewer");
-app.MapGet("/api/clips/{id}/video", fnh.GetClipMedia).RequireAuthorization("viewer");
-app.MapGet("/api/clips/{id}/audio", fnh.GetClipAudio).RequireAuthorization("viewer");
-app.MapDelete("/api/clips/{id}", fnh.DeleteClip).RequireAuthorization("admin");
+app.MapGet("/api/clips", serverHandlers.ListClips).RequireAuthorization("viewer");
+app.MapGet("/api/clips/{id}", serverHandlers.GetClip).RequireAuthorization("viewer");
+app.MapGet("/api/clips/{id}/video", serverHandlers.GetClipMedia).RequireAuthorization("viewer");
+app.MapGet("/api/clips/{id}/audio", serverHandlers.GetClipAudio).RequireAuthorization("viewer");
+app.MapDelete("/api/clips/{id}", serverHandlers.DeleteClip).RequireAuthorization("admin");
 
 app.MapGet("/api/ndi/sources", ListNdiSources).RequireAuthorization("viewer");
 
 app.MapGet("/api/test-pattern", GetTestPattern).RequireAuthorization("viewer");
 app.MapPost("/api/test-pattern", SetTestPattern).RequireAuthorization("operator");
-app.MapPost("/api/channels/{n:int}/fill", fnh.SetFill).RequireAuthorization("admin");
-app.MapPost("/api/channels/{n:int}/freeze", fnh.SetFreeze).RequireAuthorization("admin");
-app.MapPost("/api/channels/{n:int}/fill-ndi", fnh.SetNdiFill).RequireAuthorization("admin");
-app.MapPost("/api/channels/{n:int}/build", fnh.StartChannel).RequireAuthorization("operator");
-app.MapPost("/api/channels/{n:int}/rollout", fnh.StopChannel).RequireAuthorization("operator");
-app.MapPost("/api/channels/{n:int}/dump", fnh.DumpChannel).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/fill", serverHandlers.SetFill).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/freeze", serverHandlers.SetFreeze).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/fill-ndi", serverHandlers.SetNdiFill).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/build", serverHandlers.StartChannel).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/rollout", serverHandlers.StopChannel).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/dump", serverHandlers.DumpChannel).RequireAuthorization("operator");
 
 // Video encoders.
-app.MapGet("/api/video-encoders", fnh.ListVideoEncoders).RequireAuthorization("viewer");
-app.MapPost("/api/video-encoders", fnh.CreateVideoEncoder).RequireAuthorization("admin");
-app.MapGet("/api/video-encoders/{id:int}", fnh.GetVideoEncoder).RequireAuthorization("viewer");
+app.MapGet("/api/video-encoders", serverHandlers.ListVideoEncoders).RequireAuthorization("viewer");
+app.MapPost("/api/video-encoders", serverHandlers.CreateVideoEncoder).RequireAuthorization("admin");
+app.MapGet("/api/video-encoders/{id:int}", serverHandlers.GetVideoEncoder).RequireAuthorization("viewer");
 app.MapGet("/api/video-encoders/{id:int}/config", handlers.GetVideoEncoderConfig).RequireAuthorization("admin");
 app.MapGet("/api/video-encoders/{id:int}/data-inputs", handlers.GetVideoEncoderDataInputs).RequireAuthorization("viewer");
 app.MapPut("/api/video-encoders/{id:int}/config", handlers.UpdateVideoEncoderConfig).RequireAuthorization("admin");
@@ -721,15 +721,15 @@ app.MapPost("/api/video-decoders/{id:int}/license", handlers.LicenseVideoDecoder
 app.MapGet("/api/video-decoders/{id:int}/status", handlers.GetVideoDecoderStatus).RequireAuthorization("viewer");
 app.MapGet("/api/video-decoders/{id:int}/preview", GetVideoDecoderPreview).RequireAuthorization("viewer");
 
-app.MapGet("/api/fills", fnh.ListFills).RequireAuthorization("viewer");
-app.MapPost("/api/fills", fnh.UploadFill).RequireAuthorization("admin");
-app.MapGet("/api/fills/{id}/preview", fnh.GetFillPreview).RequireAuthorization("viewer");
-app.MapDelete("/api/fills/{id}", fnh.DeleteFill).RequireAuthorization("admin");
+app.MapGet("/api/fills", serverHandlers.ListFills).RequireAuthorization("viewer");
+app.MapPost("/api/fills", serverHandlers.UploadFill).RequireAuthorization("admin");
+app.MapGet("/api/fills/{id}/preview", serverHandlers.GetFillPreview).RequireAuthorization("viewer");
+app.MapDelete("/api/fills/{id}", serverHandlers.DeleteFill).RequireAuthorization("admin");
 
 // Audio media tokens resolve to captioned APAC under /data/fillsaudio.
-app.MapGet("/api/audio-fills", fnh.ListAudioFills).RequireAuthorization("viewer");
-app.MapPost("/api/audio-fills", fnh.UploadAudioFill).RequireAuthorization("admin");
-app.MapDelete("/api/audio-fills/{id}", fnh.DeleteAudioFill).RequireAuthorization("admin");
+app.MapGet("/api/audio-fills", serverHandlers.ListAudioFills).RequireAuthorization("viewer");
+app.MapPost("/api/audio-fills", serverHandlers.UploadAudioFill).RequireAuthorization("admin");
+app.MapDelete("/api/audio-fills/{id}", serverHandlers.DeleteAudioFill).RequireAuthorization("admin");
 
 // Fill, audio-fill and censor schedules.
 app.MapGet("/api/channels/{n:int}/audio-schedule", handlers.ListAudioSchedules).RequireAuthorization("viewer");
@@ -745,46 +745,46 @@ app.MapDelete("/api/channels/{n:int}/censor-schedule/{id}", handlers.DeleteCenso
 // ADR-010 M5: resolved machine hardware identity, for the server-detail page
 // (channel refs name a physical card, not a raw index). Probe results are
 // cached; safe to call repeatedly.
-app.MapGet("/api/server/status", fnh.GetServerStatus).RequireAuthorization("viewer");
+app.MapGet("/api/server/status", serverHandlers.GetServerStatus).RequireAuthorization("viewer");
 
 // Commercial licence: read status, unlock online or offline.
-app.MapGet("/api/license", fnh.GetLicense).RequireAuthorization("viewer");
-app.MapPost("/api/license/activate", fnh.ActivateLicense).RequireAuthorization("admin");
-app.MapPost("/api/license/trial", fnh.StartTrial).RequireAuthorization("admin");
-app.MapPost("/api/license/deactivate", fnh.DeactivateLicense).RequireAuthorization("admin");
+app.MapGet("/api/license", serverHandlers.GetLicense).RequireAuthorization("viewer");
+app.MapPost("/api/license/activate", serverHandlers.ActivateLicense).RequireAuthorization("admin");
+app.MapPost("/api/license/trial", serverHandlers.StartTrial).RequireAuthorization("admin");
+app.MapPost("/api/license/deactivate", serverHandlers.DeactivateLicense).RequireAuthorization("admin");
 
 // Backup: consistent SQLite snapshot of the whole config (VACUUM INTO), downloaded whole.
-app.MapGet("/api/server/backup", fnh.DownloadBackup).RequireAuthorization("admin");
+app.MapGet("/api/server/backup", serverHandlers.DownloadBackup).RequireAuthorization("admin");
 
 // Restart the whole Airlock process (container-safe: exits via graceful shutdown;
 // the orchestrator restarts it). Never reboots the host OS.
-app.MapPost("/api/server/restart", fnh.RestartServer).RequireAuthorization("admin");
+app.MapPost("/api/server/restart", serverHandlers.RestartServer).RequireAuthorization("admin");
 
 // First-run setup wizard (C10). Re-openable while setupComplete=false (C19b).
-app.MapPost("/api/setup/complete", fnh.CompleteSetup).RequireAuthorization("admin");
+app.MapPost("/api/setup/complete", serverHandlers.CompleteSetup).RequireAuthorization("admin");
 
-app.MapPost("/api/setup/rearm", fnh.RearmSetup).RequireAuthorization("admin");
+app.MapPost("/api/setup/rearm", serverHandlers.RearmSetup).RequireAuthorization("admin");
 
 // #129 system factory reset: back to a pristine install, real restart.
-app.MapPost("/api/server/factory-reset", fnh.FactoryReset).RequireAuthorization("admin");
+app.MapPost("/api/server/factory-reset", serverHandlers.FactoryReset).RequireAuthorization("admin");
 
 // Redundancy (#20 phase 3): role/peer/key config + takeover/rejoin actions.
-app.MapGet("/api/redundancy", fnh.GetRedundancy).RequireAuthorization("viewer");
-app.MapPut("/api/redundancy", fnh.UpdateRedundancy).RequireAuthorization("admin");
-app.MapPost("/api/redundancy/regenerate-key", fnh.RegenerateKey).RequireAuthorization("admin");
-app.MapPost("/api/redundancy/takeover", fnh.Takeover).RequireAuthorization("operator");
-app.MapPost("/api/redundancy/rejoin", fnh.Rejoin).RequireAuthorization("operator");
-app.MapGet("/api/redundancy/children", fnh.ListChildren).RequireAuthorization("viewer");
+app.MapGet("/api/redundancy", serverHandlers.GetRedundancy).RequireAuthorization("viewer");
+app.MapPut("/api/redundancy", serverHandlers.UpdateRedundancy).RequireAuthorization("admin");
+app.MapPost("/api/redundancy/regenerate-key", serverHandlers.RegenerateKey).RequireAuthorization("admin");
+app.MapPost("/api/redundancy/takeover", serverHandlers.Takeover).RequireAuthorization("operator");
+app.MapPost("/api/redundancy/rejoin", serverHandlers.Rejoin).RequireAuthorization("operator");
+app.MapGet("/api/redundancy/children", serverHandlers.ListChildren).RequireAuthorization("viewer");
 
 // C3 media-container media sync (#78): serve the standby its media relationships
 // verbatim + derived effect-tick token, over the same authenticated wss as ConfigSync.
 // Bearer is the SHARED HMAC secret; same gate as the /ws/sync WebSocket.
-app.MapGet("/api/sync/media/{kind}/{id}/{file}", fnh.ServeSyncMedia).AllowAnonymous();
+app.MapGet("/api/sync/media/{kind}/{id}/{file}", serverHandlers.ServeSyncMedia).AllowAnonymous();
 
 // #168 Stream Triggering (templates): CRUD + C13 a/b execution.
-app.MapGet("/api/trigger-templates", fnh.ListTemplates).RequireAuthorization("viewer");
-app.MapPost("/api/trigger-templates", fnh.UpsertTemplate).RequireAuthorization("admin");
-app.MapDelete("/api/trigger-templates/{id}", fnh.DeleteTemplate).RequireAuthorization("admin");
+app.MapGet("/api/trigger-templates", serverHandlers.ListTemplates).RequireAuthorization("viewer");
+app.MapPost("/api/trigger-templates", serverHandlers.UpsertTemplate).RequireAuthorization("admin");
+app.MapDelete("/api/trigger-templates/{id}", serverHandlers.DeleteTemplate).RequireAuthorization("admin");
 
 // #99: machine API clients (manifest  card 2). Secret generated once.
 app.MapGet("/api/api-clients", (ApiClientService svc) => Results.Ok(svc.GetAll())).RequireAuthorization("admin");
@@ -821,11 +821,11 @@ app.MapDelete("/api/audit", (ClaimsPrincipal me, AuditService svc) =>
 // C20c SNMP management enrichment: the read-only management information base.
 app.MapGet("/api/snmp/mib", () => Results.Ok(AirlockMib.Definitions)).RequireAuthorization("viewer");
 
-app.MapPost("/api/channels/{n:int}/dev/source", fnh.SetSourcePresent).RequireAuthorization("admin");
+app.MapPost("/api/channels/{n:int}/dev/source", serverHandlers.SetSourcePresent).RequireAuthorization("admin");
 
 // Stats: reset accumulators (#108). Video reset also clears event logs.
-app.MapPost("/api/channels/{n:int}/stats/reset", fnh.ResetStats).RequireAuthorization("operator");
-app.MapPost("/api/server/failback", fnh.RequestFailback).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/stats/reset", serverHandlers.ResetStats).RequireAuthorization("operator");
+app.MapPost("/api/server/failback", serverHandlers.RequestFailback).RequireAuthorization("operator");
 app.MapPost("/api/video-encoders/{id:int}/stats/reset", handlers.ResetVideoEncoderStats).RequireAuthorization("operator");
 app.MapPost("/api/audio-encoders/{id:int}/stats/reset", handlers.ResetAudioEncoderStats).RequireAuthorization("operator");
 app.MapPost("/api/audio-decoders/{id:int}/stats/reset", handlers.ResetAudioDecoderStats).RequireAuthorization("operator");
@@ -897,7 +897,7 @@ app.MapDelete("/api/audio-io/{id}", handlers.DeleteAudioIo).RequireAuthorization
 app.MapPut("/api/channels/{n:int}/audio-config", handlers.UpdateChannelAudioConfig).RequireAuthorization("operator");
 app.MapPost("/api/channels/{n:int}/audio/enabled", handlers.SetChannelAudioEnabled).RequireAuthorization("operator");
 app.MapPost("/api/channels/{n:int}/audio/{action}", handlers.RunChannelAudioAction).RequireAuthorization("operator");
-app.MapPost("/api/channels/{n:int}/trigger", fnh.TriggerChannel).RequireAuthorization("operator");
+app.MapPost("/api/channels/{n:int}/trigger", serverHandlers.TriggerChannel).RequireAuthorization("operator");
 
 app.MapGet("/api/alarms/history", (int? channel, int? code, int? limit, AuditService audit) =>
     Results.Ok(audit.GetAlarmHistory(channel, code, limit, app.Lifetime.ApplicationStopped))
@@ -948,7 +948,7 @@ app.MapPost("/api/scripts/{id:int}/activate/{version:int}", (int id, int version
 app.MapPost("/api/scripts/{id:int}/enabled", (int id, EnabledRequest req, ScriptService s, ClaimsPrincipal me) =>
     s.SetEnabled(id, req.Enabled, ActorName(me)) ? Results.Ok() : Results.NotFound())
     .RequireAuthorization("admin");
-app.MapPost("/api/scripts/{id:int}/run", fnh.RunScript).RequireAuthorization("admin");
+app.MapPost("/api/scripts/{id:int}/run", serverHandlers.RunScript).RequireAuthorization("admin");
 app.MapPost("/api/scripts/validate", (Airlock.Control.ScriptDoc doc, ScriptService s) =>
     Results.Ok(s.Validate(doc.Language, doc.Source))).RequireAuthorization("admin");
 app.MapDelete("/api/scripts/{id:int}", (int id, ScriptService s, ClaimsPrincipal me) =>
@@ -957,9 +957,9 @@ app.MapDelete("/api/scripts/{id:int}", (int id, ScriptService s, ClaimsPrincipal
 // ---- #223: runtime script variables (roadmap #158 first slice) ----
 // UI-minimal this slice: the list endpoint + the editor's picker; set/delete
 // stay API-only per scripting.md until an operator asks for the editor UI.
-app.MapGet("/api/script-vars", fnh.ListScriptVars).RequireAuthorization("admin");
-app.MapPut("/api/script-vars/{name}", fnh.SetScriptVar).RequireAuthorization("admin");
-app.MapDelete("/api/script-vars/{name}", fnh.DeleteScriptVar).RequireAuthorization("admin");
+app.MapGet("/api/script-vars", serverHandlers.ListScriptVars).RequireAuthorization("admin");
+app.MapPut("/api/script-vars/{name}", serverHandlers.SetScriptVar).RequireAuthorization("admin");
+app.MapDelete("/api/script-vars/{name}", serverHandlers.DeleteScriptVar).RequireAuthorization("admin");
 
 // ---- Web preview SPA + hubs ----
 app.MapGet("/panel", () => Results.Content(PanelHtml.Content, "text/html"));
