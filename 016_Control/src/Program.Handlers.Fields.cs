@@ -18,6 +18,6 @@ partial class Program
         public LwrpGpoDriver gpoDriver = null!;
         public LwrpSnakeEngine snake = null!;
         public ChannelLockService locks = null!;
-        public Action<int> RecalcVideoLicenceFlags = null!;
+        public Action<int> ReevaluateDoubleProcessing = null!;
     }
 }

@@ -79,18 +79,18 @@ internal partial class Program
                 doc.DataInputs = dataInputs;
             }
 
-            // Captured before the config is replaced so the old source channel can be recounted
+            // Captured before the config is replaced so the old source channel can be re-evaluated
             // once the encoder stops pointing at it; 0 means "no channel source" and skips the
-            // second recount.
+            // second re-evaluation.
             var prevSourceChannel = prev.SourceKind == "channel" ? prev.SourceChannel : 0;
             // Saved before the live reconfigure, so a running pipeline that rejects the change
             // still leaves the new config stored.
             doc.Config = cfg;                                          // persisted either way
             db.VideoEncoders.Update(doc);
-            // Licence flags depend on which encoders feed a channel, so the new source is
-            // recounted, and on line 82 the old one too when the source moved.
-            RecalcVideoLicenceFlags(cfg.SourceChannel);
-            if (prevSourceChannel > 0 && prevSourceChannel != cfg.SourceChannel) RecalcVideoLicenceFlags(prevSourceChannel);
+            // Double processing is re-evaluated for the new source channel, and for the old one
+            // too when the source moved.
+            ReevaluateDoubleProcessing(cfg.SourceChannel);
+            if (prevSourceChannel > 0 && prevSourceChannel != cfg.SourceChannel) ReevaluateDoubleProcessing(prevSourceChannel);
             audit.Write(0, "ENCODE_CONFIG", "rest", ActorName(user),
                 $"{{\"encoder\":{id},\"element\":\"{cfg.EncoderFactoryName()}\",\"out\":\"{(cfg.Transport == "udp" ? $"udp:{cfg.UdpHost}:{cfg.UdpPort}" : $"srt:{cfg.SrtMode}:{cfg.SrtPort}")}\"}}");
             bus.Publish("videoEncoders");
@@ -109,10 +109,10 @@ internal partial class Program
             // running encoder whose record is gone.
             if (doc.Enabled) await encode.DisableAsync(id);            // stop the pipeline first
             // Read before the delete; after it the config is no longer available to find which
-            // channel needs its licence flags recounted.
+            // channel needs its double processing re-evaluated.
             var sourceCh = doc.Config?.SourceKind == "channel" ? doc.Config.SourceChannel : 0;
             db.VideoEncoders.Delete(id);
-            if (sourceCh > 0) RecalcVideoLicenceFlags(sourceCh);
+            if (sourceCh > 0) ReevaluateDoubleProcessing(sourceCh);
             audit.Write(0, "ENCODE_DELETED", "rest", ActorName(user), $"{{\"encoder\":{id},\"name\":\"{doc.Name}\"}}");
             bus.Publish("videoEncoders");
             // The data-channel service is not injected into this handler, so it is resolved from
@@ -133,9 +133,9 @@ internal partial class Program
             dataChannels.Reconcile();
             if (req.Enabled) encode.Enable(id);
             else await encode.DisableAsync(id);
-            // Enabling or disabling changes what feeds the source channel, so its licence flags
-            // are recounted afterwards.
-            if (doc.Config?.SourceKind == "channel") RecalcVideoLicenceFlags(doc.Config.SourceChannel);
+            // Enabling or disabling changes what feeds the source channel, so its double
+            // processing is re-evaluated afterwards.
+            if (doc.Config?.SourceKind == "channel") ReevaluateDoubleProcessing(doc.Config.SourceChannel);
             audit.Write(0, req.Enabled ? "ENCODE_ENABLE" : "ENCODE_DISABLE", "rest", ActorName(user), $"{{\"encoder\":{id}}}");
             bus.Publish("videoEncoders");
             return Results.Ok(encode.Status(id));
@@ -154,7 +154,7 @@ internal partial class Program
             doc.Config.AudioProcessing = req;
             db.VideoEncoders.Update(doc);
             if (doc.Config.SourceKind == "channel")
-                RecalcVideoLicenceFlags(doc.Config.SourceChannel);
+                ReevaluateDoubleProcessing(doc.Config.SourceChannel);
             // When no pipeline is running the settings are only stored and picked up on the next
             // start; the reply's mode tells which happened.
             var pushed = encode.PushAudioProcessing(id, req);   // true when applied to a running pipeline

@@ -398,7 +398,7 @@ internal partial class Program
             => req.Confirm ? SendChannelCommand(n, CommandKind.Dump, user) : Results.BadRequest(new { error = "dump requires { \"confirm\": true }" });
 
         /// Re-evaluates double processing on the channel's runtime against the video encoders.
-        internal void ApplyVfaForChannel(int channelId)
+        internal void ReevaluateDoubleProcessing(int channelId)
         {
             var ch = db.Channels.FindById(channelId);
             if (ch is null) return;

@@ -340,7 +340,7 @@ var handlers = new Handlers
 {
     db = db, audit = audit, bus = bus, app = app, license = license, alarmOverlay = alarmOverlay,
     channels = channels, lwrp = lwrp, lwrpStore = lwrpStore, gpoDriver = gpoDriver, snake = snake,
-    locks = locks, RecalcVideoLicenceFlags = serverHandlers.ApplyVfaForChannel,
+    locks = locks, ReevaluateDoubleProcessing = serverHandlers.ReevaluateDoubleProcessing,
 };
 
 if (db.BootstrapAdminCreated)
