@@ -949,7 +949,7 @@ namespace Airlock.Streaming.Rtmp
             }, false);
         }
 
-        private void SetChunkSizeIn(int size)
+        private void SendOutgoingChunkSize(int size)
         {
             var controlChunk = new RTMPChunk()
             {
@@ -1296,9 +1296,9 @@ namespace Airlock.Streaming.Rtmp
                         // releaseStream, FCPublish and createStream are all queued before the
                         // state changes to RELEASING.
                         case ClientState.STATE_HANDSHAKED:
-                            // 0x2800 is 10240 bytes. SetChunkSizeIn sends it to the peer and
+                            // 0x2800 is 10240 bytes. SendOutgoingChunkSize sends it to the peer and
                             // records it as the outgoing limit.
-                            SetChunkSizeIn(0x2800);
+                            SendOutgoingChunkSize(0x2800);
                             SendReleaseStream();
                             SendFCPublish();
                             SendCreateStream();
@@ -1379,8 +1379,8 @@ namespace Airlock.Streaming.Rtmp
                     Buffer.BlockCopy(chunk.Payload, 0, bytes, 0, 4);
                     Array.Reverse(bytes);
                     // Control payloads are big endian and are reversed to host order before
-                    // conversion. A value below 1 is rejected in SetChunkSize.
-                    SetChunkSize((int)BitConverter.ToUInt32(bytes, 0));
+                    // conversion. A value below 1 is rejected in SetIncomingChunkSize.
+                    SetIncomingChunkSize((int)BitConverter.ToUInt32(bytes, 0));
                     break;
 
                 case 3:
@@ -1490,7 +1490,7 @@ namespace Airlock.Streaming.Rtmp
             _log?.Invoke(ToString() + $" acknowledgment of {v} received bytes", null);
         }
 
-        private void SetChunkSize(int chunkSize)
+        private void SetIncomingChunkSize(int chunkSize)
         {
             if (chunkSize < 1)
             {
