@@ -251,7 +251,7 @@ internal partial class Program
                 rates = AacProfiles.GetSupportedSampleRates(p.Item2),
                 bitratesKbpsByRate = AacProfiles.GetSupportedSampleRates(p.Item2).ToDictionary(
                     r => r.ToString(),
-                    r => AacProfiles.GetMinMaxBitrates(p.Item2, r)
+                    r => AacProfiles.GetAllowedBitrates(p.Item2, r)
                         .Select(b => b / 1000)
                         .ToArray()),
                 xheOnly = p.Item2 == CodecProfile.XheAac,

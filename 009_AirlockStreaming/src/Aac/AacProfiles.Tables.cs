@@ -64,7 +64,7 @@ namespace Airlock.Streaming.Aac
             }
         }
 
-        public static int[] GetMinMaxBitrates(CodecProfile profile, int sampleRate)
+        public static int[] GetAllowedBitrates(CodecProfile profile, int sampleRate)
         {
             // The rate must be listed for the profile before any bitrate table is chosen.
             if (!GetSupportedSampleRates(profile).Contains(sampleRate))
@@ -75,8 +75,7 @@ namespace Airlock.Streaming.Aac
                     // The xHE table is in kbit/s and is scaled to bit/s to match the other tables.
                     return [.. XheAacEncoder.AllowedBitrates(sampleRate).Select(k => k*1000)]; 
                 case CodecProfile.AACHEv1:
-                    // Despite the name, each case returns every allowed bitrate in bit/s, not only
-                    // the two bounds.
+                    // Each case returns every allowed bitrate in bit/s.
                     switch (sampleRate)
                     {
                         case 32000:
