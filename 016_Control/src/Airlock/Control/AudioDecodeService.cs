@@ -591,9 +591,9 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         (doc.Config ??= new AudioDecoderConfig()).AudioProcessing = settings;
         Db.AudioDecoders.Update(doc);
         bool applied = PushAudioProcessing(id, doc.Config);
-        var applied2 = settings ?? new Engine.AudioProcessingSettings();
+        var appliedSettings = settings ?? new Engine.AudioProcessingSettings();
         Audit.Write(0, "ADECODE_AUDIOPROC", source, principal,
-            $"{{\"decoder\":{id},\"name\":\"{doc.Name}\",\"enabled\":{applied2.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{applied2.GainDb},\"eq\":{applied2.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{applied2.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{applied.ToString().ToLowerInvariant()}}}");
+            $"{{\"decoder\":{id},\"name\":\"{doc.Name}\",\"enabled\":{appliedSettings.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{appliedSettings.GainDb},\"eq\":{appliedSettings.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{appliedSettings.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{applied.ToString().ToLowerInvariant()}}}");
         return (true, null, applied);
     }
 

@@ -415,7 +415,7 @@ public sealed class ChannelRuntime : IDisposable
             .ToDictionary(g => g.Key, g => g.First().BaseChannel, StringComparer.OrdinalIgnoreCase);
         if (_doc.AuxAudioTracks.Count > 0)
         {
-            var track2Worker = _doc.AuxAudioTracks.Select((t, i) =>
+            var trackWorkers = _doc.AuxAudioTracks.Select((t, i) =>
                 (Track: t,
                  Worker: new AuxTrackWorker(t, _audioIoRegistry,
                      () => t.AudioIoId is { Length: > 0 }
@@ -431,15 +431,15 @@ public sealed class ChannelRuntime : IDisposable
                      tapPairIndex: i))).ToArray();
             // Dependents never attach spare streams (ENGINE §20.3: the encoder mixes
             // the PCM tap) — their streams are already decoded passthrough (batch-41).
-            _auxWorkers = track2Worker.Where(b => !replacedBy.ContainsKey(b.Track.Name))
+            _auxWorkers = trackWorkers.Where(b => !replacedBy.ContainsKey(b.Track.Name))
                 .Select(b => b.Worker).ToArray();
             // A track named by a replaced policy becomes a replacement worker. All others go to
             // _auxWorkers, so each worker appears in exactly one list.
-            _replaceWorkers = track2Worker.Where(b => replacedBy.ContainsKey(b.Track.Name))
+            _replaceWorkers = trackWorkers.Where(b => replacedBy.ContainsKey(b.Track.Name))
                 .Select(b => new AudioTrackReplacement(b.Worker, replacedBy[b.Track.Name])).ToArray();
             // Workers from both lists are started here, before the engine that reads them is
             // built.
-            foreach (var (_, worker) in track2Worker)
+            foreach (var (_, worker) in trackWorkers)
             {
                 worker.Start();
             }

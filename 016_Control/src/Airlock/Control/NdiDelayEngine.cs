@@ -775,10 +775,10 @@ public sealed partial class NdiDelayEngine : IDisposable
                 psi.ArgumentList.Add(arg);
             using var proc = System.Diagnostics.Process.Start(psi);
             if (proc == null) return false;
-            var ritualLanded = LoadFillAudio(proc.StandardOutput.BaseStream, _pool!, _fillSlots, loaded,
+            var audioLoaded = LoadFillAudio(proc.StandardOutput.BaseStream, _pool!, _fillSlots, loaded,
                 fmt.FrameRateN, fmt.FrameRateD);
             try { proc.Kill(); } catch { /* ffmpeg may have exited */ }
-            return ritualLanded;
+            return audioLoaded;
         }
         catch (Exception ex)
         {

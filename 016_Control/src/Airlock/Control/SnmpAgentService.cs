@@ -331,11 +331,11 @@ public sealed class SnmpAgentService : BackgroundService
             {
                 // Cough needs a live runtime; a configured but stopped channel gives
                 // ResourceUnavailable.
-                var runtimeA = _channels.Get(channelId);
-                if (runtimeA == null) { error = ErrorCode.ResourceUnavailable; return false; }
+                var runtime = _channels.Get(channelId);
+                if (runtime == null) { error = ErrorCode.ResourceUnavailable; return false; }
                 var c = command == 7 ? FrameCensorCommand.Cough : FrameCensorCommand.CoughOff;
                 _audit.Write(channelId, command == 7 ? "CENSORON" : "CENSOROFF", "snmp", "snmp", "{}", 0, 0);
-                runtimeA.EnqueueCensor(c);
+                runtime.EnqueueCensor(c);
                 return true;
             }
             default: error = ErrorCode.WrongValue; return false;
