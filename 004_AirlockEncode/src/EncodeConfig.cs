@@ -75,7 +75,7 @@ public class EncodeConfig
     // --- AIRLOCK data PID ---------------------------------------------------
 
     public bool DataChannelEnabled { get; set; }
-    public int DataPid { get; set; } = 501;
+    public int DataPid { get; set; } = TsDataChannel.DefaultPid;
 
     // --- set by the controller at spawn -------------------------------------
 

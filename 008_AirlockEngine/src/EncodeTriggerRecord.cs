@@ -90,7 +90,7 @@ public readonly record struct EncodeTriggerRecord(
         // Splitting into whole milliseconds and remainder avoids overflowing baseNs × 90. Example:
         // 1_000_500_000 ns gives 1000 × 90 + 500_000 × 90 / 1_000_000 = 90045 ticks. The mask then
         // wraps the result to 33 bits.
-        ulong base90k = (ulong)((baseNs / 1_000_000) * 90 + (baseNs % 1_000_000) * 90 / 1_000_000) & 0x1FFFFFFFFUL;
+        ulong base90k = (ulong)((baseNs / 1_000_000) * 90 + (baseNs % 1_000_000) * 90 / 1_000_000) & Scte35Encoder.PtsMask;
         // Pre-roll is 90 ticks per ms (2000 ms gives 180000). It is computed as long so it cannot
         // overflow uint.
         return Scte35Encoder.AddPts(base90k, preRollMs * 90L);

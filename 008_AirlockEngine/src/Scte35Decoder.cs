@@ -12,7 +12,7 @@ public static class Scte35Decoder
     {
         // 18 is the smallest section: 3 header bytes, 11 preamble bytes and 4 CRC bytes with an
         // empty command.
-        if (s.Length < 18 || s[0] != 0xFC)
+        if (s.Length < 18 || s[0] != Scte35Encoder.TableId)
             return Scte35Section.Invalid;
 
         // Trailing bytes past section_length, such as packet stuffing, are cut off so the CRC is

@@ -16,7 +16,7 @@ public static class Scte35To104
         if (s.EffectivePts90k is not { } eff)
             return 0;
 
-        long delta = Pts33Diff(eff, pcrAtArrival90k & ((1UL << 33) - 1));
+        long delta = Pts33Diff(eff, pcrAtArrival90k & Scte35Encoder.PtsMask);
         // A splice time already passed yields 0.
         return delta > 0 ? (uint)((ulong)delta / 90) : 0;
     }
@@ -61,7 +61,7 @@ public static class Scte35To104
     public static long Pts33Diff(ulong a, ulong b)
     {
         // Example: a=5, b=2^33-5 gives 10 across the wrap.
-        long d = (long)((a - b) & ((1UL << 33) - 1));
+        long d = (long)((a - b) & Scte35Encoder.PtsMask);
         return d < (1L << 32) ? d : d - (1L << 33);
     }
 }

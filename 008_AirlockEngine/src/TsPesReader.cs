@@ -20,11 +20,11 @@ public sealed class TsPesReader(ushort pid)
     public void Feed(ReadOnlySpan<byte> data, Action<byte[]> onPesPayload)
     {
         int i = 0;
-        while (i + 188 <= data.Length)
+        while (i + TsReader.PacketBytes <= data.Length)
         {
             if (data[i] != SyncByte) { i++; continue; }
-            Push(data.Slice(i, 188), onPesPayload);
-            i += 188;
+            Push(data.Slice(i, TsReader.PacketBytes), onPesPayload);
+            i += TsReader.PacketBytes;
         }
     }
 
@@ -38,7 +38,7 @@ public sealed class TsPesReader(ushort pid)
         if (hasAdaptation)
         {
             offset = 5 + pkt[4];
-            if (offset >= 188) return;
+            if (offset >= TsReader.PacketBytes) return;
         }
         var payload = pkt[offset..];
         if (start)

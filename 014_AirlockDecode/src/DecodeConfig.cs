@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Airlock.Engine;
 
 namespace Airlock.Decode;
 
@@ -74,7 +75,7 @@ public class DecodeConfig
 
     // --- AIRLOCK shadow data PID --------------------------------------------
 
-    public int DataPid { get; set; } = 501;
+    public int DataPid { get; set; } = TsDataChannel.DefaultPid;
     public bool DataChannel { get; set; }
 
     // --- operator -----------------------------------------------------------

@@ -52,7 +52,7 @@ public sealed class ScteRelay
     {
         var sectionBytes = section.Bytes.AsSpan();
         // Anything that is not a splice_info_section (table id 0xFC) is ignored before counting.
-        if (sectionBytes.Length == 0 || sectionBytes[0] != 0xFC)
+        if (sectionBytes.Length == 0 || sectionBytes[0] != Scte35Encoder.TableId)
             return;
         Interlocked.Increment(ref _sections);
 
@@ -116,6 +116,6 @@ public sealed class ScteRelay
         // emitted.
         int length = Scte104Encoder.EncodeSpliceRequest(ref request, _encodeScratch, _messageNumber++);
         Interlocked.Increment(ref _emitted);
-        return Vanc.BuildVancDataXml(_encodeScratch.AsSpan(0, length), 0x41, 0x07, 10);
+        return Vanc.BuildVancDataXml(_encodeScratch.AsSpan(0, length), Vanc.DidScte104, Vanc.SdidScte104, Vanc.DefaultLine);
     }
 }

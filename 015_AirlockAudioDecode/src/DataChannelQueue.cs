@@ -44,7 +44,7 @@ public sealed class DataChannelQueue
     /// <summary>
     /// Payload type 99 is the data-channel PT. Reset rebuilds the receiver with the same value.
     /// </summary>
-    private RtpDataChannelReceiver _receiver = new(99);
+    private RtpDataChannelReceiver _receiver = new(RtpDataChannel.DefaultPayloadType);
 
     public long Released { get; private set; }
     public long StaleDropped { get; private set; }
@@ -126,7 +126,7 @@ public sealed class DataChannelQueue
             _queue.Clear();
             // Only the receiver's counters restart. Released, StaleDropped and Overflowed keep
             // accumulating across resets.
-            _receiver = new RtpDataChannelReceiver(99);
+            _receiver = new RtpDataChannelReceiver(RtpDataChannel.DefaultPayloadType);
         }
     }
 

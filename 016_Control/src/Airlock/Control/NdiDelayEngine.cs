@@ -548,9 +548,9 @@ public sealed partial class NdiDelayEngine : IDisposable
         _metaReleaser = new MetadataReleaser(_metaQueue);
         // These 4096-byte buffers match the standalone metadata limit, which is under 4096 bytes
         // so a terminator fits.
-        _metaReleaseBuf = new byte[4096];
-        _metaDecodeBuf = new byte[4096];
-        _originBuf = new byte[4096];
+        _metaReleaseBuf = new byte[MetadataQueue.EntryBytes];
+        _metaDecodeBuf = new byte[MetadataQueue.EntryBytes];
+        _originBuf = new byte[MetadataQueue.EntryBytes];
         _videoWatermark = new VideoWatermark(fmt.Xres, fmt.Yres, fmt.StrideBytes, fmt.FourCC);
         _wmVideoScratch = new byte[videoSlotBytes];
         _audioEmitScratch = new float[MaxAudioChannels * MaxAudioSamplesPerFrame];
@@ -1097,7 +1097,7 @@ public sealed partial class NdiDelayEngine : IDisposable
         if (xml.Length == 0) return;
         _core.Counters.MetadataIn();
         bool isScte = VancReader.TryReadUserData(xml, _metaDecodeBuf,
-            out int payloadLen, 0x41, 0x07);
+            out int payloadLen, Vanc.DidScte104, Vanc.SdidScte104);
         if (isScte)
         {
             _core.Counters.ScteSeen();
@@ -1124,7 +1124,7 @@ public sealed partial class NdiDelayEngine : IDisposable
         if (xml.Length == 0 || xml.Length >= 4096) { _raiseAlarm("ALARM_METADATA_QUEUE"); return; }
         _core.Counters.MetadataIn();
         bool isScte = VancReader.TryReadUserData(xml, _metaDecodeBuf,
-            out int payloadLen, 0x41, 0x07);
+            out int payloadLen, Vanc.DidScte104, Vanc.SdidScte104);
         if (isScte)
         {
             _core.Counters.ScteSeen();
@@ -1199,7 +1199,7 @@ public sealed partial class NdiDelayEngine : IDisposable
     private bool MayAir(ReadOnlySpan<byte> xml, long airedIdx)
     {
         if (!VancReader.TryReadUserData(xml, _metaDecodeBuf, out int len,
-                0x41, 0x07)) return true; // captions ride unchanged
+                Vanc.DidScte104, Vanc.SdidScte104)) return true; // captions ride unchanged
         var c = Scte104Decoder.Decode(_metaDecodeBuf.AsSpan(0, len));
         // The verdict depends on the latest input index, the aired index and whether a break is
         // open.
@@ -1296,7 +1296,7 @@ public sealed partial class NdiDelayEngine : IDisposable
             else if (basePlanes > 0)
                 for (int c = 0; c < aux.Channels; c++)
                     Buffer.MemoryCopy(planes + (c % basePlanes) * MaxAudioSamplesPerFrame,
-                        planes + (o + c) * MaxAudioSamplesPerFrame, 16384, samples * sizeof(float));
+                        planes + (o + c) * MaxAudioSamplesPerFrame, AudioChannelStrideBytes, samples * sizeof(float));
             o += aux.Channels;
         }
     }
