@@ -575,7 +575,7 @@ app.MapPost("/api/settings/smtp-test", async (SmtpTestRequest req, AlertMailer m
     if (string.IsNullOrWhiteSpace(req.ToAddress))
         return Results.Problem(statusCode: 400, detail: "Recipient address required");
     string? err = await mailer.SendTestAsync(req.ToAddress);
-    if (err is not null) return Results.Problem(statusCode: 500, detail: $"SMTP test failed.");
+    if (err is not null) return Results.Problem(statusCode: 500, detail: "SMTP test failed.");
     return Results.Ok(new { ok = true, to = req.ToAddress });
 }).RequireAuthorization("admin");
 

@@ -419,12 +419,12 @@ public sealed class ChannelRuntime : IDisposable
                 (Track: t,
                  Worker: new AuxTrackWorker(t, _audioIoRegistry,
                      () => t.AudioIoId is { Length: > 0 }
-                         ? _db?.AudioIo.FindById((LiteDB.BsonValue)t.AudioIoId)
+                         ? _db?.AudioIo.FindById(t.AudioIoId)
                          : null,
                      Id, Log.Logger,
                      realFilePath: t.FillMode == "file"
                          && t.FillAudioFillId is { Length: > 0 }
-                         ? _db?.AudioFills.FindById((LiteDB.BsonValue)t.FillAudioFillId)?.Path
+                         ? _db?.AudioFills.FindById(t.FillAudioFillId)?.Path
                          : null,
                      ffmpegPath: FfmpegPath,
                      audioHub: AudioHub,

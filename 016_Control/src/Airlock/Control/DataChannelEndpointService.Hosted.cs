@@ -253,7 +253,7 @@ public sealed class DataChannelEndpointService : IHostedService
         // With no running endpoints, every configured input is reported as "Disabled" with zero
         // counts, so the list is only empty when the doc has no inputs.
         return dce?.InputStatuses(doc.DataInputs)
-            ?? (IReadOnlyList<DataChannelInputStatus>)doc.DataInputs.Select(d =>
+            ?? doc.DataInputs.Select(d =>
                 new DataChannelInputStatus(d.Id, d.Slot, d.Kind, d.Port, d.Framing, d.Enabled, "Disabled",
                     0, Array.Empty<DataReceiverClient>(), 0, 0, null)).ToList();
     }
@@ -266,7 +266,7 @@ public sealed class DataChannelEndpointService : IHostedService
         // Same fallback as the input statuses: configured outputs are listed as "Disabled" when
         // nothing is running for this decoder.
         return dce?.OutputStatuses(doc.DataOutputs)
-            ?? (IReadOnlyList<DataChannelOutputStatus>)doc.DataOutputs.Select(d =>
+            ?? doc.DataOutputs.Select(d =>
                 new DataChannelOutputStatus(d.Id, d.Slot, d.Kind, d.Host, d.Port, d.AppendNewline, d.Enabled,
                     "Disabled", Array.Empty<DataReceiverClient>(), 0, 0)).ToList();
     }
@@ -277,7 +277,7 @@ public sealed class DataChannelEndpointService : IHostedService
         DataChannelEndpoints dce;
         lock (_sync) _encoders.TryGetValue(doc.Id, out dce);
         return dce?.InputStatuses(doc.DataInputs)
-            ?? (IReadOnlyList<DataChannelInputStatus>)doc.DataInputs.Select(d =>
+            ?? doc.DataInputs.Select(d =>
                 new DataChannelInputStatus(d.Id, d.Slot, d.Kind, d.Port, d.Framing, d.Enabled, "Disabled",
                     0, Array.Empty<DataReceiverClient>(), 0, 0, null)).ToList();
     }
@@ -288,7 +288,7 @@ public sealed class DataChannelEndpointService : IHostedService
         DataChannelEndpoints dce;
         lock (_sync) _decoders.TryGetValue(doc.Id, out dce);
         return dce?.OutputStatuses(doc.DataOutputs)
-            ?? (IReadOnlyList<DataChannelOutputStatus>)doc.DataOutputs.Select(d =>
+            ?? doc.DataOutputs.Select(d =>
                 new DataChannelOutputStatus(d.Id, d.Slot, d.Kind, d.Host, d.Port, d.AppendNewline, d.Enabled,
                     "Disabled", Array.Empty<DataReceiverClient>(), 0, 0)).ToList();
     }

@@ -106,7 +106,7 @@ internal partial class Program
             // audited, with the attempted command and the leader.
             if (leader is not null)
             {
-                audit.Write(n, $"CMD_REFUSED_LOCKED", "rest", ActorName(user), $"{{\"command\":\"slate{cmd}\",\"leader\":{leader}}}");
+                audit.Write(n, "CMD_REFUSED_LOCKED", "rest", ActorName(user), $"{{\"command\":\"slate{cmd}\",\"leader\":{leader}}}");
                 return Results.Json(new { error = "ERR_LOCKED", detail = $"channel locked to channel {leader}" }, statusCode: 403);
             }
             // The command is audited before it is applied.

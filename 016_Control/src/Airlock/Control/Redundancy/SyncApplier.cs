@@ -283,8 +283,8 @@ public sealed class SyncApplier
             // equal the incoming ones and no change would ever be seen. ReplaceRaw must still run
             // before any Enable/Reconfigure below, because the runtime reads these docs at enable
             // time.
-            bool changed = cur is null || ((BsonValue)StripNulls(mapper.ToDocument(cur))).CompareTo(
-                                          (BsonValue)StripNulls(mapper.ToDocument(doc))) != 0;
+            bool changed = cur is null || StripNulls(mapper.ToDocument(cur)).CompareTo(
+                                          StripNulls(mapper.ToDocument(doc))) != 0;
             if (!changed) continue;
             // AudioProcessing-only drift: push into the running encoder, skip the bounce.
             if (cur is not null && cur.Enabled && doc.Enabled && SameExceptAudioProcessing(mapper, cur, doc))
@@ -308,7 +308,7 @@ public sealed class SyncApplier
         // both sides compare as absent.
         if (da.TryGetValue("Config", out var cfgA) && cfgA.IsDocument) cfgA.AsDocument.Remove("AudioProcessing");
         if (db.TryGetValue("Config", out var cfgB) && cfgB.IsDocument) cfgB.AsDocument.Remove("AudioProcessing");
-        return ((BsonValue)da).CompareTo((BsonValue)db) == 0;
+        return da.CompareTo(db) == 0;
     }
 
     private async Task ApplyAudioEncodersAsync(BsonArray docs)
@@ -326,8 +326,8 @@ public sealed class SyncApplier
         foreach (var doc in incoming.OrderBy(d => d.Id))
         {
             before.TryGetValue(doc.Id, out var cur);
-            bool changed = cur is null || ((BsonValue)StripNulls(mapper.ToDocument(cur))).CompareTo(
-                                          (BsonValue)StripNulls(mapper.ToDocument(doc))) != 0;
+            bool changed = cur is null || StripNulls(mapper.ToDocument(cur)).CompareTo(
+                                          StripNulls(mapper.ToDocument(doc))) != 0;
             if (!changed) continue;
             if (cur is not null && cur.Enabled && doc.Enabled && SameExceptAudioProcessing(mapper, cur, doc))
             {
@@ -355,8 +355,8 @@ public sealed class SyncApplier
         foreach (var doc in incoming.OrderBy(d => d.Id))
         {
             before.TryGetValue(doc.Id, out var cur);
-            bool changed = cur is null || ((BsonValue)StripNulls(mapper.ToDocument(cur))).CompareTo(
-                                          (BsonValue)StripNulls(mapper.ToDocument(doc))) != 0;
+            bool changed = cur is null || StripNulls(mapper.ToDocument(cur)).CompareTo(
+                                          StripNulls(mapper.ToDocument(doc))) != 0;
             if (!changed) continue;
             if (cur is not null && cur.Enabled && doc.Enabled && SameExceptAudioProcessing(mapper, cur, doc))
             {
@@ -384,8 +384,8 @@ public sealed class SyncApplier
         foreach (var doc in incoming.OrderBy(d => d.Id))
         {
             before.TryGetValue(doc.Id, out var cur);
-            bool changed = cur is null || ((BsonValue)StripNulls(mapper.ToDocument(cur))).CompareTo(
-                                          (BsonValue)StripNulls(mapper.ToDocument(doc))) != 0;
+            bool changed = cur is null || StripNulls(mapper.ToDocument(cur)).CompareTo(
+                                          StripNulls(mapper.ToDocument(doc))) != 0;
             if (!changed) continue;
             // Video decoders have no AudioProcessing fast path, so every change to an enabled
             // decoder is a reconfigure.
@@ -403,7 +403,7 @@ public sealed class SyncApplier
         var db = StripNulls(mapper.ToDocument(b));
         if (da.TryGetValue("Config", out var cfgA) && cfgA.IsDocument) cfgA.AsDocument.Remove("AudioProcessing");
         if (db.TryGetValue("Config", out var cfgB) && cfgB.IsDocument) cfgB.AsDocument.Remove("AudioProcessing");
-        return ((BsonValue)da).CompareTo((BsonValue)db) == 0;
+        return da.CompareTo(db) == 0;
     }
 
     // Same pattern as SameExceptAudioProcessing, but for audio encoders.
@@ -413,7 +413,7 @@ public sealed class SyncApplier
         var db = StripNulls(mapper.ToDocument(b));
         if (da.TryGetValue("Config", out var cfgA) && cfgA.IsDocument) cfgA.AsDocument.Remove("AudioProcessing");
         if (db.TryGetValue("Config", out var cfgB) && cfgB.IsDocument) cfgB.AsDocument.Remove("AudioProcessing");
-        return ((BsonValue)da).CompareTo((BsonValue)db) == 0;
+        return da.CompareTo(db) == 0;
     }
 
     private async Task TearDownAsync(ChannelDoc cur)
@@ -429,7 +429,7 @@ public sealed class SyncApplier
         var db = StripNulls(mapper.ToDocument(b));
         // The ignored keys are removed only at the top level of the channel doc.
         foreach (var key in ignore ?? Array.Empty<string>()) { da.Remove(key); db.Remove(key); }
-        return ((BsonValue)da).CompareTo((BsonValue)db) == 0;
+        return da.CompareTo(db) == 0;
     }
 
     /// Drop null-valued fields everywhere (recursively), so added/removed-null fields don't fool the
@@ -452,5 +452,5 @@ public sealed class SyncApplier
     /// This recurses into nested documents and arrays, so nulls deep inside Config are dropped too.
     /// </summary>
     private static BsonArray StripNulls(BsonArray a) =>
-        new BsonArray(a.Select(v => (BsonValue)(v.IsDocument ? StripNulls(v.AsDocument) : v.IsArray ? StripNulls(v.AsArray) : v)));
+        new BsonArray(a.Select(v => v.IsDocument ? StripNulls(v.AsDocument) : v.IsArray ? StripNulls(v.AsArray) : v));
 }
