@@ -18,7 +18,7 @@ using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.IdentityModel.Tokens;
 using Serilog;
 
-// icctl — control-plane daemon: REST/HTML5 on :8095, TCP :2009 (spec/11-control-api.md).
+// icctl — control-plane daemon: REST/HTML5 on :8095, TCP :2009.
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
@@ -126,7 +126,7 @@ builder.Services.AddSingleton<SnmpService>();
 builder.Services.AddSingleton<PanelService>();
 builder.Services.AddSingleton<AudioCoreSync>();
 builder.Services.AddSingleton<DiskStatisticsService>();
-// Network statistics (Task 14.1): the time-series/statistics service manager. Engines
+// Network statistics: the time-series/statistics service manager. Engines
 // resolve the deferred source in StartAsync (like DataLog), so declaration order is safe.
 builder.Services.AddSingleton<IStatisticsSink>(sp =>
 {

@@ -305,7 +305,7 @@ internal partial class Program
             if (rt is null) return Results.NotFound();
             var fill = db.Fills.FindById(req.FillId);
             if (fill is null) return Results.NotFound(new { error = "unknown fill" });
-            // FR-23: fill assignment may only change in the Live state.
+            // Fill assignment may only change in the Live state.
             switch (rt.TryAssignFill(fill))
             {
                 case FillAssignResult.RejectedNotLive:
@@ -331,7 +331,7 @@ internal partial class Program
         {
             var rt = channels.Get(n);
             if (rt is null) return Results.NotFound();
-            // FR-23: fill assignment (incl. freeze) may only change in the Live state.
+            // Fill assignment (incl. freeze) may only change in the Live state.
             if (rt.TrySetFreeze() == FillAssignResult.RejectedNotLive)
                 return Results.Conflict(new { error = "fill/freeze change only permitted in Live state (FR-23)" });
             var doc = db.Channels.FindById(n);

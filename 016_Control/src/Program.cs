@@ -23,7 +23,7 @@ using Microsoft.AspNetCore.ResponseCompression;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
 // Runs three ways: plain console, inside a Docker container, or as an OS
-// service — Windows Service (C17) or systemd (C19), both via the same host.
+// service — Windows Service or systemd, both via the same host.
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
@@ -31,7 +31,7 @@ WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationO
     WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot"),
 });
 
-// C19 (#83): service data dir. Explicit DataDir config (appsettings/env) wins;
+// Service data dir. Explicit DataDir config (appsettings/env) wins;
 // else a running Windows Service uses %ProgramData%\Airlock; else the working
 // directory (unchanged for console + Linux container runs).
 string dataDir = builder.Configuration["DataDir"]
@@ -45,7 +45,7 @@ Log.Logger = new LoggerConfiguration()
     .Enrich.FromLogContext()
     .WriteTo.Console(new CompactJsonFormatter())
     // Belt-and-braces for services/systemd without journal wiring: rolling file
-    // under the data dir (#123.3).
+    // under the data dir.
     .WriteTo.File(new CompactJsonFormatter(), Path.Combine(dataDir, "logs", "airlock-.json"),
         rollingInterval: RollingInterval.Day, fileSizeLimitBytes: 1 << 30,
         retainedFileCountLimit: 31)
@@ -74,12 +74,12 @@ NdiConfig.Apply(startupDb.GetSettings(), Log.Logger);
 builder.Services.AddSingleton(startupDb);
 builder.Services.AddSingleton<AuditService>();
 
-// Auth (C4): LDAP client + auth service + JWT bearer.
+// Auth: LDAP client + auth service + JWT bearer.
 builder.Services.AddSingleton<ILdapClient, LdapClient>();
 builder.Services.AddSingleton<AuthService>();
-builder.Services.AddSingleton<ApiClientService>();  // #199 machine credentials
-builder.Services.AddSingleton<OidcService>();       // C16 OIDC Add-on
-builder.Services.AddSingleton<TriggerService>();    // C13a ad-hoc triggers
+builder.Services.AddSingleton<ApiClientService>();  // machine credentials
+builder.Services.AddSingleton<OidcService>();       // OIDC Add-on
+builder.Services.AddSingleton<TriggerService>();    // ad-hoc triggers
 builder.Services.AddSingleton(static sp =>
 {
     var registry = new AudioIoRegistry(sp.GetRequiredService<Serilog.ILogger>());
@@ -101,11 +101,11 @@ builder.Services.AddSingleton(static sp => new ChannelCommandGate(
 builder.Services.AddSingleton<ChannelLockService>();
 builder.Services.AddSingleton<GpioService>();
 
-// C11 LWRP see learning.md entry
+// LWRP
 builder.Services.AddSingleton<LwrpStore>();
 builder.Services.AddSingleton<LwrpDeviceManager>();
 builder.Services.AddSingleton(static sp => CreateLwrpGpoDriver(sp));
-// C14: dedicated, non-blocking delay/relay GPO worker. Startup order matters:
+// Dedicated, non-blocking delay/relay GPO worker. Startup order matters:
 // start GPO output first, command core later, relay worker last.
 builder.Services.AddSingleton(static sp => CreateGpioDelayRelay(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<GpioDelayRelay>());
@@ -121,30 +121,30 @@ builder.Services.AddHostedService(static sp => WireLwrpGpoDriver(sp));
 builder.Services.AddHostedService(static sp => WireLwrpSnakeEngine(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<LwrpDeviceManager>());
 
-// C24 user-defined data receivers + C26 routing.
+// User-defined data receivers + routing.
 builder.Services.AddSingleton<DataReceiverLogHub>();
 builder.Services.AddSingleton<DataReceiverManager>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<DataReceiverManager>());
 builder.Services.AddSingleton(static sp => CreateDataRouteManager(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<DataRouteManager>());
 
-// C9 TCP control server sits on the command core; its listener/socket service isolation
-// is still a scalability follow-up (see features.md).
+// TCP control server sits on the command core; its listener/socket service isolation
+// is still a scalability follow-up.
 builder.Services.AddHostedService<TcpControlService>();
 
-// C10 minimal panel auth/profile + control service.
+// Minimal panel auth/profile + control service.
 builder.Services.AddSingleton(static sp => CreatePanelTokenService(sp));
 builder.Services.AddSingleton(static sp => CreatePanelControlService(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<PanelControlService>());
 
-// C22 audit retention (prune old users/passwords/devices/receivers/alert targets per setting).
+// Audit retention (prune old users/passwords/devices/receivers/alert targets per setting).
 builder.Services.AddHostedService<AuditRetentionService>();
 
-// C23 e-mail notifications.
+// E-mail notifications.
 builder.Services.AddSingleton<AlertMailer>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<AlertMailer>());
 
-// C25 console alarms. One neutral active-alarm evaluator/history service is
+// Console alarms. One neutral active-alarm evaluator/history service is
 // shared by automatic route alarms and protocol-native SNMP alarms.
 builder.Services.AddSingleton(static sp => CreateAlarmNotifier(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<AlarmNotifier>());
@@ -155,7 +155,7 @@ builder.Services.AddHostedService(static sp => sp.GetRequiredService<SnmpAgentSe
 builder.Services.AddSingleton<SctePolicyAlarmEvaluator>();
 builder.Services.AddSingleton<SyncSettingsService>();
 
-// C20c read-only telemetry: per-second encoder deltas fanned out over a
+// Read-only telemetry: per-second encoder deltas fanned out over a
 // WebSocket for the web UI (mirrors PreviewHub's ticker/fan-out shape).
 builder.Services.AddSingleton<TelemetryHub>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<TelemetryHub>());
@@ -190,13 +190,13 @@ builder.Services.AddHostedService(static sp => sp.GetRequiredService<AudioEncode
 builder.Services.AddSingleton<AudioDecodeService>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<AudioDecodeService>());
 
-// #21: decode-only VCAP-advertising senders (AJA / FPGA) get a video-only
-// receive worker; worker-backed control-node-local (ADR-024 Decoders) — app
+// Decode-only VCAP-advertising senders (AJA / FPGA) get a video-only
+// receive worker; worker-backed control-node-local — app
 // owned, not a media container, so profile migration doesn't exist here.
 builder.Services.AddSingleton<VideoDecodeService>();
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<VideoDecodeService>());
 
-// C26 M6 RTP data carriage: NodeSocket-backed send/receive by node-local
+// RTP data carriage: NodeSocket-backed send/receive by node-local
 // IP:port endpoint. No connectors, wire bindings, visual graph, or DataChannel
 // carrier model remains.
 builder.Services.AddSingleton(static sp => CreateRtpDataCarriageService(sp));
@@ -204,10 +204,10 @@ builder.Services.AddHostedService(static sp => sp.GetRequiredService<RtpDataCarr
 builder.Services.AddSingleton(static sp => CreateDataChannelEndpointService(sp));
 builder.Services.AddHostedService(static sp => sp.GetRequiredService<DataChannelEndpointService>());
 
-// C13a: scripting subsystem + UI (server feature, no media coupling).
+// Scripting subsystem + UI (server feature, no media coupling).
 builder.Services.AddSingleton<IScriptEngine, LuaScriptEngine>();
-builder.Services.AddSingleton<IScriptEngine, JintScriptEngine>();      // #17 JS beta
-builder.Services.AddSingleton<IScriptEngine, CSharpScriptEngine>();    // #9 Tier 2a C#
+builder.Services.AddSingleton<IScriptEngine, JintScriptEngine>();      // JS beta
+builder.Services.AddSingleton<IScriptEngine, CSharpScriptEngine>();    // C#
 builder.Services.AddSingleton<ScriptLogHub>();
 builder.Services.AddSingleton(static sp => CreateScriptHostServices(sp));
 builder.Services.AddSingleton(static sp => CreateScriptEngineService(sp));
@@ -220,8 +220,8 @@ builder.Services.AddOptions<Microsoft.AspNetCore.Authentication.JwtBearer.JwtBea
     .Configure<AuthService>((opts, auth) => { auth.ConfigureTokenValidation(opts); ConfigureJwtBearer(opts, auth); });
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
-// #193: viewer = read everything incl. channel/encoder overview (C18);
-// operator = viewer + control actions (codec select, trigger — the C18
+// viewer = read everything incl. channel/encoder overview;
+// operator = viewer + control actions (codec select, trigger — the
 // operator tier). Peers/settings/users/scripts/data-path/streams stay admin.
 builder.Services.AddAuthorizationBuilder()
     .AddPolicy("viewer", p => p.RequireRole("viewer", "operator", "admin"))
@@ -243,13 +243,13 @@ builder.Services.Configure<GzipCompressionProviderOptions>(static o => o.Level =
 
 WebApplication app = builder.Build();
 
-// Schema upgrades happen on every startup: re-kind pre-#253 generic
-// audio channels (ADR-025 / #253). The guarded ALTER write-backs are
+// Schema upgrades happen on every startup: re-kind generic
+// audio channels. The guarded ALTER write-backs are
 // logged when they occur, never silent.
 var startupChannelsDb = app.Services.GetRequiredService<Db>();
 startupChannelsDb.MigrateAudioChannelKind(app.Services.GetRequiredService<Serilog.ILogger>());
 startupChannelsDb.MigrateVideoEncoders(app.Services.GetRequiredService<Serilog.ILogger>());
-// Legacy live audio_io_devices rows migrate once into Media Containers (#325),
+// Legacy live audio_io_devices rows migrate once into Media Containers,
 // copying the scoped node runtime configuration where possible before retiring
 // the old container table. Fresh and already-migrated databases are no-ops.
 startupChannelsDb.MigrateAudioIoObjects(app.Services.GetRequiredService<Serilog.ILogger>());
@@ -264,7 +264,7 @@ app.UseStaticFiles(new StaticFileOptions
 {
     // Hashed /assets/* bundles may be cached immutably; the SPA shell
     // (index.html) must stay no-store so a new build is seen within one
-    // reload (serverFindings #13385).
+    // reload.
     OnPrepareResponse = static ctx =>
     {
         if (!ctx.Context.Request.Path.StartsWithSegments("/assets"))
@@ -349,8 +349,8 @@ if (db.BootstrapAdminCreated)
     audit.Write(0, "BOOTSTRAP_ADMIN_CREATED", "system", "startup", "{\"username\":\"admin\"}");
 }
 
-// C4 auth endpoints.
-// Login rate limit (C4): sliding window per source IP.
+// Auth endpoints.
+// Login rate limit: sliding window per source IP.
 var loginWindows = new System.Collections.Concurrent.ConcurrentDictionary<string, (long Start, int Count)>();
 app.MapPost("/api/auth/login", async (LoginRequest req, AuthService auth, HttpContext http) =>
 {
@@ -367,8 +367,8 @@ app.MapPost("/api/auth/login", async (LoginRequest req, AuthService auth, HttpCo
     return result.ToHttpResult();
 });
 
-// #199 machine credentials: OAuth 2.0 client_credentials bearer (machine
-// injects + client-service-tokens entry 2026-06-04).
+// Machine credentials: OAuth 2.0 client_credentials bearer (machine
+// injects).
 var tokenWindows = new System.Collections.Concurrent.ConcurrentDictionary<string, (long Start, int Count)>();
 app.MapPost("/api/oauth/token", async (HttpContext http, ApiClientService clients, AuthService auth) =>
 {
@@ -406,7 +406,7 @@ app.MapPost("/api/oauth/token", async (HttpContext http, ApiClientService client
 
 app.MapGet("/api/auth/modes", () => Results.Json(new { ldap = app.Services.GetRequiredService<AuthService>().LdapAvailable, oidc = app.Services.GetRequiredService<OidcService>().Available }));
 
-// C16 OIDC: browser redirect flow — login redirects to the IdP, the callback
+// OIDC: browser redirect flow — login redirects to the IdP, the callback
 // validates the code, provisions/links the web user, and redirects back to the
 // UI with a token in the fragment (no server-side session store needed).
 app.MapGet("/api/auth/oidc/login", async (OidcService oidc, HttpContext http) =>
@@ -445,7 +445,7 @@ app.MapPost("/api/channels", (CreateChannelRequest req, ClaimsPrincipal me) =>
 }).RequireAuthorization("admin");
 
 // Delete only the instance row (subscriptions of other channels reject
-// it themselves; Check 7 blocks the dangling reference at save).
+// it themselves; a check blocks the dangling reference at save).
 app.MapDelete("/api/channels/{n:int}", endpoints.DeleteChannel).RequireAuthorization("admin");
 
 app.MapPost("/api/channels/{n:int}/enabled", endpoints.SetEnabled).RequireAuthorization("admin");
@@ -508,7 +508,7 @@ app.MapPut("/api/settings", async (UpdateSettingsRequest req, ChannelManager cm,
     // a managed restart window.
     scteAlarms.RefreshActive();
 
-    // #78: a controller save or applied managed-channel template save reaches
+    // A controller save or applied managed-channel template save reaches
     // the write buffer; the node regenerates its managed instances, then the
     // refresh below carries the requested HTTP status with the snapshot.
     await sync.PublishNow().ConfigureAwait(false);
@@ -542,9 +542,9 @@ app.MapPut("/api/settings", async (UpdateSettingsRequest req, ChannelManager cm,
     }
     var hasReceiverFacts = saveResult.RemoteReceiverFacts is not null;
     if (hasReceiverFacts) services.Add("AES67 receiver discovery");
-    // #97: changing role or the peer/listeners restarts the sync services.
+    // Changing role or the peer/listeners restarts the sync services.
     if (syncClient.Ensure() || syncServer.Ensure()) services.Add("redundancy sync");
-    // C19: restart the embedded web server so cert/port changes apply without
+    // Restart the embedded web server so cert/port changes apply without
     // touching the service. Flush this response and the cross-service snapshot
     // first; the short Docker/systemd restart can cover the dashboard refresh.
     // Gated to subsystems that were configured (PanelControlService.Ensure is a
@@ -579,7 +579,7 @@ app.MapPost("/api/settings/smtp-test", async (SmtpTestRequest req, AlertMailer m
     return Results.Ok(new { ok = true, to = req.ToAddress });
 }).RequireAuthorization("admin");
 
-// #24 alert groups.
+// Alert groups.
 app.MapGet("/api/alert-groups", (Db db) => Results.Ok(db.GetAlertGroups())).RequireAuthorization("viewer");
 app.MapPost("/api/alert-groups", (AlertGroupDoc doc, Db db, ClaimsPrincipal me) =>
 {
@@ -593,7 +593,7 @@ app.MapPost("/api/alert-groups", (AlertGroupDoc doc, Db db, ClaimsPrincipal me) 
 app.MapPost("/api/alert-groups/{id}/webhook-test", handlers.TestAlertGroupWebhook).RequireAuthorization("admin");
 app.MapDelete("/api/alert-groups/{id}", handlers.DeleteAlertGroup).RequireAuthorization("admin");
 
-// C9 LWRP
+// LWRP
 
 app.MapGet("/api/lwrp/devices", handlers.LwrpDeviceStatuses).RequireAuthorization("viewer");
 
@@ -619,7 +619,7 @@ app.MapGet("/api/lwrp/gpo/overrides", handlers.GpoOverrides).RequireAuthorizatio
 
 app.MapPost("/api/lwrp/gpi/set", handlers.SimulateGpi).RequireAuthorization("operator");
 
-// C11 GPIO routing (snake) rules.
+// GPIO routing (snake) rules.
 
 app.MapGet("/api/lwrp/routing", handlers.ListRoutingRules).RequireAuthorization("viewer");
 
@@ -629,7 +629,7 @@ app.MapDelete("/api/lwrp/routing/{id}", handlers.DeleteRoutingRule).RequireAutho
 app.MapPut("/api/lwrp/devices/{id}", handlers.UpdateLwrpDevice).RequireAuthorization("admin");
 app.MapDelete("/api/lwrp/devices/{id}", handlers.DeleteLwrpDevice).RequireAuthorization("admin");
 
-// C24/C26 user-defined data receivers, edges and host routes.
+// User-defined data receivers, edges and host routes.
 app.MapGet("/api/receivers", serverHandlers.ListDataReceivers).RequireAuthorization("viewer");
 // Claim-completion access control: list this hardware controller's own claimable
 // physical interfaces only (the producer-side half of the guardrail; see
@@ -643,11 +643,11 @@ app.MapPost("/api/data-routes", serverHandlers.AddDataRoute).RequireAuthorizatio
 app.MapPut("/api/data-routes/{id}", serverHandlers.UpdateDataRoute).RequireAuthorization("admin");
 app.MapDelete("/api/data-routes/{id}", serverHandlers.DeleteDataRoute).RequireAuthorization("admin");
 
-// #24 per-channel alert notification groups (empty list = all enabled).
+// Per-channel alert notification groups (empty list = all enabled).
 app.MapPost("/api/channels/{n:int}/alert-groups", serverHandlers.SetChannelAlertGroups).RequireAuthorization("admin");
 app.MapPost("/api/channels/{n:int}/alarm-alert-groups", serverHandlers.SetChannelAlarmAlertGroups).RequireAuthorization("admin");
 
-// #178 frame clips (on-demand seamless VCAP captures).
+// Frame clips (on-demand seamless VCAP captures).
 app.MapGet("/api/clips", serverHandlers.ListClips).RequireAuthorization("viewer");
 app.MapGet("/api/clips/{id}", serverHandlers.GetClip).RequireAuthorization("viewer");
 app.MapGet("/api/clips/{id}/video", serverHandlers.GetClipMedia).RequireAuthorization("viewer");
@@ -742,7 +742,7 @@ app.MapGet("/api/channels/{n:int}/censor-schedule", handlers.ListCensorSchedules
 app.MapPost("/api/channels/{n:int}/censor-schedule", handlers.SaveCensorSchedule).RequireAuthorization("operator");
 app.MapDelete("/api/channels/{n:int}/censor-schedule/{id}", handlers.DeleteCensorSchedule).RequireAuthorization("operator");
 
-// ADR-010 M5: resolved machine hardware identity, for the server-detail page
+// Resolved machine hardware identity, for the server-detail page
 // (channel refs name a physical card, not a raw index). Probe results are
 // cached; safe to call repeatedly.
 app.MapGet("/api/server/status", serverHandlers.GetServerStatus).RequireAuthorization("viewer");
@@ -760,15 +760,15 @@ app.MapGet("/api/server/backup", serverHandlers.DownloadBackup).RequireAuthoriza
 // the orchestrator restarts it). Never reboots the host OS.
 app.MapPost("/api/server/restart", serverHandlers.RestartServer).RequireAuthorization("admin");
 
-// First-run setup wizard (C10). Re-openable while setupComplete=false (C19b).
+// First-run setup wizard. Re-openable while setupComplete=false.
 app.MapPost("/api/setup/complete", serverHandlers.CompleteSetup).RequireAuthorization("admin");
 
 app.MapPost("/api/setup/rearm", serverHandlers.RearmSetup).RequireAuthorization("admin");
 
-// #129 system factory reset: back to a pristine install, real restart.
+// System factory reset: back to a pristine install, real restart.
 app.MapPost("/api/server/factory-reset", serverHandlers.FactoryReset).RequireAuthorization("admin");
 
-// Redundancy (#20 phase 3): role/peer/key config + takeover/rejoin actions.
+// Redundancy: role/peer/key config + takeover/rejoin actions.
 app.MapGet("/api/redundancy", serverHandlers.GetRedundancy).RequireAuthorization("viewer");
 app.MapPut("/api/redundancy", serverHandlers.UpdateRedundancy).RequireAuthorization("admin");
 app.MapPost("/api/redundancy/regenerate-key", serverHandlers.RegenerateKey).RequireAuthorization("admin");
@@ -776,17 +776,17 @@ app.MapPost("/api/redundancy/takeover", serverHandlers.Takeover).RequireAuthoriz
 app.MapPost("/api/redundancy/rejoin", serverHandlers.Rejoin).RequireAuthorization("operator");
 app.MapGet("/api/redundancy/children", serverHandlers.ListChildren).RequireAuthorization("viewer");
 
-// C3 media-container media sync (#78): serve the standby its media relationships
+// Media-container media sync: serve the standby its media relationships
 // verbatim + derived effect-tick token, over the same authenticated wss as ConfigSync.
 // Bearer is the SHARED HMAC secret; same gate as the /ws/sync WebSocket.
 app.MapGet("/api/sync/media/{kind}/{id}/{file}", serverHandlers.ServeSyncMedia).AllowAnonymous();
 
-// #168 Stream Triggering (templates): CRUD + C13 a/b execution.
+// Stream Triggering (templates): CRUD + execution.
 app.MapGet("/api/trigger-templates", serverHandlers.ListTemplates).RequireAuthorization("viewer");
 app.MapPost("/api/trigger-templates", serverHandlers.UpsertTemplate).RequireAuthorization("admin");
 app.MapDelete("/api/trigger-templates/{id}", serverHandlers.DeleteTemplate).RequireAuthorization("admin");
 
-// #99: machine API clients (manifest  card 2). Secret generated once.
+// Machine API clients. Secret generated once.
 app.MapGet("/api/api-clients", (ApiClientService svc) => Results.Ok(svc.GetAll())).RequireAuthorization("admin");
 app.MapPost("/api/api-clients", (CreateApiClientRequest req, ApiClientService svc, ClaimsPrincipal me) =>
 {
@@ -797,7 +797,7 @@ app.MapPost("/api/api-clients/{id}/enabled", (string id, EnabledRequest req, Api
 app.MapDelete("/api/api-clients/{id}", (string id, ApiClientService svc, ClaimsPrincipal me) =>
     svc.Delete(id, UserId(me)) ? Results.Ok() : Results.NotFound()).RequireAuthorization("admin");
 
-// #198 Embedded Controller Playout Surface (beta, opt-in). Console is
+// Embedded Controller Playout Surface (beta, opt-in). Console is
 // HTTP; the port runs its own static server (app-control contract
 // plane only; no media loopback).
 app.MapGet("/api/panel/tokens", (PanelTokenService svc) => Results.Ok(svc.List())).RequireAuthorization("admin");
@@ -806,7 +806,7 @@ app.MapPost("/api/panel/tokens/{id}/enabled", handlers.SetPanelTokenEnabled).Req
 app.MapDelete("/api/panel/tokens/{id}", handlers.DeletePanelToken).RequireAuthorization("admin");
 app.MapGet("/api/panel/status", handlers.GetPanelStatus).RequireAuthorization("admin");
 
-// #93 front-end audit search (paged).
+// Front-end audit search (paged).
 app.MapGet("/api/audit", (DateTime? from, DateTime? to, int? channel, int? limit, int? offset, AuditService svc) =>
 {
     return Results.Ok(svc.Search(from, to, channel, limit ?? 200, offset ?? 0));
@@ -818,12 +818,12 @@ app.MapDelete("/api/audit", (ClaimsPrincipal me, AuditService svc) =>
     return Results.Ok(new { deleted });
 }).RequireAuthorization("admin");
 
-// C20c SNMP management enrichment: the read-only management information base.
+// SNMP management enrichment: the read-only management information base.
 app.MapGet("/api/snmp/mib", () => Results.Ok(AirlockMib.Definitions)).RequireAuthorization("viewer");
 
 app.MapPost("/api/channels/{n:int}/dev/source", serverHandlers.SetSourcePresent).RequireAuthorization("admin");
 
-// Stats: reset accumulators (#108). Video reset also clears event logs.
+// Stats: reset accumulators. Video reset also clears event logs.
 app.MapPost("/api/channels/{n:int}/stats/reset", serverHandlers.ResetStats).RequireAuthorization("operator");
 app.MapPost("/api/server/failback", serverHandlers.RequestFailback).RequireAuthorization("operator");
 app.MapPost("/api/video-encoders/{id:int}/stats/reset", handlers.ResetVideoEncoderStats).RequireAuthorization("operator");
@@ -845,7 +845,7 @@ app.MapPost("/api/data-routes/{id}/stats/reset", (string id, DataRouteManager sv
     return Results.Ok(new { route = id, command = "resetstats" });
 }).RequireAuthorization("operator");
 
-// C20d production metrics (counters + pipeline-depth gauge, Prometheus text).
+// Production metrics (counters + pipeline-depth gauge, Prometheus text).
 app.MapGet("/api/metrics", () => Results.Text(MetricsService.Render(channels),
     "text/plain; version=0.0.4", System.Text.Encoding.UTF8)).RequireAuthorization("viewer");
 
@@ -853,15 +853,15 @@ app.MapGet("/api/metrics", () => Results.Text(MetricsService.Render(channels),
 app.MapGet("/api/channels/{n:int}/meter/{tap}", handlers.GetChannelMeter).RequireAuthorization("viewer");
 app.MapGet("/api/channels/{n:int}/aux-meters", handlers.GetChannelAuxMeters).RequireAuthorization("viewer");
 
-// Web preview streamer (C18): named endpoints on the three tap points.
+// Web preview streamer: named endpoints on the three tap points.
 // Remote monitoring is admin-gated; the control-node local guard admits
 // exactly loopback callers whose resolved node is the primary power-up
-// node (ADR-023 / ADR-026). WebSocket endpoints split their second
+// node. WebSocket endpoints split their second
 // segment via MapPreviewWebSocket.
 app.Map("/ws/preview/{n:int}/{tap}", static (HttpContext http, int n, string tap, PreviewHub hub) =>
     http.Request.MapPreviewWebSocket(n, tap, hub)).RequireAuthorization("viewer");
 
-// Audio stream preview (#30): compressed ADTS AAC-LC, not raw PCM.
+// Audio stream preview: compressed ADTS AAC-LC, not raw PCM.
 app.Map("/ws/audio/{n:int}/{tap}", static (HttpContext http, int n, string tap, AudioStreamHub hub) =>
     http.Request.MapPreviewWebSocket(n, tap, hub)).RequireAuthorization("viewer");
 
@@ -908,7 +908,7 @@ app.MapGet("/api/alarms", (AlarmSnapshotProvider snapshots, AlarmOverlayService 
 app.MapPost("/api/alarms/ack", handlers.AckAlarm).RequireAuthorization("operator");
 app.MapPost("/api/alarms/dismiss", handlers.DismissAlarm).RequireAuthorization("operator");
 
-// C24/C26 users, keys and subscriptions.
+// Users, keys and subscriptions.
 app.MapGet("/api/users", async (Db db, AuthService au) => Results.Ok(await au.GetAllUsersAsync(db, excludeSystem: true))).RequireAuthorization("admin");
 app.MapPost("/api/users", async (CreateUserRequest req, AuthService au, ClaimsPrincipal me) =>
 {
@@ -935,8 +935,8 @@ app.MapDelete("/api/users/{id}/role-override", async (string id, AuthService au,
     return result.ToHttpResult();
 }).RequireAuthorization("admin");
 
-// ---- #247 (ADR-021 D11): Embedded Controller Script Engine ----
-// C13a infra, first concrete consumer: operator-authored Lua automation behind
+// ---- Embedded Controller Script Engine ----
+// Infra, first concrete consumer: operator-authored Lua automation behind
 // a mandatory execution controller. Nothing loads/runs until authored to disk + DB.
 app.MapGet("/api/scripts", ListScripts).RequireAuthorization("admin");
 app.MapGet("/api/scripts/{id:int}", GetScript).RequireAuthorization("admin");
@@ -954,47 +954,47 @@ app.MapPost("/api/scripts/validate", (Airlock.Control.ScriptDoc doc, ScriptServi
 app.MapDelete("/api/scripts/{id:int}", (int id, ScriptService s, ClaimsPrincipal me) =>
     s.Delete(id, ActorName(me)) ? Results.Ok() : Results.NotFound()).RequireAuthorization("admin");
 
-// ---- #223: runtime script variables (roadmap #158 first slice) ----
+// ---- Runtime script variables (first slice) ----
 // UI-minimal this slice: the list endpoint + the editor's picker; set/delete
-// stay API-only per scripting.md until an operator asks for the editor UI.
+// stay API-only until an operator asks for the editor UI.
 app.MapGet("/api/script-vars", serverHandlers.ListScriptVars).RequireAuthorization("admin");
 app.MapPut("/api/script-vars/{name}", serverHandlers.SetScriptVar).RequireAuthorization("admin");
 app.MapDelete("/api/script-vars/{name}", serverHandlers.DeleteScriptVar).RequireAuthorization("admin");
 
 // ---- Web preview SPA + hubs ----
 app.MapGet("/panel", () => Results.Content(PanelHtml.Content, "text/html"));
-// #105 back-to-console helper: resolve the current operator's own control URL
+// Back-to-console helper: resolve the current operator's own control URL
 // from this controller's preview feeders (each preview's ndi_stream_name binds
-// to a managed channel / encoder on this very controller; see learning.md
-// "machine portal URL" for why there is no stored URL to drift).
+// to a managed channel / encoder on this very controller;
+// there is no stored URL to drift).
 app.MapGet("/api/panel-display/snapshot", (EncodeService enc, AudioEncodeService aenc, AudioDecodeService adec, AudioDelayService delay) => Results.Ok(app.Services.GetRequiredService<PanelControlService>().Snapshot()));
 
-// #109 / 2026-06-08 gap closure: proxy one encoder's own local preview
+// Proxy one encoder's own local preview
 // JPEG as a MJPEG stream for the video previews of the panel display.
 // Unlike /ws/preview/{n}/{tap} (a per-channel, authenticated PreviewHub
 // WebSocket), encoder previews are served as a single-frame JPEG endpoint
-// (PipelineTap is channel-only; see learning.md "video-encoder"), so each
+// (PipelineTap is channel-only), so each
 // MJPEG frame is the encoder's latest JPEG rather than a second
 // WebSocket for a still image.
 // The video-encoder counterpart to channel preview (mirrors panel-display
 // preview/audio-encoder preview, but single JPEG - PipelineTap is the only
-// channel stream source, see learning.md "video-encoder").
+// channel stream source).
 app.MapGet("/api/panel-display/venc-preview/{id:int}", (int id) =>
     RemotePreviewProxy.VideoEncoder(id, redundancy, app.Lifetime.ApplicationStopping));
 
 app.MapGet("/api/panel-display/preview/{n:int}/{tap}", (int n, string tap, PreviewHub hub) => hub.ServeWebSocket(null, n, tap));
 
-// #135 live script log stream: admin-only WebSocket of every subscribed
+// Live script log stream: admin-only WebSocket of every subscribed
 // script's log entries (ring backlog sent first), broadcast by the engine
 // publish path. The Scripts page subscribes while open.
 app.Map("/ws/scripts/log", ServeScriptLogSocket).RequireAuthorization("admin");
 
-// C9.2 server-to-server config sync (WSS client, PeerConfigSyncService).
+// Server-to-server config sync (WSS client, PeerConfigSyncService).
 
 app.Map("/ws/sync", async static (HttpContext http, SyncServer srv) =>
     http.WebSockets.IsWebSocketRequest ? await srv.HandleAsync(http) : Results.BadRequest()).AllowAnonymous();
 
-// #239 receiver event console: every inbound connection attempt from a machine
+// Receiver event console: every inbound connection attempt from a machine
 // that is not a configured editable receiver is visible so a caller can be
 // added directly from the rejection row instead of via Settings → audit.
 app.Map("/ws/receivers/log", ServeReceiverLogSocket).RequireAuthorization("viewer");
