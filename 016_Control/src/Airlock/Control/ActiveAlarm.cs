@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// VIS-4: one alarm live right now, as <see cref="AlarmSnapshotProvider"/> reports it. Category is the
+/// One alarm live right now, as <see cref="AlarmSnapshotProvider"/> reports it. Category is the
 /// wire key (<see cref="AlarmCatalog.CategoryKey"/>); SinceUtc marks the raise, so an ack or dismissal
 /// is tied to it.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// VIS-4: one display row of the live alarm set after <see cref="AlarmOverlayService.Apply"/>: the alarm
+/// One display row of the live alarm set after <see cref="AlarmOverlayService.Apply"/>: the alarm
 /// plus its acknowledgement (who and when), if any.
 /// </summary>
 public sealed record ActiveAlarmView(

@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// VIS-4 ack/dismiss of one live alarm: the (channel, channel name, code) key and the raise marker
+/// Ack/dismiss of one live alarm: the (channel, channel name, code) key and the raise marker
 /// (SinceUtc) the operator's page showed.
 /// </summary>
 public record AlarmActionRequest(int Channel, string ChannelName, string Code, DateTime SinceUtc);

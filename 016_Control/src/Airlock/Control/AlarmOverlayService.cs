@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Airlock.Control;
 
 /// <summary>
-/// VIS-4: operator overlay state for the live alarm set. Entirely additive and derived: the live alarm
+/// Operator overlay state for the live alarm set. Entirely additive and derived: the live alarm
 /// set is owned by the runtime producers and this service never modifies runtime state — it overlays a
 /// view onto it. Two independent per-(channel, channel name, code) sets, held in memory only: ACK marks
 /// a row as acknowledged (recording principal and time); DISMISS hides the row entirely. Both are tied

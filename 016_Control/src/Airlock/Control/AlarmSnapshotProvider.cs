@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// VIS-4: the single shared source of this runtime's current alarms as <see cref="ActiveAlarm"/>
+/// The single shared source of this runtime's current alarms as <see cref="ActiveAlarm"/>
 /// records — channel runtime alarms, audio-delay alarms, encode/decode alarms and audio device
 /// failures, merged in one place so no consumer re-implements the merge.
 /// </summary>
@@ -14,7 +14,7 @@ public sealed class AlarmSnapshotProvider(ChannelManager channels, AudioDelaySer
     public IReadOnlyList<ActiveAlarm> Snapshot()
     {
         var list = new List<ActiveAlarm>();
-        // TAP-7/#142: iterate the stable-Id map — never positional order. Within one channel the alarms
+        // Iterate the stable-Id map — never positional order. Within one channel the alarms
         // stay in the order the runtime reports them.
         foreach (var (id, ch) in channels.Channels.OrderBy(kv => kv.Key))
             foreach (var (code, since) in ch.ActiveAlarmsWithSince)

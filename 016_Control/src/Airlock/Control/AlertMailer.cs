@@ -10,7 +10,7 @@ using MimeKit;
 namespace Airlock.Control;
 
 /// <summary>
-/// C23 notifications: e-mail through the SMTP server in the settings (MailKit) and webhooks (JSON POST,
+/// Notifications: e-mail through the SMTP server in the settings (MailKit) and webhooks (JSON POST,
 /// signed with the group's secret) to alert groups. Alarm, dump and system alerts are queued by their
 /// producers and sent in the background, so a slow or dead mail server never stalls a channel; the test
 /// sends run at once so the caller sees the outcome. While <see cref="Suppress"/> says so (a backup that

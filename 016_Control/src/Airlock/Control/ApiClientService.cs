@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Identity;
 namespace Airlock.Control;
 
 /// <summary>
-/// Machine credentials (#199): CRUD over the "apiClients" collection and the client-credentials
+/// Machine credentials: CRUD over the "apiClients" collection and the client-credentials
 /// check behind POST /api/oauth/token. A client's token carries the client's role; each client may
 /// take at most <see cref="MaxTokensPerWindow"/> tokens per ten minutes. Changes publish "apiClients".
 /// </summary>

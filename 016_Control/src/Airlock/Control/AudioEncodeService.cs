@@ -38,7 +38,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
     public const string Alarm = "ALARM_AENCODE_DOWN";
     public const string RtmpAlarm = "ALARM_AENCODE_RTMP";
     public const string SilenceAlarm = "ALARM_AENCODE_SILENCE";
-    /// <summary>High HLS failure-streak alarm (HLS_OUTPUT_PLAN).</summary>
+    /// <summary>High HLS failure-streak alarm.</summary>
     public const string HlsAlarm = "ALARM_AENCODE_HLS";
     /// <summary>Icecast disconnection alarm (per-sink name, reconnect grace).</summary>
     public const string IcecastAlarm = "ALARM_AENCODE_ICECAST";
@@ -56,7 +56,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
     /// <summary>Icecast source output: same reconnect-grace shape as RTMP.</summary>
     private const double IcecastDisconnectSeconds = 15;
     /// <summary>An HLS output whose last failure has stayed newer than its last success for longer than
-    /// this raises the HLS alarm (HLS_OUTPUT_PLAN). Clears as soon as a segment uploads again.</summary>
+    /// this raises the HLS alarm. Clears as soon as a segment uploads again.</summary>
     private const double HlsFailSeconds = 30;
     private const int MaxBackoffSeconds = 30;
 
@@ -96,10 +96,10 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         /// <summary>Per-Icecast-sink unchanged-!Connected since (reconnect grace, mirrors RTMP).</summary>
         public readonly Dictionary<string, DateTime> IcecastDisconnectedSince = new();
         public AudioEncodeFeeder? Feeder;
-        /// <summary>Direct NDI audio source (AINPUT_SOURCE_KIND_PLAN) — set instead of Feeder when the
+        /// <summary>Direct NDI audio source — set instead of Feeder when the
         /// encoder's source is an NDI cable; the SAME ring, drained by the SAME supervisor.</summary>
         public AudioNdiFeeder? NdiFeeder;
-        /// <summary>Direct SDI/AES/ASIO/wasapi/dante capture source (AINPUT_SOURCE_KIND_DEVICE_PLAN) —
+        /// <summary>Direct SDI/AES/ASIO/wasapi/dante capture source —
         /// set instead of Feeder/NdiFeeder when the encoder captures an input device directly.</summary>
         public AudioDeviceFeeder? DeviceFeeder;
         public AudioEncodeMonitor? Monitoring;
@@ -281,7 +281,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                     ConfigError = true, Watermarked = watermarked, XheLicensed = xheLicensed,
                     LastExit = "config error: xHE-AAC rendition present but XHEAAC not licensed" };
             }
-            // Source kind gate (AINPUT_SOURCE_KIND_PLAN): "channel" = audio tap, "ndi" = direct NDI
+            // Source kind gate: "channel" = audio tap, "ndi" = direct NDI
             // audio, "device" = direct capture input; anything else is refused.
             else if (cfg.SourceKind is not ("channel" or "ndi" or "device"))
             {
@@ -375,7 +375,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                 }
                 else if (cfg.SourceKind == "device")
                 {
-                    // SDI/AES/ASIO/wasapi/dante capture source (AINPUT_SOURCE_KIND_DEVICE_PLAN): same
+                    // SDI/AES/ASIO/wasapi/dante capture source: same
                     // ring+detector plumbing as the tap/NDI feeders.
                     var dev = cfg.AudioIoId;
                     var off = cfg.DeviceChannelOffset;

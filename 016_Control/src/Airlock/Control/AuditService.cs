@@ -5,7 +5,7 @@ namespace Airlock.Control;
 
 /// <summary>
 /// Append-only audit trail in the "audit" collection. Every mutation and every alarm edge is written
-/// here; the web UI pages through it (#93) and the alarm history is read back from it.
+/// here; the web UI pages through it and the alarm history is read back from it.
 /// </summary>
 public sealed class AuditService
 {

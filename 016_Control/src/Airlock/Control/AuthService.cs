@@ -12,7 +12,7 @@ using Microsoft.IdentityModel.Tokens;
 namespace Airlock.Control;
 
 /// <summary>
-/// Sign-in (C4): local users with PBKDF2 password hashes, directory users through LDAP, and the
+/// Sign-in: local users with PBKDF2 password hashes, directory users through LDAP, and the
 /// HMAC-signed JWT bearer tokens every route checks. Tokens carry "sub" (the user's numeric key),
 /// "name" and "role" (viewer / operator / admin). The signing key lives in the data folder
 /// (jwt.key), so tokens survive a restart.

@@ -207,7 +207,7 @@ public sealed class ChannelRuntime : IDisposable
         return Core.SetFreeze(FreezeTargetFrames());
     }
 
-    /// <summary>SnapLock Phase 7 alert-email device: set by the composition root after
+    /// <summary>SnapLock alert-email device: set by the composition root after
     /// construction; a test/standalone runtime leaves it null and dump emails are skipped.</summary>
     public AlertMailer? Mailer { get; init; }
 
@@ -223,7 +223,7 @@ public sealed class ChannelRuntime : IDisposable
     /// SnapLock depth maintenance. Enabled → the delay target is the (capped) depth and
     /// the engine grows it back up by one frame per interval after a loss — alarming
     /// after sustained erosion (it costs +1 frame of latency until recovered). The bus
-    /// alarm is observed by Phase 7 mail (ALARM_DELAY_EROSION respects only channel-level
+    /// alarm is observed by mail (ALARM_DELAY_EROSION respects only channel-level
     /// subscription; the bus copy has no group and only shows in the UI/log).
     /// </summary>
     public void SetDepthMaintenance(bool enabled, int spacingSeconds, int alarmPercent)
@@ -323,7 +323,7 @@ public sealed class ChannelRuntime : IDisposable
     public string? ScheduledFillId { get; private set; }
     public string? EffectiveFillId => ScheduledFillId ?? FillId;
 
-    /// <summary>Scheduler hook (PLAN v1.5): swap the scheduled fill at the next frame
+    /// <summary>Scheduler hook: swap the scheduled fill at the next frame
     /// boundary (the core's prepared fill activates at a period boundary), reloading
     /// the engine for an engine-mode channel whose source is an individual fill.</summary>
     public FillAssignResult TryApplyScheduledFill(FillDoc? fill)
@@ -403,10 +403,10 @@ public sealed class ChannelRuntime : IDisposable
         ClearAlarm("ALARM_FILL_FORMAT");
         StopAuxWorkers();
         ClearAlarm("ALARM_AUX_AUDIO_LOST");
-        // Policy → worker binding (settings.md 4.1b item 188): ingest runs on the
+        // Policy → worker binding: ingest runs on the
         // TRACK path regardless of passthroughEnabled; a track-level "replaced"
         // referencing an enabled aux track marks that track a transport too — the
-        // player is transport-conformed (ENGINE §20.3 item 3) and the encoder mixes
+        // player is transport-conformed and the encoder mixes
         // the spare PCM via its replace tap instead of fanning it to its own port.
         var replacedBy = _doc.AudioTrackPolicies
             .Where(g => g.Policy == "replaced"
@@ -429,8 +429,8 @@ public sealed class ChannelRuntime : IDisposable
                      ffmpegPath: FfmpegPath,
                      audioHub: AudioHub,
                      tapPairIndex: i))).ToArray();
-            // Dependents never attach spare streams (ENGINE §20.3: the encoder mixes
-            // the PCM tap) — their streams are already decoded passthrough (batch-41).
+            // Dependents never attach spare streams (the encoder mixes
+            // the PCM tap) — their streams are already decoded passthrough.
             _auxWorkers = trackWorkers.Where(b => !replacedBy.ContainsKey(b.Track.Name))
                 .Select(b => b.Worker).ToArray();
             // A track named by a replaced policy becomes a replacement worker. All others go to
@@ -483,12 +483,12 @@ public sealed class ChannelRuntime : IDisposable
             $$"""{"source":"{{sourceName}}","output":"{{NdiOutputName}}"}""");
     }
 
-    /// <summary>Spec 22.9.4/.5 (batch 60): switch the NDI input at a frame
+    /// <summary>Switch the NDI input at a frame
     /// boundary WITHOUT reconnect (core atomic at publish → the gap slate covers
     /// the reconnect window). Takes on the next engine (re)start.</summary>
     public bool SetSource(string ndiName)
     {
-        // Policies are per-source (ENGINE §20.2): they adopt the new source's
+        // Policies are per-source: they adopt the new source's
         // layout, which the next detection sample reports.
         bool reset = !string.Equals(_doc.NdiSourceName, ndiName, StringComparison.Ordinal)
                      && _doc.AudioTrackPolicies.Count > 0;
@@ -511,7 +511,7 @@ public sealed class ChannelRuntime : IDisposable
         return reset;
     }
 
-    /// <summary>Disabled-channel reaper stop (Phase 16.1): tears the output, workers
+    /// <summary>Disabled-channel reaper stop: tears the output, workers
     /// and clips down without the process-restart reaper. No-op for TEST wrappers
     /// that never started a thread.</summary>
     public void Stop()
@@ -553,7 +553,7 @@ public sealed class ChannelRuntime : IDisposable
         _thread = null;
     }
 
-    // ===================== Phase 14: encode taps ======================
+    // ===================== Encode taps ======================
 
     /// <summary>Encode taps (multi-destination architecture): per-encoder SPMC output,
     /// constructed from the ENGINE THREAD ONLY — an enabled client attaches/detaches;
@@ -576,7 +576,7 @@ public sealed class ChannelRuntime : IDisposable
     /// CONTRACT: read between its own frames, never concurrently with feeding).</summary>
     public EncodeTap[] EncodeTaps => _tapSnapshot;
 
-    /// <summary>One shot of box-originated metadata (spec 23.2, batch 69): fed into the
+    /// <summary>One shot of box-originated metadata: fed into the
     /// injected-metadata queue (the same path NDI metadata takes, which also covers the
     /// fill-switch queue purge) then snapped on the next published frame.</summary>
     internal void EmitOriginatedMetadata(string vancXml)
@@ -822,7 +822,7 @@ public sealed class ChannelRuntime : IDisposable
                 break;
             }
             case ChannelEvent.SessionFilled:
-                // Auto-insert (Phase 12 rules): a scheduled/playout hold-fill session
+                // Auto-insert: a scheduled/playout hold-fill session
                 // starting is the moment to cut away — the TS trigger carries the rule's
                 // break duration (seconds→frames; count optional, single shot).
                 if (_doc.AutoInsert.OnBuild && _doc.AutoInsert.TemplateId != null)
@@ -936,7 +936,7 @@ public sealed class ChannelRuntime : IDisposable
         }
     }
 
-    /// <summary>SnapLock Phase 6 §12.2 video-silence detection: the per-frame delivered-audio
+    /// <summary>SnapLock video-silence detection: the per-frame delivered-audio
     /// peak drives the shared AudioSilenceDetector; edges raise/clear ALARM_VIDEO_SILENCE. A
     /// SOURCE_LOST hold carries the last feed (the supervisor sweeps non-derivable alarms), so
     /// its zeros read as "no new audio", not silence.</summary>
@@ -994,7 +994,7 @@ public sealed class ChannelRuntime : IDisposable
         return id is { Length: > 0 } && ResolveFill is { } r ? r(id).Path : null;
     }
 
-    /// <summary>SnapLock Phase 10 — global slate show/hide (engine channel only; a sim channel
+    /// <summary>SnapLock — global slate show/hide (engine channel only; a sim channel
     /// has no engine transport so slate is a no-op count-free state).</summary>
     public bool SlateActive => _slateActive;
     public void SetSlateActive(bool on)
@@ -1030,7 +1030,7 @@ public sealed class ChannelRuntime : IDisposable
         _engine?.SetTransitionFades(s);
     }
 
-    /// <summary>Spec 2.2.h item 152: every SCTE cue (heard / applied / gate-rejected) reaches the SSE bus + audit trail.</summary>
+    /// <summary>Every SCTE cue (heard / applied / gate-rejected) reaches the SSE bus + audit trail.</summary>
     public event Action<ScteCueEvent>? ScteCue;
     private void OnCue(ScteCueEvent e)
     {
@@ -1041,7 +1041,7 @@ public sealed class ChannelRuntime : IDisposable
     public bool ScteBlockActive { get; private set; }
     public long ScteBlockedCues => _engine?.BlockedCues ?? 0;
 
-    /// <summary>Per-direction SCTE policy (ENGINE-STATUS batch 62/4.1c): derived by the
+    /// <summary>Per-direction SCTE policy: derived by the
     /// composition root as atomic CueGate.Publish calls; the management block stays the
     /// emergency mute on top.</summary>
     public void SetSctePolicy(SctePolicySettings s)
@@ -1050,9 +1050,9 @@ public sealed class ChannelRuntime : IDisposable
         ApplyCuePolicy();
     }
 
-    /// <summary>The manual SCTE block toggle (version-2 /blocked): applies the switch, audits
+    /// <summary>The manual SCTE block toggle: applies the switch, audits
     /// and exposes the flag on the status document. Integration watcher hooks remain a
-    /// deviation (Phase 17.1: LocalSystem service has no default mapped-drive visibility).</summary>
+    /// deviation (LocalSystem service has no default mapped-drive visibility).</summary>
     public void SetScteBlock(bool active, string user, string source)
     {
         // A repeat with the same state neither reapplies the policy nor writes a duplicate audit
@@ -1089,8 +1089,8 @@ public sealed class ChannelRuntime : IDisposable
     public Action<int, FrameCensorCommand>? CensorEnqueued { get; set; }
 
     /// <summary>Lock machine integration: mirrors ChannelDoc.LockToChannelId for the status
-    /// payload. The supervisor reassigns once the leader reaches Live (machine.md "Pending
-    /// release"); null on a persisted value means it releases on the next pass — the pending
+    /// payload. The supervisor reassigns once the leader reaches Live;
+    /// null on a persisted value means it releases on the next pass — the pending
     /// state lives only in the supervisor's in-memory machine (a restart re-detects the
     /// unlocked disagreement and releases the same way; recorded deviation).</summary>
     public int? LockedToChannelId { get; private set; }
@@ -1107,7 +1107,7 @@ public sealed class ChannelRuntime : IDisposable
     public bool NdiAvailable { get; init; }
     public PreviewHub? Preview { get; init; }
     public AudioStreamHub? AudioHub { get; init; }
-    /// <summary>Audio visibility (version 3 "make sure signals can be seen"): the tap's
+    /// <summary>Audio visibility ("make sure signals can be seen"): the tap's
     /// already-updated NDI meter — no re-decode, always available without the processor.</summary>
     public AudioMeter? MeterFor(string tap) => tap == "in" ? MeterIn : tap == "out" ? MeterOut : null;
     /// <summary>SnapLock — monitoring any channel N: the AudioIo device fed by an `aux`/`replace`
@@ -1267,7 +1267,7 @@ public sealed class ChannelRuntime : IDisposable
         get { lock (_activeAlarms) { return _activeAlarms.ToArray(); } }
     }
 
-    /// <summary>Spec 21 A.1b batch 61 dedup (settings.md 4.1c #5): when an enabled
+    /// <summary>Dedup: when an enabled
     /// encoder has ITS OWN audio processing on this channel, the channel processor's
     /// limiter+clean would stack on the encoder's (double clean/limit). Pure predicate;
     /// the composition root calls it on set/on encoder config changes.</summary>
@@ -1292,7 +1292,7 @@ public sealed class ChannelRuntime : IDisposable
         }
     }
 
-    /// <summary>Alarm visibility (version 7 detail 9 — "Alarms can be confusing. Hide
+    /// <summary>Alarm visibility ("Alarms can be confusing. Hide
     /// the 'Source Lost' red alarms when the TS Output is disabled."): the server wires
     /// this projection onto every runtime; it filters the PAYLOAD only — the bus,
     /// mail alerts, the audit log and alarm state always see the full set (filter at
@@ -1304,7 +1304,7 @@ public sealed class ChannelRuntime : IDisposable
     private readonly Dictionary<string, DateTime> _alarmRaisedUtc = new();
 
     /// <summary>The alarms an operator can actually see/act on right now — the
-    /// <see cref="AlarmDisplayFilter"/> projection applied (version 7 detail 9).
+    /// <see cref="AlarmDisplayFilter"/> projection applied.
     /// </summary>
     public IReadOnlyList<string> VisibleAlarms
         => AlarmDisplayFilter?.Invoke(Id, Name, ActiveAlarmsWithSince) ?? ActiveAlarms;
@@ -1417,10 +1417,10 @@ public sealed class ChannelRuntime : IDisposable
     }
 
     /// <summary>
-    /// Synthesized minimal status for a disabled channel (detail 13): a disabled
+    /// Synthesized minimal status for a disabled channel: a disabled
     /// channel has no runtime, but the webpage's 10-second cycle still needs a
     /// status graphic for every channel including disabled ones — mirrors the live
-    /// status shape so issue-4 handling can treat disabled channels uniformly.
+    /// status shape so handling can treat disabled channels uniformly.
     /// </summary>
     public static object DisabledStatus(ChannelDoc doc) => new
     {

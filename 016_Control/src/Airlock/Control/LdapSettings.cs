@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// Directory sign-in (C4). Security is "ssl" (LDAPS), "starttls" or "none"; UserFilter holds {0}
+/// Directory sign-in. Security is "ssl" (LDAPS), "starttls" or "none"; UserFilter holds {0}
 /// for the escaped user name. Groups from memberOf map to roles through RoleMappings, else
 /// DefaultRole (empty refuses the sign-in).
 /// </summary>

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Hosting;
 namespace Airlock.Control;
 
 /// Depth-coupled view of a channel's output buffer, for the depth* GPO
-/// categories (spec §RECLOCK Depth → relay states).
+/// categories.
 public readonly record struct GpoDepthStatus(double DepthMs, double TargetMs, double DumpWindowMs);
 
 /// <summary>
@@ -13,12 +13,12 @@ public readonly record struct GpoDepthStatus(double DepthMs, double TargetMs, do
 /// level of each of the device's mapped pins from the source streams (audio
 /// state, safety flags) and writes the pin only if it differs from the CONFIRMED
 /// pin level — ownership is levels, never edges, so reconnects/restarts reconverge
-/// to truth (spec §3 ownership, P4 DoD). Manual writes record an override.
+/// to truth. Manual writes record an override.
 /// Event sources edge-drive timed pulses; a re-trigger during active pulse extends it.
 /// </summary>
 public sealed class LwrpGpoDriver : IHostedService
 {
-    /// Default resting (level) sources, in escalation order (spec §10.2) followed by
+    /// Default resting (level) sources, in escalation order followed by
     /// the relay/safety categories. Each column maps to a 1..9 pin.
     public static readonly string[] LevelSources =
         new[] {"inDelay", "stateBuilding", "stateDelayed", "stateRollingOut", "stateLive",
@@ -26,8 +26,8 @@ public sealed class LwrpGpoDriver : IHostedService
          "coughActive", "censorActive", "postCoughActive", "postCensorActive"}
         .Concat(Enumerable.Range(1, 10).Select(n => $"depth{n * 10}"))  // depthNN: depthMs * 100 >= targetMs * N
         .Concat(Enumerable.Range(1, 10).Select(n => $"static{n}"))      // relay_delay_N static active — hold the
-        .ToArray(); // external gear fed from that leg open while the SAT is held out (spec task 22)
-    /// Event (one-shot pulse) sources — owner decision 2026-07-12: old ordinal retired,
+        .ToArray(); // external gear fed from that leg open while the SAT is held out
+    /// Event (one-shot pulse) sources — old ordinal retired,
     /// "pulse1..pulse10" is the single user-menu leg-pulse vocabulary
     /// (relay_delay_N held seconds | relay_delay_full); removing the old one leaves a stale
     /// orphan, acceptable pre-release.
@@ -277,7 +277,7 @@ public sealed class LwrpGpoDriver : IHostedService
         // Cough/Censor (with its Post variants) is defined on the OUTCOME, not on video-only
         // mode: cough/censor for a pure-audio box, bursts for a pure-video box, both on a
         // combined one. `Cough`/`Censor` are the live region flags; the Post* ones stay sounded
-        // across the 2 s post-duck window (spec §delay-transfer, Resolved 2026-07-10). Read from
+        // across the 2 s post-duck window. Read from
         // the outcome-aware accessor, not the per-mode Active* flags.
         if (m.Source is "coughActive" or "censorActive" or "postCoughActive" or "postCensorActive")
         {
@@ -343,7 +343,7 @@ public sealed class LwrpGpoDriver : IHostedService
             // does not send the same write twice.
             _writeSentAt[(kind, deviceId, port, pin)] = Environment.TickCount64;
         }
-        if (kind == StatusKind) WarnIfNotWritable(deviceId);  // spec P4: surface a read-only target
+        if (kind == StatusKind) WarnIfNotWritable(deviceId);  // surface a read-only target
         // A dropped send still keeps its timestamp; after the grace the mismatch retries on a
         // later pass.
         if (!_send(deviceId, Pin(kind, port, pin, high)))
@@ -354,7 +354,7 @@ public sealed class LwrpGpoDriver : IHostedService
         kind == GpioKind.Gpi ? LwrpCommands.SetGpiPin(port, pin, high) : LwrpCommands.SetGpoPin(port, pin, high);
 
     /// Status mappings on a device with read-only GPIs (a physical xNode):
-    /// makes the silent-sink failure loud (spec 2026-07-11 GPI-sink decision; P4).
+    /// makes the silent-sink failure loud.
     private void WarnIfNotWritable(string deviceId)
     {
         var writable = _gpiWritable(deviceId);
@@ -369,7 +369,7 @@ public sealed class LwrpGpoDriver : IHostedService
     public void SetDataLevel(string deviceId, int port, int pin, bool high)
         => WriteIfDiffers(GpioKind.Gpo, deviceId, port, pin, high);
 
-    /// Pulse one event-source pin mapping now (button and event triggers, spec §GPO).
+    /// Pulse one event-source pin mapping now (button and event triggers).
     public void FirePulse(LwrpGpoMappingDoc m)
     {
         var key = (m.DeviceId, m.Port, m.PinIndex);
@@ -426,7 +426,7 @@ public sealed class LwrpGpoDriver : IHostedService
             if (added) _audit.Write(0, "LWRP_GPO_OVERRIDE", "rest", principal, $"{{\"device\":\"{deviceId}\",\"pin\":\"{port}.{pin + 1}\"}}");
         }
         _audit.Write(0, "LWRP_GPO_MANUAL", "rest", principal, $"{{\"device\":\"{deviceId}\",\"pin\":\"{port}.{pin + 1}\",\"level\":\"{(high ? "high" : "low")}\"}}");
-        WarnIfNotWritable(deviceId);  // manual write to a read-only-GPI device: same silent sink (spec P4)
+        WarnIfNotWritable(deviceId);  // manual write to a read-only-GPI device: same silent sink
         // Manual writes bypass WriteIfDiffers, so they are sent even when the pin already reads at
         // that level and without echo grace.
         return _send(deviceId, Pin(StatusKind, port, pin, high)) ? (true, null) : (false, "device not connected");

@@ -6,8 +6,7 @@ using Serilog;
 namespace Airlock.Control;
 
 /// <summary>Snake engine + shared-session client. Single tick loop below the
-/// 1 Hz spec rate. Pattern clones <see cref="ScheduleEngine"/>. See
-/// docs/lwrp/architecture.md §2 and §4.</summary>
+/// 1 Hz spec rate. Pattern clones <see cref="ScheduleEngine"/>.</summary>
 public sealed class LwrpSnakeEngine : IHostedService
 {
     private readonly Db _db;
@@ -16,7 +15,7 @@ public sealed class LwrpSnakeEngine : IHostedService
     private readonly object _sync = new();
     private readonly HashSet<string> _burstAborted = new();
 
-    /// <summary>Operator policy (AGD §10): append the func=follow modifier on
+    /// <summary>Operator policy: append the func=follow modifier on
     /// every automap write. Fixed for the build.</summary>
     public bool AppendFuncFollow { get; init; } = true;
 
@@ -57,7 +56,7 @@ public sealed class LwrpSnakeEngine : IHostedService
         {
             if (!await NextTick(ct)) return;
             // Un-abort on every re-apply pass so a device that recovered is
-            // written again on the next tick (architecture.md §2).
+            // written again on the next tick.
             lock (_sync) _burstAborted.Clear();
             ApplyAll();
         }
@@ -114,7 +113,7 @@ public sealed class LwrpSnakeEngine : IHostedService
             Apply(rule);
     }
 
-    /// <summary>Materialise one rule (architecture.md §2 flow): for each offset,
+    /// <summary>Materialise one rule: for each offset,
     /// SRCA = f(source.ip, sourceRangeStart+i), CFG GPO DestRangeStart+i,
     /// abort if the destination session died mid-burst. A SRCA formatter that
     /// yields null (gpiPort &lt; 1) stops the burst without a send.</summary>
@@ -141,8 +140,8 @@ public sealed class LwrpSnakeEngine : IHostedService
         }
     }
 
-    /// <summary>The SRCA string for a GPI pin → the destination GPO's SRCA
-    /// (architecture.md §3.2). "ipPort" = "&lt;ip&gt;/&lt;gpiPort&gt;" (Axon 4.7.1
+    /// <summary>The SRCA string for a GPI pin → the destination GPO's SRCA.
+    /// "ipPort" = "&lt;ip&gt;/&lt;gpiPort&gt;" (Axon 4.7.1
     /// form); "channel" = the bare port number, device lwrpchannel= range
     /// 1–32767. A gpiPort &lt; 1 yields null → caller stops the burst, no send.</summary>
     public static string? FormatSrca(string addressMode, string? sourceIp, int srcIndex) => addressMode switch
@@ -152,7 +151,7 @@ public sealed class LwrpSnakeEngine : IHostedService
         _ => null,
     };
 
-    /// <summary>Rule validation, also used by the HTTP layer's 400 path (SF-16).
+    /// <summary>Rule validation, also used by the HTTP layer's 400 path.
     /// Returns null when valid.</summary>
     public string? Validate(LwrpRoutingRuleDoc r)
     {

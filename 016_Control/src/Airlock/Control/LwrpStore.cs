@@ -3,8 +3,8 @@ using Serilog;
 
 namespace Airlock.Control;
 
-/// <summary>LWRP config store. One file, five flat collections — see
-/// docs/lwrp/architecture.md §2. Pattern clones <see cref="CameraStore"/>.</summary>
+/// <summary>LWRP config store. One file, five flat collections.
+/// Pattern clones <see cref="CameraStore"/>.</summary>
 public sealed class LwrpStore
 {
     private readonly Db _db;
@@ -14,7 +14,7 @@ public sealed class LwrpStore
         _db = db;
     }
 
-    /// <summary>Enforces the GPO exclusivity invariant (AGD §7): an enabled GPO
+    /// <summary>Enforces the GPO exclusivity invariant: an enabled GPO
     /// pin has exactly one owner. A second enabled mapping for the same
     /// device/port/pin is rejected. Disabled docs never conflict, so disabling
     /// both mappings sequentially then re-enabling one is a valid handoff.</summary>
@@ -64,7 +64,7 @@ public sealed class LwrpStore
     }
 }
 
-/// <summary>One automap rule on the wire (architecture.md §3.2). AddressMode and
+/// <summary>One automap rule on the wire. AddressMode and
 /// Enabled/ReassertIntervalSec default when omitted by the client.</summary>
 public record LwrpRoutingRuleRequest(
     string SourceDeviceId,
@@ -77,10 +77,10 @@ public record LwrpRoutingRuleRequest(
     bool Enabled = true,
     int ReassertIntervalSec = 30);
 
-/// <summary>One dynamic pin on the wire (architecture.md §3.3 / ZD-01).</summary>
+/// <summary>One dynamic pin on the wire.</summary>
 public record LwrpPinState(string Kind, int Port, string State);
 
-/// <summary>One device on the GET /api/lwrp list (architecture.md §3.1 / ZD-01):
+/// <summary>One device on the GET /api/lwrp list:
 /// stored fields, pushed connection state, parsed coupled caps, and the
 /// GPI ↔ NGPO capability-coupling status derived from observed pin indices.</summary>
 public record LwrpDeviceStatus(

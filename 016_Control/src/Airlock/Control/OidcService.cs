@@ -12,7 +12,7 @@ using Microsoft.IdentityModel.Tokens;
 namespace Airlock.Control;
 
 /// <summary>
-/// C16 OIDC sign-in: authorization-code flow with PKCE against the configured provider. The login
+/// OIDC sign-in: authorization-code flow with PKCE against the configured provider. The login
 /// redirect remembers state, nonce and verifier in memory for ten minutes; the callback redeems the
 /// code, validates the id token against the provider's keys, maps the role claim to a role and
 /// hands the user to <see cref="AuthService.SignInExternal"/>. The UI gets its token in the

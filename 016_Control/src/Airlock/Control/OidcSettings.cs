@@ -1,7 +1,7 @@
 namespace Airlock.Control;
 
 /// <summary>
-/// OpenID Connect sign-in (C16). RoleClaim names the id-token claim whose values map to roles
+/// OpenID Connect sign-in. RoleClaim names the id-token claim whose values map to roles
 /// through RoleMappings, else DefaultRole (empty refuses the sign-in).
 /// </summary>
 public sealed class OidcSettings

@@ -7,7 +7,7 @@ using Airlock.Scripting;
 namespace Airlock.Control;
 
 /// <summary>
-/// The event-driven automation engine (AIR-60). Scripts are event-driven: user hotkey or
+/// The event-driven automation engine. Scripts are event-driven: user hotkey or
 /// API call, channel event, GPI edge, timer, cron.
 ///
 /// Architecture:
@@ -22,7 +22,7 @@ public sealed class ScriptEngineService : IHostedService
     public const int InvocationTimeoutMs = 1000;
 
     /// <summary>Longest completion chain followed (A finishes → B runs → C runs …). Deeper
-    /// chains usually mean a loop spelled out indirectly (AIR-60).</summary>
+    /// chains usually mean a loop spelled out indirectly.</summary>
     public const int MaxCompletionChainDepth = 8;
     private readonly Db _db;
     private readonly ScriptHostServices _hostServices;
@@ -195,7 +195,7 @@ public sealed class ScriptEngineService : IHostedService
     }
 
     /// <summary>A logic output mapping (its Binding = a Script id) fired with the GPO
-    /// coordinate. Like any trigger, the script runs on the dispatcher thread (AIR-71).</summary>
+    /// coordinate. Like any trigger, the script runs on the dispatcher thread.</summary>
     public bool InvokeFromGpioMapping(int scriptId, string deviceId, int port, int pinIndex, bool rising)
     {
         var doc = _db.Scripts.FindById(scriptId);
@@ -271,7 +271,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>An audio-over-IP encoder's run/connection state changed (AIR-110).</summary>
+    /// <summary>An audio-over-IP encoder's run/connection state changed.</summary>
     private void OnAudioEncoderEvent(int encoderId, string eventName)
     {
         if (!_running) return;
@@ -284,7 +284,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>An audio-over-IP decoder's run/connection state changed (AIR-110).</summary>
+    /// <summary>An audio-over-IP decoder's run/connection state changed.</summary>
     private void OnAudioDecoderEvent(int decoderId, string eventName)
     {
         if (!_running) return;
@@ -297,7 +297,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>An AV-over-IP video decoder's run/connection state changed (AIR-122).</summary>
+    /// <summary>An AV-over-IP video decoder's run/connection state changed.</summary>
     private void OnVideoDecoderEvent(int decoderId, string eventName)
     {
         if (!_running) return;
@@ -310,7 +310,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    // ---- GPI trigger (AIR-60; AIR-115 reshapes the binding to LWRP coordinates) ----
+    // ---- GPI trigger ----
 
     /// Legacy Gpi trigger bindings carry the GPI number in EventName.
     private void OnGpiEdge(int gpi, bool rising)
@@ -421,8 +421,8 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>A delayed-routing relay's delay elapsed and the message was just released
-    /// (AIR-39). DataDelayed bindings filter on the receiver and the channel. The matching
+    /// <summary>A delayed-routing relay's delay elapsed and the message was just released.
+    /// DataDelayed bindings filter on the receiver and the channel. The matching
     /// ones get the message as data.</summary>
     private void OnDataDelayed(string receiver, string source, string data, int channelId)
     {
@@ -446,7 +446,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>An SCTE-35 cue was received or just aired (AIR-131). Bindings filter on
+    /// <summary>An SCTE-35 cue was received or just aired. Bindings filter on
     /// the cue's trigger kind, cue type and channel.</summary>
     private void OnScteCue(ScteCueEvent cue)
     {
@@ -493,7 +493,7 @@ public sealed class ScriptEngineService : IHostedService
         }
     }
 
-    /// <summary>__.afterScript (AIR-39): fire a `scriptDelayed` trigger in <paramref name="delayMs"/>.
+    /// <summary>__.afterScript: fire a `scriptDelayed` trigger in <paramref name="delayMs"/>.
     /// An existing identifier's pending one-shot is replaced.</summary>
     private bool ScheduleAfter(int delayMs, string identifier, string scriptName)
     {
@@ -513,7 +513,7 @@ public sealed class ScriptEngineService : IHostedService
         return true;
     }
 
-    /// <summary>__.cancelAfter (AIR-39): drop a pending one-shot, so `scriptDelayed` never fires.
+    /// <summary>__.cancelAfter: drop a pending one-shot, so `scriptDelayed` never fires.
     /// False when the id isn't waiting (never was, or already fired).</summary>
     private bool CancelAfter(string identifier, string scriptName)
     {
@@ -567,7 +567,7 @@ public sealed class ScriptEngineService : IHostedService
                             && CronSchedule.TryParse(s.Trigger.Cron) is not null))
             _timers.Add(new System.Threading.Timer(
                 _ => OnMinuteTick(), null, TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(1)));
-        // The Status trigger (AIR-60): one 1 Hz sampling tick for every status-bound script.
+        // The Status trigger: one 1 Hz sampling tick for every status-bound script.
         if (_evalStatusSource is not null && active.Any(s => s.Trigger.Kind == "status"))
             _timers.Add(new System.Threading.Timer(_ => StatusTick(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)));
     }
@@ -607,7 +607,7 @@ public sealed class ScriptEngineService : IHostedService
         var doc = _db.Scripts.FindById(job.ScriptId);
         // The script is checked again at run time, so a job queued before the script was disabled
         // or deleted does nothing, and no completion triggers fire.
-        if (doc is not { Enabled: true, IsActive: true }) return; // disabled pauses cleanly (AIR-60 acceptance)
+        if (doc is not { Enabled: true, IsActive: true }) return; // disabled pauses cleanly
 
         var instance = GetOrLoad(doc, gen);
         if (instance is null) return;
@@ -646,7 +646,7 @@ public sealed class ScriptEngineService : IHostedService
     }
 
     /// <summary>
-    /// A script finished (AIR-60). Matching `scriptCompleted` bindings, keyed by script id
+    /// A script finished. Matching `scriptCompleted` bindings, keyed by script id
     /// and outcome, are enqueued directly, like every trigger. The chain carried on the job
     /// is the cycle guard: a completion never re-fires its own script (directly, or via a
     /// loop through another script), and the chain depth is capped so a runaway A→B→A

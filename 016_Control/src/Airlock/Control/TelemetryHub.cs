@@ -6,7 +6,7 @@ using Microsoft.Extensions.Hosting;
 namespace Airlock.Control;
 
 /// <summary>
-/// C20c read-only telemetry: once a second, the video and audio encoder statuses that changed since the
+/// Read-only telemetry: once a second, the video and audio encoder statuses that changed since the
 /// previous tick go out as one JSON frame to every /ws/telemetry subscriber (PreviewHub's ticker/fan-out
 /// shape). A new subscriber first gets the full current set.
 /// </summary>

@@ -5,7 +5,7 @@ using Serilog;
 namespace Airlock.Control;
 
 /// <summary>
-/// Ad-hoc triggers (C13a): a trigger template names an SCTE-104 splice (operation, pre-roll, break
+/// Ad-hoc triggers: a trigger template names an SCTE-104 splice (operation, pre-roll, break
 /// duration). When a channel's core releases a queued trigger, the template is looked up, the
 /// request's overrides are applied, and the splice is originated as SCTE-104 VANC metadata on the
 /// channel's output, carried by the next aired frame.

@@ -1,7 +1,7 @@
 namespace Airlock.Control.Auth;
 
 /// <summary>
-/// A machine credential for the OAuth client-credentials grant (#199). Only the PBKDF2 hash of the
+/// A machine credential for the OAuth client-credentials grant. Only the PBKDF2 hash of the
 /// secret is stored; the plaintext is shown once on create.
 /// </summary>
 public sealed class ApiClientDoc
