@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace Airlock.Engine;
 
 /// <summary>
-/// The delay-line engine (docs/AUDIO.md): a rewindable ring always filling with the
+/// The delay-line engine: a rewindable ring always filling with the
 /// live side, replayed through a variable tempo stretcher. Build slows the replay
 /// to accumulate depth, cough restarts the build, dump/censor cut or mask regions
 /// of the past, exit either speeds up to empty the line or rolls the line out into
@@ -31,7 +31,7 @@ public sealed class AudioDelayCore
     // ---- recording ring ----
     private readonly RewindableFloatRing _ringA; // two rings: the rollout builds the
     private readonly RewindableFloatRing _ringB; // new line in the inactive ring while
-    private RewindableFloatRing _active;       // the latched one drains (AUDIO.md V3)
+    private RewindableFloatRing _active;       // the latched one drains
     private RewindableFloatRing _inactive;
     private readonly int _roundTripFrames;     // live input->output path delay
     private readonly int _liveWindowFrames;    // keep-feeding-inactive window
@@ -67,7 +67,7 @@ public sealed class AudioDelayCore
     // behind the main output, exchanged at tick end.
     private readonly float[] _postLine = [], _postScratch = [];
     private int _postPos;
-    // Rollout return (docs/AUDIO.md V3). AU3: created ONLY when
+    // Rollout return. Created ONLY when
     // cfg.RolloutReturnEnabled && ExitMode==Rollout; all of this stays at defaults otherwise.
     private readonly bool _returnEnabled;
     private readonly int _returnOverlapFrames;
@@ -85,7 +85,7 @@ public sealed class AudioDelayCore
     private long _framesDumped, _dumps, _underruns, _transitions, _censors;
     private bool _fadeInNext;             // fade in after a clear-all dump
     private readonly WatermarkTone _watermark;
-    // Dump-capture handoff (V3): SPSC — the audio loop writes the captured-out frames
+    // Dump-capture handoff: SPSC — the audio loop writes the captured-out frames
     // before bumping the sequence; the control reader acquire-reads the count and
     // then those frames.
     private readonly float[] _dumpCapture;
@@ -124,11 +124,11 @@ public sealed class AudioDelayCore
         (_rolloutPos >= 0 ? _active.Count : _inactive.Count) +
         _st.QueuedInputFrames + _st.AvailableFrames;
 
-    /// <summary>TEST-ONLY (AU2): true while ring A is the active (recording/latched) one.</summary>
+    /// <summary>TEST-ONLY: true while ring A is the active (recording/latched) one.</summary>
     internal bool ActiveIsRingA => ReferenceEquals(_active, _ringA);
-    /// <summary>TEST-ONLY (AU2): the rollout gates' retarget clamp.</summary>
+    /// <summary>TEST-ONLY: the rollout gates' retarget clamp.</summary>
     internal int EffectiveTargetFrames => _targetFrames;
-    /// <summary>TEST-ONLY (AU2): swaps completed.</summary>
+    /// <summary>TEST-ONLY: swaps completed.</summary>
     internal long RolloutSwaps => Volatile.Read(ref _rolloutSwaps);
 
     public int DepthMs => DepthFrames / _framesPerMs;
@@ -144,10 +144,10 @@ public sealed class AudioDelayCore
     /// <summary>True when a post-line (after the dump fork) is configured.</summary>
     public bool PostCensorEnabled => _postLine.Length > 0;
 
-    /// <summary>True when a rollout-return gain structure is active (docs/AUDIO.md V3).</summary>
+    /// <summary>True when a rollout-return gain structure is active.</summary>
     public bool RolloutReturnEnabled => _returnEnabled;
 
-    /// <summary>True while an exit drain emits the delayed return (docs/AUDIO.md V3).</summary>
+    /// <summary>True while an exit drain emits the delayed return.</summary>
     public bool RolloutDraining => _returnActive;
 
     /// <summary>
@@ -157,7 +157,7 @@ public sealed class AudioDelayCore
     public int RolloutDrainMs
         => _returnActive ? DrainRemainingFrames / _framesPerMs : 0;
 
-    /// <summary>TEST-ONLY (AU3): drains completed this run.</summary>
+    /// <summary>TEST-ONLY: drains completed this run.</summary>
     internal long RolloutDrains => Volatile.Read(ref _rolloutDrains);
 
     /// <summary>Countdown estimate to full build. 0 when not building.</summary>
@@ -192,7 +192,7 @@ public sealed class AudioDelayCore
         // Example: a 5000 ms delay at 48 frames/ms gives (10000 + 2000) * 48 = 576000 frames per
         // ring, and a target cap of 480000 frames, twice the configured delay.
         int maxFrames = (2 * cfg.DelaySizeMs + 2000) * _framesPerMs;
-        // Two rings for the exit rollout's new line (AUDIO.md V3). The cap keeps
+        // Two rings for the exit rollout's new line. The cap keeps
         // 2000 ms of headroom inside the capacity.
         _ringA = new RewindableFloatRing(maxFrames, _ch);
         _ringB = new RewindableFloatRing(maxFrames, _ch);
@@ -232,7 +232,7 @@ public sealed class AudioDelayCore
             _postScratch = new float[cfg.MaxBlockFrames * _ch];
         }
         if (cfg.Watermarked) _watermark = new WatermarkTone(cfg.SampleRate, _ch, cfg.MaxBlockFrames, 1095324210u);
-        // AU3: the return chain is created ONLY when both flags are set.
+        // The return chain is created ONLY when both flags are set.
         _returnEnabled = cfg.RolloutReturnEnabled && cfg.ExitMode == AudioExitMode.Rollout;
         if (_returnEnabled)
         {
@@ -342,7 +342,7 @@ public sealed class AudioDelayCore
         if (postOutput.IsEmpty) postOutput = _postScratch;
         if (returnOutput.IsEmpty) returnOutput = _returnScratch;
 
-        // Atomic config swap at the block boundary (docs/AUDIO.md).
+        // Atomic config swap at the block boundary.
         AudioDelayConfig? pending = Interlocked.Exchange(ref _pendingCfg, null);
         if (pending is not null) ApplyConfig(pending);
 
@@ -420,7 +420,7 @@ public sealed class AudioDelayCore
                 AudioFade.FadeIn(output, RolloutFadeFrames / 2);
                 _fadeInNext = false;
             }
-            // The return only emits; it never gates the main output (AU3).
+            // The return only emits; it never gates the main output.
             if (_returnEnabled && !rollingOut) FinishReturn(returnOutput, frames);
             if (_watermark is not null) _watermark.Apply(output, frames);
             Interlocked.Add(ref _framesOut, frames);
@@ -429,7 +429,7 @@ public sealed class AudioDelayCore
     }
 
     /// <summary>
-    /// Post-line exchange (docs/AUDIO.md): the post output trails the main output
+    /// Post-line exchange: the post output trails the main output
     /// by the post-line length. Post cough/censor affect the post output only.
     /// </summary>
     private void ExchangePost(ReadOnlySpan<float> main, Span<float> post, int samples)
@@ -597,7 +597,7 @@ public sealed class AudioDelayCore
     }
 
     /// <summary>
-    /// Full exit-rollout (docs/AUDIO.md V3, AU2): the latched ring drains while the
+    /// Full exit-rollout: the latched ring drains while the
     /// output crossfades to live audio taken round-trip-latency behind the inactive
     /// ring's write head. On completion the rings switch.
     /// </summary>
@@ -605,7 +605,7 @@ public sealed class AudioDelayCore
         Span<float> ret, int frames)
     {
         // The outgoing old-line path — one delayed block, reused by the fade AND
-        // the return (AU3).
+        // the return.
         var delayed = _delayed.AsSpan(0, frames * _ch);
         int gotD = Produce(delayed, frames);
         // A short read leaves silence in the rest of the block, so the outgoing side fades to
@@ -635,12 +635,12 @@ public sealed class AudioDelayCore
             Interlocked.Increment(ref _rolloutSwaps);
             // The state becomes Idle inside the block that finished the fade, so the next block is
             // passthrough.
-            SetState(AudioDelayState.Idle); // producer-wins-within-block (docs/AUDIO.md)
+            SetState(AudioDelayState.Idle); // producer-wins-within-block
             Notify(AudioDelayEvent.WentLive, AudioCommandKind.Exit, 0, 0, 0);
         }
     }
 
-    // ---- rollout return (AU3) ----
+    // ---- rollout return ----
 
     /// <summary>
     /// One return-emit block while Idle (post-rollout drain). Delayed content comes
@@ -800,7 +800,7 @@ public sealed class AudioDelayCore
     }
 
     /// <summary>
-    /// Safety net (docs/AUDIO.md): a held state that outlives the timeout releases
+    /// Safety net: a held state that outlives the timeout releases
     /// itself, so a forgotten -toggle can never strand the device held forever.
     /// </summary>
     private void EnforceHeldTimeouts(int frames)
@@ -953,7 +953,7 @@ public sealed class AudioDelayCore
                 {
                     _coughHeld = false;
                     // Every CoughOff release restarts the build, in any operational
-                    // state (AUDIO-V3 finding: an Exiting release must restart too).
+                    // state (an Exiting release must restart too).
                     if (State is AudioDelayState.Building or AudioDelayState.InDelay or AudioDelayState.Exiting)
                     {
                         if (_returnActive) AbortDrain(); // fresh build supersedes it
@@ -1044,7 +1044,7 @@ public sealed class AudioDelayCore
 
     /// <summary>
     /// Copies the newest frames out (dump capture handoff) and discards them
-    /// as a CLEAN CUT (no fades — docs/AUDIO.md settled in live testing).
+    /// as a CLEAN CUT (no fades — settled in live testing).
     /// </summary>
     /// <returns>True when the dump emptied the line.</returns>
     private bool DoDump(int requestedFrames, AudioCommandKind kind, int depthMsBefore)
@@ -1059,7 +1059,7 @@ public sealed class AudioDelayCore
                           || _active.Count - want < _clearAllFloorFrames;
         if (clearedAll) want = _active.Count;
 
-        // The captured-out frames go to an observable handoff buffer (V3).
+        // The captured-out frames go to an observable handoff buffer.
         _lastDumpFrames = _active.PeekNewest(
             _dumpCapture, Math.Min(want, _dumpCapture.Length / _ch));
         // The capture is written before this release store; a reader that sees the new sequence
@@ -1097,7 +1097,7 @@ public sealed class AudioDelayCore
     }
 
     /// <summary>
-    /// buildAfterDump (docs/AUDIO.md): when configured for this dump kind and the
+    /// buildAfterDump: when configured for this dump kind and the
     /// line is in delay, the build restarts (rollout and insert reset, build tempo set).
     /// </summary>
     private void RebuildAfterDump(AudioCommandKind kind, int depthMsBefore)
@@ -1134,7 +1134,7 @@ public sealed class AudioDelayCore
 
     /// <summary>
     /// The censor window's edges are fixed ms offsets around the moment of
-    /// application (docs/AUDIO.md): start = cut point - size - pre, end = cut point +
+    /// application: start = cut point - size - pre, end = cut point +
     /// post.
     /// </summary>
     private void AddCensorRegion()
@@ -1145,7 +1145,7 @@ public sealed class AudioDelayCore
         long writeNow = _active.WriteIndex;
         long start = writeNow - _censorFrames - _censorPreFrames;
         long end = writeNow + _censorPostFrames;
-        // Chunks (docs/AUDIO.md): a repeated censor with the same strategy whose
+        // Chunks: a repeated censor with the same strategy whose
         // window starts before the current end merges into the last region.
         if (_censorRegions.Count > 0)
         {
@@ -1161,7 +1161,7 @@ public sealed class AudioDelayCore
     }
 
     /// <summary>
-    /// Censored dump (docs/AUDIO.md): the newest frames are captured and marked as a
+    /// Censored dump: the newest frames are captured and marked as a
     /// file-strategy censor region instead of being cut from the line.
     /// </summary>
     private void DoCensorDump(int requestedFrames, AudioCommandKind kind, int beforeMs)

@@ -5,7 +5,7 @@ using System.Threading;
 namespace Airlock.Engine;
 
 /// <summary>
-/// M1 per-channel delay engine. Single-threaded by design: only the render thread calls in.
+/// Per-channel delay engine. Single-threaded by design: only the render thread calls in.
 /// Command intake is the one seam.
 /// </summary>
 public sealed class ChannelCore
@@ -17,7 +17,7 @@ public sealed class ChannelCore
     // Authored fill (Airlock.Content). Null => a build needs the frozen mode below. No analog synthesis here.
     private FillPlayer? _fill;
 
-    // Dev-only hold-at-target mode for M1-era materials that have no authored fill media yet:
+    // Dev-only hold-at-target mode for materials that have no authored fill media yet:
     // build = freeze the delay at the fixed target, dump = back to live. Production fills
     // (--fill / --fill-dir) take the Fill path above and leave this false. A base station
     // never enters frozen — it comes up delayed and builds a clean fill at a cut point.
@@ -56,7 +56,7 @@ public sealed class ChannelCore
 
     public int Depth => _fifo.Depth;
 
-    // M1-only free-run depth maintenance (see engine-runtime-plan.md "M1/M2 scope note").
+    // Free-run depth maintenance.
     // Below the target depth, repeat the held slot once every
     // `spacing` frames (on-air timebase), preserving the emission grid and the layer-1 cadence.
     private bool _maintEnabled;
@@ -65,7 +65,7 @@ public sealed class ChannelCore
     private long _lastMaintTick;
     public int MaintTargetFrames => _maintTargetFrames;
 
-    /// <summary>Arm M1-only free-run depth maintenance. Call before the first tick.
+    /// <summary>Arm free-run depth maintenance. Call before the first tick.
     /// The target depth is tracked in <see cref="MaintTargetFrames"/>.</summary>
     public void ConfigureDepthMaintenance(bool enabled, int spacingFrames)
     {
@@ -89,7 +89,7 @@ public sealed class ChannelCore
         return FillAssignResult.Accepted;
     }
 
-    // Dev-only hold-at-target mode for M1-era materials that have no authored fill media yet:
+    // Dev-only hold-at-target mode for materials that have no authored fill media yet:
     // build = freeze the delay at the fixed target, dump = back to live. Production fills
     // (--fill / --fill-dir, via TrySetFill) take the material path and are unaffected.
     public FillAssignResult SetFreeze(int targetFrames)
@@ -204,9 +204,9 @@ public sealed class ChannelCore
 
             case ChannelState.Delayed:
             case ChannelState.RollingOut:
-                // M1 depth maintenance (may be disabled). On the output grid, if the FIFO is
+                // Depth maintenance (may be disabled). On the output grid, if the FIFO is
                 // below target, repeat the held slot instead of draining — the device's
-                // compensation move. Default-off (M1-exact); enabled only by the M1 bench
+                // compensation move. Default-off; enabled only by the bench
                 // (and never during MCM, which has its own FIFO contract).
                 if (_maintEnabled
                     && State == ChannelState.Delayed

@@ -1,7 +1,7 @@
 namespace Airlock.Engine;
 
 /// <summary>
-/// Policy constants and projections for the SCTE-104 → SCTE-35 cue conversion (DESIGN.md §7).
+/// Policy constants and projections for the SCTE-104 → SCTE-35 cue conversion.
 /// A third-party box whose splice pre-roll (≈0.5 s) is shorter than the endpoint's pipeline
 /// latency needs a floor, and an element striping the same cue across overlapping packets needs
 /// deduplication.

@@ -4,10 +4,10 @@ using System.Threading;
 namespace Airlock.Engine;
 
 /// <summary>
-/// Fixed-capacity single-producer/single-consumer ring of frames (§4).
+/// Fixed-capacity single-producer/single-consumer ring of frames.
 /// The producer thread enqueues decklink frame indices; the consumer
 /// (the wgpu copy thread) dequeues them. Indices rather than pointers
-/// keep this type free of unsafe code (NFR-7).
+/// keep this type free of unsafe code.
 ///
 /// <para>Lock-free: a single monotonically increasing write cursor and a
 /// single read cursor; indexing is masked with a power-of-two capacity.
@@ -44,13 +44,13 @@ public sealed class SpscRing
     public int Capacity => _buffer.Length;
 
     /// <summary>
-    /// Must equal <see cref="Capacity"/> before a channel transitions
-    /// (§7.4). A call racing the consumer may observe a transient value;
+    /// Must equal <see cref="Capacity"/> before a channel transitions.
+    /// A call racing the consumer may observe a transient value;
     /// callers treat this as advisory and recheck.
     /// </summary>
     public int Count => (int)(Volatile.Read(ref _head) - Volatile.Read(ref _tail));
 
-    /// <returns>False when full — the frame is simply dropped (§3.2).</returns>
+    /// <returns>False when full — the frame is simply dropped.</returns>
     public bool TryEnqueue(int value)
     {
         // A plain read is enough here because only the producer writes _head.
@@ -85,8 +85,8 @@ public sealed class SpscRing
     }
 
     /// <summary>
-    /// Consumer-side peek at the oldest entry without removing it (§9:
-    /// pacing follows the next frame's recorded deadline).
+    /// Consumer-side peek at the oldest entry without removing it
+    /// (pacing follows the next frame's recorded deadline).
     /// </summary>
     public bool TryPeek(out int value)
     {

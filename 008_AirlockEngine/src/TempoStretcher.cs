@@ -3,11 +3,11 @@ using SoundTouch;
 namespace Airlock.Engine;
 
 /// <summary>
-/// Tempo time-stretch for the waiting-state playback at 25 ▸ 30 fps
-/// (spec 13.7). Pitch is preserved and the content ends exactly when the
-/// clip ends — no looping, no frozen frames (13.12 Y4). SoundTouch's
-/// default sequence parameters are fine for 1.2x on speech and music
-/// (see docs/research.md). Mono and stereo supported (FR-8).
+/// Tempo time-stretch for the waiting-state playback at 25 ▸ 30 fps.
+/// Pitch is preserved and the content ends exactly when the
+/// clip ends — no looping, no frozen frames. SoundTouch's
+/// default sequence parameters are fine for 1.2x on speech and music.
+/// Mono and stereo supported.
 /// <para>
 /// WSOLA is variable ratio, so frames in and frames out are not 1:1:
 /// <see cref="Put"/> as many source frames as were consumed and
@@ -56,7 +56,7 @@ public sealed class TempoStretcher
     /// <summary>Returns the number of frames written to <paramref name="dest"/>.</summary>
     public int Receive(Span<float> dest, int maxFrames) => _st.ReceiveSamples(dest, maxFrames);
 
-    /// <summary>Drop all queued audio, processed and unprocessed (§6.3.2 cue switch).</summary>
+    /// <summary>Drop all queued audio, processed and unprocessed (cue switch).</summary>
     public void Clear() => _st.Clear();
 
     /// <summary>Input frames queued but not yet processed.</summary>

@@ -1,12 +1,12 @@
 namespace Airlock.Engine;
 
 /// <summary>
-/// SMPTE carriage test (spec 13.9). A 75 % colour bar field with a
+/// SMPTE carriage test. A 75 % colour bar field with a
 /// bouncing Airlock mark, frame-accurate burned-in timecode, and a
 /// 1 kHz tone.
 ///
 /// Lives in the engine rather than the CLI so the same renderer drives the
-/// CLI's carriage test and the preview command's standby idle (spec 17).
+/// CLI's carriage test and the preview command's standby idle.
 ///
 /// Generated as BGRA (the wgpu upload format) and converted to UYVY by
 /// <see cref="ConvertToUyvy"/>.
@@ -113,7 +113,7 @@ public sealed class TestPatternRenderer
         $"{Math.Min(fps - 1, (int)(t.Milliseconds * fps / 1000.0)):00}";
 
     /// <summary>
-    /// BT.601 studio-swing 8-bit UYVY (spec 13.3), from the BGRA in
+    /// BT.601 studio-swing 8-bit UYVY, from the BGRA in
     /// <see cref="Frame"/>. Chroma averaged over each horizontal pair
     /// (one sample per two luma).
     /// </summary>

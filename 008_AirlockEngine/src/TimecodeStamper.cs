@@ -2,7 +2,7 @@ namespace Airlock.Engine;
 
 /// <summary>
 /// Outgoing embedded timecode: the recorded content timecode on content
-/// frames, a 25 fps wall-clock extrapolation (spec 13.5) on repeats.
+/// frames, a 25 fps wall-clock extrapolation on repeats.
 /// Deliberately free of ffmpeg and wgpu so the extrapolation rule is
 /// unit-testable without decode in the loop.
 /// </summary>

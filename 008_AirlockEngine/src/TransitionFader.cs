@@ -22,7 +22,7 @@ public sealed class FadeSettings
 
 /// <summary>
 /// The three per-channel transition-fade edges, one per transition
-/// direction (split-panel-app §5.3): build-start (Live ▸ Building),
+/// direction: build-start (Live ▸ Building),
 /// build-end (Building ▸ Delayed), and rollout-end (RollingOut ▸ Live).
 /// </summary>
 public sealed class TransitionFadeSettings

@@ -3,8 +3,8 @@ using System.Buffers.Binary;
 namespace Airlock.Engine;
 
 /// <summary>
-/// Builder for the 14 ▸ 214-byte Airlock Metadata TS data elements of
-/// spec 03.10, used to push ST 2038 caption ANC out
+/// Builder for the 14 ▸ 214-byte Airlock Metadata TS data elements,
+/// used to push ST 2038 caption ANC out
 /// of a channel's output raster.
 ///
 /// Layout (little-endian throughout):
@@ -40,8 +40,8 @@ public static class TsDataChannel
     public const int DefaultPid = 501;
 
     /// <summary>
-    /// Each packet is sent three times (spec 03.10
-    /// reliability notes) so pid_lock acquisition lag can't eat caption ANC.
+    /// Each packet is sent three times
+    /// so pid_lock acquisition lag can't eat caption ANC.
     /// </summary>
     public const int Repeats = 3;
 

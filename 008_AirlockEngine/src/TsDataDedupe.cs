@@ -1,7 +1,7 @@
 namespace Airlock.Engine;
 
 /// <summary>
-/// Receive-side dedupe of the ×3 repeats (spec 3.10): tell
+/// Receive-side dedupe of the ×3 repeats: tell
 /// the eventIds of packets we've already applied from the fresh ones. We
 /// layer this on top of the client's upsert + cancel-on-death since those
 /// alone don't dedupe the repeats.

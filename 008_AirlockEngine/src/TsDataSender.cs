@@ -1,8 +1,8 @@
 namespace Airlock.Engine;
 
 /// <summary>
-/// Sender side of the TS metadata push channel (spec §3.10,
-/// build-spec slices 14.8 ▸ 14.10): builds each packet once with a fresh
+/// Sender side of the TS metadata push channel:
+/// builds each packet once with a fresh
 /// eventId and holds it for Repeats successful pushes before dropping it.
 /// Each call to Tick pushes at most one copy of every owed element; the
 /// remaining repeats come on later iterations.

@@ -6,7 +6,7 @@ namespace Airlock.AudioIo;
 
 /// <summary>
 /// One shared ALSA capture stream per card: every input instance on that card
-/// subscribes to the SAME stream and takes its slice (ADR 0007). Instances can
+/// subscribes to the SAME stream and takes its slice. Instances can
 /// never contend — the read is one-way, so there is no device to seize and hold
 /// exclusively. The stream opens wide enough for the max channel offset + count
 /// across subscribers, and REOPENS wider when a later subscriber needs more.

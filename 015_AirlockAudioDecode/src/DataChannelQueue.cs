@@ -3,7 +3,7 @@ using Airlock.Streaming.Rtp;
 namespace Airlock.AudioDecode;
 
 /// <summary>
-/// One released codec-data event (the event IP, ADP §18). Owns its
+/// One released codec-data event (the event IP). Owns its
 /// payload bytes: leg threads own the receiver and the
 /// playout-clock-driven drain may run on a different one, so nothing
 /// here is a view into reused datagram storage.
@@ -26,7 +26,7 @@ public sealed class DataChannelQueue
     /// dropped rather than released HOURS LATER. The 32-bit session/
     /// audio TS wraps every ~29.8 h (worst clock, 44.1k); if the wrap
     /// lands exactly on an event's head start the head check passes and
-    /// the backlog drains in a burst of stale control events (ADP §18.1).
+    /// the backlog drains in a burst of stale control events.
     /// 30 s is far past any plausible pre-roll and far short of a wrap.
     /// </summary>
     public const int StaleFutureSeconds = 30;

@@ -3,8 +3,8 @@ using System.Buffers;
 namespace Airlock.Streaming.Rtp;
 
 /// <summary>
-/// Fixed-capacity (power of two) reorder buffer with O(1) operations and pooled storage — addition
-/// per rev 6 §2.7. Sequence numbers map directly to slot index via a power-of-two mask and 16-bit
+/// Fixed-capacity (power of two) reorder buffer with O(1) operations and pooled storage.
+/// Sequence numbers map directly to slot index via a power-of-two mask and 16-bit
 /// wraparound, so there are no allocations on the steady-state path. Lost packets show up as gaps;
 /// the consumer asks <see cref="NextPresent"/>/<see cref="SkipNext"/>.
 /// </summary>
@@ -237,7 +237,7 @@ public sealed class JitterBuffer : IDisposable
     /// below keys *everything* off <c>_started</c>, so without this a new origin is rejected as a
     /// far-jump <see cref="JitterInsert.Reset"/> and re-stored into the supposedly-empty old cursor.
     /// Only the once-per-session lease handoff needs the resume-at-the-new-sender's-head behaviour
-    /// instead (rev-15): steady-state recovery keeps position across a gap on purpose (§2.6), so
+    /// instead: steady-state recovery keeps position across a gap on purpose, so
     /// <see cref="Flush"/> stays for those callers.
     /// </summary>
     public void Restart()
