@@ -7,7 +7,7 @@ using LwrpDeviceStandIn;
 namespace Airlock.Tests.Control;
 
 /// <summary>
-/// Issue 13: LWRP GPIO as the program joins it. A stand-in device on 127.0.0.1 is added over the
+/// LWRP GPIO as the program joins it. A stand-in device on 127.0.0.1 is added over the
 /// HTTP API; its GPI presses become channel commands and channel states drive its pins.
 /// </summary>
 public sealed class LwrpGpioTests : IAsyncLifetime

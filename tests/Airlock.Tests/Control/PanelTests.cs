@@ -8,7 +8,7 @@ using Airlock.Control.Redundancy;
 
 namespace Airlock.Tests.Control;
 
-/// <summary>Issue 9: a panel token made over the HTTP API signs a client into the panel protocol (TCP).</summary>
+/// <summary>A panel token made over the HTTP API signs a client into the panel protocol (TCP).</summary>
 public sealed class PanelTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Airlock.Tests.Control;
 
-/// <summary>Issue 9: a primary and a backup, two instances of the program on 127.0.0.1.</summary>
+/// <summary>A primary and a backup, two instances of the program on 127.0.0.1.</summary>
 public sealed class RedundancyTests
 {
     [Fact]

@@ -93,7 +93,7 @@ internal sealed class ControlRig : TestApp
         await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
 }
 
-/// <summary>Issue 13: the TCP control protocol and the panel's channel-state push.</summary>
+/// <summary>The TCP control protocol and the panel's channel-state push.</summary>
 public sealed class TcpAndPanelControlTests
 {
     private readonly ControlRig _rig = ControlRig.Shared.Value;
