@@ -248,6 +248,26 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
     ///   dir.</summary>
     internal static string BaseDir => "audiodecode";
 
+    /// <summary>Points the config at the device an IO-object output names.</summary>
+    private static void ApplyIoOutput(AudioDecoderConfig config, AudioIoDoc outIo)
+    {
+        if (outIo.Backend.Equals("aes67", StringComparison.OrdinalIgnoreCase))
+        {
+            // The chain writes to the sim sink and the AES67 TX child reads the audio from the
+            // tap ring instead. Device name is blanked so no hardware device is opened.
+            config.DeviceBackend = "sim";
+            config.DeviceName = "";
+        }
+        else
+        {
+            config.DeviceBackend = outIo.Backend;
+            config.DeviceName = outIo.DeviceName;
+            // the IO object's channel offset and sample rate are authoritative
+            config.OutputChannelOffset = outIo.BaseOffset;
+            config.DeviceSampleRate = outIo.SampleRate;
+        }
+    }
+
     private static string ConfigPath(int id) => Path.GetFullPath(Path.Combine(BaseDir, $"dec{id}.json"));
 
     private static string StatusPath(int id) => Path.GetFullPath(Path.Combine(BaseDir, $"dec{id}.status.json"));
@@ -357,20 +377,8 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
                 if (outIo.Backend.Equals("aes67", StringComparison.OrdinalIgnoreCase))
                 {
                     aes67Out = outIo;
-                    // The chain writes to the sim sink and the AES67 TX child reads the audio from
-                    // the tap ring instead. Device name is blanked so no hardware device is
-                    // opened.
-                    config.DeviceBackend = "sim";
-                    config.DeviceName = "";
                 }
-                else
-                {
-                    config.DeviceBackend = outIo.Backend;
-                    config.DeviceName = outIo.DeviceName;
-                    // the IO object's channel offset and sample rate are authoritative
-                    config.OutputChannelOffset = outIo.BaseOffset;
-                    config.DeviceSampleRate = outIo.SampleRate;
-                }
+                ApplyIoOutput(config, outIo);
             }
 
             // Linked to the service token so both DisableAsync (per decoder) and StopAsync (all
@@ -623,18 +631,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
                 return false;
             }
 
-            if (outIo.Backend.Equals("aes67", StringComparison.OrdinalIgnoreCase))
-            {
-                apply.DeviceBackend = "sim";
-                apply.DeviceName = "";
-            }
-            else
-            {
-                apply.DeviceBackend = outIo.Backend;
-                apply.DeviceName = outIo.DeviceName;
-                apply.OutputChannelOffset = outIo.BaseOffset;
-                apply.DeviceSampleRate = outIo.SampleRate;
-            }
+            ApplyIoOutput(apply, outIo);
         }
 
         // The persisted config doesn't hold seating; the flag captured at spawn is reapplied so a
