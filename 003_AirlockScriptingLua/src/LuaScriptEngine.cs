@@ -18,6 +18,9 @@ public sealed class LuaScriptEngine : IScriptEngine
         "require=nil package=nil debug=nil collectgarbage=nil " +
         "luanet=nil import=nil";
 
+    /// <summary>The top-level pass gets the one second an invocation gets.</summary>
+    private static readonly TimeSpan LoadBudget = TimeSpan.FromSeconds(1);
+
     public ScriptValidationResult Validate(string source)
     {
         // No globals and no host bridge needed just to be sure it PARSES — no execution.
@@ -41,6 +44,7 @@ public sealed class LuaScriptEngine : IScriptEngine
         var lua = new NLua.Lua(openLibs: true);
         try
         {
+            HideGetType(lua);
             // Bridge first (the script's top-level code may already want air.* at load time).
             lua["air"] = new LuaHostBridge(host);
 
@@ -49,7 +53,21 @@ public sealed class LuaScriptEngine : IScriptEngine
             // them. The globals we removed are only ever re-reachable through a function the user
             // would have had to write — which they can't, because we run this first.
             lua.DoString(Sandbox);
-            lua.DoString(source, "script");
+            // The top-level pass is held to its budget by the same instruction-count hook as an
+            // invocation.
+            using var cts = new CancellationTokenSource(LoadBudget);
+            var handle = lua.State;
+            KeraLua.LuaHookFunction hook = (_, _) =>
+            {
+                if (cts.IsCancellationRequested) handle.Error("script exceeded its time budget");
+            };
+            handle.SetHook(hook, KeraLua.LuaHookMask.Count, 5000);
+            try { lua.DoString(source, "script"); }
+            finally
+            {
+                handle.SetHook(null, default, 0);
+                GC.KeepAlive(hook);
+            }
 
             return new LuaScriptInstance(lua);
         }
@@ -69,6 +87,7 @@ public sealed class LuaScriptEngine : IScriptEngine
         Func<string, string?>? kv = null, Func<bool>? takeSetQuota = null)
     {
         using var lua = new NLua.Lua(openLibs: true);
+        HideGetType(lua);
         using var cts = new CancellationTokenSource(budget);
         var bridge = new ScriptTickBridge(dec, kv, takeSetQuota);
         lua.RegisterFunction("set_mode", bridge, typeof(ScriptTickBridge).GetMethod(nameof(ScriptTickBridge.SetMode)));
@@ -103,5 +122,22 @@ public sealed class LuaScriptEngine : IScriptEngine
             handle.SetHook(null, default, 0);
             GC.KeepAlive(hook);
         }
+    }
+
+    /// <summary>
+    /// Every .NET object a script is handed (the bridge, an array it returns, a tick's snapshot)
+    /// answers GetType(), and from a Type reflection reaches all of .NET. NLua looks up the members
+    /// of every object through one Lua function kept in the registry, so that function is wrapped
+    /// to read GetType as nil. This must run before the first object is handed to the script.
+    /// </summary>
+    private static void HideGetType(NLua.Lua lua)
+    {
+        var state = lua.State;
+        state.GetField(KeraLua.LuaRegistry.Index, "luaNet_indexfunction");
+        var index = lua.Pop();
+        using var wrap = lua.LoadString(
+            "local index = ... return function(o, k) if k == 'GetType' then return nil end return index(o, k) end", "sandbox");
+        lua.Push(wrap.Call(index)[0]);
+        state.SetField((int)KeraLua.LuaRegistry.Index, "luaNet_indexfunction");
     }
 }

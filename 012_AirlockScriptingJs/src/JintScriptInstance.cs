@@ -14,6 +14,8 @@ public sealed class JintScriptInstance : IScriptInstance
     /// </summary>
     private CancellationToken _ct;
 
+    private static readonly TimeSpan LoadBudget = TimeSpan.FromSeconds(1);
+
     public JintScriptInstance(string source, IScriptHost host)
     {
         _engine = new Jint.Engine(o =>
@@ -26,7 +28,10 @@ public sealed class JintScriptInstance : IScriptInstance
 
         _engine.SetValue("air", new JsHostBridge(host));
         // Top-level code runs once here, so module state persists across invocations and a
-        // throwing script fails the constructor.
+        // throwing script fails the constructor. It gets the one second an invocation gets: a
+        // top-level loop that never ends is cancelled and fails the constructor too.
+        using var load = new CancellationTokenSource(LoadBudget);
+        _ct = load.Token;
         _engine.Execute(source);
     }
 

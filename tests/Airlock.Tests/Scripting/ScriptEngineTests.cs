@@ -80,4 +80,22 @@ public class ScriptEngineTests
         Assert.False(result.Ok);
         Assert.StartsWith("timeout", result.Error);
     }
+
+    [Theory]
+    [InlineData("Lua", "while true do end")]
+    [InlineData("JavaScript", "while (true) {}")]
+    public void Load_StopsARunawayTopLevelPass(string language, string source)
+    {
+        var load = Task.Run(() => Engine(language).Load(source, null!));
+        Assert.ThrowsAny<Exception>(() => load.Wait(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public void Lua_ObjectsHandedToAScript_DoNotAnswerGetType()
+    {
+        var engine = new LuaScriptEngine();
+        Assert.ThrowsAny<Exception>(() => engine.Load("t = air:GetType()", null!));
+        Assert.False(engine.RunTick("function tick(ch) t = ch:GetType() end", new ScriptMeta(), new ChannelInfo(1, "live", 0, 0, false), null,
+            new ScriptContext(ScriptTriggerKind.Tick), new ScriptDecisions(), TimeSpan.FromSeconds(10)).Ok);
+    }
 }
