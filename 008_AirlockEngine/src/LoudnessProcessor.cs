@@ -12,6 +12,7 @@ public sealed class LoudnessProcessor
     private readonly LoudnessMeter _meter;
     private readonly LoudnessMeter _outputMeter;
     private double _gainDb;
+    private long _framesSinceReading;
     private readonly double[] _lookahead; // interleaved ring, _lookaheadFrames × channels
     private readonly double[] _gainReductionEnv;
     private readonly int _lookaheadFrames;
@@ -50,18 +51,21 @@ public sealed class LoudnessProcessor
         // Any trailing samples short of a whole frame are ignored.
         var frames = interleaved.Length / _channels;
         var measured = _meter.Process(interleaved);
+        _framesSinceReading += frames;
         // With no reading, or a −∞ one, the gain stays where it is, so silence never pushes it up.
         if (measured is { } m && !double.IsNegativeInfinity(m))
         {
             // m is measured before gain, so m + _gainDb is the loudness now leaving and desired is
             // the remaining error.
             var desired = _targetLufs - (m + _gainDb);
-            // Slew limit: a 480-frame block at 48 kHz may move the gain by at most 0.01 dB. The
-            // total is then held to ±24 dB.
-            var maxStep = MaxGainSlewDbPerSec * frames / _sampleRate;
+            // Slew limit: a reading comes once per 100 ms hop, and may move the gain by at most
+            // 1 dB per second of audio since the last one (0.1 dB a hop). The total is then held
+            // to ±24 dB.
+            var maxStep = MaxGainSlewDbPerSec * _framesSinceReading / _sampleRate;
             _gainDb += Math.Clamp(desired, -maxStep, maxStep);
             _gainDb = Math.Clamp(_gainDb, -24, 24);
         }
+        if (measured is not null) _framesSinceReading = 0;
 
         // Lookahead limiter: each output sample is delayed by _lookaheadFrames, while the
         // envelope is computed from the incoming frame and applied to the delayed one.

@@ -17,4 +17,18 @@ public class LoudnessProcessorTests
         // -6 dBFS ceiling (0.501).
         Assert.InRange(block.Max(MathF.Abs), 0.45f, 0.52f);
     }
+
+    [Fact]
+    public void Gain_moves_one_dB_a_second_with_blocks_shorter_than_a_reading()
+    {
+        var loudness = new LoudnessProcessor(48000, 1, targetLufs: -23);
+        var block = new float[480];
+        for (var n = 0; n < 200; n++)                                            // 2 s of a loud tone
+        {
+            for (var i = 0; i < block.Length; i++) block[i] = 0.5f * MathF.Sin(2 * MathF.PI * 1000 * (n * 480 + i) / 48000f);
+            loudness.Process(block);
+        }
+
+        Assert.InRange(loudness.CurrentGainDb, -2.05, -1.7);
+    }
 }
