@@ -94,7 +94,7 @@ partial class Program
             // The return value reports whether changing the source cleared the channel's policies;
             // it is only recorded in the audit.
             bool policiesCleared = rt.SetSource(req.NdiName);
-            audit.Write(n, "SET_SOURCE", "rest", ActorName(user), $"{{\"ndiName\":\"{req.NdiName}\",\"policiesCleared\":{policiesCleared.ToString().ToLowerInvariant()}}}", 0, 0);
+            audit.Write(n, "SET_SOURCE", "rest", ActorName(user), $"{{\"ndiName\":{JsonSerializer.Serialize(req.NdiName)},\"policiesCleared\":{policiesCleared.ToString().ToLowerInvariant()}}}", 0, 0);
             bus.Publish("channels");
             return Results.Accepted();
         }

@@ -542,8 +542,8 @@ app.MapPut("/api/settings", async (UpdateSettingsRequest req, ChannelManager cm,
     }
     var hasReceiverFacts = saveResult.RemoteReceiverFacts is not null;
     if (hasReceiverFacts) services.Add("AES67 receiver discovery");
-    // Changing role or the peer/listeners restarts the sync services.
-    if (syncClient.Ensure() || syncServer.Ensure()) services.Add("redundancy sync");
+    // Changing role or the peer/listeners restarts the sync services; both are brought in line.
+    if (syncClient.Ensure() | syncServer.Ensure()) services.Add("redundancy sync");
     // Restart the embedded web server so cert/port changes apply without
     // touching the service. Flush this response and the cross-service snapshot
     // first; the short Docker/systemd restart can cover the dashboard refresh.
@@ -555,8 +555,7 @@ app.MapPut("/api/settings", async (UpdateSettingsRequest req, ChannelManager cm,
     if (controlPanelChanged) services.Add("control-panel");
     if (hasReceiverFacts || controlPanelChanged)
     {
-        await Task.Delay(1000).ConfigureAwait(false);
-        Environment.Exit(0);
+        _ = Task.Delay(1000).ContinueWith(_ => app.Lifetime.StopApplication());
     }
     var serviceList = string.Join(", ", services);
     var handSafetyChanged = req.SctePolicyNode.HasValue;
@@ -967,7 +966,7 @@ app.MapGet("/panel", () => Results.Content(PanelHtml.Content, "text/html"));
 // from this controller's preview feeders (each preview's ndi_stream_name binds
 // to a managed channel / encoder on this very controller;
 // there is no stored URL to drift).
-app.MapGet("/api/panel-display/snapshot", (EncodeService enc, AudioEncodeService aenc, AudioDecodeService adec, AudioDelayService delay) => Results.Ok(app.Services.GetRequiredService<PanelControlService>().Snapshot()));
+app.MapGet("/api/panel-display/snapshot", (EncodeService enc, AudioEncodeService aenc, AudioDecodeService adec, AudioDelayService delay) => Results.Ok(app.Services.GetRequiredService<PanelControlService>().Snapshot())).RequireAuthorization("admin");
 
 // Proxy one encoder's own local preview
 // JPEG as a MJPEG stream for the video previews of the panel display.
@@ -979,10 +978,13 @@ app.MapGet("/api/panel-display/snapshot", (EncodeService enc, AudioEncodeService
 // The video-encoder counterpart to channel preview (mirrors panel-display
 // preview/audio-encoder preview, but single JPEG - PipelineTap is the only
 // channel stream source).
-app.MapGet("/api/panel-display/venc-preview/{id:int}", (int id) =>
+// The /panel page calls these two without signing in, so, like its other routes, they answer only
+// while the panel display is enabled in the settings.
+app.MapGet("/api/panel-display/venc-preview/{id:int}", (int id) => !db.GetSettings().PanelDisplayEnabled ? Results.NotFound() :
     RemotePreviewProxy.VideoEncoder(id, redundancy, app.Lifetime.ApplicationStopping));
 
-app.MapGet("/api/panel-display/preview/{n:int}/{tap}", (int n, string tap, PreviewHub hub) => hub.ServeWebSocket(null, n, tap));
+app.MapGet("/api/panel-display/preview/{n:int}/{tap}", (int n, string tap, PreviewHub hub) =>
+    !db.GetSettings().PanelDisplayEnabled ? Results.NotFound() : hub.ServeWebSocket(null, n, tap));
 
 // Live script log stream: admin-only WebSocket of every subscribed
 // script's log entries (ring backlog sent first), broadcast by the engine

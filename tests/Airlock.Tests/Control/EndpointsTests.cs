@@ -44,6 +44,12 @@ public sealed class EndpointsTests
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsJsonAsync($"/api/channels/{b}/aux-tracks", Array.Empty<object>())).StatusCode);
         var monitored = await JsonOf(await http.GetAsync("/api/audio-channels"));
         Assert.Contains(monitored.EnumerateArray(), r => r.GetProperty("channelId").GetInt32() == b && r.GetProperty("name").GetString() == "B");
+
+        // A source name with a quote stays one value in the audit record.
+        int v = (await JsonOf(await http.PostAsJsonAsync("/api/channels", new { name = "V" }))).GetProperty("channels").GetInt32();
+        Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{v}/source", new { ndiName = "CAM \"1\"" })).StatusCode);
+        var detail = (await JsonOf(await http.GetAsync($"/api/audit?channel={v}&limit=1"))).GetProperty("items")[0].GetProperty("detail").GetString();
+        Assert.Equal("CAM \"1\"", JsonDocument.Parse(detail!).RootElement.GetProperty("ndiName").GetString());
     }
 
     [Fact]

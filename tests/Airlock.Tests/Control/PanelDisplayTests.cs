@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using Airlock.Control;
@@ -20,6 +21,17 @@ public sealed class PanelDisplayTests
         var page = await http.GetAsync("/panel");
         Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
         Assert.Contains("/api/panel-display/preview/", await page.Content.ReadAsStringAsync());
+
+        // Without signing in: the panel's snapshot is refused, and the previews answer only while the
+        // panel display is enabled.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/panel-display/snapshot")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/api/panel-display/preview/7/out")).StatusCode);
+        var preview = EncodeService.PreviewPath(9107);
+        Directory.CreateDirectory(Path.GetDirectoryName(preview)!);
+        File.WriteAllBytes(preview, Jpeg);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/api/panel-display/venc-preview/9107")).StatusCode);
+        File.Delete(preview);
+        await TestApp.JsonOf(await (await app.AdminAsync()).PutAsJsonAsync("/api/settings", new { panelDisplayEnabled = true }));
 
         // A channel's output tap: a thumbnail published while the socket watches reaches it.
         var hub = app.Get<PreviewHub>();

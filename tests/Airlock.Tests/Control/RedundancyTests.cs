@@ -48,6 +48,16 @@ public sealed class RedundancyTests
         var refused = await b.PostAsJsonAsync("/api/panel/tokens", new { label = "local" });
         Assert.Equal(HttpStatusCode.Locked, refused.StatusCode);
         Assert.Equal("ERR_LOCKED", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+
+        // The primary made the backup of a primary that is not there: its next settings save closes
+        // the session it still serves.
+        await LicensedAreaApp.JsonOf(await p.PutAsJsonAsync("/api/redundancy",
+            new { role = "backup", masterHost = "127.0.0.1", masterPort = LicensedAreaApp.FreePort(), key }));
+        await LicensedAreaApp.Until(async () => State(await p.GetFromJsonAsync<JsonElement>("/api/redundancy")) == "BackupDisconnected",
+            "the former primary to miss its own primary");
+        await LicensedAreaApp.JsonOf(await p.PutAsJsonAsync("/api/settings", new { maxDelayCapSeconds = 45 }));
+        await LicensedAreaApp.Until(async () => (await p.GetFromJsonAsync<JsonElement[]>("/api/redundancy/children") ?? []).Length == 0,
+            "the served session to close");
     }
 
     private static string? State(JsonElement r) => r.GetProperty("redundancy").GetProperty("state").GetString();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using Microsoft.Extensions.Hosting;
 using static Airlock.Tests.Control.AlarmApp;
 using static Airlock.Tests.TestApp;
 
@@ -39,6 +40,16 @@ public sealed class SettingsTests
         Assert.Equal(5, s.GetProperty("alarmEmail").GetProperty("activeHoldoffSeconds").GetInt32());
         Assert.Equal(tcpPort, s.GetProperty("tcp").GetProperty("port").GetInt32());
         Assert.Equal(new[] { "127.0.0.1" }, s.GetProperty("tcp").GetProperty("allowList").EnumerateArray().Select(a => a.GetString()));
+    }
+
+    [Fact]
+    public async Task A_control_panel_change_is_answered_and_then_stops_the_program()
+    {
+        await using var app = new TestApp();
+        var http = await app.AdminAsync();
+        var stopping = app.Get<IHostApplicationLifetime>().ApplicationStopping;
+        await JsonOf(await http.PutAsJsonAsync("/api/settings", new { panel = new { port = FreePort() } }));
+        await Until(() => Task.FromResult(stopping.IsCancellationRequested), "the program to stop");
     }
 
     [Fact]
