@@ -185,18 +185,25 @@ public sealed class AudioCaptureHub : IDisposable
         /// </summary>
         public void Attach(Facade f)
         {
+            // The hub lock is taken before _subLock, in Dispose's order, so joining and the hub
+            // entry are decided together with a Detach.
+            lock (hub._lock)
             lock (_subLock)
             {
                 _subs.Add(f); _subsSnapshot = _subs.ToArray();
+                // A facade opened before the last subscriber left puts its device back in the hub,
+                // unless a newer device has taken the key meanwhile.
+                hub._devices.TryAdd(Api + "|" + Name, this);
                 // The width needed is the largest offset+count. Slices 0+2 and 2+2 need a
                 // 4-channel stream.
                 var needed = _subs.Max(s => s.ChannelOffset + s.Channels);
-                // A thread that has already exited is replaced, so a device whose last subscriber
-                // left can be restarted.
-                if (_thread is null || !_thread.IsAlive)
+                // A loop that is stopping but has not reached its exit check is revived. The loop
+                // clears _thread under this lock as it exits, so a null thread means none runs and
+                // a new one is started: a device whose last subscriber left can be restarted.
+                _running = true;
+                if (_thread is null)
                 {
                     _openWidth = needed;
-                    _running = true;
                     _thread = new Thread(Supervise) { IsBackground = true, Name = "cap-hub-" + Name };
                     _thread.Start();
                 }
@@ -214,15 +221,17 @@ public sealed class AudioCaptureHub : IDisposable
 
         public void Detach(Facade f)
         {
+            // Same lock order as Attach, so "last one out" and leaving the hub are one step.
+            lock (hub._lock)
             lock (_subLock)
             {
                 _subs.Remove(f); _subsSnapshot = _subs.ToArray();
                 if (_subs.Count > 0) return;          // the stream keeps serving the rest
                 _running = false;                     // last one out: stop + close
+                // The device leaves the hub before the join, so a new OpenShared for the same key
+                // builds a fresh SharedDevice instead of reusing this stopping one.
+                hub.Remove(this);
             }
-            // The device leaves the hub before the join, so a new OpenShared for the same key
-            // builds a fresh SharedDevice instead of reusing this stopping one.
-            hub.Remove(this);
             // The wait is bounded at 5 s. A pending 3 s retry sleep can delay the loop's exit by
             // up to that long.
             _thread?.Join(5000);
@@ -237,15 +246,17 @@ public sealed class AudioCaptureHub : IDisposable
         private void Supervise()
         {
             string? lastReported = null;
-            while (_running)
+            while (true)
             {
                 ICaptureDevice? device = null;
                 try
                 {
                     int width;
                     // Width and flag are taken together under the lock. A widening request that
-                    // lands after this read sets the flag again and causes one more reopen.
-                    lock (_subLock) { width = _openWidth; _reopenWider = false; }
+                    // lands after this read sets the flag again and causes one more reopen. The
+                    // loop only ends here, under the lock, so an Attach either revives it before
+                    // this check or finds _thread cleared and starts a new one.
+                    lock (_subLock) { if (!_running) { _thread = null; return; } width = _openWidth; _reopenWider = false; }
                     device = hub.FactoryFor(Api).Invoke(Api, Name, SampleRate, width);
                     // Width is captured per open, so each block is sliced with the stride of the
                     // stream that produced it.

@@ -211,4 +211,33 @@ public class AudioProgramsTests
         }
         finally { Stop(tx); Stop(rx); }
     }
+
+    /// <summary>A capture device that hands over a silent 20 ms block every 20 ms.</summary>
+    private sealed class TickingCapture(int channels) : ICaptureDevice
+    {
+        private Timer? _timer;
+        public int SampleRate => 48000;
+        public int Channels => channels;
+        public int BlockFrames => 960;
+        public bool Running => _timer is not null;
+        public void Start(AudioCaptureCallback onCapture) => _timer = new Timer(_ => onCapture(new float[960 * channels], 960), null, 0, 20);
+        public void Stop() { _timer?.Dispose(); _timer = null; }
+        public void Dispose() => Stop();
+    }
+
+    [Fact]
+    public void CaptureHub_BridgeOpenedBeforeTheLastOneLeaves_ReceivesAndStaysListed()
+    {
+        using var hub = new AudioCaptureHub(Serilog.Core.Logger.None);
+        hub.RegisterBackend("ticking", (_, _, _, channels) => new TickingCapture(channels));
+        var first = hub.OpenShared("ticking", "card", 48000, 0, 2);
+        first.Start((_, _) => { });
+        var second = hub.OpenShared("ticking", "card", 48000, 0, 2);
+        first.Stop();
+        var blocks = 0;
+        second.Start((_, _) => Interlocked.Increment(ref blocks));
+        Assert.True(WaitFor(() => Volatile.Read(ref blocks) > 0, 3000));
+        Assert.Equal(1, Assert.Single(hub.Snapshot()).Subscribers);
+        second.Stop();
+    }
 }
