@@ -147,13 +147,16 @@ namespace Airlock.Streaming.Rtmp
 
     /// <summary>
     /// One chunk stream. On the sending side it queues messages and wakes the send loop; on the
-    /// receiving side it remembers the last message header so later chunks can omit fields.
+    /// receiving side it remembers the last message header so later chunks can omit fields, and
+    /// assembles each message from its chunks.
     /// </summary>
     internal class RTMPChunkStream
     {
         private readonly Queue<RTMPChunk> queue = new();
         private readonly AutoResetEvent? signal;
         private RTMPChunk? last;
+        private RTMPChunk? message;
+        private int messageReceived;
 
         public RTMPChunkStream(uint id, AutoResetEvent signal)
         {
@@ -214,12 +217,47 @@ namespace Airlock.Streaming.Rtmp
                         chunk.MessageLength = last.MessageLength;
                         chunk.MessageTypeId = last.MessageTypeId;
                         chunk.TimeStampDelta = last.TimeStampDelta;
-                        chunk.TimeStamp = last.TimeStamp + last.TimeStampDelta;
+                        // A chunk continuing the message in progress keeps the message's timestamp.
+                        chunk.TimeStamp = last.TimeStamp + (Continues(chunk) ? 0 : last.TimeStampDelta);
                         break;
                 }
             }
             last = chunk;
         }
+
+        /// <summary>
+        /// The payload bytes a received chunk carries: the rest of its message, at most
+        /// <paramref name="maxChunkSize"/>. It reads only what the chunk's own header carries, so
+        /// it can be asked before ProcessRx.
+        /// </summary>
+        public int PayloadLength(RTMPChunk chunk, int maxChunkSize)
+        {
+            uint messageLength = chunk.MessageHeader.Format < 2 ? chunk.MessageLength : last!.MessageLength;
+            return Math.Min(maxChunkSize, (int)messageLength - (Continues(chunk) ? messageReceived : 0));
+        }
+
+        /// <summary>
+        /// Adds a received chunk's payload to its message, which the chunk starts unless it is a
+        /// format 3 chunk continuing the message in progress. Returns the message once complete.
+        /// </summary>
+        public RTMPChunk? AddPayload(RTMPChunk chunk, byte[] buffer, ref int offset, int length)
+        {
+            if (!Continues(chunk))
+            {
+                message = chunk;
+                message.Payload = new byte[chunk.MessageLength];
+                messageReceived = 0;
+            }
+            Buffer.BlockCopy(buffer, offset, message!.Payload, messageReceived, length);
+            offset += length;
+            messageReceived += length;
+            if (messageReceived < message.Payload.Length) return null;
+            var complete = message;
+            message = null;
+            return complete;
+        }
+
+        private bool Continues(RTMPChunk chunk) => message != null && chunk.MessageHeader.Format == 3;
     }
 
     /// <summary>A protocol error on an RTMP connection.</summary>

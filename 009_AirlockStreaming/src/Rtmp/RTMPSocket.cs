@@ -111,6 +111,7 @@ namespace Airlock.Streaming.Rtmp
         private LimitType lastLimitType = LimitType.Unset;
         private int maxChunkSizeOut = 128;
         private int maxChunkSizeIn = 128;
+        private byte[] receiveLeftover = Array.Empty<byte>();
         private uint receivedSinceAck = 0;
         private uint WindowAcknowledgmentSize = 2147483647;
         private uint PeerBandwidth = 2147483647;
@@ -473,6 +474,8 @@ namespace Airlock.Streaming.Rtmp
             lastTransactionIndex = 0;
             AudioChunksTillConfig = 0;
             maxChunkSizeOut = 128;
+            maxChunkSizeIn = 128;
+            receiveLeftover = Array.Empty<byte>();
             start = DateTime.UtcNow;
 
             // The old transmit thread is stopped first. Cancelling alone would leave it blocked in
@@ -789,10 +792,28 @@ namespace Airlock.Streaming.Rtmp
                 // This counts raw received bytes toward the acknowledgement window.
                 receivedSinceAck += (uint)bytesReceived;
 
+                // Bytes left over from the last read, a chunk that had not fully arrived, are
+                // placed in front of the new data.
+                var receivedBytes = new byte[receiveLeftover.Length + bytesReceived];
+                Buffer.BlockCopy(receiveLeftover, 0, receivedBytes, 0, receiveLeftover.Length);
+                Buffer.BlockCopy(receiveBuffer, 0, receivedBytes, receiveLeftover.Length, bytesReceived);
+
                 int offset = 0;
-                while ((bytesReceived - offset) > 0)
+                while ((receivedBytes.Length - offset) > 0)
                 {
-                    RTMPChunk chunk = RTMPChunk.FromBytes(receiveBuffer, ref offset, bytesReceived);
+                    int chunkStart = offset;
+                    RTMPChunk chunk;
+                    try
+                    {
+                        chunk = RTMPChunk.FromBytes(receivedBytes, ref offset, receivedBytes.Length);
+                    }
+                    catch (RTMPException)
+                    {
+                        // A chunk header cut off at the end of the read is read again after the
+                        // next read.
+                        offset = chunkStart;
+                        break;
+                    }
 
                     // If chunk stream doesn't exist, it must type 0
                     // All other types reuse information from the last chunk in the same stream
@@ -807,22 +828,28 @@ namespace Airlock.Streaming.Rtmp
                             continue;
                         }
                     }
-                    else
+
+                    // A chunk carries at most maxChunkSizeIn bytes of its message's payload. A
+                    // chunk whose payload has not fully arrived is read again after the next read.
+                    RTMPChunkStream chunkStream = RxChunkStreams[chunk.ChunkStream];
+                    int payloadLength = chunkStream.PayloadLength(chunk, maxChunkSizeIn);
+                    if ((receivedBytes.Length - offset) < payloadLength)
                     {
-                        RxChunkStreams[chunk.ChunkStream].ProcessRx(chunk);
+                        offset = chunkStart;
+                        break;
                     }
+                    chunkStream.ProcessRx(chunk);
+                    RTMPChunk message = chunkStream.AddPayload(chunk, receivedBytes, ref offset, payloadLength);
 
-                    // The payload is taken as MessageLength bytes after the header, from this
-                    // buffer only.
-                    chunk.Payload = receiveBuffer.Skip(offset).Take((int)chunk.MessageLength).ToArray();
-                    offset += (int)chunk.MessageLength;
-
-                    // Handle the chunks received if needed
-                    if (!HandleChunk(chunk))
+                    // Handle a message once all its chunks are received
+                    if (message != null && !HandleChunk(message))
                     {
                         return;
                     }
                 }
+
+                // Put leftover bytes in buffer for next receive
+                receiveLeftover = receivedBytes.Skip(offset).ToArray();
 
                 if (receivedSinceAck >= WindowAcknowledgmentSize)
                 {
