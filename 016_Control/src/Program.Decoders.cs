@@ -25,7 +25,7 @@ internal partial class Program
                 await aenc.DisableAsync(id);
             }
             db.AudioEncoders.Delete(id);
-            audit.Write(0, "AENCODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "AENCODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("audioEncoders");
             // Endpoints are reconciled after the delete so they follow the remaining encoders.
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
@@ -138,7 +138,7 @@ internal partial class Program
             // LiteDB fills in the int Id on insert, so the audit entry and the returned row use
             // the new id.
             db.AudioDecoders.Insert(doc);
-            audit.Write(0, "ADECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            audit.Write(0, "ADECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":{System.Text.Json.JsonSerializer.Serialize(name)}}}");
             bus.Publish("audioDecoders");
             return Results.Ok(AudioDecoderRowFor(doc, adec));
         }
@@ -216,7 +216,7 @@ internal partial class Program
             }
             db.AudioDecoders.Update(doc);
             audit.Write(0, "ADECODE_CONFIG", "rest", ActorName(user),
-                $"{{\"id\":{id},\"name\":\"{doc.Name}\",\"codec\":\"{cfg.Codec}\",\"listenPort\":{cfg.ListenPort}}}");
+                $"{{\"id\":{id},\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)},\"codec\":\"{cfg.Codec}\",\"listenPort\":{cfg.ListenPort}}}");
             bus.Publish("audioDecoders");
             // A disabled decoder takes the new config when it is next enabled.
             if (doc.Enabled) await adec.ReconfigureAsync(id);
@@ -233,7 +233,7 @@ internal partial class Program
             // flag says.
             await adec.DisableAsync(id);
             db.AudioDecoders.Delete(id);
-            audit.Write(0, "ADECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "ADECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("audioDecoders");
             dataChannels.Reconcile();
             return Results.Ok();
@@ -254,7 +254,7 @@ internal partial class Program
             doc.Enabled = req.Enabled;
             db.AudioDecoders.Update(doc);
             audit.Write(0, req.Enabled ? "ADECODE_ENABLE" : "ADECODE_DISABLE", "rest", ActorName(user),
-                $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+                $"{{\"id\":{id},\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("audioDecoders");
             if (req.Enabled) adec.Enable(id);
             else await adec.DisableAsync(id);
@@ -274,7 +274,7 @@ internal partial class Program
             doc.LicenseAssigned = req.Assigned;
             db.AudioDecoders.Update(doc);
             audit.Write(0, req.Assigned ? "ADECODE_LICENSE_ASSIGN" : "ADECODE_LICENSE_UNASSIGN", "rest",
-                ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+                ActorName(user), $"{{\"id\":{id},\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("audioDecoders");
             // A seat change on a running decoder is re-evaluated at once; a stopped one waits
             // until it is enabled.
@@ -329,7 +329,7 @@ internal partial class Program
             // The NDI name starts as the decoder name.
             var doc = new VideoDecoderDoc { Name = name, Config = new DecodeConfig { NdiName = name } };
             db.VideoDecoders.Insert(doc);
-            audit.Write(0, "VDECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            audit.Write(0, "VDECODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":{System.Text.Json.JsonSerializer.Serialize(name)}}}");
             bus.Publish("videoDecoders");
             return Results.Ok(VideoDecoderRowFor(doc, vdec));
         }

@@ -113,7 +113,7 @@ internal partial class Program
             var sourceCh = doc.Config?.SourceKind == "channel" ? doc.Config.SourceChannel : 0;
             db.VideoEncoders.Delete(id);
             if (sourceCh > 0) ReevaluateDoubleProcessing(sourceCh);
-            audit.Write(0, "ENCODE_DELETED", "rest", ActorName(user), $"{{\"encoder\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "ENCODE_DELETED", "rest", ActorName(user), $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("videoEncoders");
             // The data-channel service is not injected into this handler, so it is resolved from
             // the app's services.
@@ -228,7 +228,7 @@ internal partial class Program
             var doc = new AudioEncoderDoc { Name = name, Config = new() };
             db.AudioEncoders.Insert(doc);
             // The id is read after Insert, which assigns it.
-            audit.Write(0, "AENCODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":\"{name}\"}}");
+            audit.Write(0, "AENCODE_CREATED", "rest", ActorName(user), $"{{\"id\":{doc.Id},\"name\":{JsonSerializer.Serialize(name)}}}");
             bus.Publish("audioEncoders");
             return Results.Ok(AudioEncoderRowFor(doc, aenc));
         }

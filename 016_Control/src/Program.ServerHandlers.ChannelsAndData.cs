@@ -81,7 +81,7 @@ internal partial class Program
             // The doc is saved before audit, publish and reconcile, so the running receivers are
             // rebuilt from stored state.
             db.DataReceivers.Insert(doc);
-            audit.Write(0, "RECEIVER_ADD", "rest", Actor(user), $"{{\"id\":\"{doc.Id}\",\"name\":\"{doc.Name}\",\"kind\":\"{doc.Kind}\",\"port\":{doc.Port}}}");
+            audit.Write(0, "RECEIVER_ADD", "rest", Actor(user), $"{{\"id\":\"{doc.Id}\",\"name\":{System.Text.Json.JsonSerializer.Serialize(doc.Name)},\"kind\":\"{doc.Kind}\",\"port\":{doc.Port}}}");
             bus.Publish("dataReceivers");
             receivers.Reconcile();
             return Results.Ok(new { id = doc.Id });
@@ -364,7 +364,7 @@ internal partial class Program
             doc.FreezeFill = false;
             doc.DelayMode = "toTime";
             db.Channels.Update(doc);
-            audit.Write(n, "SET_FILL_NDI", "rest", Actor(user), $"{{\"sourceName\":\"{name}\"}}");
+            audit.Write(n, "SET_FILL_NDI", "rest", Actor(user), $"{{\"sourceName\":{System.Text.Json.JsonSerializer.Serialize(name)}}}");
             bus.Publish("channels");
             return Results.Accepted();
         }

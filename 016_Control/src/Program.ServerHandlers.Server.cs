@@ -446,7 +446,7 @@ partial class Program
                     var d = db.Fills.FindById(id);
                     if (d != null) { d.PreviewStatus = ok ? "ready" : "failed"; db.Fills.Update(d); bus.Publish("fills"); }
                 });
-            audit.Write(0, "FILL_UPLOAD", "rest", Actor(user), $"{{\"id\":\"{id}\",\"file\":\"{file.FileName}\",\"status\":\"{doc.Status}\"}}", 0, 0);
+            audit.Write(0, "FILL_UPLOAD", "rest", Actor(user), $"{{\"id\":\"{id}\",\"file\":{JsonSerializer.Serialize(file.FileName)},\"status\":\"{doc.Status}\"}}", 0, 0);
             bus.Publish("fills");
             return Results.Ok(doc);
         }

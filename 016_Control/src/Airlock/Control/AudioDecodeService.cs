@@ -451,7 +451,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         }
 
         Audit.Write(0, "ADECODE_ENABLED", "system", "audio-decode-service",
-            $"{{\"decoder\":{id},\"name\":\"{doc.Name}\",\"watermarked\":{watermarked.ToString().ToLowerInvariant()}}}");
+            $"{{\"decoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"watermarked\":{watermarked.ToString().ToLowerInvariant()}}}");
     }
 
     public async Task DisableAsync(int id)
@@ -469,7 +469,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
 
         await ShutdownAsync(dec);
         Audit.Write(0, "ADECODE_DISABLED", "system", "audio-decode-service",
-            $"{{\"decoder\":{id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"decoder\":{id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
     }
 
     /// <summary>Restart an enabled decoder with its current persisted config (disable + enable); no-op when it is not
@@ -601,7 +601,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         bool applied = PushAudioProcessing(id, doc.Config);
         var appliedSettings = settings ?? new Engine.AudioProcessingSettings();
         Audit.Write(0, "ADECODE_AUDIOPROC", source, principal,
-            $"{{\"decoder\":{id},\"name\":\"{doc.Name}\",\"enabled\":{appliedSettings.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{appliedSettings.GainDb},\"eq\":{appliedSettings.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{appliedSettings.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{applied.ToString().ToLowerInvariant()}}}");
+            $"{{\"decoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"enabled\":{appliedSettings.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{appliedSettings.GainDb},\"eq\":{appliedSettings.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{appliedSettings.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{applied.ToString().ToLowerInvariant()}}}");
         return (true, null, applied);
     }
 
@@ -687,7 +687,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
                         consecutiveFailures = 0;
                         ClearDown(dec);
                         Audit.Write(0, "ADECODE_HEALTHY", "system", "audio-decode-service",
-                            $"{{\"decoder\":{dec.Id},\"name\":\"{dec.Name}\",\"pid\":{proc.Id},\"restarts\":{dec.Restarts}}}");
+                            $"{{\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)},\"pid\":{proc.Id},\"restarts\":{dec.Restarts}}}");
                         EmitState(dec.Id, "Running");
                     }
                 }
@@ -832,7 +832,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
 
             EmitState(dec.Id, "Down");
             Audit.Write(0, "ADECODE_CHILD_EXIT", "system", "audio-decode-service",
-                $"{{\"decoder\":{dec.Id},\"name\":\"{dec.Name}\",\"exitCode\":{exitCode},\"restarts\":{dec.Restarts}}}");
+                $"{{\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)},\"exitCode\":{exitCode},\"restarts\":{dec.Restarts}}}");
             proc.Dispose();
             // Exit code 3 means a bad or missing config, which a restart can't fix; the decoder
             // stays enabled and down until reconfigured.
@@ -979,7 +979,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.DownAlarm = true;
         dec.DownSinceUtc = DateTime.UtcNow;
         Audit.Write(0, "ALARM_RAISED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{Alarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{Alarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
     }
 
     private void ClearDown(Dec dec)
@@ -992,7 +992,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.DownAlarm = false;
         dec.DownSinceUtc = null;
         Audit.Write(0, "ALARM_CLEARED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{Alarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{Alarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
     }
 
     private void RaiseStream(Dec dec)
@@ -1005,7 +1005,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.StreamAlarmRaised = true;
         dec.StreamSinceUtc = DateTime.UtcNow;
         Audit.Write(0, "ALARM_RAISED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{StreamAlarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{StreamAlarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
         Log.Warning("Audio decoder {Id} ({Name}): stream lost", dec.Id, dec.Name);
     }
 
@@ -1019,7 +1019,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.StreamAlarmRaised = false;
         dec.StreamSinceUtc = null;
         Audit.Write(0, "ALARM_CLEARED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{StreamAlarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{StreamAlarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
         Log.Information("Audio decoder {Id} ({Name}): stream restored", dec.Id, dec.Name);
     }
 
@@ -1033,7 +1033,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.PathAlarmRaised = true;
         dec.PathSinceUtc = DateTime.UtcNow;
         Audit.Write(0, "ALARM_RAISED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{PathAlarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{PathAlarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
         Log.Warning("Audio decoder {Id} ({Name}): 2022-7 path degraded (one leg dark)", dec.Id, dec.Name);
     }
 
@@ -1047,7 +1047,7 @@ public sealed class AudioDecodeService : IHostedService, IDisposable
         dec.PathAlarmRaised = false;
         dec.PathSinceUtc = null;
         Audit.Write(0, "ALARM_CLEARED", "system", "audio-decode-service",
-            $"{{\"alarm\":\"{PathAlarm}\",\"decoder\":{dec.Id},\"name\":\"{dec.Name}\"}}");
+            $"{{\"alarm\":\"{PathAlarm}\",\"decoder\":{dec.Id},\"name\":{JsonSerializer.Serialize(dec.Name)}}}");
     }
 
     /// <summary>

@@ -274,7 +274,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
             if (cfg.UsesXheAac() && !xheLicensed)
             {
                 _log.Warning("Audio encoder {Id} ({Name}): xHE-AAC rendition present but the XHEAAC feature is not licensed — not starting", id, doc.Name);
-                _audit.Write(0, "AENCODE_XHE_UNLICENSED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":\"{doc.Name}\"}}");
+                _audit.Write(0, "AENCODE_XHE_UNLICENSED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)}}}");
                 // A config-error Enc has no ring, feeder or supervisor. SendCue and SendData
                 // reject it because Ring is null.
                 _encoders[id] = new Enc { Id = id, Name = doc.Name, Stop = stop, Monitor = Task.CompletedTask,
@@ -286,7 +286,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
             else if (cfg.SourceKind is not ("channel" or "ndi" or "device"))
             {
                 _log.Warning("Audio encoder {Id} ({Name}): sourceKind '{Kind}' is not supported — not starting", id, doc.Name, cfg.SourceKind);
-                _audit.Write(0, "AENCODE_SOURCE_UNSUPPORTED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":\"{doc.Name}\",\"sourceKind\":\"{cfg.SourceKind}\"}}");
+                _audit.Write(0, "AENCODE_SOURCE_UNSUPPORTED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"sourceKind\":\"{cfg.SourceKind}\"}}");
                 _encoders[id] = new Enc { Id = id, Name = doc.Name, Stop = stop, Monitor = Task.CompletedTask,
                     ConfigError = true, Watermarked = watermarked, XheLicensed = xheLicensed,
                     LastExit = $"config error: sourceKind '{cfg.SourceKind}' unsupported" };
@@ -419,7 +419,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         }
 
         _audit.Write(0, "AENCODE_ENABLED", "system", "audio-encode-service",
-            $"{{\"encoder\":{id},\"name\":\"{doc.Name}\",\"watermarked\":{watermarked.ToString().ToLowerInvariant()}}}");
+            $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"watermarked\":{watermarked.ToString().ToLowerInvariant()}}}");
     }
 
     /// <summary>Stops and removes an encoder's child, feeders and alarms. No-op when not active.</summary>
@@ -431,7 +431,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
             if (!_encoders.Remove(id, out enc)) return;
         }
         await ShutdownAsync(enc);
-        _audit.Write(0, "AENCODE_DISABLED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "AENCODE_DISABLED", "system", "audio-encode-service", $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     /// <summary>Restarts an active encoder with its current stored configuration.</summary>
@@ -643,7 +643,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                         consecutiveFailures = 0;
                         ClearDown(enc);
                         _audit.Write(0, "AENCODE_HEALTHY", "system", "audio-encode-service",
-                            $"{{\"encoder\":{enc.Id},\"name\":\"{enc.Name}\",\"pid\":{proc.Id},\"restarts\":{enc.Restarts}}}");
+                            $"{{\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)},\"pid\":{proc.Id},\"restarts\":{enc.Restarts}}}");
                         EmitState(enc.Id, "Running");
                     }
                 }
@@ -737,7 +737,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                     PushSuppress(enc, suppress);
                     enc.LastSentSuppress = suppress;
                     _audit.Write(0, suppress ? "AENCODE_SUPPRESSED" : "AENCODE_UNSUPPRESSED", "system", "audio-encode-service",
-                        $"{{\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+                        $"{{\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
                 }
 
                 // The AES67 seat map is fetched at most once per tick and only when a running send
@@ -812,7 +812,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
             enc.IcecastDisconnectedSince.Clear();
             EmitState(enc.Id, "Down");
             _audit.Write(0, "AENCODE_CHILD_EXIT", "system", "audio-encode-service",
-                $"{{\"encoder\":{enc.Id},\"name\":\"{enc.Name}\",\"exitCode\":{exitCode},\"restarts\":{enc.Restarts}}}");
+                $"{{\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)},\"exitCode\":{exitCode},\"restarts\":{enc.Restarts}}}");
             // Disposed only after its exit code has been read.
             proc.Dispose();
 
@@ -948,7 +948,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         bool live = PushAudioProcessing(id, settings);
         var applied = settings ?? new Airlock.Engine.AudioProcessingSettings();
         _audit.Write(0, "AENCODE_AUDIOPROC", source, principal,
-            $"{{\"encoder\":{id},\"name\":\"{doc.Name}\",\"enabled\":{applied.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{applied.GainDb},\"eq\":{applied.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{applied.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{live.ToString().ToLowerInvariant()}}}");
+            $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"enabled\":{applied.Enabled.ToString().ToLowerInvariant()},\"gainDb\":{applied.GainDb},\"eq\":{applied.EqEnabled.ToString().ToLowerInvariant()},\"comp\":{applied.Compressor.Enabled.ToString().ToLowerInvariant()},\"live\":{live.ToString().ToLowerInvariant()}}}");
         return (true, null, live);
     }
 
@@ -990,7 +990,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         }
 
         _audit.Write(0, "AENCODE_CUE", source, principal,
-            $"{{\"encoder\":{id},\"name\":\"{name}\",\"action\":\"{action}\",\"durationSec\":{durationSec}}}");
+            $"{{\"encoder\":{id},\"name\":{JsonSerializer.Serialize(name)},\"action\":\"{action}\",\"durationSec\":{durationSec}}}");
         _log.Information("Audio encoder {Id} ({Name}): cue {Action} ({Duration}s) from {Source}/{Principal}",
             id, name, action, durationSec, source, principal);
         // Raised outside the lock. A subscriber exception must not turn a sent cue into a failure.
@@ -1063,7 +1063,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (enc.DownAlarm) return;
         enc.DownAlarm = true;
         enc.DownSinceUtc = DateTime.UtcNow;
-        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{Alarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{Alarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void ClearDown(Enc enc)
@@ -1071,7 +1071,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (!enc.DownAlarm) return;
         enc.DownAlarm = false;
         enc.DownSinceUtc = null;
-        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{Alarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{Alarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void OnSilenceTransition(Enc enc, AudioSilenceDetector.Transition transition)
@@ -1082,14 +1082,14 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
                 if (enc.SilenceRaised) return;
                 enc.SilenceRaised = true;
                 enc.SilenceSinceUtc = DateTime.UtcNow;
-                _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+                _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
                 _log.Warning("Audio encoder {Id} ({Name}): input silence detected", enc.Id, enc.Name);
                 break;
             case AudioSilenceDetector.Transition.Cleared:
                 if (!enc.SilenceRaised) return;
                 enc.SilenceRaised = false;
                 enc.SilenceSinceUtc = null;
-                _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+                _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
                 _log.Information("Audio encoder {Id} ({Name}): input silence restored", enc.Id, enc.Name);
                 break;
         }
@@ -1100,7 +1100,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (!enc.SilenceRaised) return;
         enc.SilenceRaised = false;
         enc.SilenceSinceUtc = null;
-        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{SilenceAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void RaiseHls(Enc enc)
@@ -1108,7 +1108,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (enc.HlsAlarmRaised) return;
         enc.HlsAlarmRaised = true;
         enc.HlsSinceUtc = DateTime.UtcNow;
-        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{HlsAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{HlsAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void ClearHls(Enc enc)
@@ -1116,7 +1116,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (!enc.HlsAlarmRaised) return;
         enc.HlsAlarmRaised = false;
         enc.HlsSinceUtc = null;
-        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{HlsAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{HlsAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void RaiseIcecast(Enc enc)
@@ -1124,7 +1124,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (enc.IcecastAlarmRaised) return;
         enc.IcecastAlarmRaised = true;
         enc.IcecastSinceUtc = DateTime.UtcNow;
-        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{IcecastAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{IcecastAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void ClearIcecast(Enc enc)
@@ -1132,7 +1132,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (!enc.IcecastAlarmRaised) return;
         enc.IcecastAlarmRaised = false;
         enc.IcecastSinceUtc = null;
-        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{IcecastAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{IcecastAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void RaiseRtmp(Enc enc)
@@ -1140,7 +1140,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (enc.RtmpAlarmRaised) return;
         enc.RtmpAlarmRaised = true;
         enc.RtmpSinceUtc = DateTime.UtcNow;
-        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{RtmpAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_RAISED", "system", "audio-encode-service", $"{{\"alarm\":\"{RtmpAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     private void ClearRtmp(Enc enc)
@@ -1148,7 +1148,7 @@ public sealed class AudioEncodeService : Microsoft.Extensions.Hosting.IHostedSer
         if (!enc.RtmpAlarmRaised) return;
         enc.RtmpAlarmRaised = false;
         enc.RtmpSinceUtc = null;
-        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{RtmpAlarm}\",\"encoder\":{enc.Id},\"name\":\"{enc.Name}\"}}");
+        _audit.Write(0, "ALARM_CLEARED", "system", "audio-encode-service", $"{{\"alarm\":\"{RtmpAlarm}\",\"encoder\":{enc.Id},\"name\":{JsonSerializer.Serialize(enc.Name)}}}");
     }
 
     // ---- child processes ----

@@ -79,7 +79,7 @@ internal partial class Program
                     db.Channels.FindAll().Select(c => c.Id).OrderBy(c => c)));
 
             audit.Write(0, "LWRP_DEVICE_ADD", "rest", ActorName(user),
-                $"{{\"id\":\"{device.Id}\",\"name\":\"{device.Name}\",\"endpoint\":\"{device.IpAddress}:{device.Port}\"}}");
+                $"{{\"id\":\"{device.Id}\",\"name\":{JsonSerializer.Serialize(device.Name)},\"endpoint\":\"{device.IpAddress}:{device.Port}\"}}");
             bus.Publish("lwrpDevices");
             bus.Publish("lwrpGpiMappings");
             // Reconcile runs after the insert and the publishes, so it sees the new device and can

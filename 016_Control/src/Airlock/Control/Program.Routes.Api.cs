@@ -81,7 +81,7 @@ internal partial class Program
             doc.Config = cfg;
             db.VideoDecoders.Update(doc);
             audit.Write(0, "VDECODE_CONFIG", "rest", ActorName(user),
-                $"{{\"id\":{id},\"name\":\"{doc.Name}\",\"srt\":\"{cfg.SrtMode}:{cfg.SrtHost}:{cfg.SrtPort}\",\"ndi\":\"{cfg.NdiName}\"}}");
+                $"{{\"id\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)},\"srt\":\"{cfg.SrtMode}:{cfg.SrtHost}:{cfg.SrtPort}\",\"ndi\":{JsonSerializer.Serialize(cfg.NdiName)}}}");
             bus.Publish("videoDecoders");
             // Only enabled decoders are reconfigured live. A disabled decoder picks up the new
             // config the next time it is enabled.
@@ -100,7 +100,7 @@ internal partial class Program
             // down while its config still exists.
             await vdec.DisableAsync(id);
             db.VideoDecoders.Delete(id);
-            audit.Write(0, "VDECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+            audit.Write(0, "VDECODE_DELETED", "rest", ActorName(user), $"{{\"id\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("videoDecoders");
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
             return Results.Ok();
@@ -119,7 +119,7 @@ internal partial class Program
             }
             doc.Enabled = req.Enabled; db.VideoDecoders.Update(doc);
             audit.Write(0, req.Enabled ? "VDECODE_ENABLE" : "VDECODE_DISABLE", "rest", ActorName(user),
-                $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+                $"{{\"id\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("videoDecoders");
             if (req.Enabled) vdec.Enable(id); else await vdec.DisableAsync(id);
             app.Services.GetRequiredService<DataChannelEndpointService>().Reconcile();
@@ -141,7 +141,7 @@ internal partial class Program
             }
             doc.LicenseAssigned = req.Assigned; db.VideoDecoders.Update(doc);
             audit.Write(0, req.Assigned ? "VDECODE_LICENSE_ASSIGN" : "VDECODE_LICENSE_UNASSIGN", "rest", ActorName(user),
-                $"{{\"id\":{id},\"name\":\"{doc.Name}\"}}");
+                $"{{\"id\":{id},\"name\":{JsonSerializer.Serialize(doc.Name)}}}");
             bus.Publish("videoDecoders");
             // A running decoder is reconfigured so the licence change takes effect immediately.
             if (doc.Enabled) await vdec.ReconfigureAsync(id);
@@ -308,7 +308,7 @@ internal partial class Program
             if (db.AudioIo.FindAll().Any(d => d.Name.Equals(req.Name, StringComparison.OrdinalIgnoreCase)))
                 return Results.BadRequest(new { error = "an audio IO object with that name already exists" });
             db.AudioIo.Insert(req);
-            audit.Write(0, "AUDIO_IO_CREATE", "rest", ActorName(user), $"{{\"id\":\"{req.Id}\",\"name\":\"{req.Name}\",\"direction\":\"{req.Direction}\"}}");
+            audit.Write(0, "AUDIO_IO_CREATE", "rest", ActorName(user), $"{{\"id\":{JsonSerializer.Serialize(req.Id)},\"name\":{JsonSerializer.Serialize(req.Name)},\"direction\":\"{req.Direction}\"}}");
             bus.Publish("audioIo");
             return Results.Ok(req);
         }
@@ -327,7 +327,7 @@ internal partial class Program
             if (db.AudioIo.FindAll().Any(d => d.Id != id && d.Name.Equals(req.Name, StringComparison.OrdinalIgnoreCase)))
                 return Results.BadRequest(new { error = "an audio IO object with that name already exists" });
             db.AudioIo.Update(req);
-            audit.Write(0, "AUDIO_IO_UPDATE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":\"{req.Name}\",\"claimed\":{(registry.IsClaimed(id) ? "true" : "false")}}}");
+            audit.Write(0, "AUDIO_IO_UPDATE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":{JsonSerializer.Serialize(req.Name)},\"claimed\":{(registry.IsClaimed(id) ? "true" : "false")}}}");
             bus.Publish("audioIo");
             // An update is allowed even while the object is claimed. The claimed state is recorded
             // in the audit entry so the effect on running consumers can be traced.
@@ -341,7 +341,7 @@ internal partial class Program
             // A claimed object cannot be deleted, so no running pipeline loses its device.
             if (registry.IsClaimed(id)) return Results.BadRequest(new { error = "audio IO object is in use — release its consumers first" });
             db.AudioIo.Delete(id);
-            audit.Write(0, "AUDIO_IO_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":\"{existing.Name}\"}}");
+            audit.Write(0, "AUDIO_IO_DELETE", "rest", ActorName(user), $"{{\"id\":\"{id}\",\"name\":{JsonSerializer.Serialize(existing.Name)}}}");
             bus.Publish("audioIo");
             return Results.Accepted();
         }
