@@ -789,6 +789,8 @@ namespace Airlock.Streaming.Rtmp
 
                 // Return the amount of bytes requested
                 int bytesReceived = tcpClient.Client.EndReceive(ar);
+                // A read of no bytes means the server closed the connection.
+                if (bytesReceived == 0) throw new RTMPException("connection closed by the server");
                 // This counts raw received bytes toward the acknowledgement window.
                 receivedSinceAck += (uint)bytesReceived;
 

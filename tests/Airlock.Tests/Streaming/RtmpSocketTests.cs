@@ -7,21 +7,29 @@ namespace Airlock.Tests.Streaming;
 
 public class RtmpSocketTests
 {
-    [Fact]
-    public void Connect_result_in_128_byte_chunks_split_across_reads_moves_the_socket_on()
+    /// <summary>A socket connected to a listener on 127.0.0.1, through the handshake: S0, S1 and S2
+    /// (echoing C1), then C2 and the start of connect are read.</summary>
+    private static (RTMPSocket, TcpClient) Handshaken(TcpListener listener)
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var socket = new RTMPSocket { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, PublishPath = "live", StreamName = "s" };
         socket.Connect();
-        using var server = listener.AcceptTcpClient();
+        var server = listener.AcceptTcpClient();
         var stream = server.GetStream();
-
-        // Handshake: S0, S1 and S2 (echoing C1), then wait for C2 and the start of connect.
         var c0c1 = new byte[1537];
         stream.ReadExactly(c0c1);
         stream.Write([3, .. new byte[1536], .. c0c1[1..]]);
         stream.ReadExactly(new byte[1537]);
+        return (socket, server);
+    }
+
+    [Fact]
+    public void Connect_result_in_128_byte_chunks_split_across_reads_moves_the_socket_on()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var (socket, client) = Handshaken(listener);
+        using var server = client;
+        var stream = server.GetStream();
 
         // _result(1, null, a 200 character string): 223 bytes of payload, sent as a format 0
         // chunk of 128 bytes and a format 3 chunk of the rest, written in two pieces.
@@ -34,5 +42,17 @@ public class RtmpSocketTests
 
         Thread.Sleep(500);
         Assert.Equal(RTMPSocket.ClientState.STATE_RELEASING, socket.State);
+    }
+
+    [Fact]
+    public void Server_closing_the_connection_is_taken_as_a_disconnect()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var (socket, server) = Handshaken(listener);
+        var state = socket.State;
+        server.Close();
+
+        Thread.Sleep(500);
+        Assert.NotEqual(state, socket.State);
     }
 }
