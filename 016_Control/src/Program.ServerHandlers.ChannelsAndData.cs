@@ -311,6 +311,7 @@ internal partial class Program
                 case FillAssignResult.RejectedNotLive:
                     return Results.Conflict(new { error = "fill change only permitted in Live state (FR-23)" });
                 case FillAssignResult.ExceedsMaxDepth:
+                case FillAssignResult.RejectedDepthLicence:
                     // After BUILD the delay depth equals the fill length, so a fill longer than
                     // the channel's max depth is rejected.
                     return Results.BadRequest(new { error = "fill length exceeds channel maxDepthSeconds (AIR-3): the delay depth after BUILD equals the fill length" });

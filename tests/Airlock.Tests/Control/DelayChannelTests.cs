@@ -320,14 +320,19 @@ public sealed class DelayChannelTests : IAsyncLifetime
     public async Task VideoFill_UploadedProbed_AirsMovingOnBuild_AndTheDumpClipServesVideoAndAudio()
     {
         var http = await _app.AdminAsync();
-        // A 2 s 320x180 25 fps fill with a tone, made by ffmpeg itself.
-        var file = Path.Combine(Directory.CreateTempSubdirectory("airlock-fill-").FullName, "fill.mp4");
-        using (var ff = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x180:rate=25:duration=2",
-                   "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-pix_fmt", "yuv420p", "-shortest", file])!)
-            await ff.WaitForExitAsync();
-        using var form = new MultipartFormDataContent();
-        form.Add(new ByteArrayContent(await File.ReadAllBytesAsync(file)), "file", "fill.mp4");
-        var fill = await JsonOf(await http.PostAsync("/api/fills", form));
+        // A 320x180 25 fps fill with a tone, made by ffmpeg itself.
+        async Task<JsonElement> UploadFill(string size, int seconds)
+        {
+            var file = Path.Combine(Directory.CreateTempSubdirectory("airlock-fill-").FullName, "fill.mp4");
+            using (var ff = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", $"testsrc=size={size}:rate=25:duration={seconds}",
+                       "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-pix_fmt", "yuv420p", "-shortest", file])!)
+                await ff.WaitForExitAsync();
+            using var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(await File.ReadAllBytesAsync(file)), "file", "fill.mp4");
+            return await JsonOf(await http.PostAsync("/api/fills", form));
+        }
+        var fill = await UploadFill("320x180", 2);
+        string fillId = fill.GetProperty("id").GetString()!;
         Assert.Equal(("ready", 320, 180, 50), (fill.GetProperty("status").GetString(), fill.GetProperty("w").GetInt32(),
             fill.GetProperty("h").GetInt32(), fill.GetProperty("frames").GetInt32()));
         Assert.InRange(fill.GetProperty("durationSeconds").GetDouble(), 1.9, 2.1);
@@ -340,7 +345,10 @@ public sealed class DelayChannelTests : IAsyncLifetime
         try
         {
             await Until(() => Task.FromResult(Capture(output, 100).Timecode > 0), 20000, () => "no output");
-            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/fill", new { fillId = fill.GetProperty("id").GetString() })).StatusCode);
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/fill", new { fillId })).StatusCode);
+            // A fill longer than the channel's 30 s depth is refused.
+            var longFill = await UploadFill("64x36", 61);
+            Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync($"/api/channels/{n}/fill", new { fillId = longFill.GetProperty("id").GetString() })).StatusCode);
             await Until(() => Task.FromResult(Capture(output, 100).Timecode > 0), 20000, () => "no output with the fill");
 
             // Building airs the fill (its 100 frames at the pattern's 25 fps): moving pictures, not one.
@@ -350,6 +358,8 @@ public sealed class DelayChannelTests : IAsyncLifetime
             int pictures = Capture(output, 1500).Pictures;
             Assert.Equal("Building", (await ChannelStatus(http, n)).GetProperty("state").GetString());
             Assert.True(pictures > 20, $"{pictures} different pictures in 1.5 s of fill");
+            // The fill changes only while Live.
+            Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsJsonAsync($"/api/channels/{n}/fill", new { fillId })).StatusCode);
 
             // Dumped once delayed, the dump is a clip whose video and audio are served.
             await Until(async () => (state = (await ChannelStatus(http, n)).GetProperty("state").GetString()) == "Delayed", 20000, () => $"never delayed: {state}");
@@ -362,6 +372,12 @@ public sealed class DelayChannelTests : IAsyncLifetime
             var audio = await http.GetAsync($"/api/clips/{clip}/audio");
             Assert.Equal((HttpStatusCode.OK, "video/mp4"), (video.StatusCode, video.Content.Headers.ContentType?.MediaType));
             Assert.Equal((HttpStatusCode.OK, "audio/wav"), (audio.StatusCode, audio.Content.Headers.ContentType?.MediaType));
+
+            // The fill stays in the channel's stored document when the source is set again.
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/source", new { ndiName = "Airlock Test Pattern" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsJsonAsync($"/api/channels/{n}/enabled", new { enabled = false })).StatusCode);
+            Assert.Equal(fillId, (await JsonOf(await http.GetAsync("/api/channels"))).EnumerateArray()
+                .First(c => c.GetProperty("id").GetInt32() == n).GetProperty("fillId").GetString());
         }
         finally
         {

@@ -292,7 +292,7 @@ public sealed class ChannelRuntime : IDisposable
     /// A live NDI fill is dropped; a running engine rebuilds to conform the file fill.</summary>
     public FillAssignResult TryAssignFill(FillDoc fill)
     {
-        if (Core.State != ChannelState.Live)
+        if (ActiveCore.State != ChannelState.Live)
         {
             return FillAssignResult.RejectedNotLive;
         }
@@ -304,7 +304,7 @@ public sealed class ChannelRuntime : IDisposable
             return FillAssignResult.RejectedDepthLicence;
         }
 
-        FillId = fill.Id;
+        FillId = _doc.FillId = fill.Id;
         _doc.FreezeFill = false;
         _doc.FillNdiSourceName = null;
         // The engine conforms its fill only when it is built.
