@@ -1240,6 +1240,7 @@ namespace Airlock.Streaming.Rtmp
                                     // Part 1 carries the authmod marker, and part 2 carries the
                                     // '&'-separated key=value reason.
                                     var authDetails = ((string)m).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                                    bool learned = false;
                                     // On the first rejection only the mode is learned, and the
                                     // next Connect sends user and authmod. On a later rejection
                                     // that carries a reason, the salt, challenge and opaque values
@@ -1247,6 +1248,7 @@ namespace Airlock.Streaming.Rtmp
                                     if (authMode == null && authDetails.Length > 1 && authDetails[1].Contains("authmod=adobe"))
                                     {
                                         authMode = "adobe";
+                                        learned = true;
                                         _log?.Invoke(ToString() + " reconnecting with authmod set", null);
                                     }
                                     else if (authDetails.Length > 2 && authDetails[1].Contains("authmod=adobe"))
@@ -1277,12 +1279,22 @@ namespace Airlock.Streaming.Rtmp
                                                     break;
                                                 case "salt":
                                                     salt = items[1];
+                                                    learned = true;
                                                     break;
                                             }
                                         }
                                         _log?.Invoke(ToString() + " reconnecting with auth fields configured", null);
                                     }
 
+                                    // A refusal that teaches no auth step, such as a wrong
+                                    // password or application, is an error: the socket restarts
+                                    // after 10 seconds, from no auth.
+                                    if (!learned)
+                                    {
+                                        AddErrorToQueue(ToString() + " connect refused: " + m);
+                                        Reconnect(MaxMetadataHistory);
+                                        return false;
+                                    }
                                     // Connect resets the transaction counter and state and
                                     // performs a fresh handshake. The auth fields set above
                                     // survive because only Disconnect clears them.
@@ -1348,6 +1360,9 @@ namespace Airlock.Streaming.Rtmp
                             break;
                         case ClientState.STATE_FCPUBLISH:
                             State = ClientState.STATE_CONNECTING;
+                            // As above: a _result carrying 4 is createStream's, when FCPublish got
+                            // no _result of its own.
+                            if (result.TransactionID == 4) goto case ClientState.STATE_CONNECTING;
                             break;
                         // The createStream _result must carry a number and no properties object.
                         // That number becomes the message stream id used by publish, audio and

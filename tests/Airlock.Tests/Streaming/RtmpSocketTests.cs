@@ -44,6 +44,44 @@ public class RtmpSocketTests
         Assert.Equal(RTMPSocket.ClientState.STATE_RELEASING, socket.State);
     }
 
+    /// <summary>A command message in one format 0 chunk: name, transaction id, then AMF0 values.</summary>
+    private static byte[] Command(string name, int transaction, params byte[] values)
+    {
+        byte[] payload = [2, 0, (byte)name.Length, .. Encoding.ASCII.GetBytes(name), 0,
+            .. BitConverter.GetBytes((double)transaction).Reverse(), .. values];
+        return [3, 0, 0, 0, 0, 0, (byte)payload.Length, 20, 0, 0, 0, 0, .. payload];
+    }
+
+    [Fact]
+    public void CreateStream_answered_while_FCPublish_has_no_result_still_publishes()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var (socket, client) = Handshaken(listener);
+        using var server = client;
+        var stream = server.GetStream();
+        stream.Write(Command("_result", 1, 5, 5));
+        Thread.Sleep(300);
+        stream.Write([.. Command("_result", 2, 5, 5), .. Command("_result", 4, [5, 0, .. BitConverter.GetBytes(1.0).Reverse()])]);
+
+        Thread.Sleep(500);
+        Assert.Equal(RTMPSocket.ClientState.STATE_READY, socket.State);
+    }
+
+    [Fact]
+    public void Connect_refused_without_an_auth_step_is_an_error_not_an_instant_retry()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var (socket, client) = Handshaken(listener);
+        using var server = client;
+        var description = Encoding.ASCII.GetBytes("Connection failed: wrong password");
+        server.GetStream().Write(Command("_error", 1, [5, 3, 0, 11, .. Encoding.ASCII.GetBytes("description"),
+            2, 0, (byte)description.Length, .. description, 0, 0, 9]));
+
+        Thread.Sleep(500);
+        Assert.Contains(socket.RecentErrors, e => e.Contains("connect refused"));
+        Assert.False(listener.Pending());
+    }
+
     [Fact]
     public void Server_closing_the_connection_is_taken_as_a_disconnect()
     {
