@@ -1077,12 +1077,12 @@ namespace Airlock.Streaming.Rtmp
             // counter goes below zero for other formats, so the header is never repeated for them.
             if (AudioChunksTillConfig == 0 & isAudioSpecificConfig)
             {
-                var messageData = new byte[4];
+                var messageData = new byte[2 + AudioSpecificConfig.Length];
                 messageData[0] = AudioControlByte;
                 messageData[1] = 0x00;
-                // This copies exactly 2 bytes, so AudioSpecificConfig must hold at least 2 bytes
-                // before publishing.
-                Buffer.BlockCopy(AudioSpecificConfig, 0, messageData, 2, 2);
+                // The whole config is copied: 2 bytes for AAC-LC, 4 for HE-AAC's explicit
+                // signalling.
+                Buffer.BlockCopy(AudioSpecificConfig, 0, messageData, 2, AudioSpecificConfig.Length);
 
                 var audioHeaderChunk = new RTMPChunk()
                 {

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Airlock.Streaming.Aac;
 using Airlock.Streaming.Rtmp;
+using NAudio.Wave;
 
 namespace Airlock.Tests.Streaming;
 
@@ -9,11 +11,11 @@ public class RtmpSocketTests
 {
     /// <summary>A socket connected to a listener on 127.0.0.1, through the handshake: S0, S1 and S2
     /// (echoing C1), then C2 and the start of connect are read.</summary>
-    private static (RTMPSocket, TcpClient) Handshaken(TcpListener listener)
+    private static (RTMPSocket, TcpClient) Handshaken(TcpListener listener, Action<RTMPSocket>? connect = null)
     {
         listener.Start();
         var socket = new RTMPSocket { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, PublishPath = "live", StreamName = "s" };
-        socket.Connect();
+        (connect ?? (s => s.Connect()))(socket);
         var server = listener.AcceptTcpClient();
         var stream = server.GetStream();
         var c0c1 = new byte[1537];
@@ -80,6 +82,37 @@ public class RtmpSocketTests
         Thread.Sleep(500);
         Assert.Contains(socket.RecentErrors, e => e.Contains("connect refused"));
         Assert.False(listener.Pending());
+    }
+
+    [Fact]
+    public void HE_AAC_config_header_carries_the_whole_AudioSpecificConfig()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var format = new WaveFormat(48000, 16, 2);
+        var pcm = new BufferedWaveProvider(format) { BufferLength = 1 << 20 };
+        var packager = new RTMPPackager("he") { Profile = AACModes.AACHE, Bitrate = 64000 };
+        packager.Init(pcm);
+        var (socket, client) = Handshaken(listener, s => { packager.AddOutput(s); packager.Play(); });
+        using var server = client;
+        var stream = server.GetStream();
+        stream.Write(Command("_result", 1, 5, 5));
+        Thread.Sleep(300);
+        byte[] status = [3, 0, 5, .. Encoding.ASCII.GetBytes("level"), 2, 0, 6, .. Encoding.ASCII.GetBytes("status"),
+            0, 4, .. Encoding.ASCII.GetBytes("code"), 2, 0, 23, .. Encoding.ASCII.GetBytes("NetStream.Publish.Start"), 0, 0, 9];
+        stream.Write([.. Command("_result", 4, [5, 0, .. BitConverter.GetBytes(1.0).Reverse()]), .. Command("onStatus", 0, [5, .. status])]);
+        Thread.Sleep(300);
+        Assert.Equal(RTMPSocket.ClientState.STATE_PUBLISHING, socket.State);
+
+        pcm.AddSamples(new byte[65536], 0, 65536);
+        packager.EncodeBytes(65536);
+        Thread.Sleep(300);
+        var sent = new byte[server.Available];
+        stream.ReadExactly(sent);
+        var reference = new AacEncoder(AACModes.AACHE, 64000) { TransportMux = TransportMux.RAW };
+        reference.Init(new BufferedWaveProvider(format));
+        byte[] header = [0xAF, 0, .. reference.AudioSpecificConfig];
+        Assert.Equal(6, header.Length);
+        Assert.True(sent.AsSpan().IndexOf(header) >= 0);
     }
 
     [Fact]
