@@ -851,7 +851,7 @@ namespace Airlock.Streaming.Rtmp
                 }
 
                 // Put leftover bytes in buffer for next receive
-                receiveLeftover = receivedBytes.Skip(offset).ToArray();
+                receiveLeftover = receivedBytes[offset..];
 
                 if (receivedSinceAck >= WindowAcknowledgmentSize)
                 {

@@ -33,11 +33,11 @@ public class RtmpSocketTests
         using var server = client;
         var stream = server.GetStream();
 
-        // _result(1, null, a 200 character string): 223 bytes of payload, sent as a format 0
-        // chunk of 128 bytes and a format 3 chunk of the rest, written in two pieces.
-        byte[] payload = [2, 0, 7, .. Encoding.ASCII.GetBytes("_result"), 0, 0x3F, 0xF0, 0, 0, 0, 0, 0, 0, 5,
-            2, 0, 200, .. Enumerable.Repeat((byte)'x', 200)];
-        byte[] bytes = [3, 0, 0, 0, 0, 0, (byte)payload.Length, 20, 0, 0, 0, 0, .. payload[..128], 0xC3, .. payload[128..]];
+        // _result(1, null, a 200 character string): 223 bytes of payload after the 12-byte header,
+        // sent as a format 0 chunk of 128 bytes and a format 3 chunk of the rest, written in two
+        // pieces.
+        var message = Command("_result", 1, [5, 2, 0, 200, .. Enumerable.Repeat((byte)'x', 200)]);
+        byte[] bytes = [.. message[..(12 + 128)], 0xC3, .. message[(12 + 128)..]];
         stream.Write(bytes, 0, 60);
         Thread.Sleep(200);
         stream.Write(bytes, 60, bytes.Length - 60);
